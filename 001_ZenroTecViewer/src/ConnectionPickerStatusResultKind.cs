@@ -1,0 +1,9 @@
+namespace ZenroTec.Viewer;
+
+public enum ConnectionPickerStatusResultKind
+{
+    Success,
+    Invalid,
+    Unavailable,
+    RateLimited,
+}

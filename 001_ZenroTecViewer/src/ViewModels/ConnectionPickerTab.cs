@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+namespace ZenroTec.Viewer.ViewModels;
+
+public enum ConnectionPickerTab
+{
+    Online,
+    Local,
+}

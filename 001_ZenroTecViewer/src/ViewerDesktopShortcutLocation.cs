@@ -1,0 +1,9 @@
+using ZenroTec.Viewer.Properties;
+
+namespace ZenroTec.Viewer;
+
+public enum ViewerDesktopShortcutLocation
+{
+    Desktop,
+    StartMenu,
+}

@@ -1,0 +1,9 @@
+namespace ZenroTec.Viewer;
+
+public enum ViewerLaunchMode
+{
+    Picker,
+    AccessCode,
+    ShortcutId,
+    OnlineItemId,
+}

@@ -1,0 +1,60 @@
+namespace ZenroTec.Protocol.Capture;
+
+/// <summary>
+/// Viewer-side routing for WebRTC DataChannel input during P2P media (DE-245 §10.5).
+/// Non-motion commands prefer <c>dl-control</c>; motion prefers <c>dl-move</c>.
+/// Control TCP socket stays the fallback when WebRTC input is unavailable.
+/// </summary>
+public static class ViewerWebrtcInputPath
+{
+    /// <summary>
+    /// Chooses a WebRTC DataChannel for an encoded input command.
+    /// Returns false when media is not live on WebRTC — caller must use the control TCP socket.
+    /// </summary>
+    public static bool TrySelectDataChannel(bool mediaLive, ReadOnlySpan<byte> payload, out string channelName)
+    {
+        // The out name is always set, even on false, so callers can read it unconditionally.
+        channelName = "";
+        if (!mediaLive)
+        {
+            return false;
+        }
+
+        // A payload whose frame header can't be read gets no channel, which sends it to the TCP
+        // socket.
+        if (!CaptureProtocol.TryReadFrameHeader(payload, out var inputType, out _))
+        {
+            return false;
+        }
+
+        return TrySelectDataChannel(mediaLive, inputType, out channelName);
+    }
+
+    public static bool TrySelectDataChannel(bool mediaLive, byte inputType, out string channelName)
+    {
+        channelName = "";
+        if (!mediaLive)
+        {
+            return false;
+        }
+
+        switch (inputType)
+        {
+            // Type 1 is the only one routed to the motion channel; types 2 to 6 go to the control
+            // channel.
+            case 1:
+                channelName = "dl-move";
+                return true;
+            case 2:
+            case 3:
+            case 4:
+            case 5:
+            case 6:
+                channelName = "dl-control";
+                return true;
+            // Any other type returns false, so new input types use TCP until they are listed here.
+            default:
+                return false;
+        }
+    }
+}
