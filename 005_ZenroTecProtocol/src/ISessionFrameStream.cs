@@ -9,7 +9,7 @@ public interface ISessionFrameStream
     /// Null means no further frame. The caller owns the pooled buffer and must dispose it once done
     /// with the frame.
     /// </summary>
-    Task<(WireFrame Frame, IMemoryOwner<byte> PooledBuffer)?> ReadFrameAsync(CancellationToken ct);
+    Task<(WireFrame Frame, IMemoryOwner<byte>? Owner)?> ReadFrameAsync(CancellationToken ct);
 
     /// <summary>
     /// Writes one length-prefixed frame tagged with its session id.
