@@ -149,7 +149,7 @@ internal sealed partial class SessionControlWindow : Window
     {
         var panel = Permissions;
         foreach (var definition in SessionPermissionId.All.Where(x =>
-            x.Availability == SessionPermissionAvailability.Available && x.Id != "file_transfer"))
+            x.Availability == SessionPermissionAvailability.Implemented && x.Id != "file_transfer"))
         {
             string label = definition.Id switch
             {
@@ -372,7 +372,7 @@ internal sealed partial class SessionControlWindow : Window
         ChatScroll.ScrollToEnd();
     }
 
-    private Control BuildMessage(AgentCaptureChatMessageDto message, DateTimeOffset local)
+    private Avalonia.Controls.Control BuildMessage(AgentCaptureChatMessageDto message, DateTimeOffset local)
     {
         var time = new TextBlock
         {
@@ -446,7 +446,7 @@ internal sealed partial class SessionControlWindow : Window
         return block;
     }
 
-    private static Control BuildDatePill(DateTime date)
+    private static Avalonia.Controls.Control BuildDatePill(DateTime date)
     {
         return new Border
         {
