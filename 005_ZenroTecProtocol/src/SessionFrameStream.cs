@@ -242,7 +242,7 @@ public sealed class SessionFrameStream : Stream, ISessionFrameStream
                 // The lane may carry only data and video frames; anything else ends the lane pump.
                 if (supplementary && received.MessageType is not (
                     MessageType.Data
-                    or MessageType.VideoFrame or MessageType.VideoDeltaFrame)) throw new InvalidDataException("Unexpected supplementary path message.");
+                    or MessageType.CaptureFrame)) throw new InvalidDataException("Unexpected supplementary path message.");
                 if (supplementary && _onLaneFrame is not null)
                     await _onLaneFrame(received, ct).ConfigureAwait(false);
                 else
@@ -356,7 +356,7 @@ public sealed class SessionFrameStream : Stream, ISessionFrameStream
         }
         var lane = Volatile.Read(ref _lane);
         if (_useLane && lane is not null && type is MessageType.Data
-            or MessageType.VideoFrame or MessageType.VideoDeltaFrame)
+            or MessageType.CaptureFrame)
         {
             try
             {

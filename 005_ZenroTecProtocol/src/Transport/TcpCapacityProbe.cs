@@ -9,12 +9,12 @@ using System.Buffers.Binary;
 public static class TcpCapacityProbe
 {
     public const int HeaderSize = 12;
-    public const byte Request = 1;
-    public const byte Chunk = 2;
-    public const byte Select = 3;
-    public const byte Selected = 4;
+    public const TcpCapacityKind Request = TcpCapacityKind.Request;
+    public const TcpCapacityKind Chunk = TcpCapacityKind.Response;
+    public const TcpCapacityKind Select = TcpCapacityKind.Select;
+    public const TcpCapacityKind Selected = TcpCapacityKind.Accept;
 
-    public static byte[] Encode(byte kind, TransportPathKind path, uint id, int index = 0, int payloadSize = 0)
+    public static byte[] Encode(TcpCapacityKind kind, TransportPathKind path, uint id, int index = 0, int payloadSize = 0)
     {
         if (path is not (TransportPathKind.LanTcp or TransportPathKind.RelayTcp))
         {
@@ -31,7 +31,7 @@ public static class TcpCapacityProbe
         bytes[0] = (byte)'D';
         bytes[1] = (byte)'L';
         bytes[2] = 2;
-        bytes[3] = kind;
+        bytes[3] = (byte)kind;
         bytes[4] = path == TransportPathKind.LanTcp ? (byte)1 : (byte)2;
         BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(6), id);
         // checked makes an index outside 0..65535 throw instead of wrapping silently.
@@ -42,9 +42,9 @@ public static class TcpCapacityProbe
     public static bool IsEnvelope(ReadOnlySpan<byte> bytes) =>
         bytes.Length >= 3 && bytes[0] == (byte)'D' && bytes[1] == (byte)'L' && bytes[2] == 2;
 
-    public static bool TryDecode(ReadOnlySpan<byte> bytes, out byte kind, out TransportPathKind path, out uint id, out int index)
+    public static bool TryDecode(ReadOnlySpan<byte> bytes, out TcpCapacityKind kind, out TransportPathKind path, out uint id, out int index)
     {
-        kind = 0;
+        kind = default;
         path = TransportPathKind.LanTcp;
         id = 0;
         index = 0;
@@ -54,7 +54,7 @@ public static class TcpCapacityProbe
             return false;
         }
 
-        kind = bytes[3];
+        kind = (TcpCapacityKind)bytes[3];
         path = bytes[4] == 1 ? TransportPathKind.LanTcp : TransportPathKind.RelayTcp;
         id = BinaryPrimitives.ReadUInt32BigEndian(bytes[6..]);
         index = BinaryPrimitives.ReadUInt16BigEndian(bytes[10..]);
