@@ -66,3 +66,11 @@ public sealed class ConnectionFileUnwrapDekRequest
     public long? PortalUserId { get; set; }
     public string FileRef { get; set; }
 }
+
+public sealed class ConnectionFileUnwrapDekResponse
+{
+    public bool Ok { get; set; }
+    public string ErrorCode { get; set; }
+    public string Message { get; set; }
+    public string DekBase64 { get; set; }
+}
