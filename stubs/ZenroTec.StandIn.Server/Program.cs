@@ -8,6 +8,7 @@ using ZenroTec.StandIn.Server;
 var builder = WebApplication.CreateBuilder(args);
 builder.Configuration.AddEnvironmentVariables("ZENROTEC_STANDIN_");
 builder.Configuration.AddCommandLine(args, StandInOptions.SwitchMappings);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 var options = builder.Configuration.GetSection("StandIn").Get<StandInOptions>() ?? new StandInOptions();
 if (string.IsNullOrWhiteSpace(options.EnrollmentSecret))
 {

@@ -101,6 +101,7 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
             replaced = record.Link;
             record.Link = link;
             record.OfflineSinceUtc = null;
+            record.MachineName = register.Client?.MachineName ?? record.MachineName;
         }
         if (replaced is not null)
         {

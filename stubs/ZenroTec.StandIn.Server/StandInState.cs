@@ -151,6 +151,9 @@ public sealed class AgentRecord(string agentId)
 
     public DateTimeOffset? OfflineSinceUtc { get; set; }
 
+    /// <summary>Machine name from the agent's last registration.</summary>
+    public string? MachineName { get; set; }
+
     /// <summary>Connections from the last connection sync, by id; earlier ids missing from it are revoked.</summary>
     public Dictionary<string, AgentConnectionSyncItem> Connections { get; } = new(StringComparer.OrdinalIgnoreCase);
 

@@ -70,8 +70,10 @@ public static class ViewerPortalRoutes
 
         lock (attempt)
         {
-            attempt.ViewerMachineName = request.ViewerMachineName ?? attempt.ViewerMachineName;
-            attempt.ViewerUserName = request.ViewerUserName ?? attempt.ViewerUserName;
+            if (!string.IsNullOrWhiteSpace(request.ViewerMachineName))
+                attempt.ViewerMachineName = request.ViewerMachineName.Trim();
+            if (!string.IsNullOrWhiteSpace(request.ViewerUserName))
+                attempt.ViewerUserName = request.ViewerUserName.Trim();
             switch (attempt.State)
             {
                 case ScreenViewAuthStates.Granted:
@@ -177,7 +179,7 @@ public static class ViewerPortalRoutes
             {
                 if (record.BoundAccount is null)
                     return false;
-                profile.DisplayName = record.Link?.Registration.Client?.MachineName ?? record.AgentId;
+                profile.DisplayName = record.MachineName ?? record.AgentId;
                 profile.ViewerTunnelMode = ViewerLaunchModes.Capture;
             }
             else
