@@ -165,7 +165,7 @@ public sealed class UpdateClientService
             ExecutablePath = options.ExecutablePath
         };
 
-        ClientArtifactCleanup.CleanupForProduct(options, installerDownloadPath: null, agentPreparedWorkDir: null, keepViewerOperationActive: true);
+        ClientArtifactCleanup.CleanupForProduct(options, currentEmbeddedRoot: null, protectedWorkDirectory: null, honorPendingFlagFile: true);
 
         return prepared;
     }
@@ -228,7 +228,7 @@ public sealed class UpdateClientService
 
     public void CleanupPendingViewerUpdate(UpdateClientOptions options, PreparedViewerUpdate? prepared)
     {
-        ClientArtifactCleanup.CleanupForProduct(options, installerDownloadPath: null, agentPreparedWorkDir: null, keepViewerOperationActive: false);
+        ClientArtifactCleanup.CleanupForProduct(options, currentEmbeddedRoot: null, protectedWorkDirectory: null, honorPendingFlagFile: false);
         TryDeleteFile(Path.Combine(options.ApplicationDirectory, "update_pending.flag"));
     }
 
@@ -326,7 +326,7 @@ public sealed class UpdateClientService
             WorkDirectory = workDir
         };
 
-        ClientArtifactCleanup.CleanupForProduct(options, installerDownloadPath: null, agentPreparedWorkDir: workDir, keepViewerOperationActive: true);
+        ClientArtifactCleanup.CleanupForProduct(options, currentEmbeddedRoot: null, protectedWorkDirectory: workDir, honorPendingFlagFile: true);
 
         return prepared;
     }
