@@ -21,9 +21,9 @@ public sealed class UpdateClientOptions
 
     public string CurrentVersion { get; set; } = "";
 
-    public string MachineName { get; set; } = Environment.MachineName;
+    public string MachineName { get; set; } = "";
 
-    public string OSVersion { get; set; } = Environment.OSVersion.VersionString;
+    public string OSVersion { get; set; } = "";
 
     /// <summary>Install folder: zip packages are overlaid onto it, <c>data/update-result.json</c> lives under it.</summary>
     public string ApplicationDirectory { get; set; } = "";
@@ -32,7 +32,7 @@ public sealed class UpdateClientOptions
     public string ExecutablePath { get; set; } = "";
 
     /// <summary>Process the updater waits for before it touches files.</summary>
-    public int ProcessId { get; set; } = Environment.ProcessId;
+    public int ProcessId { get; set; }
 
     /// <summary>Used when the server's answer names no package kind.</summary>
     public string? PackageKind { get; set; }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
+using ZenroTec.Update;
 
 namespace ZenroTec.Updater;
 
@@ -769,12 +770,6 @@ internal static class UpdaterApplication
             : fallback;
     }
 }
-
-internal sealed record UpdateInstallResult(
-    bool Success,
-    string Version,
-    string Message,
-    DateTimeOffset TimestampUtc);
 
 internal sealed class ProcessLocalAdapter : ILocalProcess, IDisposable
 {
