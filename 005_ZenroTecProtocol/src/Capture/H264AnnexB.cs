@@ -22,7 +22,7 @@ public static class H264AnnexB
             return null;
         }
 
-        return Join(sets.Select(set => set.Nal));
+        return Join(sets.Select(set => set.Nal).ToList());
     }
 
     /// <summary>
@@ -104,15 +104,17 @@ public static class H264AnnexB
         return 0;
     }
 
-    private static byte[] Join(IEnumerable<byte[]> nals)
+    private static byte[] Join(IReadOnlyCollection<byte[]> nals)
     {
-        var output = new List<byte>();
+        var output = new byte[nals.Sum(nal => StartCode.Length + nal.Length)];
+        var offset = 0;
         foreach (var nal in nals)
         {
-            output.AddRange(StartCode);
-            output.AddRange(nal);
+            StartCode.CopyTo(output, offset);
+            nal.CopyTo(output, offset + StartCode.Length);
+            offset += StartCode.Length + nal.Length;
         }
 
-        return output.ToArray();
+        return output;
     }
 }
