@@ -2,7 +2,8 @@ using System.Text;
 
 namespace ZenroTec.Agent.Capture;
 
-internal static class CapturePipeHandshake
+// Public: the Linux session host (007) is the client side of this handshake.
+public static class CapturePipeHandshake
 {
     public const string HelloLine = "hello";
     public const string ReadyLine = "ready";
