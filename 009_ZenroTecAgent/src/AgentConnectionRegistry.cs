@@ -1,3 +1,4 @@
+using ZenroTec.Agent.Core;
 using ZenroTec.Protocol;
 using Microsoft.Extensions.Logging;
 using System;

@@ -128,7 +128,7 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
             {
                 // Bulk lane attaches reuse the same port and skip all admission checks here. The
                 // registry takes over the stream.
-                if (frame.MessageType == MessageType.BulkLaneAttach)
+                if (frame.MessageType == MessageType.SessionLaneAttach)
                 {
                     await SessionLaneRegistry
                         .AcceptAsync(viewerStream, frame, stoppingToken)
@@ -428,7 +428,7 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
                 {
                     switch (frame.MessageType)
                     {
-                        case MessageType.SessionData:
+                        case MessageType.Data:
                             // A frame for another session is skipped. The finally block still
                             // releases its buffer.
                             if (frame.SessionId != sessionId)
@@ -440,10 +440,10 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
                             break;
                         // A close, an error or any unexpected message type ends this direction,
                         // and through WhenAny the whole bridge.
-                        case MessageType.SessionClose:
+                        case MessageType.CloseSession:
                         case MessageType.Error:
                             return;
-                        case MessageType.SessionHeartbeat:
+                        case MessageType.Heartbeat:
                             if (frame.SessionId == sessionId)
                                 notifier.SessionHeartbeat(sessionId);
                             break;
@@ -473,7 +473,7 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
                 {
                     await FrameIo.WriteFrameAsync(
                             viewerStream,
-                            MessageType.SessionData,
+                            MessageType.Data,
                             sessionId,
                             buffer.AsMemory(0, read),
                             ct)
@@ -529,7 +529,7 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
 
                     await FrameIo.WriteFrameAsync(
                             viewerStream,
-                            MessageType.SessionClose,
+                            MessageType.CloseSession,
                             sessionId,
                             CancellationToken.None)
                         .ConfigureAwait(false);

@@ -50,7 +50,7 @@ public static class AgentPortalHttpClientFactory
         {
             var certificate = WindowsDeviceIdentity.LoadCertificate(
                 thumbprint,
-                useLocalMachine: true);
+                machineScope: true);
             handler.ClientCertificates.Add(certificate);
         }
         else if (!OperatingSystem.IsWindows())

@@ -316,7 +316,7 @@ internal static class AgentRdpReadinessChecker
         error = null;
 
         var status = AgentWindowsRdpUserAccess.TryResolveAccountSid(parsed, out userSid);
-        if (status == AccountSidResolveStatus.Ok && userSid != null)
+        if (status == AccountSidResolveStatus.Success && userSid != null)
         {
             return true;
         }

@@ -86,7 +86,7 @@ internal static class AgentRdpUserCatalog
         if (!string.IsNullOrWhiteSpace(currentUserName)
             && AgentRdpUserNameParser.TryParse(currentUserName, out AgentRdpUserNameParser.ParsedRdpUser parsedCurrent)
             && AgentWindowsRdpUserAccess.TryResolveAccountSid(parsedCurrent, out SecurityIdentifier? currentSid)
-            == AgentWindowsRdpUserAccess.AccountResolutionStatus.Resolved
+            == AccountSidResolveStatus.Success
             && currentSid is not null
             && !merged.ContainsKey(currentSid.Value)
             && AgentWindowsRdpUserAccess.IsUserAllowedRemoteDesktop(currentSid))

@@ -30,14 +30,14 @@ internal static class AgentWindowsAccountNames
         }
 
         if (AgentWindowsRdpUserAccess.TryResolveAccountSid(parsedLeft, out SecurityIdentifier? sidLeft)
-            != AgentWindowsRdpUserAccess.AccountResolutionStatus.Resolved
+            != AccountSidResolveStatus.Success
             || sidLeft is null)
         {
             return false;
         }
 
         if (AgentWindowsRdpUserAccess.TryResolveAccountSid(parsedRight, out SecurityIdentifier? sidRight)
-            != AgentWindowsRdpUserAccess.AccountResolutionStatus.Resolved
+            != AccountSidResolveStatus.Success
             || sidRight is null)
         {
             return false;

@@ -94,7 +94,7 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
         {
             _paths = new SessionFrameStream(_relayStream, _relayWrite, _sessionId, async (frame, ct) =>
             {
-                if (frame.MessageType == MessageType.SessionData)
+                if (frame.MessageType == MessageType.Data)
                 {
                     await WriteFromRelayAsync(frame.Payload, ct).ConfigureAwait(false);
                 }
@@ -110,7 +110,7 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
             // Argument order: relay sender, peer sender, local RDP writer, decision logger. The
             // RDP writer counts bytes only after the write succeeds.
             _switchable = new SwitchableRdpStream(
-                async (bytes, ct) => await _paths!.WriteFrameAsync(MessageType.SessionData, _sessionId, bytes, ct).ConfigureAwait(false),
+                async (bytes, ct) => await _paths!.WriteFrameAsync(MessageType.Data, _sessionId, bytes, ct).ConfigureAwait(false),
                 (bytes, ct) => _peer!.SendAsync(bytes, ct),
                 async (bytes, ct) =>
                 {
@@ -139,6 +139,71 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
                 _relayWrite.Release();
             }
         }, _webRtcTicket.StartsWith(V2TicketPrefix, StringComparison.Ordinal));
+    }
+
+    /// <summary>
+    /// Relay signaling for this session. The viewer opens the peer: its offer and candidates go to
+    /// the peer; "rdp-ready" (its channel is open) starts carrying RDP over the peer and is
+    /// answered with "rdp-ready-ack"; "rdp-restart" replaces a failed peer with a new one.
+    /// </summary>
+    public async Task HandleSignalingAsync(WebrtcSignalingPayload payload, CancellationToken ct)
+    {
+        var peer = _peer;
+        if (peer is null || _disposed)
+        {
+            return;
+        }
+
+        var forThisSession = payload.Purpose == "rdp"
+            && payload.SessionId == _sessionId.ToString("N")
+            && WebrtcSignalingTicket.FixedEquals(_webRtcTicket, payload.Ticket);
+        if (forThisSession && payload.Kind == "state" && payload.State == "rdp-restart")
+        {
+            _switchable?.SetPeerReady(false);
+            _webRtcActive = false;
+            _peer = CreatePeer();
+            await peer.DisposeAsync().ConfigureAwait(false);
+            return;
+        }
+
+        if (forThisSession && payload.Kind == "state" && payload.State == "rdp-ready")
+        {
+            await peer.Ready.WaitAsync(TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
+            _peerPump = Task.Run(() => PumpPeerToRdpAsync(peer), CancellationToken.None);
+            if (_switchable is not null)
+            {
+                _switchable.SetPeerReady(true);
+            }
+            else
+            {
+                _webRtcActive = true;
+            }
+
+            await SendSignalAsync(new WebrtcSignalingPayload
+            {
+                Purpose = "rdp",
+                SessionId = _sessionId.ToString("N"),
+                Ticket = _webRtcTicket,
+                Kind = "state",
+                State = "rdp-ready-ack",
+            }, ct).ConfigureAwait(false);
+            return;
+        }
+
+        await peer.HandleAsync(payload, ct).ConfigureAwait(false);
+    }
+
+    private async Task SendSignalAsync(WebrtcSignalingPayload payload, CancellationToken ct)
+    {
+        await _relayWrite.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await FrameIo.WriteFrameAsync(_relayStream, MessageType.WebrtcSignaling, _sessionId, HandshakeSerialization.ToUtf8Json(payload), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _relayWrite.Release();
+        }
     }
 
     private async Task PumpPeerToRdpAsync(RdpWebrtcPeer receivingPeer)
@@ -318,7 +383,7 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
                     try
                     {
-                        await FrameIo.WriteFrameAsync(_relayStream, MessageType.SessionData, _sessionId, buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+                        await FrameIo.WriteFrameAsync(_relayStream, MessageType.Data, _sessionId, buffer.AsMemory(0, n), ct).ConfigureAwait(false);
                     }
                     finally
                     {

@@ -184,7 +184,7 @@ public static class MsiScreenViewPolicyApplier
             passwordIterations = 0;
         }
 
-        if ((factors & ScreenViewSecurityFactors.Portal) != 0)
+        if ((factors & ScreenViewSecurityFactors.PortalUser) != 0)
         {
             // Checked after normalisation, so a list of only separators like ";;," is treated as
             // empty.
@@ -198,7 +198,7 @@ public static class MsiScreenViewPolicyApplier
             allowedPortal = "";
         }
 
-        if ((factors & ScreenViewSecurityFactors.Pin) != 0)
+        if ((factors & ScreenViewSecurityFactors.PinCode) != 0)
         {
             // A PIN secret is generated only when none exists, so switching mode again keeps the
             // current secret.
@@ -327,13 +327,13 @@ public static class MsiScreenViewPolicyApplier
                 factors = ScreenViewSecurityFactors.Password;
                 return true;
             case "pin":
-                factors = ScreenViewSecurityFactors.Pin;
+                factors = ScreenViewSecurityFactors.PinCode;
                 return true;
             case "approval":
                 factors = ScreenViewSecurityFactors.AgentApproval;
                 return true;
             case "portal":
-                factors = ScreenViewSecurityFactors.Portal;
+                factors = ScreenViewSecurityFactors.PortalUser;
                 return true;
             case "combined":
                 // Combined needs at least one recognised factor; unknown names are skipped
@@ -375,11 +375,11 @@ public static class MsiScreenViewPolicyApplier
                     break;
                 case "portal":
                 case "portaluser":
-                    result |= ScreenViewSecurityFactors.Portal;
+                    result |= ScreenViewSecurityFactors.PortalUser;
                     break;
                 case "pin":
                 case "pincode":
-                    result |= ScreenViewSecurityFactors.Pin;
+                    result |= ScreenViewSecurityFactors.PinCode;
                     break;
             }
         }

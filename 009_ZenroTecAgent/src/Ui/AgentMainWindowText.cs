@@ -159,17 +159,17 @@ internal static class AgentMainWindowText
             labels.Add("пароль");
         }
 
-        if (factors.HasFlag(ScreenViewSecurityFactors.LocalConsent))
+        if (factors.HasFlag(ScreenViewSecurityFactors.AgentApproval))
         {
             labels.Add("подтверждение на этом компьютере");
         }
 
-        if (factors.HasFlag(ScreenViewSecurityFactors.WindowsAccountVerification))
+        if (factors.HasFlag(ScreenViewSecurityFactors.PortalUser))
         {
             labels.Add("указанные пользователи");
         }
 
-        if (factors.HasFlag(ScreenViewSecurityFactors.OneTimePin))
+        if (factors.HasFlag(ScreenViewSecurityFactors.PinCode))
         {
             labels.Add("PIN");
         }

@@ -1194,7 +1194,7 @@ public sealed class CreateConnectionFileViewModel : INotifyPropertyChanged
             cancellationToken.ThrowIfCancellationRequested();
             // Any result other than Succeeded stops creation before anything is registered. Only
             // Failed shows feedback, so other non-success results return silently.
-            if (prepare != ConnectionCreationPreparationResult.Succeeded)
+            if (prepare != ConnectionCreationPreparationResult.Success)
             {
                 if (prepare == ConnectionCreationPreparationResult.Failed && !_creationOwnerClosed)
                     CreateConnectionFeedbackText = "Подготовка RDP не выполнена. Подключение не создано.";
