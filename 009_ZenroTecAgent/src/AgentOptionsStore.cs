@@ -65,8 +65,8 @@ public static class AgentOptionsStore
     {
         ArgumentNullException.ThrowIfNull(state);
         var resolved = ResolveLayout(layout);
-        // A first save starts from the options in effect, so the new file does not reset them.
-        var file = TryReadFile(resolved) ?? ToFile(LoadEffectiveOptions(resolved));
+        // A new file holds only the binding; its unset option fields leave the options alone.
+        var file = TryReadFile(resolved) ?? new AgentSettingsFile();
         file.IsAccountBound = state.IsAccountBound;
         file.AccountPlan = state.AccountPlan;
         file.AccountStatusText = state.AccountStatusText;
@@ -141,7 +141,8 @@ public static class AgentOptionsStore
         if (file.ExpectedRelayOfflineTimeoutSeconds > 0) o.ExpectedRelayOfflineTimeoutSeconds = file.ExpectedRelayOfflineTimeoutSeconds;
         if (file.RelayTcpKeepAliveTimeSeconds > 0) o.RelayTcpKeepAliveTimeSeconds = file.RelayTcpKeepAliveTimeSeconds;
         if (file.RelayTcpKeepAliveIntervalSeconds > 0) o.RelayTcpKeepAliveIntervalSeconds = file.RelayTcpKeepAliveIntervalSeconds;
-        o.RelayTlsEnabled = file.RelayTlsEnabled;
+        // The file's default is true, so only a saved "off" counts as set.
+        if (!file.RelayTlsEnabled) o.RelayTlsEnabled = false;
         if (!string.IsNullOrWhiteSpace(file.RelayTlsServerName)) o.RelayTlsServerName = file.RelayTlsServerName;
         if (!string.IsNullOrWhiteSpace(file.RdpHost)) o.RdpHost = file.RdpHost;
         if (file.RdpPort > 0) o.RdpPort = file.RdpPort;
@@ -152,25 +153,17 @@ public static class AgentOptionsStore
         if (file.BillingFreeMaxSessionDurationMinutes > 0) o.BillingFreeMaxSessionDurationMinutes = file.BillingFreeMaxSessionDurationMinutes;
         if (file.WebRtcStunUrls is { Length: > 0 }) o.WebRtcStunUrls = file.WebRtcStunUrls;
 
-        // The saved policy is taken whole: no factors (0) is a valid choice, not "unset".
         var policy = o.ScreenViewSecurityPolicy ?? new ScreenViewSecurityPolicy();
-        policy.RequiredFlags = file.ScreenViewRequiredFlags;
-        policy.PasswordHash = file.ScreenViewPasswordHash ?? "";
-        policy.PasswordSalt = file.ScreenViewPasswordSalt ?? "";
-        policy.PasswordIterations = file.ScreenViewPasswordIterations;
-        policy.AllowedPortalUsersRaw = file.ScreenViewAllowedPortalUsersRaw ?? "";
-        policy.PinSecret = file.ScreenViewPinSecret ?? "";
+        if (file.ScreenViewRequiredFlags != 0) policy.RequiredFlags = file.ScreenViewRequiredFlags;
+        if (!string.IsNullOrEmpty(file.ScreenViewPasswordHash)) policy.PasswordHash = file.ScreenViewPasswordHash;
+        if (!string.IsNullOrEmpty(file.ScreenViewPasswordSalt)) policy.PasswordSalt = file.ScreenViewPasswordSalt;
+        if (file.ScreenViewPasswordIterations > 0) policy.PasswordIterations = file.ScreenViewPasswordIterations;
+        if (!string.IsNullOrEmpty(file.ScreenViewAllowedPortalUsersRaw)) policy.AllowedPortalUsersRaw = file.ScreenViewAllowedPortalUsersRaw;
+        if (!string.IsNullOrEmpty(file.ScreenViewPinSecret)) policy.PinSecret = file.ScreenViewPinSecret;
         if (file.ScreenViewPinDigits > 0) policy.PinDigits = file.ScreenViewPinDigits;
         if (file.ScreenViewPinPeriodSeconds > 0) policy.PinPeriodSeconds = file.ScreenViewPinPeriodSeconds;
         if (file.ScreenViewApprovalTimeoutSeconds > 0) policy.ApprovalTimeoutSeconds = file.ScreenViewApprovalTimeoutSeconds;
         o.ScreenViewSecurityPolicy = policy;
-    }
-
-    private static AgentSettingsFile ToFile(AgentOptions options)
-    {
-        var file = new AgentSettingsFile();
-        CopyOptions(options, file);
-        return file;
     }
 
     private static void CopyOptions(AgentOptions o, AgentSettingsFile file)
