@@ -61,6 +61,8 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
     private Task? _peerPump;
 
+    private RdpWebrtcPeer? _pumpedPeer;
+
     private SwitchableRdpStream? _switchable;
 
     private Task? _monitor;
@@ -169,7 +171,12 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
         if (forThisSession && payload.Kind == "state" && payload.State == "rdp-ready")
         {
             await peer.Ready.WaitAsync(TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
-            _peerPump = Task.Run(() => PumpPeerToRdpAsync(peer), CancellationToken.None);
+            // A repeated "rdp-ready" for the same peer must not start a second reader on it.
+            if (!ReferenceEquals(Interlocked.Exchange(ref _pumpedPeer, peer), peer))
+            {
+                _peerPump = Task.Run(() => PumpPeerToRdpAsync(peer), CancellationToken.None);
+            }
+
             if (_switchable is not null)
             {
                 _switchable.SetPeerReady(true);
