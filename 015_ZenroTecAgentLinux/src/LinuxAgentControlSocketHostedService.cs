@@ -189,8 +189,8 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
             }),
             "refresh_screen_view_security" => _screenViewSecurity.RefreshCommandAsync(true, CancellationToken.None),
             "list_pending_screen_view_approvals" => _screenViewSecurity.ListPendingApprovalsAsync(CancellationToken.None),
-            "approve_screen_view" => _screenViewSecurity.ResolveApprovalAsync(request.AttemptId, approved: true, CancellationToken.None),
-            "reject_screen_view" => _screenViewSecurity.ResolveApprovalAsync(request.AttemptId, approved: false, CancellationToken.None),
+            "approve_screen_view" => _screenViewSecurity.ResolveApprovalAsync(request.AttemptId, approve: true, CancellationToken.None),
+            "reject_screen_view" => _screenViewSecurity.ResolveApprovalAsync(request.AttemptId, approve: false, CancellationToken.None),
             "bind_account" => _accountBinding.BindAsync(request.BindCode, CancellationToken.None),
             "unbind_account" => _accountBinding.UnbindAsync(CancellationToken.None),
             "refresh_account_binding" => _accountBinding.RefreshAsync(CancellationToken.None),
@@ -354,10 +354,10 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
     {
         var update = request.PublicSettings;
         if (update is null || update.ReconnectMinMs <= 0 || update.ReconnectMaxMs < update.ReconnectMinMs
-            || update.ApprovalTimeoutSeconds <= 0 || (update.RequiredFlags & ~(int)(ScreenViewSecurityFactors.Trust
+            || update.ApprovalTimeoutSeconds <= 0 || (update.RequiredFlags & ~(int)(ScreenViewSecurityFactors.AgentApproval
                 | ScreenViewSecurityFactors.Password
-                | ScreenViewSecurityFactors.Portal
-                | ScreenViewSecurityFactors.Pin)) != 0)
+                | ScreenViewSecurityFactors.PortalUser
+                | ScreenViewSecurityFactors.PinCode)) != 0)
         {
             return Task.FromResult(new AgentControlResponse { Ok = false, Message = "Некорректные параметры." });
         }
@@ -371,7 +371,7 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
             {
                 AllowedPortalUsersRaw = update.AllowedPortalUsersRaw ?? ""
             }.GetAllowedPortalUsers();
-            if (requirements.HasFlag(ScreenViewSecurityFactors.Portal) && allowedPortalUsers.Length == 0)
+            if (requirements.HasFlag(ScreenViewSecurityFactors.PortalUser) && allowedPortalUsers.Length == 0)
             {
                 return Task.FromResult(new AgentControlResponse
                 {
@@ -405,7 +405,7 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
                 policy.PasswordSalt = "";
                 policy.PasswordIterations = 0;
             }
-            if (requirements.HasFlag(ScreenViewSecurityFactors.Pin) && string.IsNullOrWhiteSpace(policy.PinSecret))
+            if (requirements.HasFlag(ScreenViewSecurityFactors.PinCode) && string.IsNullOrWhiteSpace(policy.PinSecret))
             {
                 policy.PinSecret = ScreenViewPinCode.GenerateSecret();
             }
@@ -413,7 +413,7 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
             policy.PinPeriodSeconds = ScreenViewPinCode.NormalizePeriodSeconds(policy.PinPeriodSeconds);
             policy.RequiredFlags = update.RequiredFlags;
             policy.ApprovalTimeoutSeconds = update.ApprovalTimeoutSeconds;
-            policy.SetAllowedPortalUsers(requirements.HasFlag(ScreenViewSecurityFactors.Portal)
+            policy.SetAllowedPortalUsers(requirements.HasFlag(ScreenViewSecurityFactors.PortalUser)
                 ? allowedPortalUsers
                 : []);
             options.ReconnectMinMs = update.ReconnectMinMs;

@@ -372,8 +372,8 @@ internal sealed class LinuxAgentNotifier : IAgentConnectionNotifier, IAgentTelem
     {
         var files = _registry.Snapshot();
         return new AgentConnectionTelemetry(
-            TotalConnectionFiles: files.Count,
-            ActiveConnectionFiles: files.Count(x => string.IsNullOrWhiteSpace(x.RevokedUtc)));
+            TotalFiles: files.Count,
+            ActiveFiles: files.Count(x => string.IsNullOrWhiteSpace(x.RevokedUtc)));
     }
 
     public string? GetViewerToken()
@@ -562,9 +562,9 @@ internal sealed class LinuxAgentNotifier : IAgentConnectionNotifier, IAgentTelem
         ScreenViewSecurityPolicy policy,
         DateTimeOffset nowUtc)
     {
-        // A PIN is shown only when the AgentPin factor is set and a secret exists. Otherwise the
+        // A PIN is shown only when the PinCode factor is set and a secret exists. Otherwise the
         // PIN is empty and its expiry is null.
-        var hasPin = policy.Factors.HasFlag(ScreenViewSecurityFactors.AgentPin)
+        var hasPin = policy.Factors.HasFlag(ScreenViewSecurityFactors.PinCode)
             && !string.IsNullOrWhiteSpace(policy.PinSecret);
         status.IsScreenViewPinAvailable = hasPin;
         status.CurrentScreenViewPin = hasPin

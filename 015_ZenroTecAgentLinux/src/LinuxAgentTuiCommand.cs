@@ -227,9 +227,9 @@ internal static class LinuxAgentTuiCommand
         {
             ("Код подключения", "вход по коду с устройства", 0),
             ("Пароль", "пароль, заданный здесь", (int)ScreenViewSecurityFactors.Password),
-            ("PIN-код", "одноразовый код с консоли", (int)ScreenViewSecurityFactors.Pin),
-            ("Подтверждение на устройстве", "нужно нажать «Разрешить»", (int)ScreenViewSecurityFactors.DeviceApproval),
-            ("Только мой аккаунт", "вход для указанных email", (int)ScreenViewSecurityFactors.UserPortalAllowList),
+            ("PIN-код", "одноразовый код с консоли", (int)ScreenViewSecurityFactors.PinCode),
+            ("Подтверждение на устройстве", "нужно нажать «Разрешить»", (int)ScreenViewSecurityFactors.AgentApproval),
+            ("Только мой аккаунт", "вход для указанных email", (int)ScreenViewSecurityFactors.PortalUser),
             ("Комбинация", "несколько условий сразу", -1),
         };
         var selected = 0;
@@ -293,9 +293,9 @@ internal static class LinuxAgentTuiCommand
         var factors = new List<(string Name, string Title, int Bit)>
         {
             ("password", "Пароль", (int)ScreenViewSecurityFactors.Password),
-            ("approval", "Подтверждение на устройстве", (int)ScreenViewSecurityFactors.DeviceApproval),
-            ("portal", "Только мой аккаунт", (int)ScreenViewSecurityFactors.UserPortalAllowList),
-            ("pin", "PIN-код", (int)ScreenViewSecurityFactors.Pin),
+            ("approval", "Подтверждение на устройстве", (int)ScreenViewSecurityFactors.AgentApproval),
+            ("portal", "Только мой аккаунт", (int)ScreenViewSecurityFactors.PortalUser),
+            ("pin", "PIN-код", (int)ScreenViewSecurityFactors.PinCode),
         };
         // Editing starts from the current flags. XOR toggles only the four listed bits, so any
         // other bits in RequiredFlags are carried through unchanged.
@@ -355,7 +355,7 @@ internal static class LinuxAgentTuiCommand
                 : "  Новый пароль доступа (Enter — оставить текущий): ";
             password = PromptSecret(label);
         }
-        if ((flags & (int)ScreenViewSecurityFactors.UserPortalAllowList) != 0)
+        if ((flags & (int)ScreenViewSecurityFactors.PortalUser) != 0)
         {
             // The allow-list is stored with one email per line. It is shown comma-separated for
             // editing on a single line.
@@ -366,7 +366,7 @@ internal static class LinuxAgentTuiCommand
             // The email list is cleared whenever the allow-list factor is off.
             allowedUsers = "";
         }
-        if ((flags & (int)ScreenViewSecurityFactors.DeviceApproval) != 0)
+        if ((flags & (int)ScreenViewSecurityFactors.AgentApproval) != 0)
         {
             var raw = PromptLine("  Таймаут подтверждения, секунд (10-600): ", timeoutSeconds.ToString());
             if (int.TryParse(raw, out var parsed)) timeoutSeconds = Math.Clamp(parsed, 10, 600);
@@ -645,9 +645,9 @@ internal static class LinuxAgentTuiCommand
         // the parts is fixed here, so Password|Pin gives "пароль + PIN-код".
         if (available == ScreenViewSecurityFactors.None) return "код подключения";
         if (available.HasFlag(ScreenViewSecurityFactors.Password)) parts.Add("пароль");
-        if (available.HasFlag(ScreenViewSecurityFactors.DeviceApproval)) parts.Add("подтверждение");
-        if (available.HasFlag(ScreenViewSecurityFactors.UserPortalAllowList)) parts.Add("только аккаунт");
-        if (available.HasFlag(ScreenViewSecurityFactors.Pin)) parts.Add("PIN-код");
+        if (available.HasFlag(ScreenViewSecurityFactors.AgentApproval)) parts.Add("подтверждение");
+        if (available.HasFlag(ScreenViewSecurityFactors.PortalUser)) parts.Add("только аккаунт");
+        if (available.HasFlag(ScreenViewSecurityFactors.PinCode)) parts.Add("PIN-код");
         return parts.Count == 0 ? "код подключения" : string.Join(" + ", parts);
     }
 

@@ -34,7 +34,7 @@ internal sealed class LinuxFileHelperSessionManager
 
         // With an explicit desktop id only that exact session qualifies. Without one, the first
         // session that offers file management is used.
-        var session = this._sessionLauncher.GetActiveGraphicalSessions(preferLockScreen: true)
+        var session = this._sessionLauncher.GetActiveGraphicalSessions(requireDisplay: true)
             .FirstOrDefault(candidate =>
                 !string.IsNullOrWhiteSpace(request.DesktopSessionId)
                     ? string.Equals(candidate.SessionId, request.DesktopSessionId, StringComparison.Ordinal)

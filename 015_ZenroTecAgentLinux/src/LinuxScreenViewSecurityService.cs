@@ -124,7 +124,7 @@ internal sealed class LinuxScreenViewSecurityService
                     _lastSyncedSignature = signature;
             }
 
-            var approvalRequired = ((ScreenViewSecurityFactors)policy.RequiredFlags).HasFlag(ScreenViewSecurityFactors.Approval);
+            var approvalRequired = ((ScreenViewSecurityFactors)policy.RequiredFlags).HasFlag(ScreenViewSecurityFactors.AgentApproval);
             if (!approvalRequired)
             {
                 // With the approval factor off, no request can need a local decision, so the list
