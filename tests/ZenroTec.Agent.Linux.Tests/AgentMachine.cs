@@ -1,0 +1,363 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using ZenroTec.Protocol;
+
+namespace ZenroTec.Agent.Linux.Tests;
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class AgentMachineCollection : ICollectionFixture<AgentMachine>
+{
+    public const string Name = "agent machine";
+}
+
+/// <summary>
+/// This machine set up as the README says, for the daemon's fixed paths (runs as root): the
+/// stand-in server (relay 17890, HTTP 5080, HTTPS 443 with a throwaway CA), the control/relay host
+/// names mapped to 127.0.0.1, a TCP echo service standing for the RDP server, and the daemon
+/// started from its own build. Existing agent folders are moved aside and put back afterwards.
+/// </summary>
+public sealed class AgentMachine : IAsyncLifetime
+{
+    private const string HostsLine = "127.0.0.1 relay.example control.example";
+    private const string InternalKey = "linux-agent-tests-key";
+    /// <summary>The daemon's configuration and state; /run/zenrotec-agent is shared with other parts' tests and left in place.</summary>
+    private static readonly string[] AgentFolders = ["/etc/zenrotec-agent", "/var/lib/zenrotec-agent"];
+
+    private readonly string _work = Path.Combine(Path.GetTempPath(), "zenrotec-linux-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly List<(string Path, string Backup)> _movedAside = [];
+    private readonly TcpListener _rdp = new(IPAddress.Loopback, 0);
+    private readonly CancellationTokenSource _stop = new();
+    private X509Certificate2? _ca;
+    private Process? _standIn;
+    private Process? _daemon;
+    private bool _hostsAdded;
+    private bool _runFolderCreated;
+    private bool _machineIdWritten;
+    private string? _machineIdBefore;
+
+    public string RepositoryRoot { get; } = FindRepositoryRoot();
+    public string AgentId { get; private set; } = "";
+    public string DaemonLog => Path.Combine(_work, "daemon.log");
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_work);
+        foreach (var folder in AgentFolders)
+        {
+            if (!Directory.Exists(folder))
+                continue;
+            var backup = folder + ".before-tests";
+            Directory.Move(folder, backup);
+            _movedAside.Add((folder, backup));
+        }
+
+        _runFolderCreated = !Directory.Exists("/run/zenrotec-agent");
+        if (!File.Exists("/etc/machine-id") || string.IsNullOrWhiteSpace(File.ReadAllText("/etc/machine-id")))
+        {
+            _machineIdBefore = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id") : null;
+            _machineIdWritten = true;
+            File.WriteAllText("/etc/machine-id", Guid.NewGuid().ToString("N") + "\n");
+        }
+
+        AgentId = File.ReadAllText("/etc/machine-id").Trim().ToLowerInvariant();
+        if (!File.ReadLines("/etc/hosts").Any(line => line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries) is [ "127.0.0.1", .. var names ] && names.Contains("control.example") && names.Contains("relay.example")))
+        {
+            File.AppendAllText("/etc/hosts", HostsLine + "\n");
+            _hostsAdded = true;
+        }
+
+        WriteCertificates();
+        _rdp.Start();
+        _ = EchoAsync(_stop.Token);
+
+        _standIn = Start(
+            Path.Combine(RepositoryRoot, "stubs/ZenroTec.StandIn.Server/bin", Configuration, "net10.0/ZenroTec.StandIn.Server.dll"),
+            ["--enrollment-secret", "<AGENT_ENROLLMENT_KEY>", "--internal-api-key", InternalKey,
+             "--cert", Path.Combine(_work, "server.pem"), "--key", Path.Combine(_work, "server.key")],
+            Path.Combine(_work, "standin.log"),
+            []);
+        await WaitUntilAsync(() => IsListening(17890) && IsListening(443) && IsListening(5080), "stand-in server listening");
+
+        _daemon = Start(
+            AgentDll,
+            [],
+            DaemonLog,
+            new Dictionary<string, string>
+            {
+                ["SSL_CERT_FILE"] = Path.Combine(_work, "ca.pem"),
+                ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = "http://127.0.0.1:5080",
+                ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
+                ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
+            });
+        await WaitUntilAsync(() => File.Exists("/var/lib/zenrotec-agent/viewer-token.txt") && IsListening(17892) && File.Exists("/run/zenrotec-agent/control.sock"), "daemon registered");
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_daemon is { HasExited: false })
+        {
+            // SIGTERM: the host stops its services and removes its sockets.
+            _ = kill(_daemon.Id, 15);
+            if (!_daemon.WaitForExit(10_000))
+                _daemon.Kill(entireProcessTree: true);
+        }
+
+        if (_standIn is { HasExited: false })
+            _standIn.Kill(entireProcessTree: true);
+        _stop.Cancel();
+        _rdp.Stop();
+        await Task.Yield();
+
+        foreach (var folder in AgentFolders)
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, recursive: true);
+        }
+
+        foreach (var name in new[] { "control.sock", "status.sock", "gnome-rdp-credentials.lock" })
+        {
+            if (Directory.Exists("/run/zenrotec-agent"))
+                File.Delete(Path.Combine("/run/zenrotec-agent", name));
+        }
+        if (_runFolderCreated && Directory.Exists("/run/zenrotec-agent") && !Directory.EnumerateFileSystemEntries("/run/zenrotec-agent").Any())
+            Directory.Delete("/run/zenrotec-agent");
+
+        foreach (var (path, backup) in _movedAside)
+            Directory.Move(backup, path);
+        if (_hostsAdded)
+            File.WriteAllLines("/etc/hosts", File.ReadAllLines("/etc/hosts").Where(line => line != HostsLine));
+        if (_machineIdWritten && _machineIdBefore is null)
+            File.Delete("/etc/machine-id");
+        else if (_machineIdWritten)
+            File.WriteAllText("/etc/machine-id", _machineIdBefore!);
+
+        try { Directory.Delete(_work, recursive: true); } catch (IOException) { }
+    }
+
+    public string AgentDll => Path.Combine(RepositoryRoot, "015_ZenroTecAgentLinux/bin", Configuration, "net10.0/ZenroTec.Agent.Linux.dll");
+
+    public string ViewerToken => File.ReadAllText("/var/lib/zenrotec-agent/viewer-token.txt").Trim();
+
+    /// <summary>Runs the agent program with a verb; returns exit code, stdout and stderr.</summary>
+    public async Task<(int Code, string Out, string Error)> RunAgentAsync(string[] args, string? stdin = null)
+    {
+        var info = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        info.ArgumentList.Add(AgentDll);
+        foreach (var arg in args)
+            info.ArgumentList.Add(arg);
+        info.Environment["SSL_CERT_FILE"] = Path.Combine(_work, "ca.pem");
+        using var process = Process.Start(info)!;
+        if (stdin is not null)
+            await process.StandardInput.WriteAsync(stdin);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        return (process.ExitCode, await output, await error);
+    }
+
+    public async Task<JsonElement> CtlAsync(string requestJson)
+    {
+        var (code, output, error) = await RunAgentAsync(["ctl"], requestJson + "\n");
+        Assert.True(code == 0, $"ctl exited {code}: {error}");
+        return JsonDocument.Parse(output).RootElement.Clone();
+    }
+
+    /// <summary>A viewer's relay connection (TLS, name relay.example, trusting the test CA) with its ViewerRequest sent.</summary>
+    public async Task<ViewerLeg> ConnectRelayAsync(ViewerRequestPayload request)
+    {
+        var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, 17890);
+        var ssl = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) => IsIssuedByTestCa(certificate));
+        await ssl.AuthenticateAsClientAsync("relay.example");
+        var leg = new ViewerLeg(tcp, ssl);
+        await leg.SendAsync(MessageType.ViewerRequest, Guid.Empty, HandshakeSerialization.ToUtf8Json(request));
+        return leg;
+    }
+
+    /// <summary>A viewer's direct connection to the agent's LAN port (plain TCP) with its ViewerRequest sent.</summary>
+    public async Task<ViewerLeg> ConnectDirectAsync(ViewerRequestPayload request)
+    {
+        var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, 17892);
+        var leg = new ViewerLeg(tcp, tcp.GetStream());
+        await leg.SendAsync(MessageType.ViewerRequest, Guid.Empty, HandshakeSerialization.ToUtf8Json(request));
+        return leg;
+    }
+
+    /// <summary>The viewer's KMS unwrap (control.example/api/viewer/kms/unwrap-dek), as 001 RelayKmsClient sends it.</summary>
+    public async Task<HttpResponseMessage> UnwrapDekAsync(ConnectionFileUnwrapDekRequest request)
+    {
+        using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => IsIssuedByTestCa(certificate) };
+        using var http = new HttpClient(handler);
+        using var message = new HttpRequestMessage(HttpMethod.Post, "https://control.example:443/api/viewer/kms/unwrap-dek")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(request, ProtocolJson.Options), Encoding.UTF8, "application/json")
+        };
+        message.Headers.Add("X-ZenroTec-Kms-Nonce", Guid.NewGuid().ToString("D"));
+        message.Headers.Add("X-ZenroTec-Kms-Timestamp", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
+        return await http.SendAsync(message);
+    }
+
+    private bool IsIssuedByTestCa(X509Certificate? certificate)
+    {
+        if (certificate is null)
+            return false;
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.ChainPolicy.CustomTrustStore.Add(_ca!);
+        return chain.Build(new X509Certificate2(certificate));
+    }
+
+    private void WriteCertificates()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=ZenroTec Linux agent tests CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        var now = DateTimeOffset.UtcNow;
+        _ca = caRequest.CreateSelfSigned(now.AddDays(-1), now.AddDays(2));
+
+        using var serverKey = RSA.Create(2048);
+        var serverRequest = new CertificateRequest("CN=relay.example", serverKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("relay.example");
+        names.AddDnsName("control.example");
+        names.AddIpAddress(IPAddress.Loopback);
+        serverRequest.CertificateExtensions.Add(names.Build());
+        serverRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
+        serverRequest.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var server = serverRequest.Create(_ca, now.AddDays(-1), now.AddDays(1), RandomNumberGenerator.GetBytes(8));
+
+        File.WriteAllText(Path.Combine(_work, "ca.pem"), _ca.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(_work, "server.pem"), server.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(_work, "server.key"), serverKey.ExportPkcs8PrivateKeyPem());
+    }
+
+    private async Task EchoAsync(CancellationToken ct)
+    {
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var client = await _rdp.AcceptTcpClientAsync(ct);
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        var buffer = new byte[65536];
+                        int read;
+                        while ((read = await stream.ReadAsync(buffer, ct)) > 0)
+                            await stream.WriteAsync(buffer.AsMemory(0, read), ct);
+                    }
+                }, ct);
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or SocketException or IOException or ObjectDisposedException)
+        {
+        }
+    }
+
+    private static Process Start(string dll, string[] args, string logPath, Dictionary<string, string> environment)
+    {
+        Assert.True(File.Exists(dll), "not built: " + dll);
+        var info = new ProcessStartInfo("/bin/sh") { UseShellExecute = false };
+        info.ArgumentList.Add("-c");
+        info.ArgumentList.Add("exec dotnet \"$@\" >\"$0\" 2>&1");
+        info.ArgumentList.Add(logPath);
+        info.ArgumentList.Add(dll);
+        foreach (var arg in args)
+            info.ArgumentList.Add(arg);
+        foreach (var (key, value) in environment)
+            info.Environment[key] = value;
+        return Process.Start(info)!;
+    }
+
+    private async Task WaitUntilAsync(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline || _daemon is { HasExited: true } || _standIn is { HasExited: true })
+            {
+                var logs = string.Join("\n", Directory.EnumerateFiles(_work, "*.log").Select(f => f + ":\n" + File.ReadAllText(f)));
+                throw new TimeoutException($"Timed out waiting for {what}.\n{logs}");
+            }
+
+            await Task.Delay(200);
+        }
+    }
+
+    private static bool IsListening(int port)
+        => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endpoint => endpoint.Port == port);
+
+    private static string Configuration
+        => AppContext.BaseDirectory.Contains("/bin/Release/", StringComparison.Ordinal) ? "Release" : "Debug";
+
+    private static string FindRepositoryRoot()
+    {
+        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
+        {
+            if (Directory.Exists(Path.Combine(directory.FullName, "015_ZenroTecAgentLinux")))
+                return directory.FullName;
+        }
+
+        throw new DirectoryNotFoundException("Repository root not found above " + AppContext.BaseDirectory);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int signal);
+}
+
+/// <summary>One viewer-side connection (relay or direct) speaking 005 frames.</summary>
+public sealed class ViewerLeg(TcpClient tcp, Stream stream) : IAsyncDisposable
+{
+    public Task SendAsync(MessageType type, Guid sessionId, ReadOnlyMemory<byte> payload)
+        => FrameIo.WriteFrameAsync(stream, type, sessionId, payload);
+
+    public async Task<(MessageType Type, Guid SessionId, byte[] Payload)> ReceiveAsync()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var read = await FrameIo.ReadFrameOwnedAsync(stream, timeout.Token) ?? throw new EndOfStreamException("connection closed");
+        using (read.Owner)
+            return (read.Frame.MessageType, read.Frame.SessionId, read.Frame.Payload.ToArray());
+    }
+
+    /// <summary>Sends bytes as Data frames of the session and reads Data frames until as many bytes came back.</summary>
+    public async Task<byte[]> EchoAsync(Guid sessionId, byte[] bytes)
+    {
+        await SendAsync(MessageType.Data, sessionId, bytes);
+        var received = new MemoryStream();
+        while (received.Length < bytes.Length)
+        {
+            var frame = await ReceiveAsync();
+            if (frame.Type == MessageType.Data)
+                received.Write(frame.Payload);
+            else if (frame.Type is MessageType.CloseSession or MessageType.Error)
+                throw new InvalidDataException($"session ended with {frame.Type}: {Encoding.UTF8.GetString(frame.Payload)}");
+        }
+
+        return received.ToArray();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await stream.DisposeAsync();
+        tcp.Dispose();
+    }
+}

@@ -1,0 +1,160 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using ZenroTec.ConnectionFile;
+using ZenroTec.Protocol;
+
+namespace ZenroTec.Agent.Linux.Tests;
+
+/// <summary>The daemon as started by the README, driven from outside: ctl, the export verb, viewer legs.</summary>
+[Collection(AgentMachineCollection.Name)]
+public sealed class LinuxAgentDaemonTests(AgentMachine machine)
+{
+    [Fact]
+    public async Task Daemon_registered_at_the_relay_and_ctl_answers_get_status()
+    {
+        var reply = await machine.CtlAsync("""{"command":"get_status"}""");
+
+        Assert.True(reply.GetProperty("ok").GetBoolean());
+        var status = reply.GetProperty("status");
+        Assert.True(status.GetProperty("isConnected").GetBoolean(), machine.DaemonLog);
+        Assert.Equal(machine.ViewerToken, status.GetProperty("viewerToken").GetString());
+    }
+
+    [Fact]
+    public async Task Exported_file_opens_with_its_password_and_its_profile_carries_rdp_through_relay_and_direct_port()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zenrotec");
+        try
+        {
+            var export = await machine.RunAgentAsync(["export-connection-file", "--output", path, "--password", "s3cret", "--display-name", "Test PC"]);
+            Assert.True(export.Code == 0, export.Error);
+            Assert.Equal(path, export.Out.Trim());
+
+            var envelope = ConnectionProfileSerializer.ReadEnvelope(File.ReadAllText(path));
+            using (var wrong = await machine.UnwrapDekAsync(UnwrapRequest(envelope, "wrong")))
+                Assert.False(wrong.IsSuccessStatusCode);
+            using var right = await machine.UnwrapDekAsync(UnwrapRequest(envelope, "s3cret"));
+            var unwrapped = JsonSerializer.Deserialize<ConnectionFileUnwrapDekResponse>(await right.Content.ReadAsStringAsync(), ProtocolJson.Options)!;
+            Assert.True(unwrapped.Ok, unwrapped.Message);
+            var profile = ConnectionProfileSerializer.OpenProfile(envelope, Convert.FromBase64String(unwrapped.DekBase64));
+            Assert.Equal(machine.AgentId, profile.TargetAgentId);
+            Assert.Equal(machine.ViewerToken, profile.Token);
+
+            var request = Request(profile.ConnectionId, profile.Token);
+            var bytes = RandomNumberGenerator.GetBytes(300_000);
+            await using (var relay = await machine.ConnectRelayAsync(request))
+            {
+                var opened = await relay.ReceiveAsync();
+                Assert.True(opened.Type == MessageType.SessionOpened, System.Text.Encoding.UTF8.GetString(opened.Payload));
+                Assert.Equal(bytes, await relay.EchoAsync(opened.SessionId, bytes));
+            }
+
+            // The free plan allows one session at a time: the relay one must be gone first.
+            await WaitForActiveSessionsAsync(0);
+            await using (var direct = await machine.ConnectDirectAsync(request))
+            {
+                var opened = await direct.ReceiveAsync();
+                Assert.True(opened.Type == MessageType.SessionOpened, System.Text.Encoding.UTF8.GetString(opened.Payload));
+                Assert.Equal(bytes, await direct.EchoAsync(opened.SessionId, bytes));
+            }
+
+            await WaitForActiveSessionsAsync(0);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task Direct_port_refuses_a_wrong_viewer_token()
+    {
+        var connectionId = await RegisterConnectionAsync();
+
+        await using var direct = await machine.ConnectDirectAsync(Request(connectionId, "not-the-viewer-token"));
+        var answer = await direct.ReceiveAsync();
+
+        Assert.Equal(MessageType.Error, answer.Type);
+        Assert.Equal("unauthorized", HandshakeSerialization.FromUtf8Json<ErrorPayload>(answer.Payload)!.Code);
+    }
+
+    [Fact]
+    public async Task Free_plan_refuses_a_second_session_while_one_is_open()
+    {
+        var connectionId = await RegisterConnectionAsync();
+        var request = Request(connectionId, machine.ViewerToken);
+
+        await using (var first = await machine.ConnectRelayAsync(request))
+        {
+            var opened = await first.ReceiveAsync();
+            Assert.Equal(MessageType.SessionOpened, opened.Type);
+            await WaitForActiveSessionsAsync(1);
+
+            await using var second = await machine.ConnectDirectAsync(request);
+            var refused = await second.ReceiveAsync();
+            Assert.Equal(MessageType.Error, refused.Type);
+            Assert.Equal(ViewerErrorCodes.PlanLimitReached, HandshakeSerialization.FromUtf8Json<ErrorPayload>(refused.Payload)!.Code);
+        }
+
+        await WaitForActiveSessionsAsync(0);
+    }
+
+    [Fact]
+    public async Task Gnome_rdp_refresh_prints_one_code_and_fails_without_an_active_gnome_service()
+    {
+        var (code, output, _) = await machine.RunAgentAsync(["gnome-rdp-refresh-credentials"]);
+
+        Assert.Equal(1, code);
+        Assert.Contains(output.Trim(), new[] { "refresh_failed", "refresh_service_inactive", "refresh_service_state_unknown" });
+    }
+
+    private async Task<string> RegisterConnectionAsync()
+    {
+        var connectionId = Guid.NewGuid().ToString("N");
+        var reply = await machine.CtlAsync(JsonSerializer.Serialize(new
+        {
+            command = "register_connection",
+            registryItem = new { connectionId, displayName = "tests", createdUtc = DateTimeOffset.UtcNow.ToString("O") }
+        }));
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return connectionId;
+    }
+
+    private async Task WaitForActiveSessionsAsync(int count)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            var reply = await machine.CtlAsync("""{"command":"get_status"}""");
+            var active = reply.GetProperty("status").GetProperty("activeSessions").GetArrayLength();
+            if (active == count)
+                return;
+            Assert.True(DateTime.UtcNow < deadline, $"{active} active sessions, expected {count}");
+            await Task.Delay(200);
+        }
+    }
+
+    private ViewerRequestPayload Request(string connectionId, string token) => new()
+    {
+        TargetAgentId = machine.AgentId,
+        Token = token,
+        ConnectionId = connectionId,
+        ViewerMachineName = "viewer-pc",
+        ViewerUserName = "operator",
+        LaunchMode = ViewerLaunchModes.Rdp
+    };
+
+    private static ConnectionFileUnwrapDekRequest UnwrapRequest(ConnectionFileEnvelopeParts envelope, string password) => new()
+    {
+        TargetAgentId = envelope.Metadata.TargetAgentId,
+        ViewerToken = envelope.Metadata.ViewerToken,
+        WrapSaltBase64 = Convert.ToBase64String(envelope.WrapSalt),
+        WrapNonceBase64 = Convert.ToBase64String(envelope.WrapNonce),
+        WrappedDekBase64 = Convert.ToBase64String(envelope.WrappedDek),
+        WrapTagBase64 = Convert.ToBase64String(envelope.WrapTag),
+        Iterations = envelope.Iterations,
+        HasUserPassword = envelope.Metadata.HasUserPassword,
+        PasswordComponentBase64 = Convert.ToBase64String(ConnectionProfileSerializer.DerivePasswordComponent(password, envelope.WrapSalt, envelope.Iterations)),
+        KekVersion = envelope.KekVersion
+    };
+}
