@@ -230,7 +230,7 @@ internal sealed class DdaScreenCapture : IScreenCapture
     private void NoteAcquireFailure(int code)
     {
         if (_duplicationFaulty) return;
-        if (code == ResultCode.WaitTimeout.Code)
+        if (code == Vortice.DXGI.ResultCode.WaitTimeout.Code)
         {
             _ddaTimeouts++;
             LogDdaStatsIfDue();

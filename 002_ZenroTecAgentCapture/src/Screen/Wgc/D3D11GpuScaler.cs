@@ -113,6 +113,81 @@ internal sealed class D3D11GpuScaler : IDisposable
         }
     }
 
+    /// <summary>
+    /// Scales <paramref name="source"/> into <paramref name="target"/> with one VideoProcessorBlt.
+    /// False, with the reason, when the processor refuses; a removed device is named in the reason.
+    /// </summary>
+    public bool TryScale(
+        ID3D11Texture2D source,
+        int sourceWidth,
+        int sourceHeight,
+        ID3D11Texture2D target,
+        int targetWidth,
+        int targetHeight,
+        out string? failure)
+    {
+        failure = ForcedFailure;
+        if (failure is not null)
+        {
+            return false;
+        }
+
+        if (_disposed)
+        {
+            failure = "the scaler was disposed";
+            return false;
+        }
+
+        try
+        {
+            lock (_contextLock)
+            {
+                if (!EnsureProcessor(sourceWidth, sourceHeight, targetWidth, targetHeight, out failure))
+                {
+                    return false;
+                }
+
+                using var inputView = _videoDevice.CreateVideoProcessorInputView(source, _enumerator!, new VideoProcessorInputViewDescription
+                {
+                    FourCC = 0,
+                    ViewDimension = VideoProcessorInputViewDimension.Texture2D,
+                    Texture2D = new Texture2DVideoProcessorInputView { MipSlice = 0, ArraySlice = 0 },
+                });
+                using var outputView = _videoDevice.CreateVideoProcessorOutputView(target, _enumerator!, new VideoProcessorOutputViewDescription
+                {
+                    ViewDimension = VideoProcessorOutputViewDimension.Texture2D,
+                    Texture2D = new Texture2DVideoProcessorOutputView { MipSlice = 0 },
+                });
+
+                var processor = _processor!;
+                _videoContext.VideoProcessorSetStreamColorSpace(processor, 0, FullRangeRgb);
+                _videoContext.VideoProcessorSetOutputColorSpace(processor, FullRangeRgb);
+                _videoContext.VideoProcessorSetStreamFrameFormat(processor, 0, VideoFrameFormat.Progressive);
+                _videoContext.VideoProcessorSetStreamSourceRect(processor, 0, true, new Vortice.RawRect(0, 0, sourceWidth, sourceHeight));
+                _videoContext.VideoProcessorSetStreamDestRect(processor, 0, true, new Vortice.RawRect(0, 0, targetWidth, targetHeight));
+                _videoContext.VideoProcessorSetOutputTargetRect(processor, true, new Vortice.RawRect(0, 0, targetWidth, targetHeight));
+
+                var streams = new[]
+                {
+                    new VideoProcessorStream { Enable = true, InputSurface = inputView },
+                };
+                var result = _videoContext.VideoProcessorBlt(processor, outputView, 0, 1, streams);
+                if (result.Failure)
+                {
+                    failure = $"VideoProcessorBlt failed hr=0x{result.Code:X8}" + RemovedReason();
+                    return false;
+                }
+            }
+
+            return true;
+        }
+        catch (Exception ex)
+        {
+            failure = Describe(ex) + RemovedReason();
+            return false;
+        }
+    }
+
     private static VideoProcessorContentDescription Description(
         int sourceWidth, int sourceHeight, int targetWidth, int targetHeight)
     {

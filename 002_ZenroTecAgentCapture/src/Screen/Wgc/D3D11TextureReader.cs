@@ -111,7 +111,7 @@ internal static class D3D11TextureReader
         MappedSubresource mapped;
         lock (ctxLock)
         {
-            mapped = device.ImmediateContext.Map(stagingTexture, 0, MapMode.Read, MapFlags.None);
+            mapped = device.ImmediateContext.Map(stagingTexture, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         }
         System.Threading.Interlocked.Increment(ref _readbackCount);
         try
