@@ -81,7 +81,8 @@ internal sealed class WgcCompositor : IDisposable
             if (_lastBitmaps[i] is { } part)
             {
                 var bounds = _sessions[i].Target.Bounds;
-                canvas.DrawBitmap(part, bounds.Left - _virtualBounds.Left, bounds.Top - _virtualBounds.Top);
+                using var image = SKImage.FromBitmap(part);
+                canvas.DrawImage(image, bounds.Left - _virtualBounds.Left, bounds.Top - _virtualBounds.Top, SKSamplingOptions.Default);
             }
         }
 
