@@ -22,7 +22,6 @@ public sealed class PortalStandIn : IPathMethodHandler
     private const string SessionInterface = "org.freedesktop.portal.Session";
 
     private readonly DBusConnection _connection;
-    private readonly IReadOnlyList<StandInStream> _streams;
     private readonly ConcurrentDictionary<string, SessionState> _sessions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, byte> _issuedTokens = new(StringComparer.Ordinal);
     private readonly ConcurrentQueue<string> _log = new();
@@ -30,8 +29,11 @@ public sealed class PortalStandIn : IPathMethodHandler
     public PortalStandIn(DBusConnection connection, IReadOnlyList<StandInStream> streams)
     {
         _connection = connection;
-        _streams = streams;
+        Streams = streams;
     }
+
+    /// <summary>The monitors Start grants (PipeWire node ids with their desktop geometry).</summary>
+    public IReadOnlyList<StandInStream> Streams { get; set; }
 
     /// <summary>When set, Start answers 1 (cancelled by the user) instead of granting.</summary>
     public bool DenyStart { get; set; }
@@ -189,7 +191,7 @@ public sealed class PortalStandIn : IPathMethodHandler
             _issuedTokens[newToken] = 0;
         }
         session.Started = true;
-        var streams = session.Multiple ? _streams : _streams.Take(1).ToList();
+        var streams = session.Multiple ? Streams : Streams.Take(1).ToList();
         Record($"start devices={session.DeviceTypes} streams={streams.Count} restored={restored}");
         Respond(context, sender, handleToken, 0, (ref MessageWriter writer) =>
         {
@@ -249,12 +251,10 @@ public sealed class PortalStandIn : IPathMethodHandler
             handle = File.OpenHandle("/dev/null");
             Record("pipewire remote=/dev/null");
         }
-        using (handle)
-        {
-            using var writer = context.CreateReplyWriter("h");
-            writer.WriteHandle(handle);
-            context.Reply(writer.CreateMessage());
-        }
+        // The reply owns the handle from here and closes it once sent.
+        using var writer = context.CreateReplyWriter("h");
+        writer.WriteHandle(handle);
+        context.Reply(writer.CreateMessage());
     }
 
     private void Notify(MethodContext context, string member)
@@ -273,7 +273,7 @@ public sealed class PortalStandIn : IPathMethodHandler
             "NotifyKeyboardKeycode" when keyboard => $"keyboard-keycode key={reader.ReadInt32()} state={reader.ReadUInt32()}",
             _ => throw new PortalFailure($"{member} is not allowed for this session."),
         };
-        if (member == "NotifyPointerMotionAbsolute" && !_streams.Any(s => line.Contains($"stream={s.NodeId} ", StringComparison.Ordinal)))
+        if (member == "NotifyPointerMotionAbsolute" && !Streams.Any(s => line.Contains($"stream={s.NodeId} ", StringComparison.Ordinal)))
             throw new PortalFailure("Unknown stream.");
         Record(line);
         context.Reply(context.CreateReplyWriter(null).CreateMessage());

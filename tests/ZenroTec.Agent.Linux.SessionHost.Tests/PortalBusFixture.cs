@@ -12,6 +12,9 @@ namespace ZenroTec.Agent.Linux.SessionHost.Tests;
 public sealed class PortalBusFixture : IAsyncLifetime
 {
     private Process? _daemon;
+    private Process? _pipeWire;
+    private Process? _sessionManager;
+    private uint? _screenNode;
     private DBusConnection? _connection;
     public string Root { get; } = Directory.CreateTempSubdirectory("zt-portal-").FullName;
     public PortalStandIn Portal { get; private set; } = null!;
@@ -35,11 +38,53 @@ public sealed class PortalBusFixture : IAsyncLifetime
         Portal = await PortalStandIn.StartAsync(_connection, [new StandInStream(51, -1920, 0, 1920, 1080), new StandInStream(52, 0, 0, 1280, 720)]);
     }
 
+    /// <summary>
+    /// The stand-in screen: a PipeWire daemon publishing its video test pattern as node
+    /// zt-screen (stubs/ZenroTec.StandIn.Portal/pipewire-standin.conf) and WirePlumber to link
+    /// the capture stream to it, in a private runtime directory. Returns the node id.
+    /// </summary>
+    public async Task<uint> StartPipeWireAsync()
+    {
+        if (_screenNode is { } started) return started;
+        var runtime = Directory.CreateDirectory(Path.Combine(Root, "runtime"));
+        runtime.UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime.FullName);
+        var config = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "pipewire-standin.conf"));
+        _pipeWire = Start("pipewire", "-c " + config, daemon: true);
+        for (var i = 0; i < 100 && !File.Exists(Path.Combine(runtime.FullName, "pipewire-0")); i++) await Task.Delay(20);
+        _sessionManager = Start("wireplumber", "", daemon: true);
+        for (var i = 0; i < 100; i++)
+        {
+            using var list = Start("pw-cli", "ls Node");
+            var lines = (await list.StandardOutput.ReadToEndAsync()).Split('\n');
+            var at = Array.FindIndex(lines, l => l.Contains("node.name = \"zt-screen\"", StringComparison.Ordinal));
+            var id = at < 0 ? null : lines.Take(at).LastOrDefault(l => l.TrimStart().StartsWith("id ", StringComparison.Ordinal));
+            if (id is not null) return (_screenNode = uint.Parse(id.Trim()[3..id.Trim().IndexOf(',')])).Value;
+            await Task.Delay(50);
+        }
+        throw new InvalidOperationException("PipeWire did not publish the zt-screen node.");
+    }
+
+    private static Process Start(string program, string arguments, bool daemon = false)
+    {
+        var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;
+        // A daemon's logs are drained and dropped, so a full pipe never stalls it.
+        if (daemon)
+        {
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+        return process;
+    }
+
     public Task DisposeAsync()
     {
         _connection?.Dispose();
-        if (_daemon is { HasExited: false }) _daemon.Kill();
-        _daemon?.Dispose();
+        foreach (var process in new[] { _sessionManager, _pipeWire, _daemon })
+        {
+            if (process is { HasExited: false }) process.Kill();
+            process?.Dispose();
+        }
         Directory.Delete(Root, true);
         return Task.CompletedTask;
     }
