@@ -238,6 +238,10 @@ public sealed class ViewerRequestPayload
     [JsonPropertyName("viewerUserName")]
     public string ViewerUserName { get; set; } = "";
 
+    [JsonPropertyName("clientVersion")] public string ClientVersion { get; set; } = "";
+    [JsonPropertyName("clientKind")] public string ClientKind { get; set; } = "";
+    [JsonPropertyName("clientOs")] public string ClientOs { get; set; } = "";
+
     /// <summary>PIN с клиента.</summary>
     [JsonPropertyName("pinCode")]
     public string? PinCode { get; set; }

@@ -94,6 +94,10 @@ public sealed class ViewerConnectionRedeemRequest
 
     [JsonPropertyName("viewerUserName")]
     public string ViewerUserName { get; set; } = "";
+
+    [JsonPropertyName("clientVersion")] public string ClientVersion { get; set; } = "";
+    [JsonPropertyName("clientKind")] public string ClientKind { get; set; } = "";
+    [JsonPropertyName("clientOs")] public string ClientOs { get; set; } = "";
 }
 
 public sealed class ViewerConnectionLookupRequest
