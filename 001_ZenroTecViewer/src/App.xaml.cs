@@ -1876,7 +1876,7 @@ public partial class App : Application
         }
 
         var liveAvailability = await _pickerAvailabilityService
-            .GetAvailabilityAsync(selection.ConnectionParams, CancellationToken.None, scanIfMissing: false)
+            .GetAvailabilityAsync(selection.ConnectionParams, CancellationToken.None)
             .ConfigureAwait(true);
 
         var displayName = (selection.Profile.DisplayName ?? "").Trim();

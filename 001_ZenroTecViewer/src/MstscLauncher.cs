@@ -181,7 +181,7 @@ public static class MstscLauncher
         lines.Add("shell working directory:s:" + (conn.RdpShellWorkingDirectory ?? string.Empty).Trim());
         lines.Add("alternate shell:s:" + (conn.RdpAlternateShell ?? string.Empty).Trim());
 
-        if (conn.RdpLaunchMode == RdpLaunchMode.RemoteApplication)
+        if (conn.RdpLaunchMode == RdpLaunchMode.RemoteApp)
         {
             lines.Add("remoteapplicationmode:i:1");
             AddOptionalString(lines, "remoteapplicationprogram", conn.RdpRemoteApplicationProgram);

@@ -1,5 +1,3 @@
-using ZenroTec.Viewer.Properties;
-
 namespace ZenroTec.Viewer;
 
 public enum ViewerDesktopShortcutLocation

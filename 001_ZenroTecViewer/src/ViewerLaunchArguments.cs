@@ -2,7 +2,7 @@ namespace ZenroTec.Viewer;
 
 public sealed class ViewerLaunchArguments
 {
-	public ViewerLaunchMode Mode { get; init; } = ViewerLaunchMode.None;
+	public ViewerLaunchMode Mode { get; init; } = ViewerLaunchMode.Picker;
 	public string? AccessCode { get; init; }
 	public string? ShortcutId { get; init; }
 	public string? OnlineItemId { get; init; }

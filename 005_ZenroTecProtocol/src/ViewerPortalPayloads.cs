@@ -248,3 +248,19 @@ public sealed class CaptureChatBootstrap
     [JsonPropertyName("ticket")]
     public string Ticket { get; set; } = "";
 }
+
+/// <summary>Answer to <see cref="ViewerWebrtcIceRequest"/>: the STUN/TURN servers a viewer's peer may use.</summary>
+public sealed class ViewerWebrtcIceResponse
+{
+    [JsonPropertyName("ok")]
+    public bool Ok { get; set; }
+
+    [JsonPropertyName("errorCode")]
+    public string ErrorCode { get; set; } = "";
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+
+    [JsonPropertyName("iceServers")]
+    public ZenroTec.Protocol.Capture.WebrtcIceServerDto[] IceServers { get; set; } = [];
+}

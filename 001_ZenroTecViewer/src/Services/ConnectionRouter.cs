@@ -207,14 +207,14 @@ public sealed class ConnectionRouter
                 throw new IOException("Endpoint closed connection before response.");
             }
 
-            using (var lease = respOpt.Value.Payload)
+            using (var lease = respOpt.Value.Owner)
             {
                 var frame = respOpt.Value.Frame;
                 if (frame.MessageType == MessageType.Error)
                 {
                     var err = HandshakeSerialization.FromUtf8Json<ErrorPayload>(frame.Payload);
                     throw new TunnelConnectionException(
-                        code: err?.Code,
+                        errorCode: err?.Code,
                         message: ViewerErrorMessages.Map(err));
                 }
 
@@ -339,7 +339,7 @@ public sealed class ConnectionRouter
                 return [];
             }
 
-            using var lease = respOpt.Value.Payload;
+            using var lease = respOpt.Value.Owner;
             var frame = respOpt.Value.Frame;
             if (frame.MessageType == MessageType.Error)
             {

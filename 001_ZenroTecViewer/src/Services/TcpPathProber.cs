@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace ZenroTec.Viewer.Services;
 
 /// <summary>
-/// Runs one capacity probe at a time and alternates between ParallelTcp and RelayTcp. It keeps the
+/// Runs one capacity probe at a time and alternates between the LAN lane (LanTcp) and RelayTcp. It keeps the
 /// last result per path.
 /// </summary>
 internal sealed class TcpPathProber : IDisposable
@@ -28,7 +28,7 @@ internal sealed class TcpPathProber : IDisposable
         _paths = paths;
         _logger = logger;
         paths.CapacityChunk += NoteChunk;
-        _nextPath = paths.HasLane ? TransportPathKind.ParallelTcp : TransportPathKind.RelayTcp;
+        _nextPath = paths.HasLane ? TransportPathKind.LanTcp : TransportPathKind.RelayTcp;
     }
 
     public void Dispose() => _paths.CapacityChunk -= NoteChunk;
@@ -71,8 +71,8 @@ internal sealed class TcpPathProber : IDisposable
                 return;
             // Uses the relay path when the parallel lane is absent. The next probe takes the other
             // path.
-            path = _nextPath == TransportPathKind.ParallelTcp && !_paths.HasLane ? TransportPathKind.RelayTcp : _nextPath;
-            _nextPath = path == TransportPathKind.RelayTcp ? TransportPathKind.ParallelTcp : TransportPathKind.RelayTcp;
+            path = _nextPath == TransportPathKind.LanTcp && !_paths.HasLane ? TransportPathKind.RelayTcp : _nextPath;
+            _nextPath = path == TransportPathKind.RelayTcp ? TransportPathKind.LanTcp : TransportPathKind.RelayTcp;
             // Skips 0 when the counter wraps, so an id is never 0.
             id = ++_nextId; if (id == 0) id = ++_nextId;
             _lastStart = now; _running = new TcpCapacityMeasurement(id, path, now);

@@ -69,7 +69,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
     private bool _isLoadingEditor;
     private bool _isViewerAuthenticated;
     private DateTimeOffset? _viewerAuthPlanExpiresUtc;
-    private ConnectionPickerTab _selectedTab = ConnectionPickerTab.Connections;
+    private ConnectionPickerTab _selectedTab = ConnectionPickerTab.Local;
     private bool _isOnlineLoading;
     private long _onlineAuthGeneration;
     /// <summary>

@@ -63,7 +63,7 @@ internal static partial class SwitchableRdpBridge
                             activation.TrySetResult();
                         }
                     }
-                    else if(frame.MessageType is MessageType.Cancel or MessageType.Close)
+                    else if(frame.MessageType is MessageType.CloseSession)
                     {
                         diagnostic?.Invoke($"rdp remote close: frame={frame.MessageType} session={sessionId:N}");
                         throw new IOException("RDP session closed by remote endpoint.");
@@ -90,6 +90,18 @@ internal static partial class SwitchableRdpBridge
             }
             catch(OperationCanceledException)when(ct.IsCancellationRequested){}
             catch(Exception exception){diagnostic?.Invoke("rdp peer restart failed: "+exception.GetType().Name+": "+exception.Message);}
+        }
+        async Task RelaySignalsAsync()
+        {
+            // Local RDP bytes out through the switchable stream; local end of stream drains what
+            // the peer still holds and ends the session.
+            var buffer=new byte[65536];
+            while(true)
+            {
+                var n=await local.ReadAsync(buffer.AsMemory(),ct).ConfigureAwait(false);
+                if(n==0){await stream.DrainAsync(ct).ConfigureAwait(false);return;}
+                await stream.SendAsync(buffer.AsMemory(0,n),ct).ConfigureAwait(false);sent?.Invoke(n);
+            }
         }
         Task[] tasks={ReceiveSignalsAsync(),RelaySignalsAsync(),stream.MonitorAsync(ct),MonitorAsync()};
         Task peerTask=RunPeerAsync();
