@@ -236,6 +236,15 @@ public partial class App : Application
             _dialogs.ShowWarning(owner!, "Облачное подключение недоступно. Войдите в Viewer и выберите подключение вручную.", "ZenroTec Viewer");
         }
 
+        if (launchArgs.Mode == ViewerLaunchMode.ConnectionFile)
+        {
+            var fileSelection = await TryOpenConnectionFileAsync(launchArgs.ConnectionFilePath!, owner).ConfigureAwait(true);
+            if (fileSelection is not null)
+            {
+                return fileSelection;
+            }
+        }
+
         var suggestedCode = ResolveLaunchAccessCode(launchArgs, owner);
         while (true)
         {

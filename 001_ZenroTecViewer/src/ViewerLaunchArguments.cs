@@ -6,6 +6,7 @@ public sealed class ViewerLaunchArguments
 	public string? AccessCode { get; init; }
 	public string? ShortcutId { get; init; }
 	public string? OnlineItemId { get; init; }
+	public string? ConnectionFilePath { get; init; }
 
 	public static ViewerLaunchArguments TryParse(string[] args)
 	{
@@ -18,6 +19,7 @@ public sealed class ViewerLaunchArguments
 		string? onlineItemId = null;
 		string? namedConnect = null;
 		string? legacyCode = null;
+		string? connectionFilePath = null;
 
 		for(var i = 0; i < args.Length; i++)
 		{
@@ -49,6 +51,11 @@ public sealed class ViewerLaunchArguments
 			{
 				legacyCode = legacy;
 			}
+			else if(File.Exists(raw))
+			{
+				// A connection file exported by the agent, opened with the viewer.
+				connectionFilePath = Path.GetFullPath(raw);
+			}
 		}
 
 		if(!string.IsNullOrWhiteSpace(shortcutId))
@@ -76,6 +83,15 @@ public sealed class ViewerLaunchArguments
 			{
 				Mode = ViewerLaunchMode.AccessCode,
 				AccessCode = connectCode
+			};
+		}
+
+		if(!string.IsNullOrWhiteSpace(connectionFilePath))
+		{
+			return new ViewerLaunchArguments
+			{
+				Mode = ViewerLaunchMode.ConnectionFile,
+				ConnectionFilePath = connectionFilePath
 			};
 		}
 

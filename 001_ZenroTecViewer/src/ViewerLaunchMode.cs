@@ -6,4 +6,5 @@ public enum ViewerLaunchMode
     AccessCode,
     ShortcutId,
     OnlineItemId,
+    ConnectionFile,
 }
