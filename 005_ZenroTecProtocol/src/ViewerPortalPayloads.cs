@@ -264,3 +264,14 @@ public sealed class ViewerWebrtcIceResponse
     [JsonPropertyName("iceServers")]
     public ZenroTec.Protocol.Capture.WebrtcIceServerDto[] IceServers { get; set; } = [];
 }
+
+/// <summary>Answer of the control API's <c>/api/direct/resolve</c>: whether the agent is reachable now.</summary>
+public sealed class DirectConnectResolveResponse
+{
+    /// <summary>Null when the answer left it out (read as unknown).</summary>
+    [JsonPropertyName("ok")]
+    public bool? Ok { get; set; }
+
+    [JsonPropertyName("offlineSinceUtc")]
+    public DateTimeOffset? OfflineSinceUtc { get; set; }
+}

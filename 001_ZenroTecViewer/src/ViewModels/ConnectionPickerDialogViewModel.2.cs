@@ -371,9 +371,9 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
 
             return Task.CompletedTask;
         }, _ => (IsOnlineSearchAccessCodeQuery && IsViewerAuthenticated) || SelectedOnlineItem?.CanLaunch == true);
-        // matchToSearch is false, so the new shortcut is not tied to the current search text.
+        // offerIconPicker is false: a shortcut added from the search line opens no icon picker.
         AddByLocalSearchCodeCommand = new RelayCommand(
-            async _ => await AddShortcutByCodeAsync(GetActiveLocalSearchAccessCode(), matchToSearch: false).ConfigureAwait(true),
+            async _ => await AddShortcutByCodeAsync(GetActiveLocalSearchAccessCode(), offerIconPicker: false).ConfigureAwait(true),
             _ => IsLocalSearchUnknownAccessCode);
         AddByOnlineSearchCodeCommand = new RelayCommand(
             async _ => await AddOnlineShortcutByCodeAsync(GetActiveOnlineSearchAccessCode()).ConfigureAwait(true),

@@ -244,7 +244,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
     public ConnectionPickerTab SelectedTab
     {
         get => _selectedTab;
-        set => SetSelectedTab(value);
+        set => SetSelectedTab(value, persistPreference: true);
     }
 
     public bool IsOnlineTabSelected => SelectedTab == ConnectionPickerTab.Online;

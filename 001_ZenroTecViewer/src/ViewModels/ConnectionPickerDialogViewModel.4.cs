@@ -190,6 +190,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             isFavorite: false,
             lastOnlineUtc: resolved.LastOnlineUtc,
             createdUtc: DateTimeOffset.UtcNow,
+            lastUsedUtc: null,
             isDefault: Items.Count == 0)
         {
             IsOnline = resolved.IsOnline

@@ -214,7 +214,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             return;
         }
 
-        await RefreshOnlineItemsAsync(cancellationToken, forceRefresh: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         // Selects the folder by the id the server returned for the new folder.
         SelectedOnlineFolder = ResolveOnlineFolderSelection(response.FolderId);
     }
@@ -251,7 +251,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             return;
         }
 
-        await RefreshOnlineItemsAsync(cancellationToken, forceRefresh: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         SelectedOnlineFolder = ResolveOnlineFolderSelection(folderId);
     }
 
@@ -285,7 +285,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             return;
         }
 
-        await RefreshOnlineItemsAsync(cancellationToken, forceRefresh: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         // The deleted folder no longer exists, so selection falls back to the all-folders node.
         SelectedOnlineFolder = ResolveOnlineFolderSelection(OnlineAllFoldersId);
     }
@@ -323,7 +323,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             return;
         }
 
-        await RefreshOnlineItemsAsync(cancellationToken, forceRefresh: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         // Reselect by library item id, falling back to the agent id. EnsureOnlineSelection then
         // covers the case where neither is visible under the current filter.
         SelectedOnlineItem = OnlineItems.FirstOrDefault(existing => string.Equals(existing.OnlineItemId, item.OnlineItemId, StringComparison.OrdinalIgnoreCase))
@@ -446,7 +446,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             return;
         }
 
-        await RefreshOnlineItemsAsync(cancellationToken, forceRefresh: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         EnsureOnlineSelection();
     }
 
@@ -530,12 +530,12 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             // The "option:" prefix keeps option ids apart from tree node ids. The count covers the
             // whole branch, but the predicate matches only items directly in this folder.
             FolderOptions.Add(new ConnectionPickerFolderItem(
-                $"option:{folder.Id}",
-                folder.Name,
-                CountItemsInFolderBranch(folder.Id, storedFolders),
+                $"option:{folder.FolderId}",
+                folder.DisplayPath,
+                CountItemsInFolderBranch(folder.FolderId, storedFolders),
                 ConnectionPickerFolderNodeKind.StoredFolder,
-                item => string.Equals(item.FolderId, folder.Id, StringComparison.OrdinalIgnoreCase),
-                folder.Id,
+                item => string.Equals(item.FolderId, folder.FolderId, StringComparison.OrdinalIgnoreCase),
+                folder.FolderId,
                 false,
                 folder.Depth));
         }

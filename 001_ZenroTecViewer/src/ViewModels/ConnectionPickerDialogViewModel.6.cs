@@ -276,8 +276,8 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
                 authState.PlanExpiresSummary,
                 authState.LimitsSummary,
                 authState.PlanExpiresUtc,
-                isReadOnly: false,
-                hasDetails: true);
+                persist: false,
+                hasPlanExpiresUtc: true);
         }
         else
         {
@@ -287,7 +287,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
         // refresh.
         if (!IsViewerAuthenticated && SelectedTab == ConnectionPickerTab.Online)
         {
-            SetSelectedTab(ConnectionPickerTab.Local, refreshOnline: false);
+            SetSelectedTab(ConnectionPickerTab.Local, persistPreference: false);
         }
     }
 
@@ -512,7 +512,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
 
         // The selection is resolved by id after the refresh, and becomes null if the item is no
         // longer returned.
-        await RefreshOnlineItemsAsync(cancellationToken, clearFilters: true).ConfigureAwait(true);
+        await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
         SelectedOnlineFolder = ResolveOnlineFolderSelection(targetFolderId);
         SelectedOnlineItem = OnlineItems.FirstOrDefault(item =>
             string.Equals(item.OnlineItemId, draggedItem.OnlineItemId, StringComparison.OrdinalIgnoreCase));

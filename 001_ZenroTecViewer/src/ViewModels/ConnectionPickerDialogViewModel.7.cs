@@ -50,7 +50,7 @@ public sealed partial class ConnectionPickerDialogViewModel
             OnlineFolderOptions.Add(new ViewerOnlineFolderItem(
                 folder.Id,
                 BuildOnlineFolderPath(folder, folderById),
-                folder.Count,
+                OnlineItems.Count(item => string.Equals(item.FolderId, folder.Id, StringComparison.OrdinalIgnoreCase)),
                 item => string.Equals(item.FolderId, folder.Id, StringComparison.OrdinalIgnoreCase),
                 false,
                 false,
