@@ -106,7 +106,7 @@ internal static class ViewerHostCaptureLaunch
             // A null, empty or whitespace ticket means no peer delivery is advertised.
             var peer = signalingTicket is not null && !string.IsNullOrWhiteSpace(signalingTicket);
             // P2P can only be switched off here, never switched on.
-            if (!CaptureWebrtcAttachDecision.ShouldKeepNegotiatedP2p(webrtcAssisted: true, negotiated.UseWebrtcP2p, peerDeliveryAdvertised: peer))
+            if (!CaptureWebrtcAttachDecision.ShouldKeepNegotiatedP2p(agentWebRtcEnabled: true, negotiated.UseWebrtcP2p, ticketPresent: peer))
             {
                 negotiated.UseWebrtcP2p = false;
             }
