@@ -129,3 +129,26 @@ public sealed class RemoteTaskCommandResultPayload
     [JsonPropertyName("stats")]
     public RemoteSystemStatsPayload? Stats { get; set; }
 }
+
+/// <summary>
+/// Agent → viewer answer to the <c>list_capture_targets</c> agent query (<see cref="MessageType.AgentQueryResponse"/>):
+/// the displays, the Windows sessions and (Linux) desktop sessions a screen view can show. The
+/// desktop sessions are the agent's own descriptors, kept as JSON here.
+/// </summary>
+public sealed class CaptureTargetsPayload
+{
+    [JsonPropertyName("ok")]
+    public bool Ok { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+
+    [JsonPropertyName("layout")]
+    public CaptureDisplayLayoutPayload? Layout { get; set; }
+
+    [JsonPropertyName("sessions")]
+    public WindowsSessionDescriptor[] Sessions { get; set; } = [];
+
+    [JsonPropertyName("desktopSessions")]
+    public System.Text.Json.JsonElement[] DesktopSessions { get; set; } = [];
+}
