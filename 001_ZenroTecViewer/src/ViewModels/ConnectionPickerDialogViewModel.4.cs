@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using ZenroTec.Protocol;
 using ZenroTec.Wpf.Services;
-using ZenroTec.Wpf.Views;
 using FontAwesome.WPF;
 
 namespace ZenroTec.Viewer.ViewModels;
