@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging;
 
 namespace ZenroTec.Agent.Service;
 
-internal sealed class CaptureSessionManager
+internal sealed class CaptureSessionManager : IServiceCaptureControl
 {
     /// <summary>
     /// The helper executable is expected to sit next to this service's binaries.
