@@ -125,7 +125,13 @@ internal sealed class AgentServiceNotifier : IAgentConnectionNotifier, IAgentTel
     public void RegisterSessionKickCancellation(Guid sessionId, CancellationTokenSource cancellation)
         => _sessionKickSources[sessionId] = cancellation;
 
-    public void UnregisterSessionKickCancellation(Guid sessionId) => _sessionKickSources.TryRemove(sessionId, out _);
+    public void UnregisterSessionKickCancellation(Guid sessionId)
+    {
+        if (_sessionKickSources.TryRemove(sessionId, out var existing))
+        {
+            existing.Dispose();
+        }
+    }
 
     public void RequestRdpIdentityViolationKick(Guid sessionId, string reasonCode) => Kick(sessionId);
 
