@@ -71,7 +71,7 @@ namespace ZenroTec.Agent
             // checkbox through the mode setter, so both paths yield the same flags.
             var requiredFlags = ScreenViewSecurityFactors.None;
             if (_model.RequirePassword) requiredFlags |= ScreenViewSecurityFactors.Password;
-            if (_model.RequireApproval) requiredFlags |= ScreenViewSecurityFactors.Approval;
+            if (_model.RequireApproval) requiredFlags |= ScreenViewSecurityFactors.AgentApproval;
             if (_model.RequirePortalUser) requiredFlags |= ScreenViewSecurityFactors.PortalUser;
             if (_model.RequirePinCode) requiredFlags |= ScreenViewSecurityFactors.PinCode;
 
@@ -528,14 +528,14 @@ namespace ZenroTec.Agent
             public void LoadFactors(ScreenViewSecurityFactors factors)
             {
                 RequirePassword = factors.HasFlag(ScreenViewSecurityFactors.Password);
-                RequireApproval = factors.HasFlag(ScreenViewSecurityFactors.Approval);
+                RequireApproval = factors.HasFlag(ScreenViewSecurityFactors.AgentApproval);
                 RequirePortalUser = factors.HasFlag(ScreenViewSecurityFactors.PortalUser);
                 RequirePinCode = factors.HasFlag(ScreenViewSecurityFactors.PinCode);
                 AuthorizationMode = factors switch
                 {
                     ScreenViewSecurityFactors.None => "none",
                     ScreenViewSecurityFactors.Password => "password",
-                    ScreenViewSecurityFactors.Approval => "approval",
+                    ScreenViewSecurityFactors.AgentApproval => "approval",
                     ScreenViewSecurityFactors.PortalUser => "portal",
                     ScreenViewSecurityFactors.PinCode => "pin",
                     _ => "combined"
