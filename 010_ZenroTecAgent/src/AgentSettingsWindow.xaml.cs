@@ -159,6 +159,7 @@ namespace ZenroTec.Agent
                 RdpHost = _originalOptions.RdpHost,
                 RdpPort = _originalOptions.RdpPort,
                 BillingInternalApiKey = _originalOptions.BillingInternalApiKey,
+                DeviceCertificateThumbprint = _originalOptions.DeviceCertificateThumbprint,
                 BillingEntitlementApiBaseUrl = _originalOptions.BillingEntitlementApiBaseUrl,
                 BillingEntitlementCacheSeconds = _originalOptions.BillingEntitlementCacheSeconds,
                 BillingFreeMaxConcurrentSessions = _originalOptions.BillingFreeMaxConcurrentSessions,

@@ -49,9 +49,10 @@ public sealed class MainViewModelTests : IDisposable
     };
 
     [Fact]
-    public async Task Settings_dialog_starts_from_service_status_and_its_result_is_saved_by_the_service()
+    public async Task Settings_dialog_starts_from_the_service_options_and_its_result_is_saved_by_the_service()
     {
         AgentOptions? shown = null;
+        var running = new AgentOptions { ReconnectMinMs = 2_000 };
         var edited = new AgentOptions { ReconnectMinMs = 5_000, ReconnectMaxMs = 50_000 };
         var vm = Create((_, options) => { shown = options; return edited; });
         _control.Reply = _ => new AgentControlResponse { Ok = true, Status = ConnectedStatus() };
@@ -59,13 +60,12 @@ public sealed class MainViewModelTests : IDisposable
 
         var saved = ConnectedStatus();
         saved.StatusText = "Параметры сохранены.";
-        _control.Reply = request => new AgentControlResponse { Ok = true, Message = "saved", Status = saved };
+        _control.Reply = request => request.Command == "get_options"
+            ? new AgentControlResponse { Ok = true, Options = running }
+            : new AgentControlResponse { Ok = true, Message = "saved", Status = saved };
         vm.OpenSettingsCommand.Execute(null);
 
-        Assert.NotNull(shown);
-        Assert.Equal(2_000, shown!.ReconnectMinMs);
-        Assert.Equal(30_000, shown.ReconnectMaxMs);
-        Assert.Equal(ScreenViewSecurityFactors.PinCode, shown.ScreenViewSecurityPolicy.Factors);
+        Assert.Same(running, shown);
         var request = _control.Requests[^1];
         Assert.Equal("save_options", request.Command);
         Assert.Same(edited, request.Options);
@@ -74,16 +74,19 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task Settings_cancelled_sends_nothing_and_a_refusal_is_shown_with_the_service_reason()
+    public async Task Settings_cancelled_saves_nothing_and_a_refusal_is_shown_with_the_service_reason()
     {
         AgentOptions? result = null;
-        var vm = Create((_, _) => result);
-        _control.Reply = _ => null;
+        var shownOptions = new List<AgentOptions?>();
+        var vm = Create((_, options) => { shownOptions.Add(options); return result; });
+        _control.Reply = r => r.Command == "get_options"
+            ? new AgentControlResponse { Ok = false, Message = "Неизвестная команда: get_options" }
+            : null;
         await vm.RefreshStatusAsync();
-        var before = _control.Requests.Count;
 
         vm.OpenSettingsCommand.Execute(null);
-        Assert.Equal(before, _control.Requests.Count);
+        Assert.Null(Assert.Single(shownOptions));
+        Assert.DoesNotContain(_control.Requests, r => r.Command == "save_options");
 
         result = new AgentOptions();
         _control.Reply = r => r.Command == "save_options"

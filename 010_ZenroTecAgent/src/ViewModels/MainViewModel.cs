@@ -287,20 +287,25 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// The dialog starts from the service's reconnect bounds and screen-view policy; a saved
-    /// result goes to the service, which writes the agent options.
+    /// The dialog starts from the options the service runs with (null when it cannot give them:
+    /// the dialog then reads the options file); a saved result goes to the service, which writes
+    /// the agent options.
     /// </summary>
     private async Task OpenSettingsAsync()
     {
-        var status = _status;
-        var options = status is null
-            ? null
-            : new AgentOptions
-            {
-                ReconnectMinMs = status.ReconnectMinMs,
-                ReconnectMaxMs = status.ReconnectMaxMs,
-                ScreenViewSecurityPolicy = status.ScreenViewSecurityPolicy
-            };
+        AgentOptions? options;
+        try
+        {
+            var current = await _controlClient
+                .SendAsync(new AgentControlRequest { Command = "get_options" }, _cts.Token)
+                .ConfigureAwait(true);
+            options = current is { Ok: true } ? current.Options : null;
+        }
+        catch (Exception) when (!_cts.IsCancellationRequested)
+        {
+            options = null;
+        }
+
         var result = _showSettings(_owner, options);
         if (result is null)
         {
