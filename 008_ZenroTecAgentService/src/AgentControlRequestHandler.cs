@@ -134,6 +134,8 @@ internal sealed class AgentControlRequestHandler
             "unbind_account" => _portal.UnbindAsync(cancellationToken),
             "refresh_account_binding" => _portal.RefreshAccountBindingAsync(cancellationToken),
             "rotate_screen_access_code" => _portal.RotateScreenAccessCodeAsync(cancellationToken),
+            "get_options" => Task.FromResult(new AgentControlResponse { Ok = true, Message = "ok", Options = _getOptions() }),
+            "save_options" => Task.FromResult(SaveOptions(request.Options)),
             _ => Task.FromResult(Fail("Неизвестная команда: " + request.Command))
         };
     }
@@ -211,6 +213,17 @@ internal sealed class AgentControlRequestHandler
         {
             return Fail(ex.Message);
         }
+    }
+
+    private AgentControlResponse SaveOptions(AgentOptions? options)
+    {
+        if (options is null)
+        {
+            return Fail("Параметры не переданы.");
+        }
+
+        AgentOptionsStore.SaveAdminOptions(options);
+        return StatusResponse("saved");
     }
 
     private AgentControlResponse StatusResponse(string message) => new()
