@@ -61,10 +61,10 @@ public partial class AgentSettingsWindow : Window
             AuthorizationModeComboBox.SelectedIndex = ((ScreenViewSecurityFactors)policy.RequiredFlags) switch
             {
                 ScreenViewSecurityFactors.None => 0,
-                ScreenViewSecurityFactors.SessionPassword => 1,
-                ScreenViewSecurityFactors.SessionPin => 2,
+                ScreenViewSecurityFactors.Password => 1,
+                ScreenViewSecurityFactors.PinCode => 2,
                 ScreenViewSecurityFactors.AgentApproval => 3,
-                ScreenViewSecurityFactors.ZenroTecAccount => 4,
+                ScreenViewSecurityFactors.PortalUser => 4,
                 _ => 5
             };
             ApplyBindingStatus(s);
@@ -82,10 +82,10 @@ public partial class AgentSettingsWindow : Window
     private ScreenViewSecurityFactors GetFactors()
     {
         var flags = ScreenViewSecurityFactors.None;
-        if (PasswordCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.SessionPassword;
+        if (PasswordCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.Password;
         if (ApprovalCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.AgentApproval;
-        if (PortalUserCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.ZenroTecAccount;
-        if (PinCodeCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.SessionPin;
+        if (PortalUserCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.PortalUser;
+        if (PinCodeCheckBox.IsChecked == true) flags |= ScreenViewSecurityFactors.PinCode;
         return flags;
     }
 
@@ -94,10 +94,10 @@ public partial class AgentSettingsWindow : Window
         // Suppresses Factor_OnChanged for each box, so UpdateEditors runs once after all four are
         // set.
         _updatingFactors = true;
-        PasswordCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.SessionPassword);
+        PasswordCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.Password);
         ApprovalCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.AgentApproval);
-        PortalUserCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.ZenroTecAccount);
-        PinCodeCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.SessionPin);
+        PortalUserCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.PortalUser);
+        PinCodeCheckBox.IsChecked = factors.HasFlag(ScreenViewSecurityFactors.PinCode);
         _updatingFactors = false;
         UpdateEditors();
     }
@@ -114,10 +114,10 @@ public partial class AgentSettingsWindow : Window
             // OnOpened.
             SetFactors(AuthorizationModeComboBox.SelectedIndex switch
             {
-                1 => ScreenViewSecurityFactors.SessionPassword,
-                2 => ScreenViewSecurityFactors.SessionPin,
+                1 => ScreenViewSecurityFactors.Password,
+                2 => ScreenViewSecurityFactors.PinCode,
                 3 => ScreenViewSecurityFactors.AgentApproval,
-                4 => ScreenViewSecurityFactors.ZenroTecAccount,
+                4 => ScreenViewSecurityFactors.PortalUser,
                 _ => ScreenViewSecurityFactors.None
             });
         }
@@ -165,7 +165,7 @@ public partial class AgentSettingsWindow : Window
         // parsed list rather than the user's raw input.
         var allowed = new ScreenViewSecurityPolicy { AllowedPortalUsersRaw = AllowedPortalUsersTextBox.Text ?? "" }
             .GetAllowedPortalUsers();
-        if (requiredFlags.HasFlag(ScreenViewSecurityFactors.ZenroTecAccount) && allowed.Length == 0)
+        if (requiredFlags.HasFlag(ScreenViewSecurityFactors.PortalUser) && allowed.Length == 0)
         {
             _dialogs.ShowWarning(this, "Для режима со списком пользователей укажите хотя бы один email.", "ZenroTec Agent");
             return;
@@ -177,7 +177,7 @@ public partial class AgentSettingsWindow : Window
             RequiredFlags = (int)requiredFlags,
             ApprovalTimeoutSeconds = timeoutSeconds,
             AllowedPortalUsersRaw = string.Join(Environment.NewLine, allowed),
-            NewPassword = requiredFlags.HasFlag(ScreenViewSecurityFactors.SessionPassword) ? PasswordTextBox.Text : null
+            NewPassword = requiredFlags.HasFlag(ScreenViewSecurityFactors.Password) ? PasswordTextBox.Text : null
         };
         SetBusy(true);
         try

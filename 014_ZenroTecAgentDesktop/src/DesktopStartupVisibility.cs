@@ -12,6 +12,8 @@ internal sealed class DesktopStartupVisibility
         _hidePending = startHidden;
     }
 
+    internal bool ShouldShow => !_hidePending;
+
     internal void RequestShow() => _hidePending = false;
 
     internal void HideIfPending(Action hide)

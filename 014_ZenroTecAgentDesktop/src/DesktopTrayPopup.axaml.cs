@@ -15,10 +15,10 @@ internal sealed class DesktopTrayStateToBrushConverter : IValueConverter
             return SolidColorBrush.Parse("#6B7280");
         }
 
-        // Every state other than Waiting and Connected shares the last brush.
+        // Every state other than Disconnected and Connected shares the last brush.
         return trayState switch
         {
-            DesktopTrayState.Waiting => SolidColorBrush.Parse("#A15C00"),
+            DesktopTrayState.Disconnected => SolidColorBrush.Parse("#A15C00"),
             DesktopTrayState.Connected => SolidColorBrush.Parse("#18794E"),
             _ => SolidColorBrush.Parse("#C0392B")
         };

@@ -93,6 +93,7 @@ public partial class MainWindow : Window
             // made before the callback runs still counts.
             if (!_startupVisibility.ShouldShow)
             {
+                _startupVisibility.HideIfPending(Hide);
                 return;
             }
 
