@@ -10,7 +10,7 @@ namespace ZenroTec.Agent.Desktop;
 public partial class AgentSettingsWindow : Window
 {
     private readonly AvaloniaDialogService _dialogs = new();
-    private readonly IAgentControlClient _controlClient = new AgentControlClient();
+    private readonly IAgentControlClient _controlClient;
     private readonly IAgentControlClient _accountClient;
     private bool _loaded;
     private bool _updatingFactors;
@@ -20,7 +20,13 @@ public partial class AgentSettingsWindow : Window
     private int _reconnectMaxMs = 60000;
 
     public AgentSettingsWindow()
+        : this(new AgentControlClient())
     {
+    }
+
+    internal AgentSettingsWindow(IAgentControlClient controlClient)
+    {
+        _controlClient = controlClient;
         InitializeComponent();
         GnomeRemoteLoginPanel.IsVisible = OperatingSystem.IsLinux();
         _accountClient = _controlClient;
