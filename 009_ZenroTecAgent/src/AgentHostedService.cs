@@ -180,7 +180,18 @@ public sealed class AgentHostedService : BackgroundService
                 _ = Task.Run(() => OpenSessionAsync(sessionId, open, multiplexer, stream, relayWrite, agentId, ct), CancellationToken.None);
                 break;
             case MessageType.Data:
-                await multiplexer.HandleDataAsync(frame.SessionId, frame.Payload, ct).ConfigureAwait(false);
+                try
+                {
+                    await multiplexer.HandleDataAsync(frame.SessionId, frame.Payload, ct).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A session that cannot take its data (local RDP gone, malformed switched chunk)
+                    // ends alone; the relay connection carries the other sessions on.
+                    _logger.LogWarning(ex, "Session {SessionId}: relay data could not be delivered; closing the session.", frame.SessionId);
+                    await multiplexer.CloseSessionAsync(frame.SessionId).ConfigureAwait(false);
+                }
+
                 break;
             case MessageType.CloseSession:
                 await multiplexer.CloseSessionAsync(frame.SessionId).ConfigureAwait(false);

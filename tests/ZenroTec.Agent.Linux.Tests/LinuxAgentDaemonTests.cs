@@ -100,6 +100,32 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
     }
 
     [Fact]
+    public async Task A_session_that_rejects_its_relay_data_closes_alone_and_the_relay_connection_stays()
+    {
+        var connectionId = await RegisterConnectionAsync();
+        var request = Request(connectionId, machine.ViewerToken);
+        request.RdpWebrtcCapabilities = ["rdp-switchable-stream-v2"];
+        request.RdpWebrtcSignalingTicket = "rdp-v2-" + Guid.NewGuid().ToString("N");
+
+        await using (var switched = await machine.ConnectRelayAsync(request))
+        {
+            var opened = await switched.ReceiveAsync();
+            Assert.Equal(MessageType.SessionOpened, opened.Type);
+            // Plain bytes where the switchable stream expects sequenced chunks.
+            await switched.SendAsync(MessageType.Data, opened.SessionId, new byte[] { 7, 7, 7 });
+            Assert.Equal(MessageType.CloseSession, (await switched.ReceiveAsync()).Type);
+        }
+
+        await WaitForActiveSessionsAsync(0);
+        var status = (await machine.CtlAsync("""{"command":"get_status"}""")).GetProperty("status");
+        Assert.True(status.GetProperty("isConnected").GetBoolean());
+        await using var plain = await machine.ConnectRelayAsync(Request(connectionId, machine.ViewerToken));
+        var again = await plain.ReceiveAsync();
+        Assert.Equal(MessageType.SessionOpened, again.Type);
+        Assert.Equal(new byte[] { 1, 2, 3 }, await plain.EchoAsync(again.SessionId, [1, 2, 3]));
+    }
+
+    [Fact]
     public async Task Gnome_rdp_refresh_prints_one_code_and_fails_without_an_active_gnome_service()
     {
         var (code, output, _) = await machine.RunAgentAsync(["gnome-rdp-refresh-credentials"]);
