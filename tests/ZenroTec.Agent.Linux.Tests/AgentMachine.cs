@@ -35,6 +35,12 @@ public sealed class AgentMachine : IAsyncLifetime
     private readonly TcpListener _rdp = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource _stop = new();
     private X509Certificate2? _ca;
+    /// <summary>
+    /// Held while this machine set-up lives: other test projects that start the daemon or the
+    /// stand-in on the same fixed ports and paths take the same lock, so runs in parallel wait.
+    /// </summary>
+    private const string MachineLockPath = "/run/zenrotec-machine-tests.lock";
+    private FileStream? _machineLock;
     private Process? _standIn;
     private Process? _daemon;
     private bool _hostsAdded;
@@ -48,6 +54,19 @@ public sealed class AgentMachine : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        var lockDeadline = DateTime.UtcNow.AddMinutes(15);
+        while (_machineLock is null)
+        {
+            try
+            {
+                _machineLock = new FileStream(MachineLockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (DateTime.UtcNow < lockDeadline)
+            {
+                await Task.Delay(500);
+            }
+        }
+
         Directory.CreateDirectory(_work);
         foreach (var folder in AgentFolders)
         {
@@ -139,6 +158,7 @@ public sealed class AgentMachine : IAsyncLifetime
             File.WriteAllText("/etc/machine-id", _machineIdBefore!);
 
         try { Directory.Delete(_work, recursive: true); } catch (IOException) { }
+        _machineLock?.Dispose();
     }
 
     public string AgentDll => Path.Combine(RepositoryRoot, "015_ZenroTecAgentLinux/bin", Configuration, "net10.0/ZenroTec.Agent.Linux.dll");
