@@ -38,6 +38,7 @@ public sealed class ViewerMachine : IAsyncLifetime
     private Process? _daemon;
     private bool _hostsAdded;
     private bool _machineIdWritten;
+    private FileStream? _machineLock;
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
     public string AgentId { get; private set; } = "";
@@ -45,6 +46,7 @@ public sealed class ViewerMachine : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        _machineLock = await AcquireMachineLockAsync();
         Directory.CreateDirectory(_work);
         foreach (var folder in AgentFolders.Where(Directory.Exists))
         {
@@ -128,6 +130,27 @@ public sealed class ViewerMachine : IAsyncLifetime
         if (_machineIdWritten)
             File.Delete("/etc/machine-id");
         try { Directory.Delete(_work, recursive: true); } catch (IOException) { }
+        _machineLock?.Dispose();
+    }
+
+    /// <summary>
+    /// The daemon's fixed ports and folders allow one such machine at a time: test projects that
+    /// set one up take this lock first (an exclusive open is an flock on Linux).
+    /// </summary>
+    private static async Task<FileStream> AcquireMachineLockAsync()
+    {
+        var deadline = DateTime.UtcNow.AddMinutes(10);
+        while (true)
+        {
+            try
+            {
+                return new FileStream(Path.Combine(Path.GetTempPath(), "zenrotec-agent-machine.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException) when (DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(500);
+            }
+        }
     }
 
     private string AgentDll => Path.Combine(RepositoryRoot, "015_ZenroTecAgentLinux/bin", Configuration, "net10.0/ZenroTec.Agent.Linux.dll");
