@@ -144,7 +144,7 @@ public sealed class ViewerMachine : IAsyncLifetime
         {
             try
             {
-                return new FileStream(Path.Combine(Path.GetTempPath(), "zenrotec-agent-machine.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                return new FileStream("/run/zenrotec-machine-tests.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             }
             catch (IOException) when (DateTime.UtcNow < deadline)
             {
