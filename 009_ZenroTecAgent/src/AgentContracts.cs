@@ -79,11 +79,19 @@ public interface IAgentRdpIdentityEnforcer
 }
 
 /// <summary>
-/// A shell started by <see cref="ITerminalSessionLauncher"/>. Its members come with the terminal
-/// session handler, the only code that drives it.
+/// A shell started by <see cref="ITerminalSessionLauncher"/>, driven by the capture session
+/// handler's terminal channel. Disposing it ends the shell.
 /// </summary>
-public interface ITerminalSessionProcess
+public interface ITerminalSessionProcess : IAsyncDisposable
 {
+    /// <summary>The shell's terminal: writes are its input; reads give its output and end (0) once it is gone.</summary>
+    Stream Stream { get; }
+
+    /// <summary>Completes with the shell's exit code.</summary>
+    Task<int> Exited { get; }
+
+    /// <summary>The viewer's character grid.</summary>
+    void Resize(int columns, int rows);
 }
 
 public enum AgentConnectionAccessState

@@ -239,10 +239,11 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
                 owner?.Dispose();
             }
 
-            // A missing launch mode means RDP. Any value other than "capture" also takes the RDP
-            // path.
+            // A missing launch mode means RDP. Every other mode (capture, files, terminal,
+            // terminal_standalone, taskmanager) is a capture-mode session; the viewer's
+            // standalone terminal connects with its own mode and must not reach the RDP bridge.
             var mode = (request!.LaunchMode ?? "rdp").Trim().ToLowerInvariant();
-            if (mode == "capture")
+            if (mode.Length > 0 && mode != ViewerLaunchModes.Rdp)
             {
                 // Set before the capture runs, so the final block closes the session even if the
                 // capture handler throws.

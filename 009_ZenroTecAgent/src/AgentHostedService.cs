@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -13,7 +14,8 @@ namespace ZenroTec.Agent;
 /// The agent's relay connection: one long-lived TCP (TLS) connection to the relay named by
 /// <see cref="AgentOptions.RelayTlsServerName"/> on port 17890, registered with the enrollment
 /// proof. The relay answers with the viewer token; then heartbeats keep it alive and each
-/// OpenSession becomes an RDP tunnel to the local RDP endpoint, multiplexed by session id.
+/// OpenSession becomes an RDP tunnel to the local RDP endpoint, multiplexed by session id, or a
+/// capture-mode session (screen view, files, terminal, tasks) run by the same handler as the direct port's.
 /// A dropped connection is retried with <see cref="RelayReconnectBackoff"/>.
 /// </summary>
 public sealed class AgentHostedService : BackgroundService
@@ -36,6 +38,10 @@ public sealed class AgentHostedService : BackgroundService
     private readonly IAgentRdpIdentityEnforcer _rdpIdentityEnforcer;
     private readonly ILogger<AgentHostedService> _logger;
     private readonly AgentEntitlementClient _entitlementClient;
+    private readonly ITerminalSessionLauncher? _terminalSessionLauncher;
+
+    /// <summary>Capture-mode sessions of the current relay connection, by session id.</summary>
+    private readonly ConcurrentDictionary<Guid, RelayCaptureSession> _captureSessions = new();
 
     public AgentHostedService(
         IOptions<AgentOptions> options,
@@ -44,8 +50,10 @@ public sealed class AgentHostedService : BackgroundService
         IAgentTelemetryProvider telemetry,
         IAgentRdpIdentityEnforcer rdpIdentityEnforcer,
         ILogger<AgentHostedService> logger,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        ITerminalSessionLauncher? terminalSessionLauncher = null)
     {
+        _terminalSessionLauncher = terminalSessionLauncher;
         _options = options.Value;
         _notifier = notifier;
         _platform = platform;
@@ -162,6 +170,8 @@ public sealed class AgentHostedService : BackgroundService
         finally
         {
             connectionCts.Cancel();
+            foreach (var capture in _captureSessions.Values)
+                capture.Complete();
             await multiplexer.CloseAllAsync().ConfigureAwait(false);
             try { await Task.WhenAll(heartbeat, kicks).ConfigureAwait(false); } catch { }
         }
@@ -171,6 +181,15 @@ public sealed class AgentHostedService : BackgroundService
 
     private async Task OnRelayFrameAsync(WireFrame frame, SessionMultiplexer multiplexer, Stream stream, SemaphoreSlim relayWrite, string agentId, CancellationToken ct)
     {
+        if (frame.SessionId != Guid.Empty && _captureSessions.TryGetValue(frame.SessionId, out var capture))
+        {
+            if (frame.MessageType == MessageType.CloseSession)
+                capture.Complete();
+            else
+                await capture.PostAsync(frame.MessageType, frame.Payload, ct).ConfigureAwait(false);
+            return;
+        }
+
         switch (frame.MessageType)
         {
             case MessageType.OpenSession:
@@ -219,13 +238,6 @@ public sealed class AgentHostedService : BackgroundService
                 return;
             var connectionId = open.ConnectionId?.Trim() ?? "";
             var mode = string.IsNullOrWhiteSpace(open.Mode) ? ViewerLaunchModes.Rdp : open.Mode.Trim().ToLowerInvariant();
-            if (mode != ViewerLaunchModes.Rdp)
-            {
-                // Capture, terminal and file sessions come with their session handlers, not in the build yet.
-                await SendErrorAsync(stream, relayWrite, sessionId, ViewerErrorCodes.AgentError, $"Режим «{mode}» не поддерживается этим агентом.", ct).ConfigureAwait(false);
-                return;
-            }
-
             if (AccountCloudConnection.IsWellKnown(connectionId))
                 _notifier.EnsureAccountCloudConnectionRegistered();
             var accessState = _notifier.GetConnectionAccessState(connectionId);
@@ -243,9 +255,16 @@ public sealed class AgentHostedService : BackgroundService
             }
 
             var entitlement = await _entitlementClient.GetForAgentAsync(agentId, ct).ConfigureAwait(false);
-            if (!entitlement.IsUnlimitedConcurrency && _notifier.GetActiveSessionCount() >= entitlement.MaxConcurrentSessions)
+            if (ViewerLaunchModes.CountsTowardConcurrentSessionLimit(mode) &&
+                !entitlement.IsUnlimitedConcurrency && _notifier.GetActiveSessionCount() >= entitlement.MaxConcurrentSessions)
             {
                 await SendErrorAsync(stream, relayWrite, sessionId, ViewerErrorCodes.PlanLimitReached, "Достигнут лимит одновременных сессий текущего плана.", ct).ConfigureAwait(false);
+                return;
+            }
+
+            if (mode != ViewerLaunchModes.Rdp)
+            {
+                await RunCaptureSessionAsync(sessionId, open, stream, relayWrite, entitlement, ct).ConfigureAwait(false);
                 return;
             }
 
@@ -280,6 +299,30 @@ public sealed class AgentHostedService : BackgroundService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Relay session {SessionId} could not be opened.", sessionId);
+        }
+    }
+
+    /// <summary>
+    /// A capture-mode session through the relay: its frames are routed to it by session id until it
+    /// ends; a kick (control socket, session host) cancels it like on the direct port.
+    /// </summary>
+    private async Task RunCaptureSessionAsync(Guid sessionId, OpenSessionPayload open, Stream stream, SemaphoreSlim relayWrite, AgentEntitlement entitlement, CancellationToken ct)
+    {
+        var capture = new RelayCaptureSession();
+        if (!_captureSessions.TryAdd(sessionId, capture))
+            return;
+        using var kick = new CancellationTokenSource();
+        _notifier.RegisterSessionKickCancellation(sessionId, kick);
+        try
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, kick.Token);
+            await capture.RunAsync(sessionId, open, stream, relayWrite, _notifier, _logger, entitlement, _options, _terminalSessionLauncher, linked.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            _captureSessions.TryRemove(sessionId, out _);
+            _notifier.UnregisterSessionKickCancellation(sessionId);
+            _notifier.SessionClosed(sessionId);
         }
     }
 

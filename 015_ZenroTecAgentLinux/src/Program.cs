@@ -46,6 +46,7 @@ internal static class Program
         builder.Services.AddSingleton<IAgentConnectionNotifier>(services => services.GetRequiredService<LinuxAgentNotifier>());
         builder.Services.AddSingleton<IAgentTelemetryProvider>(services => services.GetRequiredService<LinuxAgentNotifier>());
         builder.Services.AddSingleton<IAgentRdpIdentityEnforcer>(NullAgentRdpIdentityEnforcer.Instance);
+        builder.Services.AddSingleton<ITerminalSessionLauncher, LinuxTerminalSessionLauncher>();
         builder.Services.AddSingleton<LinuxSessionProcessLauncher>();
         builder.Services.AddSingleton<LinuxCaptureSessionManager>();
         builder.Services.AddSingleton<LinuxFileHelperSessionManager>();
