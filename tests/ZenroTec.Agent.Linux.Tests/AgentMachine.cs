@@ -22,6 +22,8 @@ public sealed class AgentMachineCollection : ICollectionFixture<AgentMachine>
 /// stand-in server (relay 17890, HTTP 5080, HTTPS 443 with a throwaway CA), the control/relay host
 /// names mapped to 127.0.0.1, a TCP echo service standing for the RDP server, and the daemon
 /// started from its own build. Existing agent folders are moved aside and put back afterwards.
+/// For the file manager: a local user logged in to a desktop session (the loginctl stand-in of
+/// stubs/loginctl reports it) and the FileHelper installed where the daemon starts it.
 /// </summary>
 public sealed class AgentMachine : IAsyncLifetime
 {
@@ -41,6 +43,14 @@ public sealed class AgentMachine : IAsyncLifetime
     private bool _runFolderCreated;
     private bool _machineIdWritten;
     private string? _machineIdBefore;
+    private bool _userCreated;
+    private readonly List<string> _installedFiles = [];
+    private bool _installFolderCreated;
+
+    /// <summary>The desktop user the file manager's helper runs as.</summary>
+    public const string DesktopUser = "zrt-files";
+    public const string DesktopSessionId = "c7";
+    private const string InstallFolder = "/opt/zenrotec-agent";
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
     public string AgentId { get; private set; } = "";
@@ -74,6 +84,8 @@ public sealed class AgentMachine : IAsyncLifetime
         }
 
         WriteCertificates();
+        LogInDesktopUser();
+        InstallFileHelper();
         _rdp.Start();
         _ = EchoAsync(_stop.Token);
 
@@ -95,6 +107,9 @@ public sealed class AgentMachine : IAsyncLifetime
                 ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = "http://127.0.0.1:5080",
                 ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
                 ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
+                ["ZENROTEC_Agent__LinuxFileManagerEnabled"] = "true",
+                ["ZENROTEC_LOGINCTL_SESSIONS"] = Path.Combine(_work, "logind"),
+                ["PATH"] = Path.Combine(RepositoryRoot, "stubs/loginctl") + ":" + Environment.GetEnvironmentVariable("PATH"),
             });
         await WaitUntilAsync(() => File.Exists("/var/lib/zenrotec-agent/viewer-token.txt") && IsListening(17892) && File.Exists("/run/zenrotec-agent/control.sock"), "daemon registered");
     }
@@ -138,7 +153,98 @@ public sealed class AgentMachine : IAsyncLifetime
         else if (_machineIdWritten)
             File.WriteAllText("/etc/machine-id", _machineIdBefore!);
 
+        foreach (var file in _installedFiles)
+            File.Delete(file);
+        if (_installFolderCreated && !Directory.EnumerateFileSystemEntries(InstallFolder).Any())
+            Directory.Delete(InstallFolder);
+        if (_userCreated)
+            RunTool("userdel", "-r", "-f", DesktopUser);
+
         try { Directory.Delete(_work, recursive: true); } catch (IOException) { }
+    }
+
+    public string DesktopUserHome => "/home/" + DesktopUser;
+
+    public int DaemonProcessId => _daemon?.Id ?? 0;
+
+    /// <summary>The desktop user's session as logind would report it (the loginctl stand-in reads it).</summary>
+    private void LogInDesktopUser()
+    {
+        if (!File.ReadLines("/etc/passwd").Any(line => line.StartsWith(DesktopUser + ":", StringComparison.Ordinal)))
+        {
+            RunTool("useradd", "-m", "-s", "/bin/bash", DesktopUser);
+            _userCreated = true;
+        }
+
+        var uid = File.ReadLines("/etc/passwd").First(line => line.StartsWith(DesktopUser + ":", StringComparison.Ordinal)).Split(':')[2];
+        Directory.CreateDirectory(Path.Combine(_work, "logind"));
+        File.WriteAllLines(Path.Combine(_work, "logind", DesktopSessionId),
+        [
+            "Id=" + DesktopSessionId, "Name=" + DesktopUser, "User=" + uid, "State=active", "Remote=no",
+            "Class=user", "Type=x11", "Display=:0", "Service=tests", "LockedHint=no"
+        ]);
+    }
+
+    /// <summary>The README's install step for the FileHelper: its build output in /opt/zenrotec-agent.</summary>
+    private void InstallFileHelper()
+    {
+        var build = Path.Combine(RepositoryRoot, "017_ZenroTecAgentFileHelper/bin", Configuration, "net10.0");
+        Assert.True(File.Exists(Path.Combine(build, "ZenroTec.Agent.Linux.FileHelper")), "not built: " + build);
+        _installFolderCreated = !Directory.Exists(InstallFolder);
+        Directory.CreateDirectory(InstallFolder);
+        foreach (var file in Directory.EnumerateFiles(build))
+        {
+            var target = Path.Combine(InstallFolder, Path.GetFileName(file));
+            if (!File.Exists(target))
+                _installedFiles.Add(target);
+            File.Copy(file, target, overwrite: true);
+        }
+    }
+
+    /// <summary>Writes a file in the desktop user's home, owned by that user.</summary>
+    public string WriteUserFile(string name, byte[] content)
+    {
+        var path = Path.Combine(DesktopUserHome, name);
+        File.WriteAllBytes(path, content);
+        RunTool("chown", DesktopUser + ":", path);
+        return path;
+    }
+
+    public async Task<string> RegisterConnectionAsync()
+    {
+        var connectionId = Guid.NewGuid().ToString("N");
+        var reply = await CtlAsync(JsonSerializer.Serialize(new
+        {
+            command = "register_connection",
+            registryItem = new { connectionId, displayName = "tests", createdUtc = DateTimeOffset.UtcNow.ToString("O") }
+        }));
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return connectionId;
+    }
+
+    public async Task WaitForActiveSessionsAsync(int count)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            var reply = await CtlAsync("""{"command":"get_status"}""");
+            var active = reply.GetProperty("status").GetProperty("activeSessions").GetArrayLength();
+            if (active == count)
+                return;
+            Assert.True(DateTime.UtcNow < deadline, $"{active} active sessions, expected {count}");
+            await Task.Delay(200);
+        }
+    }
+
+    private static void RunTool(string tool, params string[] args)
+    {
+        var info = new ProcessStartInfo(tool) { UseShellExecute = false, RedirectStandardError = true };
+        foreach (var arg in args)
+            info.ArgumentList.Add(arg);
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} {string.Join(' ', args)}: {error}");
     }
 
     public string AgentDll => Path.Combine(RepositoryRoot, "015_ZenroTecAgentLinux/bin", Configuration, "net10.0/ZenroTec.Agent.Linux.dll");
