@@ -13,6 +13,19 @@ namespace ZenroTec.Agent;
 /// Screen view runs through the capture helper's pipe/socket (CapturePipeServer) started by the
 /// agent service's <c>start_capture</c>; files through the FileHelper in the user's session
 /// (<c>start_file_helper</c>); the terminal through the terminal launcher; tasks in the agent.
+/// <para>
+/// What the viewer sends and gets, all frames carrying the session id: SessionOpened (with the
+/// negotiated capture parameters) first; AgentQuery <c>list_windows_sessions</c> / <c>switch_display</c>
+/// and ViewerOpenSession (OpenSessionPayload) answered by AgentQueryResponse
+/// (<see cref="CaptureSessionQueryResultPayload"/>, query <c>open_capture</c> for the latter); then
+/// CaptureFrame from the helper and CaptureInput to it. FileManagerCommand → FileManagerCommandResult
+/// (same requestId); downloads come as FileTransferChunkV2, each acknowledged by the viewer's
+/// FileTransferAck; upload chunks (FileTransferChunk or V2) are acknowledged with FileTransferAck and
+/// the final one answered with a final FileTransferChunkV2. TaskManagerCommand → TaskManagerCommandResult.
+/// TerminalCapabilities ↔; TerminalStart → TerminalStart (running) or TerminalClose (reason);
+/// TerminalInput/TerminalOutput raw bytes; TerminalResize; TerminalClose either way. SessionNotice
+/// time warnings; at the limit Error <c>free_session_time_limit</c>; CloseSession at the end.
+/// </para>
 /// </summary>
 internal sealed partial class AgentCaptureSession
 {

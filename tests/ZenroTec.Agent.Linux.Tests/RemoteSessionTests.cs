@@ -30,6 +30,14 @@ public sealed class RemoteSessionTests(AgentMachine machine)
         Assert.Equal(AgentMachine.DesktopUser, desktop.GetProperty("userName").GetString());
         Assert.True(desktop.GetProperty("supportsFileManager").GetBoolean(), desktop.ToString());
 
+        // Screen view: the capture endpoints are made and the agent service's capture manager is
+        // asked for the session host; on this machine it declines (screen view not rolled out).
+        await viewer.SendJsonAsync(MessageType.ViewerOpenSession, new OpenSessionPayload { Mode = ViewerLaunchModes.Capture, DesktopSessionId = AgentMachine.DesktopSessionId });
+        var capture = await viewer.ReceiveJsonAsync<JsonElement>(MessageType.AgentQueryResponse);
+        Assert.Equal("open_capture", capture.GetProperty("query").GetString());
+        Assert.False(capture.GetProperty("ok").GetBoolean());
+        Assert.Contains("Screen View", capture.GetProperty("message").GetString());
+
         // Terminal: a shell on a pty runs what is typed.
         await viewer.SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload { Shell = TerminalShellIds.Bash });
         await viewer.ReceiveJsonAsync<TerminalStartPayload>(MessageType.TerminalStart);
