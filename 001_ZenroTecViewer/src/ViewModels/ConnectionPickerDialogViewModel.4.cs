@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using ZenroTec.Protocol;
 using ZenroTec.Wpf.Services;
-using ZenroTec.Wpf.Views;
 using FontAwesome.WPF;
 
 namespace ZenroTec.Viewer.ViewModels;
@@ -190,6 +189,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
             isFavorite: false,
             lastOnlineUtc: resolved.LastOnlineUtc,
             createdUtc: DateTimeOffset.UtcNow,
+            lastUsedUtc: null,
             isDefault: Items.Count == 0)
         {
             IsOnline = resolved.IsOnline
