@@ -45,6 +45,10 @@ public sealed class RemoteFileCommandPayload
     /// <summary>A write fails when the file changed since it was read with this token.</summary>
     [JsonPropertyName("expectedRevisionToken")]
     public string? ExpectedRevisionToken { get; set; }
+
+    /// <summary>cancel_transfer: the transfer to stop.</summary>
+    [JsonPropertyName("transferId")]
+    public string TransferId { get; set; } = "";
 }
 
 /// <summary>Agent → viewer answer (<see cref="MessageType.FileManagerCommandResult"/>).</summary>

@@ -1,4 +1,4 @@
-using System.Text.Json.Serialization;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ZenroTec.Agent.Capture;
 using ZenroTec.Agent.Capture.Webrtc;
@@ -9,57 +9,26 @@ using ZenroTec.Protocol.Session;
 
 namespace ZenroTec.Agent;
 
-/// <summary>
-/// <see cref="MessageType.AgentQueryResponse"/> body of a capture session: the answer to
-/// <see cref="CaptureSessionQueries"/> queries and to <see cref="MessageType.ViewerOpenSession"/>
-/// (query <c>open_capture</c>). The lists are filled for <c>list_windows_sessions</c>.
-/// </summary>
-public sealed class CaptureSessionQueryResultPayload
-{
-    [JsonPropertyName("query")]
-    public string Query { get; set; } = "";
-
-    [JsonPropertyName("ok")]
-    public bool Ok { get; set; }
-
-    [JsonPropertyName("message")]
-    public string Message { get; set; } = "";
-
-    [JsonPropertyName("sessions")]
-    public WindowsSessionDescriptor[] Sessions { get; set; } = [];
-
-    [JsonPropertyName("desktopSessions")]
-    public DesktopSessionDescriptor[] DesktopSessions { get; set; } = [];
-
-    [JsonPropertyName("displays")]
-    public CaptureDisplayDescriptor[] Displays { get; set; } = [];
-}
-
 internal sealed partial class AgentCaptureSession
 {
-    internal const string OpenCaptureQuery = "open_capture";
-
     private CapturePipeServer? _pipeServer;
     private ICaptureWebrtcSession? _webrtc;
     private AgentControlCaptureStartRequest? _captureStart;
 
+    /// <summary>
+    /// <c>list_capture_targets</c> is answered with the targets; <c>switch_capture</c> moves the
+    /// running capture (a failure reaches the viewer as a capture failure frame). Other queries
+    /// (sound, magnifier) are the capture helper's and not served here.
+    /// </summary>
     private async Task OnCaptureQueryAsync(byte[] payload, CancellationToken ct)
     {
         var query = TryRead<AgentQueryPayload>(payload) ?? new AgentQueryPayload();
-        var name = query.Query?.Trim().ToLowerInvariant() ?? "";
-        CaptureSessionQueryResultPayload result;
-        if (name == CaptureSessionQueries.ListSessions)
+        switch (query.Query?.Trim().ToLowerInvariant())
         {
-            result = await ListSessionsAsync(ct).ConfigureAwait(false);
-        }
-        else if (name == CaptureSessionQueries.SwitchDisplay)
-        {
-            if (_captureStart is null)
-            {
-                result = new CaptureSessionQueryResultPayload { Ok = false, Message = "capture_not_started" };
-            }
-            else
-            {
+            case CaptureSessionQueries.ListCaptureTargets:
+                await SendAsync(MessageType.AgentQueryResponse, HandshakeSerialization.ToUtf8Json(await ListCaptureTargetsAsync(ct).ConfigureAwait(false)), ct).ConfigureAwait(false);
+                break;
+            case CaptureSessionQueries.SwitchCapture when _captureStart is not null:
                 _captureStart.CaptureDisplayMode = string.IsNullOrWhiteSpace(query.CaptureDisplayMode) ? "all" : query.CaptureDisplayMode.Trim();
                 _captureStart.CaptureDisplayId = query.CaptureDisplayId ?? "";
                 _captureStart.CaptureDisplayLeft = query.CaptureDisplayLeft;
@@ -67,104 +36,115 @@ internal sealed partial class AgentCaptureSession
                 _captureStart.CaptureDisplayWidth = query.CaptureDisplayWidth;
                 _captureStart.CaptureDisplayHeight = query.CaptureDisplayHeight;
                 var started = await ControlAsync(new AgentControlRequest { Command = "start_capture", Capture = _captureStart }, ct).ConfigureAwait(false);
-                result = new CaptureSessionQueryResultPayload { Ok = started.Ok, Message = started.Message };
-            }
+                if (!started.Ok)
+                    await SendCaptureFailureAsync(started.Message, ct).ConfigureAwait(false);
+                break;
+            default:
+                _logger.LogDebug("Capture session {SessionId}: query {Query} not served.", _sessionId, query.Query);
+                break;
         }
-        else
-        {
-            result = new CaptureSessionQueryResultPayload { Ok = false, Message = "unknown_query" };
-        }
-
-        result.Query = name;
-        await SendAsync(MessageType.AgentQueryResponse, HandshakeSerialization.ToUtf8Json(result), ct).ConfigureAwait(false);
     }
 
-    /// <summary>User sessions the capture can show: Windows sessions and displays, and on Linux the desktop sessions.</summary>
-    private async Task<CaptureSessionQueryResultPayload> ListSessionsAsync(CancellationToken ct)
+    /// <summary>Displays and Windows sessions from the agent service, and on Linux its desktop sessions.</summary>
+    private async Task<CaptureTargetsPayload> ListCaptureTargetsAsync(CancellationToken ct)
     {
         var windows = await ControlAsync(new AgentControlRequest { Command = "list_windows_sessions" }, ct).ConfigureAwait(false);
-        var result = new CaptureSessionQueryResultPayload
+        var displays = windows.Displays ?? [];
+        var result = new CaptureTargetsPayload
         {
             Ok = windows.Ok,
             Message = windows.Message,
             Sessions = windows.WindowsSessions ?? [],
-            Displays = windows.Displays ?? []
+            Layout = displays.Length == 0 ? null : new CaptureDisplayLayoutPayload
+            {
+                VirtualLeft = displays.Min(d => d.Left),
+                VirtualTop = displays.Min(d => d.Top),
+                VirtualWidth = displays.Max(d => d.Left + d.Width) - displays.Min(d => d.Left),
+                VirtualHeight = displays.Max(d => d.Top + d.Height) - displays.Min(d => d.Top),
+                Displays = displays
+            }
         };
         if (OperatingSystem.IsLinux())
         {
             var desktops = await ControlAsync(new AgentControlRequest { Command = "list_desktop_sessions" }, ct).ConfigureAwait(false);
             result.Ok = desktops.Ok;
             result.Message = desktops.Message;
-            result.DesktopSessions = desktops.DesktopSessions ?? [];
+            result.DesktopSessions = (desktops.DesktopSessions ?? [])
+                .Select(d => JsonSerializer.SerializeToElement(d, ProtocolJson.Options))
+                .ToArray();
         }
 
         return result;
     }
 
+    /// <summary>The viewer's capture ends with this message (CaptureFailure frame); the session itself stays.</summary>
+    private Task SendCaptureFailureAsync(string message, CancellationToken ct)
+        => SendAsync(MessageType.CaptureFrame, CaptureProtocol.BuildCaptureFailureFrame("capture_start_failed", message), ct);
+
     /// <summary>
     /// Starts (or moves) the screen capture: the capture endpoints are made here, then the agent
-    /// service starts the helper in the chosen user session, which connects to them.
+    /// service starts the helper in the chosen user session, which connects to them. Nothing is
+    /// answered but the frames; a refusal is a capture failure frame.
     /// </summary>
     private async Task OnOpenCaptureAsync(byte[] payload, CancellationToken ct)
     {
         var open = TryRead<OpenSessionPayload>(payload) ?? new OpenSessionPayload();
-        var result = new CaptureSessionQueryResultPayload { Query = OpenCaptureQuery };
         if (!SessionPermissionGate.IsEnabled(_sessionId, SessionPermissionId.ScreenView))
         {
-            result.Message = "permission_denied:" + SessionPermissionId.ScreenView;
+            await SendCaptureFailureAsync("permission_denied:" + SessionPermissionId.ScreenView, ct).ConfigureAwait(false);
+            return;
         }
-        else
+
+        if (open.CaptureTargetSessionId > 0)
+            _windowsSessionId = open.CaptureTargetSessionId;
+        if (!string.IsNullOrWhiteSpace(open.DesktopSessionId))
+            _desktopSessionId = open.DesktopSessionId.Trim();
+        // The viewer's capabilities come with the open on the relay and with the request on the direct port.
+        var negotiated = CaptureNegotiation.Negotiate(open.CaptureCapabilities, open.CaptureMaxLongEdge)
+                         ?? _negotiated
+                         ?? CaptureNegotiation.Negotiate(["h264"], open.CaptureMaxLongEdge)!;
+        _captureStart = new AgentControlCaptureStartRequest
         {
-            if (open.CaptureTargetSessionId > 0)
-                _windowsSessionId = open.CaptureTargetSessionId;
-            if (!string.IsNullOrWhiteSpace(open.DesktopSessionId))
-                _desktopSessionId = open.DesktopSessionId.Trim();
-            var negotiated = _negotiated ?? CaptureNegotiation.Negotiate(["h264"], open.CaptureMaxLongEdge)!;
-            _captureStart = new AgentControlCaptureStartRequest
-            {
-                RelaySessionId = _sessionKey,
-                CaptureTargetSessionId = _windowsSessionId,
-                DesktopSessionId = _desktopSessionId,
-                CaptureDesktop = string.IsNullOrWhiteSpace(open.CaptureDesktop) ? "default" : open.CaptureDesktop.Trim(),
-                CaptureDisplayMode = string.IsNullOrWhiteSpace(open.CaptureDisplayMode) ? "all" : open.CaptureDisplayMode.Trim(),
-                CaptureDisplayId = open.CaptureDisplayId ?? "",
-                CaptureDisplayLeft = open.CaptureDisplayLeft,
-                CaptureDisplayTop = open.CaptureDisplayTop,
-                CaptureDisplayWidth = open.CaptureDisplayWidth,
-                CaptureDisplayHeight = open.CaptureDisplayHeight,
-                CaptureMaxLongEdge = open.CaptureMaxLongEdge > 0 ? open.CaptureMaxLongEdge : negotiated.MaxLongEdge,
-                CaptureTargetFps = negotiated.TargetFps,
-                CaptureMaxBitrateKbps = negotiated.MaxBitrateKbps,
-                CaptureGopFrames = negotiated.GopFrames,
-                CaptureBackpressure = negotiated.Backpressure,
-                CaptureFixedQuality = negotiated.FixedQuality,
-                CaptureEncoder = negotiated.Encoder,
-                CaptureAudioCodec = negotiated.AudioCodec
-            };
+            RelaySessionId = _sessionKey,
+            CaptureTargetSessionId = _windowsSessionId,
+            DesktopSessionId = _desktopSessionId,
+            CaptureDesktop = string.IsNullOrWhiteSpace(open.CaptureDesktop) ? "default" : open.CaptureDesktop.Trim(),
+            CaptureDisplayMode = string.IsNullOrWhiteSpace(open.CaptureDisplayMode) ? "all" : open.CaptureDisplayMode.Trim(),
+            CaptureDisplayId = open.CaptureDisplayId ?? "",
+            CaptureDisplayLeft = open.CaptureDisplayLeft,
+            CaptureDisplayTop = open.CaptureDisplayTop,
+            CaptureDisplayWidth = open.CaptureDisplayWidth,
+            CaptureDisplayHeight = open.CaptureDisplayHeight,
+            CaptureMaxLongEdge = negotiated.MaxLongEdge,
+            CaptureTargetFps = negotiated.TargetFps,
+            CaptureMaxBitrateKbps = negotiated.MaxBitrateKbps,
+            CaptureGopFrames = negotiated.GopFrames,
+            CaptureBackpressure = negotiated.Backpressure,
+            CaptureFixedQuality = negotiated.FixedQuality,
+            CaptureEncoder = negotiated.Encoder,
+            CaptureAudioCodec = negotiated.AudioCodec
+        };
 
-            try
-            {
-                EnsurePipeServer();
-                var started = await ControlAsync(new AgentControlRequest { Command = "start_capture", Capture = _captureStart }, ct).ConfigureAwait(false);
-                result.Ok = started.Ok;
-                result.Message = started.Message;
-                if (!started.Ok)
-                {
-                    _logger.LogWarning("Capture session {SessionId}: capture helper not started: {Message}", _sessionId, started.Message);
-                    _captureStart = null;
-                    await DisposePipeServerAsync().ConfigureAwait(false);
-                }
-            }
-            catch (IOException ex)
-            {
-                _logger.LogWarning(ex, "Capture session {SessionId}: capture endpoints could not be made.", _sessionId);
-                result.Message = "capture_endpoint_unavailable";
-                _captureStart = null;
-                await DisposePipeServerAsync().ConfigureAwait(false);
-            }
+        string? failure;
+        try
+        {
+            EnsurePipeServer();
+            var started = await ControlAsync(new AgentControlRequest { Command = "start_capture", Capture = _captureStart }, ct).ConfigureAwait(false);
+            failure = started.Ok ? null : started.Message;
+        }
+        catch (IOException ex)
+        {
+            _logger.LogWarning(ex, "Capture session {SessionId}: capture endpoints could not be made.", _sessionId);
+            failure = "capture_endpoint_unavailable";
         }
 
-        await SendAsync(MessageType.AgentQueryResponse, HandshakeSerialization.ToUtf8Json(result), ct).ConfigureAwait(false);
+        if (failure is not null)
+        {
+            _logger.LogWarning("Capture session {SessionId}: capture helper not started: {Message}", _sessionId, failure);
+            _captureStart = null;
+            await DisposePipeServerAsync().ConfigureAwait(false);
+            await SendCaptureFailureAsync(failure, ct).ConfigureAwait(false);
+        }
     }
 
     private void EnsurePipeServer()

@@ -44,8 +44,9 @@ internal sealed partial class AgentCaptureSession
             var denied = type switch
             {
                 MessageType.FileTransferAck => SessionFileTransferPermission.BuildAckDeniedResponse(payload),
-                MessageType.FileTransferChunkV2 => SessionFileTransferPermission.BuildChunkV2DeniedResponse(payload),
-                _ => SessionFileTransferPermission.BuildChunkDeniedResponse(payload)
+                // Chunks of either type come in codec form from the viewer; the codec denial falls
+                // back to JSON for a JSON chunk.
+                _ => SessionFileTransferPermission.BuildChunkV2DeniedResponse(payload)
             };
             await SendAsync(type, denied, ct).ConfigureAwait(false);
             return;
@@ -116,7 +117,6 @@ internal sealed partial class AgentCaptureSession
         => SendAsync(MessageType.FileManagerCommandResult, HandshakeSerialization.ToUtf8Json(new RemoteFileCommandResultPayload
         {
             RequestId = command.RequestId,
-            Command = command.Command,
             Ok = ok,
             Message = message
         }), ct);

@@ -14,14 +14,15 @@ namespace ZenroTec.Agent;
 /// agent service's <c>start_capture</c>; files through the FileHelper in the user's session
 /// (<c>start_file_helper</c>); the terminal through the terminal launcher; tasks in the agent.
 /// <para>
-/// What the viewer sends and gets, all frames carrying the session id: SessionOpened (with the
-/// negotiated capture parameters) first; AgentQuery <c>list_windows_sessions</c> / <c>switch_display</c>
-/// and ViewerOpenSession (OpenSessionPayload) answered by AgentQueryResponse
-/// (<see cref="CaptureSessionQueryResultPayload"/>, query <c>open_capture</c> for the latter); then
-/// CaptureFrame from the helper and CaptureInput to it. FileManagerCommand → FileManagerCommandResult
-/// (same requestId); downloads come as FileTransferChunkV2, each acknowledged by the viewer's
-/// FileTransferAck; upload chunks (FileTransferChunk or V2) are acknowledged with FileTransferAck and
-/// the final one answered with a final FileTransferChunkV2. TaskManagerCommand → TaskManagerCommandResult.
+/// What the viewer (001 CaptureClientService) sends and gets, all frames carrying the session id:
+/// SessionOpened (with the negotiated capture parameters) first; AgentQuery
+/// <c>list_capture_targets</c> answered by AgentQueryResponse (<see cref="CaptureTargetsPayload"/>);
+/// ViewerOpenSession (OpenSessionPayload) and AgentQuery <c>switch_capture</c> start or move the
+/// capture, then CaptureFrame comes from the helper (a CaptureFailure frame when it cannot start) and
+/// CaptureInput goes to it. FileManagerCommand → FileManagerCommandResult (same requestId); file
+/// chunks travel as FileTransferChunk in FileTransferChunkCodec form, each acknowledged by
+/// FileTransferAck, an upload's final chunk answered by a final chunk. TaskManagerCommand →
+/// TaskManagerCommandResult.
 /// TerminalCapabilities ↔; TerminalStart → TerminalStart (running) or TerminalClose (reason);
 /// TerminalInput/TerminalOutput raw bytes; TerminalResize; TerminalClose either way. SessionNotice
 /// time warnings; at the limit Error <c>free_session_time_limit</c>; CloseSession at the end.
@@ -239,7 +240,6 @@ internal sealed partial class AgentCaptureSession
             ? _tasks.Execute(command)
             : new RemoteTaskCommandResultPayload { Ok = false, Message = SessionTaskManagerPermission.DeniedMessage };
         result.RequestId = command.RequestId;
-        result.Command = command.Command;
         await SendAsync(MessageType.TaskManagerCommandResult, HandshakeSerialization.ToUtf8Json(result), ct).ConfigureAwait(false);
     }
 

@@ -5,8 +5,8 @@ namespace ZenroTec.Agent.FileHelper;
 
 /// <summary>
 /// Downloads and uploads of the file manager. A chunk's Offset is the end of its data; each chunk
-/// is acknowledged with that offset before the next one goes. Downloads are sent as
-/// FileTransferChunkV2 and end with an empty final chunk; an upload is written to
+/// is acknowledged with that offset before the next one goes. Chunks go out as FileTransferChunk in
+/// FileTransferChunkCodec form (as the viewer reads them); a download ends with an empty final chunk; an upload is written to
 /// "&lt;target&gt;.zenrotec-upload" (kept for a resumed attempt) and moved in place by its final chunk,
 /// which the helper answers with a final chunk of its own.
 /// </summary>
@@ -150,7 +150,9 @@ internal sealed class FileTransfers(Func<MessageType, Guid, ReadOnlyMemory<byte>
             TransferId = upload.TransferId,
             CurrentPath = target,
             FileName = name,
-            FileSize = command.FileSize
+            FileSize = command.FileSize,
+            Offset = command.ResumeOffset,
+            TotalBytes = command.FileSize
         };
     }
 
@@ -262,7 +264,7 @@ internal sealed class FileTransfers(Func<MessageType, Guid, ReadOnlyMemory<byte>
     };
 
     private Task SendChunkAsync(Guid sessionId, RemoteFileTransferChunkPayload chunk, CancellationToken ct)
-        => send(MessageType.FileTransferChunkV2, sessionId, FileTransferChunkCodec.Encode(chunk), ct);
+        => send(MessageType.FileTransferChunk, sessionId, FileTransferChunkCodec.Encode(chunk), ct);
 
     private Task SendAckAsync(Guid sessionId, RemoteFileTransferAckPayload ack, CancellationToken ct)
         => send(MessageType.FileTransferAck, sessionId, HandshakeSerialization.ToUtf8Json(ack), ct);

@@ -117,17 +117,16 @@ internal sealed class FileHelperServer
                 var command = HandshakeSerialization.FromUtf8Json<RemoteFileCommandPayload>(frame.Payload) ?? new RemoteFileCommandPayload();
                 var result = Execute(command, frame.SessionId);
                 result.RequestId = command.RequestId;
-                result.Command = command.Command;
                 await SendAsync(MessageType.FileManagerCommandResult, frame.SessionId, HandshakeSerialization.ToUtf8Json(result), ct).ConfigureAwait(false);
                 _transfers.StartPendingDownload(result, frame.SessionId);
                 break;
             case MessageType.FileTransferChunk:
-                var json = HandshakeSerialization.FromUtf8Json<RemoteFileTransferChunkPayload>(frame.Payload);
-                if (json is not null)
-                    await _transfers.OnUploadChunkAsync(json, frame.SessionId, ct).ConfigureAwait(false);
-                break;
             case MessageType.FileTransferChunkV2:
-                if (FileTransferChunkCodec.TryDecode(frame.Payload, out var chunk) && chunk is not null)
+                // The viewer sends chunks in codec form; a JSON chunk is read as well.
+                var chunk = FileTransferChunkCodec.IsEncoded(frame.Payload.Span)
+                    ? FileTransferChunkCodec.TryDecode(frame.Payload, out var decoded) ? decoded : null
+                    : HandshakeSerialization.FromUtf8Json<RemoteFileTransferChunkPayload>(frame.Payload);
+                if (chunk is not null)
                     await _transfers.OnUploadChunkAsync(chunk, frame.SessionId, ct).ConfigureAwait(false);
                 break;
             case MessageType.FileTransferAck:

@@ -23,20 +23,20 @@ public sealed class RemoteSessionTests(AgentMachine machine)
         await using var viewer = await SessionViewer.OpenAsync(machine, route, connectionId, ViewerLaunchModes.Capture);
 
         // The desktop session the file manager runs in is listed for the viewer.
-        await viewer.SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload { Query = CaptureSessionQueries.ListSessions });
-        var sessions = await viewer.ReceiveJsonAsync<JsonElement>(MessageType.AgentQueryResponse);
-        Assert.True(sessions.GetProperty("ok").GetBoolean(), sessions.ToString());
-        var desktop = Assert.Single(sessions.GetProperty("desktopSessions").EnumerateArray());
+        await viewer.SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload { Query = CaptureSessionQueries.ListCaptureTargets });
+        var targets = await viewer.ReceiveJsonAsync<CaptureTargetsPayload>(MessageType.AgentQueryResponse);
+        Assert.True(targets.Ok, targets.Message);
+        var desktop = Assert.Single(targets.DesktopSessions);
         Assert.Equal(AgentMachine.DesktopUser, desktop.GetProperty("userName").GetString());
         Assert.True(desktop.GetProperty("supportsFileManager").GetBoolean(), desktop.ToString());
 
         // Screen view: the capture endpoints are made and the agent service's capture manager is
-        // asked for the session host; on this machine it declines (screen view not rolled out).
+        // asked for the session host; on this machine it declines (screen view not rolled out),
+        // which the viewer gets as a capture failure.
         await viewer.SendJsonAsync(MessageType.ViewerOpenSession, new OpenSessionPayload { Mode = ViewerLaunchModes.Capture, DesktopSessionId = AgentMachine.DesktopSessionId });
-        var capture = await viewer.ReceiveJsonAsync<JsonElement>(MessageType.AgentQueryResponse);
-        Assert.Equal("open_capture", capture.GetProperty("query").GetString());
-        Assert.False(capture.GetProperty("ok").GetBoolean());
-        Assert.Contains("Screen View", capture.GetProperty("message").GetString());
+        Assert.True(ZenroTec.Protocol.Capture.CaptureProtocol.TryReadFrameHeader(await viewer.ReceiveAsync(MessageType.CaptureFrame), out _, out var failureBody));
+        Assert.True(ZenroTec.Protocol.Capture.CaptureProtocol.TryParseCaptureFailureFrame(failureBody, out var failure));
+        Assert.Contains("Screen View", failure!.Message);
 
         // Terminal: a shell on a pty runs what is typed.
         await viewer.SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload { Shell = TerminalShellIds.Bash });
@@ -52,8 +52,8 @@ public sealed class RemoteSessionTests(AgentMachine machine)
         var tasks = await viewer.ReceiveJsonAsync<RemoteTaskCommandResultPayload>(MessageType.TaskManagerCommandResult);
         Assert.True(tasks.Ok, tasks.Message);
         Assert.Equal("t1", tasks.RequestId);
-        Assert.Contains(tasks.Processes, p => p.ProcessId == machine.DaemonProcessId && p.UserName == "root");
-        Assert.Equal(tasks.Processes.Length, tasks.Stats!.ProcessCount);
+        Assert.Contains(tasks.Processes!, p => p.ProcessId == machine.DaemonProcessId && p.UserName == "root");
+        Assert.Equal(tasks.Processes!.Length, tasks.Stats!.ProcessCount);
 
         // Files: listing, a download and an upload through the FileHelper, which runs as the desktop user.
         var name = "remote-" + route + ".bin";
@@ -92,7 +92,7 @@ public sealed class RemoteSessionTests(AgentMachine machine)
             var tasks = await viewer.ReceiveJsonAsync<RemoteTaskCommandResultPayload>(MessageType.TaskManagerCommandResult);
             Assert.False(tasks.Ok);
             Assert.Equal("permission_denied:command_execution", tasks.Message);
-            Assert.Empty(tasks.Processes);
+            Assert.True(tasks.Processes is null or { Length: 0 });
 
             await viewer.SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload());
             Assert.Equal("permission_denied:command_execution", (await viewer.ReceiveJsonAsync<TerminalClosePayload>(MessageType.TerminalClose)).Reason);
@@ -193,7 +193,7 @@ internal sealed class SessionViewer : IAsyncDisposable
         var received = new MemoryStream();
         while (true)
         {
-            Assert.True(FileTransferChunkCodec.TryDecode(await ReceiveAsync(MessageType.FileTransferChunkV2), out var chunk));
+            Assert.True(FileTransferChunkCodec.TryDecode(await ReceiveAsync(MessageType.FileTransferChunk), out var chunk));
             Assert.Equal(start.TransferId, chunk!.TransferId);
             if (chunk.Data is { Length: > 0 })
             {
@@ -225,7 +225,7 @@ internal sealed class SessionViewer : IAsyncDisposable
         for (var offset = 0; offset < content.Length; offset += FileTransferConstants.DefaultChunkBytes)
         {
             var data = content[offset..Math.Min(content.Length, offset + FileTransferConstants.DefaultChunkBytes)];
-            await SendAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
+            await SendAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
             {
                 TransferId = start.TransferId, RequestId = start.RequestId, Direction = RemoteFileTransferDirections.Upload,
                 Offset = offset + data.Length, TotalBytes = content.Length, Data = data
@@ -235,12 +235,12 @@ internal sealed class SessionViewer : IAsyncDisposable
             Assert.Equal(offset + data.Length, ack.Offset);
         }
 
-        await SendAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
+        await SendAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
         {
             TransferId = start.TransferId, RequestId = start.RequestId, Direction = RemoteFileTransferDirections.Upload,
             Offset = content.Length, TotalBytes = content.Length, Data = [], IsFinal = true
         }));
-        Assert.True(FileTransferChunkCodec.TryDecode(await ReceiveAsync(MessageType.FileTransferChunkV2), out var final));
+        Assert.True(FileTransferChunkCodec.TryDecode(await ReceiveAsync(MessageType.FileTransferChunk), out var final));
         Assert.True(final!.IsFinal && final.Ok, final.Message);
         Assert.Equal(content.Length, final.Offset);
     }

@@ -72,7 +72,7 @@ public sealed class FileHelperServerTests : IAsyncLifetime
         var start = await CommandAsync(new RemoteFileCommandPayload { Command = RemoteFileCommandNames.StartUpload, TargetPath = target, FileSize = 10, Overwrite = true });
         Assert.True(start.Ok, start.Message);
         // Offsets are chunk ends: 4 bytes ending at 8 leave a gap after nothing was written.
-        await _link.SendRawAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
+        await _link.SendRawAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
         {
             TransferId = start.TransferId, Direction = RemoteFileTransferDirections.Upload, Offset = 8, TotalBytes = 10, Data = [9, 9, 9, 9]
         }));
@@ -80,7 +80,7 @@ public sealed class FileHelperServerTests : IAsyncLifetime
         Assert.False(ack.Ok);
         Assert.Equal("transfer_offset_mismatch", ack.Message);
 
-        await _link.SendRawAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
+        await _link.SendRawAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(new RemoteFileTransferChunkPayload
         {
             TransferId = start.TransferId, Direction = RemoteFileTransferDirections.Upload, Offset = 10, TotalBytes = 10, Data = [], IsFinal = true
         }));
