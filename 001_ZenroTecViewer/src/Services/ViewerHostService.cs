@@ -14,11 +14,16 @@ namespace ZenroTec.Viewer.Services;
 /// <see cref="ViewerHostEntitlementClient"/> (free plan when the portal does not answer): sessions
 /// at once and session length. An accepted session runs the capture helper through
 /// <see cref="ViewerHostCaptureSession"/> (pipe server, WebRTC bridge) until either side closes it.
-/// Frames: ViewerRequest → SessionOpened | Error, then ViewerOpenSession with the capture request,
-/// then CaptureInput / WebrtcSignaling / Heartbeat from the viewer until CloseSession.
+/// Frames: ViewerRequest (PIN, capture capabilities) → SessionOpened with the negotiated capture |
+/// Error; the capture request is the host's own (<see cref="ViewerHostCaptureLaunch.CreateDirectOpenSession"/>:
+/// this session, default desktop, all displays); then CaptureInput / WebrtcSignaling from the viewer
+/// until CloseSession. The PIN is taken over from the local agent in the background
+/// (<see cref="ViewerHostAgentPinImporter"/>, until it has been read once).
 /// </summary>
 public sealed class ViewerHostService : IDisposable
 {
+    private static readonly TimeSpan PinSyncRetryInterval = TimeSpan.FromSeconds(30);
+
     private readonly ILogger<ViewerHostService> _logger;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ViewerHostEntitlementClient _entitlements;
@@ -66,6 +71,7 @@ public sealed class ViewerHostService : IDisposable
 
     private void Start()
     {
+        _ = SyncPinFromAgentAsync(_cts.Token);
         try
         {
             var listener = new TcpListener(IPAddress.Any, ViewerBuildConstants.ViewerHostDirectConnectPort);
@@ -122,12 +128,25 @@ public sealed class ViewerHostService : IDisposable
                 return;
             }
 
-            await WriteAsync(stream, writeLock, MessageType.SessionOpened, sessionId,
-                HandshakeSerialization.ToUtf8Json(new SessionOpenedPayload { SessionId = sessionId.ToString("N") }), ct).ConfigureAwait(false);
-            var open = await ReadPayloadAsync<OpenSessionPayload>(stream, MessageType.ViewerOpenSession, handshake.Token).ConfigureAwait(false)
-                       ?? throw new InvalidDataException("No capture request.");
+            var open = ViewerHostCaptureLaunch.CreateDirectOpenSession(request!);
             open.SessionId = sessionId.ToString("N");
-            session = await ViewerHostCaptureSession.StartAsync(stream, writeLock, sessionId, open, _loggerFactory, ct).ConfigureAwait(false);
+            var negotiated = ViewerHostCaptureLaunch.Negotiate(open);
+            if (negotiated is null)
+            {
+                var unsupported = new ErrorPayload
+                {
+                    Code = ViewerErrorCodes.AgentError,
+                    Message = "Клиент не поддерживает передачу экрана H.264. Обновите Viewer и повторите подключение.",
+                };
+                await WriteAsync(stream, writeLock, MessageType.Error, sessionId, HandshakeSerialization.ToUtf8Json(unsupported), ct).ConfigureAwait(false);
+                return;
+            }
+
+            // SessionOpened goes out before the helper starts, so no capture frame can precede it.
+            await WriteAsync(stream, writeLock, MessageType.SessionOpened, sessionId,
+                HandshakeSerialization.ToUtf8Json(new SessionOpenedPayload { SessionId = sessionId.ToString("N"), CaptureNegotiated = negotiated }), ct).ConfigureAwait(false);
+            ViewerEmbeddedRuntimeCache.EnsureAgentCaptureRuntime();
+            session = await ViewerHostCaptureSession.StartAsync(stream, writeLock, sessionId, open, _loggerFactory, ct, negotiated).ConfigureAwait(false);
 
             using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
             if (!entitlement.IsUnlimitedDuration)
@@ -191,6 +210,57 @@ public sealed class ViewerHostService : IDisposable
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Takes over the local agent's screen-view PIN (agent-options.json) into host-pin.dat, retrying
+    /// until it has been read once (<see cref="ViewerHostPinSyncRules"/>).
+    /// </summary>
+    private async Task SyncPinFromAgentAsync(CancellationToken ct)
+    {
+        var synced = false;
+        while (ViewerHostPinSyncRules.ShouldContinueBackgroundSync(ct.IsCancellationRequested, synced))
+        {
+            try
+            {
+                synced = TryImportAgentPin(_appDirectory, ViewerHostAgentPinImporter.TryLoadAgentPinSettings());
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger.LogWarning(ex, "Viewer host PIN could not be saved to {Path}", ViewerHostPinStore.GetPinPath(_appDirectory));
+            }
+
+            if (!synced)
+            {
+                try
+                {
+                    await Task.Delay(PinSyncRetryInterval, ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// False when no agent PIN was found; otherwise host-pin.dat holds the agent's PIN afterwards
+    /// (written only when it differs).
+    /// </summary>
+    internal static bool TryImportAgentPin(string appDirectory, ViewerHostPinStore.Settings? agentPin)
+    {
+        if (agentPin is null)
+        {
+            return false;
+        }
+
+        if (!ViewerHostAgentPinImporter.PinSettingsMatch(ViewerHostPinStore.Load(appDirectory), agentPin))
+        {
+            ViewerHostPinStore.Save(appDirectory, agentPin);
+        }
+
+        return true;
     }
 
     /// <summary>Null when the PIN is the current one of this PC's secret; a PIN is always required.</summary>
