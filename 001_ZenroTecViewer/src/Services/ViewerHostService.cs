@@ -171,15 +171,21 @@ public sealed class ViewerHostService : IDisposable
         }
         finally
         {
-            if (session is not null)
+            try
             {
-                await session.NotifyViewerSessionEndedAsync().ConfigureAwait(false);
-                await session.DisposeAsync().ConfigureAwait(false);
+                if (session is not null)
+                {
+                    await session.NotifyViewerSessionEndedAsync().ConfigureAwait(false);
+                    await session.DisposeAsync().ConfigureAwait(false);
+                }
             }
-
-            lock (_sync)
+            finally
             {
-                _activeSessions.Remove(sessionId);
+                // The plan slot is given back even when stopping the helpers failed.
+                lock (_sync)
+                {
+                    _activeSessions.Remove(sessionId);
+                }
             }
         }
     }
