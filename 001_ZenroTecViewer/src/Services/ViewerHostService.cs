@@ -115,10 +115,14 @@ public sealed class ViewerHostService : IDisposable
             handshake.CancelAfter(TimeSpan.FromSeconds(30));
             var request = await ReadPayloadAsync<ViewerRequestPayload>(stream, MessageType.ViewerRequest, handshake.Token).ConfigureAwait(false);
             var refusal = CheckPin(request?.PinCode);
-            var entitlement = await _entitlements.GetForHostAsync(Environment.MachineName, ct).ConfigureAwait(false);
-            if (refusal is null && !TryReserveSession(sessionId, entitlement))
+            AgentEntitlement? entitlement = null;
+            if (refusal is null)
             {
-                refusal = new ErrorPayload { Code = ViewerErrorCodes.PlanLimitReached };
+                entitlement = await _entitlements.GetForHostAsync(Environment.MachineName, ct).ConfigureAwait(false);
+                if (!TryReserveSession(sessionId, entitlement))
+                {
+                    refusal = new ErrorPayload { Code = ViewerErrorCodes.PlanLimitReached };
+                }
             }
 
             if (refusal is not null)
@@ -149,7 +153,7 @@ public sealed class ViewerHostService : IDisposable
             session = await ViewerHostCaptureSession.StartAsync(stream, writeLock, sessionId, open, _loggerFactory, ct, negotiated).ConfigureAwait(false);
 
             using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            if (!entitlement.IsUnlimitedDuration)
+            if (!entitlement!.IsUnlimitedDuration)
             {
                 lifetime.CancelAfter(TimeSpan.FromMinutes(Math.Max(1, entitlement.MaxSessionDurationMinutes)));
             }
