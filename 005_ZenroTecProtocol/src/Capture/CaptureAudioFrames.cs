@@ -1,14 +1,13 @@
 using System.Buffers.Binary;
-using ZenroTec.Protocol.Capture;
 
-namespace ZenroTec.Agent.Capture.Audio;
+namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
 /// Audio frames the helper sends beside the video (capture-protocol types 20 and 21, which
 /// <see cref="CaptureMessageType"/> does not list yet). Config: enabled flag, codec (1 = Opus),
 /// sample rate (Int32 LE), channels. Packet: timestamp in µs (UInt64 LE), then one Opus packet.
 /// </summary>
-internal static class CaptureAudioFrames
+public static class CaptureAudioFrames
 {
     public const byte AudioConfigType = 20;
     public const byte AudioPacketType = 21;
