@@ -215,7 +215,7 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
         if (request.ResolveOnly)
         {
             await WriteAsync(stream, writeLock, MessageType.SessionOpened, Guid.Empty,
-                HandshakeSerialization.ToUtf8Json(new SessionOpenedPayload { DirectEndpoints = link.DirectEndpoints() }), ct).ConfigureAwait(false);
+                HandshakeSerialization.ToUtf8Json(new SessionOpenedPayload { DirectEndpoints = link.DirectEndpoints(state.Options.DirectEndpointHost) }), ct).ConfigureAwait(false);
             return;
         }
 
@@ -280,7 +280,12 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
             var opened = answer.Opened;
             opened.SessionId = sessionId.ToString("N");
             if (opened.DirectEndpoints is not { Length: > 0 })
-                opened.DirectEndpoints = link.DirectEndpoints();
+                opened.DirectEndpoints = link.DirectEndpoints(state.Options.DirectEndpointHost);
+            else if (!string.IsNullOrWhiteSpace(state.Options.DirectEndpointHost))
+                opened.DirectEndpoints = opened.DirectEndpoints
+                    .Select(endpoint => new DirectEndpointCandidate { Host = state.Options.DirectEndpointHost, Port = endpoint.Port })
+                    .DistinctBy(endpoint => endpoint.Port)
+                    .ToArray();
             await WriteAsync(stream, session.ViewerWriteLock, MessageType.SessionOpened, sessionId, HandshakeSerialization.ToUtf8Json(opened), ct).ConfigureAwait(false);
             logger.LogInformation("Relay: session {SessionId} open ({Mode}) {Viewer} -> {AgentId}", sessionId, launchMode, request.ViewerMachineName, agentId);
 

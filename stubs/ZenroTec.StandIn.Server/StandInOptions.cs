@@ -38,6 +38,12 @@ public sealed class StandInOptions
 
     public int PublicRelayPort { get; set; }
 
+    /// <summary>
+    /// When set, the agents' LAN endpoints are handed out with this host (e.g. 127.0.0.1 when the agent runs on
+    /// this machine), so a run dials nothing but this machine.
+    /// </summary>
+    public string DirectEndpointHost { get; set; } = "";
+
     internal static readonly Dictionary<string, string> SwitchMappings = new()
     {
         ["--bind"] = "StandIn:Bind",
@@ -52,5 +58,6 @@ public sealed class StandInOptions
         ["--updates"] = "StandIn:UpdatesPath",
         ["--public-relay-host"] = "StandIn:PublicRelayHost",
         ["--public-relay-port"] = "StandIn:PublicRelayPort",
+        ["--direct-endpoint-host"] = "StandIn:DirectEndpointHost",
     };
 }

@@ -178,14 +178,16 @@ public sealed class RelayAgentLink(string agentId, Stream stream, AgentRegisterP
     public DateTimeOffset LastSeenUtc { get; set; } = DateTimeOffset.UtcNow;
 
     /// <summary>The agent's LAN endpoints from its registration (<c>localAddresses</c> × <c>directConnectPort</c>).</summary>
-    public DirectEndpointCandidate[] DirectEndpoints()
+    public DirectEndpointCandidate[] DirectEndpoints(string? hostOverride = null)
     {
         var settings = Registration.Client?.Settings;
         if (settings?.DirectConnectPort is not (> 0 and < 65536) || settings.LocalAddresses is null)
             return [];
         return settings.LocalAddresses
             .Where(address => !string.IsNullOrWhiteSpace(address))
-            .Select(address => new DirectEndpointCandidate { Host = address.Trim(), Port = settings.DirectConnectPort.Value })
+            .Select(address => string.IsNullOrWhiteSpace(hostOverride) ? address.Trim() : hostOverride)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Select(host => new DirectEndpointCandidate { Host = host, Port = settings.DirectConnectPort.Value })
             .ToArray();
     }
 }

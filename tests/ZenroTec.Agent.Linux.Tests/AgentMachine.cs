@@ -110,7 +110,7 @@ public sealed class AgentMachine : IAsyncLifetime
 
         _standIn = Start(
             Path.Combine(RepositoryRoot, "stubs/ZenroTec.StandIn.Server/bin", Configuration, "net10.0/ZenroTec.StandIn.Server.dll"),
-            ["--enrollment-secret", "<AGENT_ENROLLMENT_KEY>", "--internal-api-key", InternalKey,
+            ["--enrollment-secret", "<AGENT_ENROLLMENT_KEY>", "--internal-api-key", InternalKey, "--direct-endpoint-host", "127.0.0.1",
              "--cert", Path.Combine(_work, "server.pem"), "--key", Path.Combine(_work, "server.key")],
             Path.Combine(_work, "standin.log"),
             []);
