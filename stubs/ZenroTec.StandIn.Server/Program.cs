@@ -40,6 +40,7 @@ builder.Services.AddHostedService(services => new RelayServer(state, certificate
 var app = builder.Build();
 AgentPortalRoutes.Map(app, state, deviceCa);
 ViewerPortalRoutes.Map(app, state);
+ViewerLibraryRoutes.Map(app, state);
 ControlRoutes.Map(app, state);
 UpdateRoutes.Map(app, state);
 app.Logger.LogInformation("Stand-in server: HTTP {Bind}:{HttpPort}{Https}; relay {Bind}:{RelayPort}",

@@ -26,7 +26,7 @@ public static class ViewerPortalRoutes
         app.MapPost("/api/viewer-connections/lookup", (ViewerConnectionLookupRequest request) => Lookup(state, request));
     }
 
-    private static IResult Redeem(StandInState state, ViewerConnectionRedeemRequest request)
+    internal static IResult Redeem(StandInState state, ViewerConnectionRedeemRequest request)
     {
         ExpireAttempts(state);
         var code = Digits(request.AccessCode);
@@ -88,7 +88,7 @@ public static class ViewerPortalRoutes
 
             if (factors.HasFlag(ScreenViewSecurityFactors.PortalUser))
             {
-                // The stand-in has no viewer sign-in service, so a portal-user factor is never satisfied.
+                // The sign-in stand-in (ViewerLibraryRoutes) keeps no list of the users an agent admits, so a portal-user factor is never satisfied.
                 return Auth(ScreenViewAuthStates.ViewerAuthRequired, "Требуется вход авторизованного пользователя системы.", attempt);
             }
 
