@@ -1,14 +1,8 @@
 using System.Windows;
 using System.Windows.Threading;
-using ZenroTec.ConnectionFile;
 using ZenroTec.Update;
 
 namespace ZenroTec.Viewer;
-
-internal sealed class ViewerUpdateContext
-{
-	public ConnectionProfile? CurrentProfile { get; set; }
-}
 
 internal sealed class DispatcherProgress : IProgress<double>
 {

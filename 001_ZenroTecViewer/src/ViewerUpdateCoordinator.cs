@@ -12,7 +12,7 @@ namespace ZenroTec.Viewer;
 /// viewer writes the shutdown request, so other running viewers see it and exit too
 /// (<see cref="ForceExitForUpdate"/>); their windows close without the usual confirmation.
 /// </summary>
-internal sealed class ViewerUpdateCoordinator : IDisposable
+internal sealed partial class ViewerUpdateCoordinator : IDisposable
 {
     private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
@@ -23,7 +23,6 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
     private readonly ILogger<ViewerUpdateCoordinator> _logger;
     private readonly CancellationTokenSource _cts = new();
     private readonly object _sync = new();
-    private UpdateClientOptions? _options;
     private Task? _loop;
     private PreparedViewerUpdate? _prepared;
     private double? _activeProgress;
@@ -35,6 +34,7 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
         _updates = updates;
         _context = context;
         _logger = logger;
+        Options = CreateOptions();
     }
 
     /// <summary>Called on the UI side to end the app for an install started by another viewer.</summary>
@@ -46,6 +46,23 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
     /// <summary>Called with the version once an update is downloaded and ready to install.</summary>
     public Action<string>? DownloadCompleted { get; set; }
 
+    /// <summary>What this viewer tells the update server and where it is installed.</summary>
+    internal UpdateClientOptions Options { get; }
+
+    /// <summary>Whether the viewer that wrote a shutdown request still runs; null: a process named ZenroTec.Viewer.</summary>
+    internal Func<int, bool>? IsViewerLeaderAlive { get; set; }
+
+    internal PreparedViewerUpdate? PreparedUpdate
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return _prepared;
+            }
+        }
+    }
+
     public void Start()
     {
         lock (_sync)
@@ -55,7 +72,6 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
                 return;
             }
 
-            _options = CreateOptions();
             _loop = Task.Run(() => RunAsync(_cts.Token));
         }
     }
@@ -76,13 +92,9 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
         _logger.LogInformation("Viewer window closed for an update install.");
     }
 
-    /// <summary>
-    /// On exit: a prepared update is installed by launching the update installer, after the shutdown
-    /// request for the other viewers is written.
-    /// </summary>
+    /// <summary>On exit: a prepared update is installed (see <see cref="InstallPreparedUpdateOnExit"/>).</summary>
     public void Dispose()
     {
-        PreparedViewerUpdate? prepared;
         lock (_sync)
         {
             if (_disposed)
@@ -91,60 +103,63 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
             }
 
             _disposed = true;
-            prepared = _prepared;
         }
 
         _cts.Cancel();
-        if (prepared is null || _closedForUpdate || _options is null)
+        InstallPreparedUpdateOnExit();
+    }
+
+    /// <summary>
+    /// Launches the update installer for the prepared update, after the shutdown request for the other
+    /// viewers is written; a launch that fails takes the request back so they keep running. Nothing
+    /// happens without a prepared update or when this viewer is itself closing for another's install.
+    /// </summary>
+    internal bool InstallPreparedUpdateOnExit()
+    {
+        var prepared = PreparedUpdate;
+        if (prepared is null || _closedForUpdate)
         {
-            return;
+            return false;
         }
 
         try
         {
-            ViewerUpdateInstallSupport.WriteShutdownRequest(_options.ApplicationDirectory, prepared.Version, Environment.ProcessId);
-            if (string.IsNullOrWhiteSpace(_options.UpdateInstallerPath))
+            ViewerUpdateInstallSupport.WriteShutdownRequest(Options.ApplicationDirectory, prepared.Version, Environment.ProcessId);
+            if (string.IsNullOrWhiteSpace(Options.UpdateInstallerPath))
             {
-                ViewerEmbeddedRuntimeCache.EnsureUpdateInstaller();
-                _options.UpdateInstallerPath = ViewerEmbeddedRuntimeCache.UpdateInstallerPath;
+                PrepareUpdateInstaller(Options);
             }
 
-            _updates.LaunchPreparedViewerUpdate(_options, prepared);
+            return _updates.LaunchPreparedViewerUpdate(Options, prepared);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Viewer update {Version} could not be launched.", prepared.Version);
-            ViewerUpdateInstallSupport.TryDeleteShutdownRequest(_options.ApplicationDirectory);
+            ViewerUpdateInstallSupport.TryDeleteShutdownRequest(Options.ApplicationDirectory);
+            return false;
         }
     }
 
+    /// <summary>Unpacks the installer the viewer carries (a program cannot replace the folder it runs from).</summary>
+    partial void PrepareUpdateInstaller(UpdateClientOptions options);
+
     private async Task RunAsync(CancellationToken ct)
     {
-        var options = _options!;
         var nextCheck = DateTimeOffset.UtcNow + FirstCheckDelay;
         try
         {
-            var pending = await _updates.TryGetPendingViewerUpdateAsync(options, ct).ConfigureAwait(false);
-            if (pending is not null && IsNewer(pending.Version, options.CurrentVersion))
-            {
-                SetPrepared(pending);
-            }
-
+            await AdoptPendingUpdateAsync(ct).ConfigureAwait(false);
             while (!ct.IsCancellationRequested)
             {
-                var shutdown = ViewerUpdateInstallSupport.TryReadActiveShutdownRequest(options.ApplicationDirectory);
-                if (shutdown is not null && shutdown.LeaderProcessId != Environment.ProcessId)
+                if (ExitIfAnotherViewerInstalls())
                 {
-                    _logger.LogInformation("Another viewer installs update {Version}; this viewer exits.", shutdown.Version);
-                    _closedForUpdate = true;
-                    ForceExitForUpdate?.Invoke();
                     return;
                 }
 
                 if (DateTimeOffset.UtcNow >= nextCheck)
                 {
                     nextCheck = DateTimeOffset.UtcNow + CheckInterval;
-                    await CheckAndDownloadAsync(options, ct).ConfigureAwait(false);
+                    await CheckAndDownloadAsync(ct).ConfigureAwait(false);
                 }
 
                 await Task.Delay(ShutdownPollInterval, ct).ConfigureAwait(false);
@@ -159,8 +174,35 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
         }
     }
 
-    private async Task CheckAndDownloadAsync(UpdateClientOptions options, CancellationToken ct)
+    /// <summary>An update an earlier run downloaded (its pending flag still valid) installs on this exit, if newer.</summary>
+    internal async Task AdoptPendingUpdateAsync(CancellationToken ct)
     {
+        var pending = await _updates.TryGetPendingViewerUpdateAsync(Options, ct).ConfigureAwait(false);
+        if (pending is not null && IsNewer(pending.Version, Options.CurrentVersion))
+        {
+            SetPrepared(pending);
+        }
+    }
+
+    /// <summary>Another live viewer is installing an update: this one exits without installing anything itself.</summary>
+    internal bool ExitIfAnotherViewerInstalls()
+    {
+        var shutdown = ViewerUpdateInstallSupport.TryReadActiveShutdownRequest(Options.ApplicationDirectory, IsViewerLeaderAlive);
+        if (shutdown is null || shutdown.LeaderProcessId == Environment.ProcessId)
+        {
+            return false;
+        }
+
+        _logger.LogInformation("Another viewer installs update {Version}; this viewer exits.", shutdown.Version);
+        _closedForUpdate = true;
+        ForceExitForUpdate?.Invoke();
+        return true;
+    }
+
+    /// <summary>Heartbeat, then (unless an update is already prepared) check, download and unpack a newer version.</summary>
+    internal async Task CheckAndDownloadAsync(CancellationToken ct)
+    {
+        var options = Options;
         try
         {
             await _updates.SendHeartbeatAsync(options, ct).ConfigureAwait(false);
@@ -170,7 +212,7 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
             _logger.LogInformation(ex, "Update heartbeat failed.");
         }
 
-        if (_prepared is not null)
+        if (PreparedUpdate is not null)
         {
             return;
         }
@@ -188,7 +230,7 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
                 _activeProgress = 0;
             }
 
-            var progress = new Progress<double>(value =>
+            var progress = new InlineProgress(value =>
             {
                 lock (_sync)
                 {
@@ -240,7 +282,7 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
             Product = UpdateApiConstants.ViewerProduct,
             ClientId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName)))[..32].ToLowerInvariant(),
             ClientName = Environment.UserName,
-            CurrentVersion = ApplicationVersionProvider.GetCurrentVersion<App>(),
+            CurrentVersion = ApplicationVersionProvider.GetCurrentVersion<ViewerUpdateCoordinator>(),
             MachineName = Environment.MachineName,
             OSVersion = Environment.OSVersion.VersionString,
             ApplicationDirectory = appDirectory,
@@ -248,5 +290,14 @@ internal sealed class ViewerUpdateCoordinator : IDisposable
             ProcessId = Environment.ProcessId,
             PackageKind = "zip",
         };
+    }
+
+    /// <summary>
+    /// Reports on the downloading thread (<see cref="Progress{T}"/> would post to whatever context
+    /// started the check); the picker's own progress sink moves it to the UI thread.
+    /// </summary>
+    private sealed class InlineProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
     }
 }

@@ -1,0 +1,8 @@
+using ZenroTec.ConnectionFile;
+
+namespace ZenroTec.Viewer;
+
+internal sealed class ViewerUpdateContext
+{
+	public ConnectionProfile? CurrentProfile { get; set; }
+}
