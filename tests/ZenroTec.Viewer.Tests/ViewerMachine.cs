@@ -44,6 +44,12 @@ public sealed class ViewerMachine : IAsyncLifetime
     public string AgentId { get; private set; } = "";
     public string ViewerToken => File.ReadAllText("/var/lib/zenrotec-agent/viewer-token.txt").Trim();
 
+    /// <summary>The stand-in server's log (its sign-in stand-in writes the e-mail codes there).</summary>
+    public string StandInLogPath => Path.Combine(_work, "standin.log");
+
+    /// <summary>The stand-in's update packages, <c>&lt;product&gt;/&lt;version&gt;.zip</c>; it checks the viewer's own update key.</summary>
+    public string UpdatesPath => Path.Combine(_work, "updates");
+
     public async Task InitializeAsync()
     {
         _machineLock = await AcquireMachineLockAsync();
@@ -68,6 +74,7 @@ public sealed class ViewerMachine : IAsyncLifetime
         }
 
         WriteCertificates();
+        Directory.CreateDirectory(UpdatesPath);
         using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             root.Open(OpenFlags.ReadWrite);
@@ -79,6 +86,7 @@ public sealed class ViewerMachine : IAsyncLifetime
         _standIn = Start(
             Path.Combine(RepositoryRoot, "stubs/ZenroTec.StandIn.Server/bin", Configuration, "net10.0/ZenroTec.StandIn.Server.dll"),
             ["--enrollment-secret", "<AGENT_ENROLLMENT_KEY>", "--internal-api-key", InternalKey,
+             "--update-api-key", "YOUR_UPDATE_API_KEY", "--updates", UpdatesPath,
              "--cert", Path.Combine(_work, "server.pem"), "--key", Path.Combine(_work, "server.key")],
             Path.Combine(_work, "standin.log"),
             []);
