@@ -1,10 +1,13 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text;
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using ZenroTec.Agent;
+using ZenroTec.Agent.Capture.Audio;
 using ZenroTec.Agent.Control;
 using ZenroTec.Protocol;
 using ZenroTec.Protocol.Capture;
+using ZenroTec.Viewer.ViewModels;
 
 namespace ZenroTec.Viewer.Services;
 
@@ -19,32 +22,64 @@ public sealed record CaptureTargetList(
 /// <summary>
 /// One capture-mode connection to an agent (screen view, files, tasks, terminal) over
 /// <see cref="ConnectionRouter"/>: the session is opened deferred, then the viewer asks for the
-/// capture targets (agent query), opens the capture (ViewerOpenSession) and exchanges
+/// session list (agent query <see cref="CaptureSessionQueries.ListSessions"/>), opens the capture
+/// (ViewerOpenSession, answered as query <c>open_capture</c>) and exchanges
 /// <see cref="MessageType.CaptureFrame"/> / <see cref="MessageType.CaptureInput"/> frames carrying
-/// 005 <see cref="CaptureProtocol"/> frames. File and task commands are request/answer pairs
-/// matched by request id; file chunks and acks, terminal output and notices are events. Written
-/// without WPF types.
+/// 005 <see cref="CaptureProtocol"/> frames. Video access units are put back together and decoded
+/// (<see cref="MfH264FrameDecoder"/>) into <see cref="PooledPixelBuffer"/> pictures; sound is played
+/// by <see cref="CaptureAudioPlayer"/>. Where the session is relayed and the portal hands out ICE
+/// servers, a <see cref="ViewerWebrtcSession"/> offers a peer-to-peer video path and the TCP one stays
+/// the fallback. File and task commands are request/answer pairs matched by request id; file chunks
+/// and acks, terminal output and notices are events. Written without WPF types.
 /// </summary>
 public sealed class CaptureClientService : IDisposable
 {
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
-    private const string ListCaptureTargetsQuery = "list_capture_targets";
+
+    /// <summary>The query name the agent answers a ViewerOpenSession under.</summary>
+    private const string OpenCaptureQuery = "open_capture";
+
+    /// <summary>The frame types of the helper's sound (002 CaptureAudioFrames: config, Opus packet).</summary>
+    private const byte AudioConfigFrameType = CaptureAudioFrames.AudioConfigType;
+    private const byte AudioPacketFrameType = CaptureAudioFrames.AudioPacketType;
 
     private readonly ConnectionRouter _router;
+    private readonly ViewerWebrtcIceClient? _iceClient;
     private readonly ILogger<CaptureClientService> _logger;
     private readonly SemaphoreSlim _write = new(1, 1);
     private readonly ConcurrentDictionary<string, TaskCompletionSource<RemoteFileCommandResultPayload>> _fileCommands = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<RemoteTaskCommandResultPayload>> _taskCommands = new();
-    private TaskCompletionSource<CaptureTargetsPayload>? _targets;
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<CaptureSessionQueryResultPayload>> _queries = new(StringComparer.Ordinal);
+    private readonly H264AccessUnitReassembler _reassembler = new();
+    private readonly object _decodeLock = new();
+    private readonly CaptureAudioPlayer _audio;
+    private TaskCompletionSource<bool>? _terminalStart;
     private ConnectResult? _connection;
+    private ViewerConnectionParams? _connectionParams;
     private CancellationTokenSource? _readerCts;
     private Task? _reader;
+    private Timer? _statsTimer;
+    private ViewerWebrtcSession? _webrtc;
+    private MfH264FrameDecoder? _decoder;
+    private bool _decoderFailed;
+    private bool _audioWanted = true;
+    private bool _audioRemoteEnabled;
+    private int _videoWidth;
+    private int _videoHeight;
     private long _framesRendered;
+    private long _framesDecoded;
+    private long _framesDropped;
+    private long _videoBytes;
+    private long _decodeTicks;
+    private long _statsWindowStart = Stopwatch.GetTimestamp();
 
-    public CaptureClientService(ConnectionRouter router, ILogger<CaptureClientService> logger)
+    public CaptureClientService(ConnectionRouter router, ViewerWebrtcIceClient iceClient, ILogger<CaptureClientService> logger)
     {
         _router = router;
+        _iceClient = iceClient;
         _logger = logger;
+        _audio = new CaptureAudioPlayer(logger);
+        _audio.PcmDecoded += (pcm, rate, channels) => AudioPcmDecoded?.Invoke(pcm, rate, channels);
     }
 
     public event Action<PooledPixelBuffer>? VideoFrameReceived;
@@ -70,11 +105,14 @@ public sealed class CaptureClientService : IDisposable
     public event Action? TerminalClosed;
 
     public Guid SessionId => _connection?.SessionId ?? Guid.Empty;
-    public int AudioSampleRate { get; private set; }
-    public int AudioChannels { get; private set; }
+    public int AudioSampleRate => _audio.SampleRate;
+    public int AudioChannels => _audio.Channels;
     public bool IsConnected => _connection is not null;
 
-    public Task ConnectAsync(ViewerConnectionParams connection, CancellationToken ct) => ConnectAsync(connection, "capture", ct);
+    /// <summary>Why the last terminal channel ended (<c>exited</c>, <c>closed_by_viewer</c> or an error code).</summary>
+    public string LastTerminalCloseReason { get; private set; } = "";
+
+    public Task ConnectAsync(ViewerConnectionParams connection, CancellationToken ct) => ConnectAsync(connection, ViewerLaunchModes.Capture, ct);
 
     /// <summary>Opens the relay (or direct) session with the session open deferred; the reader starts.</summary>
     public async Task ConnectAsync(ViewerConnectionParams connection, string launchMode, CancellationToken ct)
@@ -92,25 +130,35 @@ public sealed class CaptureClientService : IDisposable
                 ct)
             .ConfigureAwait(false);
         _connection = result;
+        _connectionParams = connection;
         _readerCts = new CancellationTokenSource();
         _reader = ReadLoopAsync(result, _readerCts.Token);
+        _statsWindowStart = Stopwatch.GetTimestamp();
+        _statsTimer = new Timer(_ => PublishStats(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
 
     public async Task<CaptureTargetList> ListWindowsSessionsAsync(CancellationToken ct = default)
     {
-        var pending = new TaskCompletionSource<CaptureTargetsPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _targets = pending;
-        await SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload { Query = ListCaptureTargetsQuery }, ct).ConfigureAwait(false);
-        var answer = await pending.Task.WaitAsync(CommandTimeout, ct).ConfigureAwait(false);
-        var desktopSessions = answer.DesktopSessions
-            .Select(element => element.Deserialize<DesktopSessionDescriptor>(ProtocolJson.Options))
-            .OfType<DesktopSessionDescriptor>()
-            .ToList();
-        return new CaptureTargetList(answer.Ok, answer.Message, answer.Layout?.Displays ?? [], answer.Sessions, desktopSessions);
+        var answer = await QueryAsync(
+                CaptureSessionQueries.ListSessions,
+                MessageType.AgentQuery,
+                new AgentQueryPayload { Query = CaptureSessionQueries.ListSessions },
+                ct)
+            .ConfigureAwait(false);
+        if (answer.Displays.Length > 0)
+        {
+            DisplayLayoutReceived?.Invoke(BuildLayout(answer.Displays));
+        }
+
+        return new CaptureTargetList(answer.Ok, answer.Message, answer.Displays, answer.Sessions, answer.DesktopSessions);
     }
 
-    /// <summary>Asks the agent to start the capture of a session and display.</summary>
-    public Task OpenCaptureAsync(
+    /// <summary>
+    /// Asks the agent to start the capture of a session and display and waits for its answer; a
+    /// refusal throws with the agent's reason. On a relayed session with ICE servers the WebRTC
+    /// video path is offered as well.
+    /// </summary>
+    public async Task OpenCaptureAsync(
         ViewerConnectionParams connection,
         int session,
         string desktop,
@@ -119,6 +167,12 @@ public sealed class CaptureClientService : IDisposable
         CancellationToken ct = default,
         string? desktopSessionId = null)
     {
+        var current = _connection ?? throw new InvalidOperationException("Нет подключения к агенту.");
+        var iceServers = current.IsDirect || _iceClient is null
+            ? []
+            : await _iceClient.GetIceServersAsync(connection, "capture", ct).ConfigureAwait(false);
+        var advertiseWebrtc = _webrtc is null && ViewerWebrtcAdvertiseDecision.ShouldAdvertise(current.IsDirect, iceServers);
+        var ticket = advertiseWebrtc ? WebrtcSignalingTicket.Create() : "";
         var open = new OpenSessionPayload
         {
             Token = connection.Token,
@@ -129,7 +183,7 @@ public sealed class CaptureClientService : IDisposable
             ConnectionId = connection.ConnectionId,
             ViewerMachineName = Environment.MachineName,
             ViewerUserName = Environment.UserName,
-            Mode = "capture",
+            Mode = ViewerLaunchModes.Capture,
             CaptureDisplayMode = string.IsNullOrWhiteSpace(displayMode) ? "all" : displayMode,
             CaptureDisplayId = display?.Id ?? "",
             CaptureDisplayLeft = display?.Left ?? 0,
@@ -138,25 +192,51 @@ public sealed class CaptureClientService : IDisposable
             CaptureDisplayHeight = display?.Height ?? 0,
             CaptureMaxLongEdge = 2560,
             ScreenViewGrantToken = connection.ScreenViewGrantToken ?? "",
-            CaptureCapabilities = ["h264", "backpressure", "low-latency", "opus-audio"],
+            CaptureCapabilities = ViewerWebrtcAdvertiseDecision.BuildCaptureCapabilities(advertiseWebrtc),
+            WebrtcSignalingTicket = ticket,
         };
-        return SendJsonAsync(MessageType.ViewerOpenSession, open, ct);
+        var answer = await QueryAsync(OpenCaptureQuery, MessageType.ViewerOpenSession, open, ct).ConfigureAwait(false);
+        if (!answer.Ok)
+        {
+            throw new InvalidOperationException(DescribeRefusal(answer.Message, "Агент не запустил просмотр экрана."));
+        }
+
+        if (advertiseWebrtc)
+        {
+            await StartWebrtcAsync(current.SessionId, ticket, iceServers, ct).ConfigureAwait(false);
+        }
     }
 
     /// <summary>Moves the running capture to another display ("all" = every display).</summary>
-    public Task SwitchCaptureAsync(string mode, CaptureDisplayDescriptor? display) =>
-        SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload
+    public async Task SwitchCaptureAsync(string mode, CaptureDisplayDescriptor? display)
+    {
+        var answer = await QueryAsync(CaptureSessionQueries.SwitchDisplay, MessageType.AgentQuery, new AgentQueryPayload
         {
-            Query = "switch_capture",
+            Query = CaptureSessionQueries.SwitchDisplay,
             CaptureDisplayMode = string.IsNullOrWhiteSpace(mode) ? "all" : mode,
             CaptureDisplayId = display?.Id ?? "",
             CaptureDisplayLeft = display?.Left ?? 0,
             CaptureDisplayTop = display?.Top ?? 0,
             CaptureDisplayWidth = display?.Width ?? 0,
             CaptureDisplayHeight = display?.Height ?? 0,
-        }, CancellationToken.None);
+        }, CancellationToken.None).ConfigureAwait(false);
+        if (!answer.Ok)
+        {
+            throw new InvalidOperationException(DescribeRefusal(answer.Message, "Агент не переключил экран."));
+        }
+    }
 
-    public Task SendInputAsync(byte[] captureFrame) => SendAsync(MessageType.CaptureInput, captureFrame, CancellationToken.None);
+    /// <summary>An input frame for the capture helper: over the WebRTC data channels while P2P video is live, else on the session.</summary>
+    public Task SendInputAsync(byte[] captureFrame)
+    {
+        var webrtc = _webrtc;
+        if (webrtc is not null && webrtc.TrySendInput(captureFrame))
+        {
+            return Task.CompletedTask;
+        }
+
+        return SendAsync(MessageType.CaptureInput, captureFrame, CancellationToken.None);
+    }
 
     /// <summary>Presses the keys in order and releases them in reverse order.</summary>
     public async Task SendKeyChordAsync(ushort[] keyCodes)
@@ -174,8 +254,25 @@ public sealed class CaptureClientService : IDisposable
 
     public Task SendCtrlAltDelAsync() => SendInputAsync(CaptureInputFactory.CreateCtrlAltDel());
 
-    public Task SendAudioControlAsync(bool enabled) =>
-        SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload { Query = enabled ? "audio_on" : "audio_off" }, CancellationToken.None);
+    /// <summary>
+    /// Sound on or off for this viewer. The helper sends sound whenever the host's sound permission
+    /// allows it; the switch decides whether it is played here (and recorded).
+    /// </summary>
+    public Task SendAudioControlAsync(bool enabled)
+    {
+        if (!IsConnected)
+        {
+            throw new InvalidOperationException("Нет подключения к агенту.");
+        }
+
+        _audioWanted = enabled;
+        if (!enabled)
+        {
+            _audio.Stop();
+        }
+
+        return Task.CompletedTask;
+    }
 
     public Task SendRoiMagnifierRequestAsync(bool enabled, int left, int top, int width, int height) =>
         SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload
@@ -206,8 +303,9 @@ public sealed class CaptureClientService : IDisposable
         }
     }
 
+    /// <summary>One chunk of a transfer, in the chunk codec's frame (<see cref="MessageType.FileTransferChunkV2"/>).</summary>
     public Task SendFileTransferChunkAsync(RemoteFileTransferChunkPayload chunk, CancellationToken ct = default) =>
-        SendAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(chunk), ct);
+        SendAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(chunk), ct);
 
     public Task SendFileTransferAckAsync(RemoteFileTransferAckPayload ack, CancellationToken ct = default) =>
         SendJsonAsync(MessageType.FileTransferAck, ack, ct);
@@ -228,14 +326,23 @@ public sealed class CaptureClientService : IDisposable
         }
     }
 
-    public Task OpenTerminalSessionAsync(ViewerConnectionParams connection, CancellationToken ct) =>
-        SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload(), ct);
+    /// <summary>
+    /// Starts the session's shell and waits until the agent confirms it (its TerminalStart); a
+    /// TerminalClose instead throws with the agent's reason.
+    /// </summary>
+    public async Task OpenTerminalSessionAsync(ViewerConnectionParams connection, CancellationToken ct)
+    {
+        var pending = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _terminalStart = pending;
+        await SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload(), ct).ConfigureAwait(false);
+        await pending.Task.WaitAsync(CommandTimeout, ct).ConfigureAwait(false);
+    }
 
     public Task SendTerminalInputAsync(string text) =>
         SendAsync(MessageType.TerminalInput, Encoding.UTF8.GetBytes(text), CancellationToken.None);
 
     public Task ResizeTerminalAsync(int columns, int rows) =>
-        SendJsonAsync(MessageType.TerminalResize, new { columns, rows }, CancellationToken.None);
+        SendJsonAsync(MessageType.TerminalResize, new TerminalResizePayload { Columns = columns, Rows = rows }, CancellationToken.None);
 
     public Task CloseTerminalAsync(CancellationToken ct) =>
         SendAsync(MessageType.TerminalClose, ReadOnlyMemory<byte>.Empty, ct);
@@ -256,6 +363,14 @@ public sealed class CaptureClientService : IDisposable
         }
 
         _logger.LogInformation("Capture client disconnect: session={SessionId}, reason={Reason}", connection.SessionId, reason);
+        _statsTimer?.Dispose();
+        _statsTimer = null;
+        var webrtc = Interlocked.Exchange(ref _webrtc, null);
+        if (webrtc is not null)
+        {
+            await webrtc.DisposeAsync().ConfigureAwait(false);
+        }
+
         await FrameIo.TryWriteCloseSessionAsync(connection.Stream, _write, connection.SessionId).ConfigureAwait(false);
         _readerCts?.Cancel();
         try
@@ -279,6 +394,14 @@ public sealed class CaptureClientService : IDisposable
         }
 
         FailPending(new IOException("Соединение закрыто."));
+        _audio.Stop();
+        lock (_decodeLock)
+        {
+            _decoder?.Dispose();
+            _decoder = null;
+            _decoderFailed = false;
+            _reassembler.Reset();
+        }
     }
 
     public void Dispose()
@@ -292,6 +415,57 @@ public sealed class CaptureClientService : IDisposable
         }
 
         _readerCts?.Dispose();
+        _audio.Dispose();
+    }
+
+    private async Task<CaptureSessionQueryResultPayload> QueryAsync<T>(string query, MessageType type, T payload, CancellationToken ct)
+    {
+        var pending = new TaskCompletionSource<CaptureSessionQueryResultPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (_queries.TryGetValue(query, out var previous))
+        {
+            previous.TrySetCanceled();
+        }
+
+        _queries[query] = pending;
+        try
+        {
+            await SendJsonAsync(type, payload, ct).ConfigureAwait(false);
+            return await pending.Task.WaitAsync(CommandTimeout, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _queries.TryRemove(new KeyValuePair<string, TaskCompletionSource<CaptureSessionQueryResultPayload>>(query, pending));
+        }
+    }
+
+    private async Task StartWebrtcAsync(Guid sessionId, string ticket, WebrtcIceServerDto[] iceServers, CancellationToken ct)
+    {
+        var webrtc = new ViewerWebrtcSession(
+            sessionId,
+            ticket,
+            iceServers,
+            WebrtcTimeouts.DefaultConnectTimeoutMs,
+            WebrtcTimeouts.DefaultFirstFrameTimeoutMs,
+            _logger,
+            (signaling, token) => SendJsonAsync(MessageType.WebrtcSignaling, signaling, token),
+            (input, token) => SendAsync(MessageType.CaptureInput, input, token));
+        webrtc.AccessUnitReceived += (annexB, keyframe) =>
+        {
+            if (webrtc.ShouldDecodeWebrtcVideo)
+            {
+                DecodeAndPublish(annexB, keyframe, 0, fromWebrtc: true);
+            }
+        };
+        _webrtc = webrtc;
+        try
+        {
+            await webrtc.StartAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // The TCP video keeps running whatever became of the peer.
+            _logger.LogWarning(ex, "WebRTC video path not started for session {SessionId}", sessionId);
+        }
     }
 
     private async Task ReadLoopAsync(ConnectResult connection, CancellationToken ct)
@@ -340,15 +514,10 @@ public sealed class CaptureClientService : IDisposable
                 HandleCaptureFrame(frame.Payload.Span);
                 break;
             case MessageType.AgentQueryResponse:
-                var targets = HandshakeSerialization.FromUtf8Json<CaptureTargetsPayload>(frame.Payload);
-                if (targets is not null)
+                var answer = HandshakeSerialization.FromUtf8Json<CaptureSessionQueryResultPayload>(frame.Payload);
+                if (answer is not null && _queries.TryRemove(answer.Query ?? "", out var queryWaiter))
                 {
-                    if (targets.Layout is not null)
-                    {
-                        DisplayLayoutReceived?.Invoke(targets.Layout);
-                    }
-
-                    _targets?.TrySetResult(targets);
+                    queryWaiter.TrySetResult(answer);
                 }
 
                 break;
@@ -368,10 +537,19 @@ public sealed class CaptureClientService : IDisposable
                 }
 
                 break;
-            case MessageType.FileTransferChunk:
-                if (FileTransferChunkCodec.TryDecode(frame.Payload.ToArray(), out var chunk) && chunk is not null)
+            case MessageType.FileTransferChunkV2:
+                if (FileTransferChunkCodec.TryDecode(frame.Payload, out var chunk) && chunk is not null)
                 {
                     FileTransferChunkReceived?.Invoke(chunk);
+                }
+
+                break;
+            case MessageType.FileTransferChunk:
+                // The first version of the chunk frame: the chunk as JSON.
+                var jsonChunk = HandshakeSerialization.FromUtf8Json<RemoteFileTransferChunkPayload>(frame.Payload);
+                if (jsonChunk is not null)
+                {
+                    FileTransferChunkReceived?.Invoke(jsonChunk);
                 }
 
                 break;
@@ -383,11 +561,25 @@ public sealed class CaptureClientService : IDisposable
                 }
 
                 break;
+            case MessageType.TerminalStart:
+                _terminalStart?.TrySetResult(true);
+                break;
             case MessageType.TerminalOutput:
                 TerminalOutputReceived?.Invoke(frame.Payload.ToArray());
                 break;
             case MessageType.TerminalClose:
+                var closed = frame.Payload.IsEmpty ? null : HandshakeSerialization.FromUtf8Json<TerminalClosePayload>(frame.Payload);
+                LastTerminalCloseReason = closed?.Reason ?? "";
+                _terminalStart?.TrySetException(new InvalidOperationException(DescribeRefusal(LastTerminalCloseReason, "Терминал закрыт на удалённом компьютере.")));
                 TerminalClosed?.Invoke();
+                break;
+            case MessageType.WebrtcSignaling:
+                var signaling = HandshakeSerialization.FromUtf8Json<WebrtcSignalingPayload>(frame.Payload);
+                if (signaling is not null)
+                {
+                    _webrtc?.HandleSignaling(signaling);
+                }
+
                 break;
             case MessageType.SessionNotice:
                 var notice = HandshakeSerialization.FromUtf8Json<SessionNoticePayload>(frame.Payload);
@@ -415,33 +607,227 @@ public sealed class CaptureClientService : IDisposable
             return;
         }
 
-        switch ((CaptureMessageType)type)
+        switch (type)
         {
-            case CaptureMessageType.DesktopReset:
+            case (byte)CaptureMessageType.VideoConfig:
+                if (CaptureProtocol.TryParseVideoConfigFrame(body, out var width, out var height, out var avcC))
+                {
+                    ConfigureDecoder(width, height, avcC);
+                }
+
+                break;
+            case (byte)CaptureMessageType.VideoAccessUnit:
+                if (CaptureProtocol.TryParseVideoAccessUnitFrame(body, out var flags, out var sequence, out var index, out var count, out var timestampUs, out var fragment))
+                {
+                    Interlocked.Add(ref _videoBytes, fragment.Length);
+                    if (_reassembler.TryAddFragment(flags, sequence, index, count, timestampUs, fragment, out var accessUnit) && accessUnit is { } unit)
+                    {
+                        _webrtc?.NoteTcpAccessUnitReceived(unit.IsKeyframe);
+                        if (_webrtc is null || _webrtc.ShouldDecodeTcpVideo)
+                        {
+                            DecodeAndPublish(H264AnnexB.ToAnnexB(unit.AccessUnit), unit.IsKeyframe, unit.TimestampUs, fromWebrtc: false);
+                        }
+                    }
+                }
+
+                break;
+            case (byte)CaptureMessageType.DesktopReset:
+                lock (_decodeLock)
+                {
+                    _reassembler.Reset();
+                    _decoder?.Reset();
+                }
+
                 DesktopResetReceived?.Invoke();
                 break;
-            case CaptureMessageType.Clipboard:
+            case (byte)CaptureMessageType.Clipboard:
                 if (ClipboardPayload.TryParseBody(body, out var manifest))
                 {
                     ClipboardManifestReceived?.Invoke(manifest);
                 }
 
                 break;
-            case CaptureMessageType.CaptureFailure:
+            case (byte)CaptureMessageType.CaptureFailure:
                 if (CaptureProtocol.TryParseCaptureFailureFrame(body, out var failure) && failure is not null)
                 {
-                    FatalErrorReceived?.Invoke(string.IsNullOrWhiteSpace(failure.Message) ? failure.Code : failure.Message);
+                    FatalErrorReceived?.Invoke(ViewerErrorMessages.Map(new ErrorPayload { Code = failure.Code, Message = failure.Message }));
                 }
 
                 break;
-            case CaptureMessageType.VideoConfig:
-                if (CaptureProtocol.TryParseVideoConfigFrame(body, out var width, out var height, out _))
+            case AudioConfigFrameType:
+                if (CaptureAudioFrames.TryParseConfig(body, out var audioEnabled, out var codec, out var sampleRate, out var channels))
                 {
-                    StreamHudUpdated?.Invoke(new CaptureStreamHudSnapshot(width, height, 0, 0, 0, _connection?.IsDirect, "h264", null));
+                    _audioRemoteEnabled = audioEnabled;
+                    if (audioEnabled && _audioWanted)
+                    {
+                        _audio.ApplyConfig(true, codec, sampleRate, channels);
+                    }
+                    else if (!audioEnabled)
+                    {
+                        _audio.Stop();
+                    }
+
+                    AudioStateReceived?.Invoke(audioEnabled && _audioWanted, audioEnabled ? "enabled" : "remote_disabled");
+                }
+
+                break;
+            case AudioPacketFrameType:
+                if (_audioWanted && _audioRemoteEnabled && CaptureAudioFrames.TryParsePacket(body, out _, out var packet))
+                {
+                    _audio.SubmitPacket(packet);
                 }
 
                 break;
         }
+    }
+
+    private void ConfigureDecoder(int width, int height, ReadOnlySpan<byte> avcC)
+    {
+        _videoWidth = width;
+        _videoHeight = height;
+        lock (_decodeLock)
+        {
+            _reassembler.Reset();
+            if (!MfH264FrameDecoder.IsSupported)
+            {
+                return;
+            }
+
+            try
+            {
+                _decoder ??= new MfH264FrameDecoder();
+                _decoder.Configure(width, height, avcC);
+                _decoderFailed = false;
+                _webrtc?.NoteDecoderReconfigured();
+            }
+            catch (Exception ex)
+            {
+                _decoderFailed = true;
+                _logger.LogWarning(ex, "H.264 decoder not configured for {Width}x{Height}", width, height);
+                NoticeReceived?.Invoke("Не удалось запустить декодер видео: " + ex.Message);
+            }
+        }
+
+        PublishStats();
+    }
+
+    private void DecodeAndPublish(byte[] annexB, bool keyframe, ulong timestampUs, bool fromWebrtc)
+    {
+        List<PooledPixelBuffer> pictures;
+        lock (_decodeLock)
+        {
+            if (_decoder is null || _decoderFailed || annexB.Length == 0)
+            {
+                Interlocked.Increment(ref _framesDropped);
+                return;
+            }
+
+            var started = Stopwatch.GetTimestamp();
+            try
+            {
+                pictures = _decoder.Decode(annexB, keyframe, timestampUs);
+            }
+            catch (Exception ex)
+            {
+                // A broken picture: the decoder starts over at the next keyframe, which is asked for.
+                _logger.LogDebug(ex, "H.264 access unit not decoded");
+                _decoder.Reset();
+                Interlocked.Increment(ref _framesDropped);
+                _ = SendInputAsync(CaptureProtocol.BuildRequestKeyframeInput());
+                return;
+            }
+
+            Interlocked.Add(ref _decodeTicks, Stopwatch.GetTimestamp() - started);
+        }
+
+        foreach (var picture in pictures)
+        {
+            Interlocked.Increment(ref _framesDecoded);
+            _webrtc?.NoteDecodedFrame(fromWebrtc, keyframe);
+            var handler = VideoFrameReceived;
+            if (handler is null || (_webrtc is not null && !_webrtc.ShouldPresentDecodedFrame(fromWebrtc)))
+            {
+                picture.Dispose();
+                continue;
+            }
+
+            // The receiver owns the picture from here and disposes it once drawn.
+            handler(picture);
+        }
+    }
+
+    /// <summary>Once a second: the HUD line and the viewer's stats for the helper's rate control.</summary>
+    private void PublishStats()
+    {
+        var now = Stopwatch.GetTimestamp();
+        var seconds = Math.Max(0.001, Stopwatch.GetElapsedTime(Interlocked.Exchange(ref _statsWindowStart, now), now).TotalSeconds);
+        var decoded = Interlocked.Exchange(ref _framesDecoded, 0);
+        var dropped = Interlocked.Exchange(ref _framesDropped, 0);
+        var bytes = Interlocked.Exchange(ref _videoBytes, 0);
+        var decodeTicks = Interlocked.Exchange(ref _decodeTicks, 0);
+        var fps = decoded / seconds;
+        var kbps = (int)(bytes * 8 / 1000 / seconds);
+        var decodeMs = decoded > 0 ? (int)(decodeTicks * 1000 / Stopwatch.Frequency / decoded) : 0;
+        var webrtc = _webrtc;
+        var connection = _connection;
+        if (connection is null)
+        {
+            return;
+        }
+
+        StreamHudUpdated?.Invoke(new CaptureStreamHudSnapshot(
+            _videoWidth,
+            _videoHeight,
+            webrtc?.IsMediaLive == true ? webrtc.DecodedFps : fps,
+            webrtc?.IsMediaLive == true ? webrtc.ReceiveKbps : kbps,
+            decodeMs,
+            connection.IsDirect,
+            "h264",
+            null,
+            ViewerWebrtcVideoPath.TransportLabel(webrtc?.IsMediaLive == true),
+            webrtc?.IceCandidateType,
+            webrtc?.FallbackReason));
+        if (_videoWidth > 0)
+        {
+            _ = SendAsync(
+                MessageType.CaptureInput,
+                CaptureProtocol.BuildViewerStatsInput(
+                    1,
+                    0,
+                    (ushort)Math.Clamp(decodeMs, 0, ushort.MaxValue),
+                    (ushort)Math.Clamp(dropped, 0, ushort.MaxValue),
+                    (ushort)Math.Clamp(kbps, 0, ushort.MaxValue)),
+                CancellationToken.None).ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        }
+    }
+
+    /// <summary>The virtual desktop the displays span (the picture of an "all displays" capture).</summary>
+    private static CaptureDisplayLayoutPayload BuildLayout(CaptureDisplayDescriptor[] displays)
+    {
+        var left = displays.Min(d => d.Left);
+        var top = displays.Min(d => d.Top);
+        return new CaptureDisplayLayoutPayload
+        {
+            VirtualLeft = left,
+            VirtualTop = top,
+            VirtualWidth = displays.Max(d => d.Left + d.Width) - left,
+            VirtualHeight = displays.Max(d => d.Top + d.Height) - top,
+            Displays = displays,
+        };
+    }
+
+    /// <summary>An agent's refusal code as the user reads it (permission names stay as the agent gave them).</summary>
+    private static string DescribeRefusal(string? code, string fallback)
+    {
+        var text = (code ?? "").Trim();
+        if (text.Length == 0)
+        {
+            return fallback;
+        }
+
+        return text.StartsWith("permission_denied:", StringComparison.Ordinal)
+            ? "Доступ запрещён на удалённом компьютере (" + text["permission_denied:".Length..] + ")."
+            : text;
     }
 
     private void FailPending(Exception error)
@@ -456,7 +842,12 @@ public sealed class CaptureClientService : IDisposable
             waiter.TrySetException(error);
         }
 
-        _targets?.TrySetException(error);
+        foreach (var waiter in _queries.Values)
+        {
+            waiter.TrySetException(error);
+        }
+
+        _terminalStart?.TrySetException(error);
     }
 
     private Task SendJsonAsync<T>(MessageType type, T payload, CancellationToken ct) =>
