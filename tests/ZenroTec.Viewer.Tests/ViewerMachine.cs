@@ -20,7 +20,9 @@ public sealed class ViewerMachineCollection : ICollectionFixture<ViewerMachine>
 /// This machine set up as the README says for a viewer run (as root, like the Linux agent tests):
 /// the stand-in server (relay 17890 with TLS, portal on HTTP 5080), the Linux agent daemon from its
 /// own build, a TCP echo service standing for the RDP server the agent bridges to, the host names
-/// mapped to 127.0.0.1 and the throwaway CA trusted for this user. Everything is put back afterwards.
+/// mapped to 127.0.0.1 and the throwaway CA trusted for this user. For the capture sessions' file
+/// manager: a local user logged in to a desktop session (the loginctl stand-in of stubs/loginctl
+/// reports it) and the FileHelper installed where the daemon starts it. Everything is put back afterwards.
 /// </summary>
 public sealed class ViewerMachine : IAsyncLifetime
 {
@@ -39,6 +41,14 @@ public sealed class ViewerMachine : IAsyncLifetime
     private bool _hostsAdded;
     private bool _machineIdWritten;
     private FileStream? _machineLock;
+    private bool _userCreated;
+    private bool _installFolderCreated;
+    private readonly List<string> _installedFiles = [];
+
+    /// <summary>The desktop user the file manager's helper runs as.</summary>
+    public const string DesktopUser = "zrt-files";
+    private const string DesktopSessionId = "c7";
+    private const string InstallFolder = "/opt/zenrotec-agent";
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
     public string AgentId { get; private set; } = "";
@@ -68,6 +78,8 @@ public sealed class ViewerMachine : IAsyncLifetime
         }
 
         WriteCertificates();
+        LogInDesktopUser();
+        InstallFileHelper();
         using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             root.Open(OpenFlags.ReadWrite);
@@ -94,6 +106,9 @@ public sealed class ViewerMachine : IAsyncLifetime
                 ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = PortalBaseUrl,
                 ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
                 ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
+                ["ZENROTEC_Agent__LinuxFileManagerEnabled"] = "true",
+                ["ZENROTEC_LOGINCTL_SESSIONS"] = Path.Combine(_work, "logind"),
+                ["PATH"] = Path.Combine(RepositoryRoot, "stubs/loginctl") + ":" + Environment.GetEnvironmentVariable("PATH"),
             });
         await WaitUntilAsync(() => File.Exists("/var/lib/zenrotec-agent/viewer-token.txt") && IsListening(17892) && File.Exists("/run/zenrotec-agent/control.sock"), "daemon registered");
     }
@@ -129,6 +144,12 @@ public sealed class ViewerMachine : IAsyncLifetime
             File.WriteAllLines("/etc/hosts", File.ReadAllLines("/etc/hosts").Where(line => line != HostsLine));
         if (_machineIdWritten)
             File.Delete("/etc/machine-id");
+        foreach (var file in _installedFiles)
+            File.Delete(file);
+        if (_installFolderCreated && !Directory.EnumerateFileSystemEntries(InstallFolder).Any())
+            Directory.Delete(InstallFolder);
+        if (_userCreated)
+            RunTool("userdel", "-r", "-f", DesktopUser);
         try { Directory.Delete(_work, recursive: true); } catch (IOException) { }
         _machineLock?.Dispose();
     }
@@ -151,6 +172,65 @@ public sealed class ViewerMachine : IAsyncLifetime
                 await Task.Delay(500);
             }
         }
+    }
+
+    public string DesktopUserHome => "/home/" + DesktopUser;
+
+    public int DaemonProcessId => _daemon?.Id ?? 0;
+
+    /// <summary>Writes a file in the desktop user's home, owned by that user unless <paramref name="owner"/> says otherwise.</summary>
+    public string WriteUserFile(string name, byte[] content, string owner = DesktopUser, string mode = "644")
+    {
+        var path = Path.Combine(DesktopUserHome, name);
+        File.WriteAllBytes(path, content);
+        RunTool("chown", owner + ":", path);
+        RunTool("chmod", mode, path);
+        return path;
+    }
+
+    /// <summary>The desktop user's session as logind would report it (the loginctl stand-in reads it).</summary>
+    private void LogInDesktopUser()
+    {
+        if (!File.ReadLines("/etc/passwd").Any(line => line.StartsWith(DesktopUser + ":", StringComparison.Ordinal)))
+        {
+            RunTool("useradd", "-m", "-s", "/bin/bash", DesktopUser);
+            _userCreated = true;
+        }
+
+        var uid = File.ReadLines("/etc/passwd").First(line => line.StartsWith(DesktopUser + ":", StringComparison.Ordinal)).Split(':')[2];
+        Directory.CreateDirectory(Path.Combine(_work, "logind"));
+        File.WriteAllLines(Path.Combine(_work, "logind", DesktopSessionId),
+        [
+            "Id=" + DesktopSessionId, "Name=" + DesktopUser, "User=" + uid, "State=active", "Remote=no",
+            "Class=user", "Type=x11", "Display=:0", "Service=tests", "LockedHint=no"
+        ]);
+    }
+
+    /// <summary>The README's install step for the FileHelper: its build output in /opt/zenrotec-agent.</summary>
+    private void InstallFileHelper()
+    {
+        var build = Path.Combine(RepositoryRoot, "017_ZenroTecAgentFileHelper/bin", Configuration, "net10.0");
+        Assert.True(File.Exists(Path.Combine(build, "ZenroTec.Agent.Linux.FileHelper")), "not built: " + build);
+        _installFolderCreated = !Directory.Exists(InstallFolder);
+        Directory.CreateDirectory(InstallFolder);
+        foreach (var file in Directory.EnumerateFiles(build))
+        {
+            var target = Path.Combine(InstallFolder, Path.GetFileName(file));
+            if (!File.Exists(target))
+                _installedFiles.Add(target);
+            File.Copy(file, target, overwrite: true);
+        }
+    }
+
+    private static void RunTool(string tool, params string[] args)
+    {
+        var info = new ProcessStartInfo(tool) { UseShellExecute = false, RedirectStandardError = true };
+        foreach (var arg in args)
+            info.ArgumentList.Add(arg);
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} {string.Join(' ', args)}: {error}");
     }
 
     private string AgentDll => Path.Combine(RepositoryRoot, "015_ZenroTecAgentLinux/bin", Configuration, "net10.0/ZenroTec.Agent.Linux.dll");

@@ -1,0 +1,252 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using ZenroTec.ConnectionFile;
+using ZenroTec.Protocol;
+using ZenroTec.Viewer.Services;
+
+namespace ZenroTec.Viewer.Tests;
+
+/// <summary>
+/// The screen view's side jobs as CaptureViewModel, TerminalSessionController, FileManagerViewModel
+/// and TaskManagerViewModel run them through <see cref="CaptureClientService"/> (redeemed code →
+/// connection parameters → ConnectionRouter → the session), against the stand-in relay and the
+/// Linux agent daemon with its FileHelper in the desktop user's session.
+/// </summary>
+[Collection(ViewerMachineCollection.Name)]
+public sealed class CaptureSessionTests(ViewerMachine machine)
+{
+    private static readonly ViewerNetworkOptions Network = new() { RelayTlsServerName = "relay.example" };
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+
+    [Fact]
+    public async Task Terminal_runs_what_is_typed_and_closes_on_request()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var output = new StringBuilder();
+        var seen = new SemaphoreSlim(0);
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.TerminalOutputReceived += bytes =>
+        {
+            lock (output)
+                output.Append(Encoding.UTF8.GetString(bytes));
+            seen.Release();
+        };
+        client.TerminalClosed += () => closed.TrySetResult();
+
+        await client.OpenTerminalSessionAsync(null!, CancellationToken.None);
+        await client.ResizeTerminalAsync(100, 30);
+        await client.SendTerminalInputAsync("echo zen$((6*7)); stty size\r");
+        await WaitForOutputAsync(output, seen, "30 100");
+        await client.CloseTerminalAsync(CancellationToken.None);
+        await closed.Task.WaitAsync(Wait);
+
+        Assert.Contains("zen42", output.ToString());
+        Assert.Equal("closed_by_viewer", client.LastTerminalCloseReason);
+    }
+
+    [Fact]
+    public async Task Standalone_terminal_refused_by_the_agent_leaves_the_controller_with_the_agents_reason()
+    {
+        // The daemon has no dedicated terminal user, and a standalone shell is never run as root.
+        var connection = await RedeemAsync("Standalone PC");
+        using var client = NewClient();
+        using var controller = new TerminalSessionController(client, connection, NullLogger.Instance);
+
+        controller.StartAutoConnect();
+
+        await controller.Ready.WaitAsync(Wait);
+        Assert.False(controller.IsConnected);
+        Assert.Equal("terminal_user_session_unavailable", client.LastTerminalCloseReason);
+        Assert.Equal(client.LastTerminalCloseReason, controller.LastError);
+        Assert.False(client.IsConnected);
+    }
+
+    [Fact]
+    public async Task Task_manager_lists_the_machines_processes()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+
+        var result = await client.SendTaskCommandAsync(new RemoteTaskCommandPayload { Command = RemoteTaskCommandNames.ListProcesses }, CancellationToken.None);
+
+        Assert.True(result.Ok, result.Message);
+        Assert.Contains(result.Processes, p => p.ProcessId == machine.DaemonProcessId);
+        Assert.Equal(result.Processes.Length, result.Stats!.ProcessCount);
+    }
+
+    [Fact]
+    public async Task Files_are_listed_downloaded_and_uploaded_as_the_desktop_user()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var sessions = await client.ListWindowsSessionsAsync(CancellationToken.None);
+        Assert.True(sessions.Ok, sessions.Message);
+        Assert.Contains(sessions.DesktopSessions, s => s.UserName == ViewerMachine.DesktopUser);
+
+        var content = RandomNumberGenerator.GetBytes(700_000);
+        var remotePath = machine.WriteUserFile("viewer-download.bin", content);
+        var listing = await client.SendFileCommandAsync(new RemoteFileCommandPayload { Command = RemoteFileCommandNames.ListDirectory, Path = machine.DesktopUserHome }, CancellationToken.None);
+        Assert.True(listing.Ok, listing.Message);
+        Assert.Equal(content.Length, Assert.Single(listing.Entries, e => e.Name == "viewer-download.bin").Size);
+
+        var (downloaded, final) = await DownloadAsync(client, remotePath);
+        Assert.True(final.Ok, final.Message);
+        Assert.Equal(content, downloaded);
+
+        var uploaded = RandomNumberGenerator.GetBytes(600_000);
+        var done = await UploadAsync(client, Path.Combine(machine.DesktopUserHome, "viewer-upload.bin"), uploaded);
+        Assert.True(done.Ok, done.Message);
+        Assert.Equal(uploaded.Length, done.Offset);
+        var stored = Path.Combine(machine.DesktopUserHome, "viewer-upload.bin");
+        Assert.Equal(uploaded, await File.ReadAllBytesAsync(stored));
+    }
+
+    [Fact]
+    public async Task Download_of_a_file_the_desktop_user_cannot_read_ends_with_a_failed_final_chunk()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var remotePath = machine.WriteUserFile("root-only.bin", RandomNumberGenerator.GetBytes(1000), owner: "root", mode: "600");
+
+        var (downloaded, final) = await DownloadAsync(client, remotePath);
+
+        Assert.False(final.Ok);
+        Assert.False(string.IsNullOrWhiteSpace(final.Message));
+        Assert.Empty(downloaded);
+    }
+
+    [Fact]
+    public async Task Upload_chunk_that_skips_bytes_is_refused_in_its_ack_and_the_upload_does_not_complete()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var target = Path.Combine(machine.DesktopUserHome, "viewer-gap.bin");
+        var start = await client.SendFileCommandAsync(new RemoteFileCommandPayload
+        {
+            Command = RemoteFileCommandNames.StartUpload, TargetPath = target, FileName = "viewer-gap.bin", FileSize = 2000
+        }, CancellationToken.None);
+        Assert.True(start.Ok, start.Message);
+        var acks = new BlockingCollection<RemoteFileTransferAckPayload>();
+        var finals = new TaskCompletionSource<RemoteFileTransferChunkPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.FileTransferAckReceived += acks.Add;
+        client.FileTransferChunkReceived += chunk => { if (chunk.IsFinal) finals.TrySetResult(chunk); };
+
+        // The second half arrives first: its end offset does not follow what the helper holds.
+        await client.SendFileTransferChunkAsync(UploadChunk(start, 2000, new byte[1000], isFinal: false));
+        var ack = await Task.Run(() => acks.Take()).WaitAsync(Wait);
+        await client.SendFileTransferChunkAsync(UploadChunk(start, 2000, [], isFinal: true));
+        var final = await finals.Task.WaitAsync(Wait);
+
+        Assert.False(ack.Ok);
+        Assert.Equal("transfer_offset_mismatch", ack.Message);
+        Assert.False(final.Ok);
+        Assert.Equal(0, final.Offset);
+        Assert.False(File.Exists(target));
+    }
+
+    private async Task<CaptureClientService> ConnectAsync(string launchMode)
+    {
+        var client = NewClient();
+        await client.ConnectAsync(await RedeemAsync("Capture PC"), launchMode, CancellationToken.None);
+        return client;
+    }
+
+    private async Task<ViewerConnectionParams> RedeemAsync(string displayName)
+    {
+        var code = await machine.IssueAccessCodeAsync(displayName);
+        var redeemed = await new ViewerConnectionCodeClient(ViewerMachine.PortalBaseUrl).RedeemAsync(code);
+        Assert.True(redeemed.Ok, redeemed.ErrorCode + " " + redeemed.Message);
+        return ViewerConnectionProfileMapping.BuildConnectionParams(JsonSerializer.Deserialize<ConnectionProfile>(redeemed.ProfileJson)!);
+    }
+
+    private static CaptureClientService NewClient() =>
+        new(
+            new ConnectionRouter(NullLogger<ConnectionRouter>.Instance, Network),
+            new ViewerWebrtcIceClient(ViewerMachine.PortalBaseUrl, NullLogger<ViewerWebrtcIceClient>.Instance),
+            NullLogger<CaptureClientService>.Instance);
+
+    private static async Task WaitForOutputAsync(StringBuilder output, SemaphoreSlim seen, string text)
+    {
+        var deadline = DateTime.UtcNow + Wait;
+        while (true)
+        {
+            lock (output)
+            {
+                if (output.ToString().Contains(text, StringComparison.Ordinal))
+                    return;
+            }
+
+            Assert.True(await seen.WaitAsync(deadline - DateTime.UtcNow), "terminal output so far: " + output);
+        }
+    }
+
+    /// <summary>As FileManagerViewModel downloads: every data chunk written and acknowledged with its end offset, until the final chunk.</summary>
+    private static async Task<(byte[] Data, RemoteFileTransferChunkPayload Final)> DownloadAsync(CaptureClientService client, string path)
+    {
+        var received = new MemoryStream();
+        var final = new TaskCompletionSource<RemoteFileTransferChunkPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+        string? transferId = null;
+        var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.FileTransferChunkReceived += async chunk =>
+        {
+            await ready.Task;
+            if (chunk.TransferId != transferId || chunk.Direction != RemoteFileTransferDirections.Download)
+                return;
+            if (chunk.Data is { Length: > 0 })
+            {
+                received.Write(chunk.Data);
+                await client.SendFileTransferAckAsync(new RemoteFileTransferAckPayload
+                {
+                    TransferId = chunk.TransferId, RequestId = chunk.RequestId, Direction = RemoteFileTransferDirections.Download, Offset = received.Length, Ok = true
+                });
+            }
+
+            if (chunk.IsFinal)
+                final.TrySetResult(chunk);
+        };
+
+        var start = await client.SendFileCommandAsync(new RemoteFileCommandPayload { Command = RemoteFileCommandNames.StartDownload, Path = path }, CancellationToken.None);
+        Assert.True(start.Ok, start.Message);
+        transferId = start.TransferId;
+        ready.SetResult();
+        var last = await final.Task.WaitAsync(Wait);
+        return (received.ToArray(), last);
+    }
+
+    /// <summary>As FileManagerViewModel uploads: each chunk waits for its ack, then an empty final chunk answered by the helper's final chunk.</summary>
+    private static async Task<RemoteFileTransferChunkPayload> UploadAsync(CaptureClientService client, string targetPath, byte[] content)
+    {
+        var start = await client.SendFileCommandAsync(new RemoteFileCommandPayload
+        {
+            Command = RemoteFileCommandNames.StartUpload, TargetPath = targetPath, FileName = Path.GetFileName(targetPath), FileSize = content.Length
+        }, CancellationToken.None);
+        Assert.True(start.Ok, start.Message);
+        var acks = new BlockingCollection<RemoteFileTransferAckPayload>();
+        var final = new TaskCompletionSource<RemoteFileTransferChunkPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.FileTransferAckReceived += ack => { if (ack.TransferId == start.TransferId) acks.Add(ack); };
+        client.FileTransferChunkReceived += chunk => { if (chunk.TransferId == start.TransferId && chunk.IsFinal) final.TrySetResult(chunk); };
+
+        const int chunkSize = 256 * 1024;
+        for (var offset = 0; offset < content.Length; offset += chunkSize)
+        {
+            var data = content[offset..Math.Min(content.Length, offset + chunkSize)];
+            await client.SendFileTransferChunkAsync(UploadChunk(start, content.Length, data, isFinal: false, end: offset + data.Length));
+            var ack = await Task.Run(() => acks.Take()).WaitAsync(Wait);
+            Assert.True(ack.Ok && ack.Offset == offset + data.Length, ack.Message);
+        }
+
+        await client.SendFileTransferChunkAsync(UploadChunk(start, content.Length, [], isFinal: true, end: content.Length));
+        return await final.Task.WaitAsync(Wait);
+    }
+
+    private static RemoteFileTransferChunkPayload UploadChunk(RemoteFileCommandResultPayload start, long total, byte[] data, bool isFinal, long? end = null) => new()
+    {
+        TransferId = start.TransferId,
+        RequestId = start.RequestId,
+        Direction = RemoteFileTransferDirections.Upload,
+        FileName = start.FileName,
+        Offset = end ?? total,
+        TotalBytes = total,
+        Data = data,
+        IsFinal = isFinal
+    };
+}
