@@ -36,7 +36,7 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
         };
         client.TerminalClosed += () => closed.TrySetResult();
 
-        await client.OpenTerminalSessionAsync(null!, CancellationToken.None);
+        await client.OpenTerminalSessionAsync(_connection!, CancellationToken.None);
         await client.ResizeTerminalAsync(100, 30);
         await client.SendTerminalInputAsync("echo zen$((6*7)); stty size\r");
         await WaitForOutputAsync(output, seen, "30 100");
@@ -62,6 +62,21 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
         Assert.Equal("terminal_user_session_unavailable", client.LastTerminalCloseReason);
         Assert.Equal(client.LastTerminalCloseReason, controller.LastError);
         Assert.False(client.IsConnected);
+    }
+
+    [Fact]
+    public async Task Screen_view_the_agent_cannot_start_is_refused_with_its_reason()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var targets = await client.ListWindowsSessionsAsync(CancellationToken.None);
+        var desktop = Assert.Single(targets.DesktopSessions);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => client.OpenCaptureAsync(
+            _connection!, 0, "default", "all", null, CancellationToken.None, desktop.SessionId));
+
+        // The daemon runs with Linux screen view switched off; the refusal leaves the session open.
+        Assert.Equal("Linux Screen View is disabled by the rollout flag.", refused.Message);
+        Assert.True((await client.ListWindowsSessionsAsync(CancellationToken.None)).Ok);
     }
 
     [Fact]
@@ -143,10 +158,13 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
         Assert.False(File.Exists(target));
     }
 
+    private ViewerConnectionParams? _connection;
+
     private async Task<CaptureClientService> ConnectAsync(string launchMode)
     {
         var client = NewClient();
-        await client.ConnectAsync(await RedeemAsync("Capture PC"), launchMode, CancellationToken.None);
+        _connection = await RedeemAsync("Capture PC");
+        await client.ConnectAsync(_connection, launchMode, CancellationToken.None);
         return client;
     }
 
