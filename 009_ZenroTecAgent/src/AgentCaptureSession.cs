@@ -13,6 +13,20 @@ namespace ZenroTec.Agent;
 /// Screen view runs through the capture helper's pipe/socket (CapturePipeServer) started by the
 /// agent service's <c>start_capture</c>; files through the FileHelper in the user's session
 /// (<c>start_file_helper</c>); the terminal through the terminal launcher; tasks in the agent.
+/// <para>
+/// What the viewer (001 CaptureClientService) sends and gets, all frames carrying the session id:
+/// SessionOpened (with the negotiated capture parameters) first; AgentQuery
+/// <c>list_capture_targets</c> answered by AgentQueryResponse (<see cref="CaptureTargetsPayload"/>);
+/// ViewerOpenSession (OpenSessionPayload) and AgentQuery <c>switch_capture</c> start or move the
+/// capture, then CaptureFrame comes from the helper (a CaptureFailure frame when it cannot start) and
+/// CaptureInput goes to it. FileManagerCommand → FileManagerCommandResult (same requestId); file
+/// chunks travel as FileTransferChunk in FileTransferChunkCodec form, each acknowledged by
+/// FileTransferAck, an upload's final chunk answered by a final chunk. TaskManagerCommand →
+/// TaskManagerCommandResult.
+/// TerminalCapabilities ↔; TerminalStart → TerminalStart (running) or TerminalClose (reason);
+/// TerminalInput/TerminalOutput raw bytes; TerminalResize; TerminalClose either way. SessionNotice
+/// time warnings; at the limit Error <c>free_session_time_limit</c>; CloseSession at the end.
+/// </para>
 /// </summary>
 internal sealed partial class AgentCaptureSession
 {
@@ -226,7 +240,6 @@ internal sealed partial class AgentCaptureSession
             ? _tasks.Execute(command)
             : new RemoteTaskCommandResultPayload { Ok = false, Message = SessionTaskManagerPermission.DeniedMessage };
         result.RequestId = command.RequestId;
-        result.Command = command.Command;
         await SendAsync(MessageType.TaskManagerCommandResult, HandshakeSerialization.ToUtf8Json(result), ct).ConfigureAwait(false);
     }
 

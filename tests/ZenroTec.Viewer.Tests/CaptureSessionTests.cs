@@ -65,17 +65,18 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
     }
 
     [Fact]
-    public async Task Screen_view_the_agent_cannot_start_is_refused_with_its_reason()
+    public async Task Screen_view_the_agent_cannot_start_ends_with_its_reason_and_the_session_stays()
     {
         using var client = await ConnectAsync(ViewerLaunchModes.Capture);
         var targets = await client.ListWindowsSessionsAsync(CancellationToken.None);
         var desktop = Assert.Single(targets.DesktopSessions);
+        var failure = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.FatalErrorReceived += message => failure.TrySetResult(message);
 
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => client.OpenCaptureAsync(
-            _connection!, 0, "default", "all", null, CancellationToken.None, desktop.SessionId));
+        await client.OpenCaptureAsync(_connection!, 0, "default", "all", null, CancellationToken.None, desktop.SessionId);
 
         // The daemon runs with Linux screen view switched off; the refusal leaves the session open.
-        Assert.Equal("Linux Screen View is disabled by the rollout flag.", refused.Message);
+        Assert.Equal("Linux Screen View is disabled by the rollout flag.", await failure.Task.WaitAsync(Wait));
         Assert.True((await client.ListWindowsSessionsAsync(CancellationToken.None)).Ok);
     }
 

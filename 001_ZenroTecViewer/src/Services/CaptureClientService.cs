@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using ZenroTec.Agent;
 using ZenroTec.Agent.Capture.Audio;
 using ZenroTec.Agent.Control;
 using ZenroTec.Protocol;
@@ -22,8 +22,8 @@ public sealed record CaptureTargetList(
 /// <summary>
 /// One capture-mode connection to an agent (screen view, files, tasks, terminal) over
 /// <see cref="ConnectionRouter"/>: the session is opened deferred, then the viewer asks for the
-/// session list (agent query <see cref="CaptureSessionQueries.ListSessions"/>), opens the capture
-/// (ViewerOpenSession, answered as query <c>open_capture</c>) and exchanges
+/// capture targets (agent query <see cref="CaptureSessionQueries.ListCaptureTargets"/>), opens the
+/// capture (ViewerOpenSession; the agent answers with frames, a refusal is a capture failure frame) and exchanges
 /// <see cref="MessageType.CaptureFrame"/> / <see cref="MessageType.CaptureInput"/> frames carrying
 /// 005 <see cref="CaptureProtocol"/> frames. Video access units are put back together and decoded
 /// (<see cref="MfH264FrameDecoder"/>) into <see cref="PooledPixelBuffer"/> pictures; sound is played
@@ -36,9 +36,6 @@ public sealed class CaptureClientService : IDisposable
 {
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
 
-    /// <summary>The query name the agent answers a ViewerOpenSession under.</summary>
-    private const string OpenCaptureQuery = "open_capture";
-
     /// <summary>The frame types of the helper's sound (002 CaptureAudioFrames: config, Opus packet).</summary>
     private const byte AudioConfigFrameType = CaptureAudioFrames.AudioConfigType;
     private const byte AudioPacketFrameType = CaptureAudioFrames.AudioPacketType;
@@ -49,10 +46,10 @@ public sealed class CaptureClientService : IDisposable
     private readonly SemaphoreSlim _write = new(1, 1);
     private readonly ConcurrentDictionary<string, TaskCompletionSource<RemoteFileCommandResultPayload>> _fileCommands = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<RemoteTaskCommandResultPayload>> _taskCommands = new();
-    private readonly ConcurrentDictionary<string, TaskCompletionSource<CaptureSessionQueryResultPayload>> _queries = new(StringComparer.Ordinal);
     private readonly H264AccessUnitReassembler _reassembler = new();
     private readonly object _decodeLock = new();
     private readonly CaptureAudioPlayer _audio;
+    private TaskCompletionSource<CaptureTargetsPayload>? _targets;
     private TaskCompletionSource<bool>? _terminalStart;
     private ConnectResult? _connection;
     private ViewerConnectionParams? _connectionParams;
@@ -139,24 +136,21 @@ public sealed class CaptureClientService : IDisposable
 
     public async Task<CaptureTargetList> ListWindowsSessionsAsync(CancellationToken ct = default)
     {
-        var answer = await QueryAsync(
-                CaptureSessionQueries.ListSessions,
-                MessageType.AgentQuery,
-                new AgentQueryPayload { Query = CaptureSessionQueries.ListSessions },
-                ct)
-            .ConfigureAwait(false);
-        if (answer.Displays.Length > 0)
-        {
-            DisplayLayoutReceived?.Invoke(BuildLayout(answer.Displays));
-        }
-
-        return new CaptureTargetList(answer.Ok, answer.Message, answer.Displays, answer.Sessions, answer.DesktopSessions);
+        var pending = new TaskCompletionSource<CaptureTargetsPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _targets = pending;
+        await SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload { Query = CaptureSessionQueries.ListCaptureTargets }, ct).ConfigureAwait(false);
+        var answer = await pending.Task.WaitAsync(CommandTimeout, ct).ConfigureAwait(false);
+        var desktopSessions = answer.DesktopSessions
+            .Select(element => element.Deserialize<DesktopSessionDescriptor>(ProtocolJson.Options))
+            .OfType<DesktopSessionDescriptor>()
+            .ToList();
+        return new CaptureTargetList(answer.Ok, answer.Message, answer.Layout?.Displays ?? [], answer.Sessions, desktopSessions);
     }
 
     /// <summary>
-    /// Asks the agent to start the capture of a session and display and waits for its answer; a
-    /// refusal throws with the agent's reason. On a relayed session with ICE servers the WebRTC
-    /// video path is offered as well.
+    /// Asks the agent to start the capture of a session and display; the frames follow, a refusal
+    /// comes as a capture failure (<see cref="FatalErrorReceived"/>). On a relayed session with ICE
+    /// servers the WebRTC video path is offered as well.
     /// </summary>
     public async Task OpenCaptureAsync(
         ViewerConnectionParams connection,
@@ -195,36 +189,25 @@ public sealed class CaptureClientService : IDisposable
             CaptureCapabilities = ViewerWebrtcAdvertiseDecision.BuildCaptureCapabilities(advertiseWebrtc),
             WebrtcSignalingTicket = ticket,
         };
-        var answer = await QueryAsync(OpenCaptureQuery, MessageType.ViewerOpenSession, open, ct).ConfigureAwait(false);
-        if (!answer.Ok)
-        {
-            throw new InvalidOperationException(DescribeRefusal(answer.Message, "Агент не запустил просмотр экрана."));
-        }
-
+        await SendJsonAsync(MessageType.ViewerOpenSession, open, ct).ConfigureAwait(false);
         if (advertiseWebrtc)
         {
             await StartWebrtcAsync(current.SessionId, ticket, iceServers, ct).ConfigureAwait(false);
         }
     }
 
-    /// <summary>Moves the running capture to another display ("all" = every display).</summary>
-    public async Task SwitchCaptureAsync(string mode, CaptureDisplayDescriptor? display)
-    {
-        var answer = await QueryAsync(CaptureSessionQueries.SwitchDisplay, MessageType.AgentQuery, new AgentQueryPayload
+    /// <summary>Moves the running capture to another display ("all" = every display); a failure comes as a capture failure.</summary>
+    public Task SwitchCaptureAsync(string mode, CaptureDisplayDescriptor? display) =>
+        SendJsonAsync(MessageType.AgentQuery, new AgentQueryPayload
         {
-            Query = CaptureSessionQueries.SwitchDisplay,
+            Query = CaptureSessionQueries.SwitchCapture,
             CaptureDisplayMode = string.IsNullOrWhiteSpace(mode) ? "all" : mode,
             CaptureDisplayId = display?.Id ?? "",
             CaptureDisplayLeft = display?.Left ?? 0,
             CaptureDisplayTop = display?.Top ?? 0,
             CaptureDisplayWidth = display?.Width ?? 0,
             CaptureDisplayHeight = display?.Height ?? 0,
-        }, CancellationToken.None).ConfigureAwait(false);
-        if (!answer.Ok)
-        {
-            throw new InvalidOperationException(DescribeRefusal(answer.Message, "Агент не переключил экран."));
-        }
-    }
+        }, CancellationToken.None);
 
     /// <summary>An input frame for the capture helper: over the WebRTC data channels while P2P video is live, else on the session.</summary>
     public Task SendInputAsync(byte[] captureFrame)
@@ -303,9 +286,9 @@ public sealed class CaptureClientService : IDisposable
         }
     }
 
-    /// <summary>One chunk of a transfer, in the chunk codec's frame (<see cref="MessageType.FileTransferChunkV2"/>).</summary>
+    /// <summary>One chunk of a transfer, in the chunk codec's form.</summary>
     public Task SendFileTransferChunkAsync(RemoteFileTransferChunkPayload chunk, CancellationToken ct = default) =>
-        SendAsync(MessageType.FileTransferChunkV2, FileTransferChunkCodec.Encode(chunk), ct);
+        SendAsync(MessageType.FileTransferChunk, FileTransferChunkCodec.Encode(chunk), ct);
 
     public Task SendFileTransferAckAsync(RemoteFileTransferAckPayload ack, CancellationToken ct = default) =>
         SendJsonAsync(MessageType.FileTransferAck, ack, ct);
@@ -418,26 +401,6 @@ public sealed class CaptureClientService : IDisposable
         _audio.Dispose();
     }
 
-    private async Task<CaptureSessionQueryResultPayload> QueryAsync<T>(string query, MessageType type, T payload, CancellationToken ct)
-    {
-        var pending = new TaskCompletionSource<CaptureSessionQueryResultPayload>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (_queries.TryGetValue(query, out var previous))
-        {
-            previous.TrySetCanceled();
-        }
-
-        _queries[query] = pending;
-        try
-        {
-            await SendJsonAsync(type, payload, ct).ConfigureAwait(false);
-            return await pending.Task.WaitAsync(CommandTimeout, ct).ConfigureAwait(false);
-        }
-        finally
-        {
-            _queries.TryRemove(new KeyValuePair<string, TaskCompletionSource<CaptureSessionQueryResultPayload>>(query, pending));
-        }
-    }
-
     private async Task StartWebrtcAsync(Guid sessionId, string ticket, WebrtcIceServerDto[] iceServers, CancellationToken ct)
     {
         var webrtc = new ViewerWebrtcSession(
@@ -514,10 +477,15 @@ public sealed class CaptureClientService : IDisposable
                 HandleCaptureFrame(frame.Payload.Span);
                 break;
             case MessageType.AgentQueryResponse:
-                var answer = HandshakeSerialization.FromUtf8Json<CaptureSessionQueryResultPayload>(frame.Payload);
-                if (answer is not null && _queries.TryRemove(answer.Query ?? "", out var queryWaiter))
+                var targets = HandshakeSerialization.FromUtf8Json<CaptureTargetsPayload>(frame.Payload);
+                if (targets is not null)
                 {
-                    queryWaiter.TrySetResult(answer);
+                    if (targets.Layout is not null)
+                    {
+                        DisplayLayoutReceived?.Invoke(targets.Layout);
+                    }
+
+                    _targets?.TrySetResult(targets);
                 }
 
                 break;
@@ -537,19 +505,15 @@ public sealed class CaptureClientService : IDisposable
                 }
 
                 break;
+            case MessageType.FileTransferChunk:
             case MessageType.FileTransferChunkV2:
-                if (FileTransferChunkCodec.TryDecode(frame.Payload, out var chunk) && chunk is not null)
+                // Chunks come in the codec's form; a peer of the first version sends them as JSON.
+                var chunk = FileTransferChunkCodec.IsEncoded(frame.Payload.Span)
+                    ? FileTransferChunkCodec.TryDecode(frame.Payload, out var decoded) ? decoded : null
+                    : HandshakeSerialization.FromUtf8Json<RemoteFileTransferChunkPayload>(frame.Payload);
+                if (chunk is not null)
                 {
                     FileTransferChunkReceived?.Invoke(chunk);
-                }
-
-                break;
-            case MessageType.FileTransferChunk:
-                // The first version of the chunk frame: the chunk as JSON.
-                var jsonChunk = HandshakeSerialization.FromUtf8Json<RemoteFileTransferChunkPayload>(frame.Payload);
-                if (jsonChunk is not null)
-                {
-                    FileTransferChunkReceived?.Invoke(jsonChunk);
                 }
 
                 break;
@@ -650,7 +614,7 @@ public sealed class CaptureClientService : IDisposable
             case (byte)CaptureMessageType.CaptureFailure:
                 if (CaptureProtocol.TryParseCaptureFailureFrame(body, out var failure) && failure is not null)
                 {
-                    FatalErrorReceived?.Invoke(ViewerErrorMessages.Map(new ErrorPayload { Code = failure.Code, Message = failure.Message }));
+                    FatalErrorReceived?.Invoke(ViewerErrorMessages.Map(new ErrorPayload { Code = failure.Code, Message = DescribeRefusal(failure.Message, "") }));
                 }
 
                 break;
@@ -801,21 +765,6 @@ public sealed class CaptureClientService : IDisposable
         }
     }
 
-    /// <summary>The virtual desktop the displays span (the picture of an "all displays" capture).</summary>
-    private static CaptureDisplayLayoutPayload BuildLayout(CaptureDisplayDescriptor[] displays)
-    {
-        var left = displays.Min(d => d.Left);
-        var top = displays.Min(d => d.Top);
-        return new CaptureDisplayLayoutPayload
-        {
-            VirtualLeft = left,
-            VirtualTop = top,
-            VirtualWidth = displays.Max(d => d.Left + d.Width) - left,
-            VirtualHeight = displays.Max(d => d.Top + d.Height) - top,
-            Displays = displays,
-        };
-    }
-
     /// <summary>An agent's refusal code as the user reads it (permission names stay as the agent gave them).</summary>
     private static string DescribeRefusal(string? code, string fallback)
     {
@@ -842,10 +791,7 @@ public sealed class CaptureClientService : IDisposable
             waiter.TrySetException(error);
         }
 
-        foreach (var waiter in _queries.Values)
-        {
-            waiter.TrySetException(error);
-        }
+        _targets?.TrySetException(error);
 
         _terminalStart?.TrySetException(error);
     }
