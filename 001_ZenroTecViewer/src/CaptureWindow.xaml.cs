@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using ZenroTec.Viewer.ViewModels;
 
@@ -6,33 +8,114 @@ namespace ZenroTec.Viewer;
 
 /// <summary>
 /// The screen-view window: the remote picture on a stage that passes pointer and keys to
-/// <see cref="CaptureViewModel"/>, the session commands, and the chat and file windows of the session.
+/// <see cref="CaptureViewModel"/> (with the magnifier's zoom transform, the ROI patch and the remote
+/// cursor drawn over it), the session commands and hotkeys, the session picker, and the chat, file,
+/// process and terminal windows of the session.
 /// </summary>
 public partial class CaptureWindow : Window
 {
     private CaptureChatWindow? _chatWindow;
     private FileManagerWindow? _fileWindow;
+    private TaskManagerWindow? _taskWindow;
+    private TerminalWindow? _terminalWindow;
+    private CaptureViewModel? _subscribedViewModel;
 
     public CaptureWindow()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) => AttachViewModel();
         Loaded += (_, _) =>
         {
             ViewModel?.BindClipboardWindow(this);
             Stage.Focus();
         };
+        Activated += (_, _) => ViewModel?.NotifyOperatorActivity("active");
+        Deactivated += (_, _) =>
+        {
+            // Keys held when the window lost focus would otherwise stay pressed on the remote side.
+            ViewModel?.ReleaseRemoteKeys("window_deactivated");
+            ViewModel?.NotifyOperatorActivity("stopped");
+        };
         Closed += (_, _) =>
         {
-            _chatWindow?.Close();
+            AttachViewModel(detach: true);
+            _chatWindow?.CloseFromOwner();
             _fileWindow?.Close();
+            _taskWindow?.Close();
+            _terminalWindow?.Close();
         };
     }
 
     private CaptureViewModel? ViewModel => DataContext as CaptureViewModel;
 
+    private void AttachViewModel(bool detach = false)
+    {
+        if (_subscribedViewModel is not null)
+        {
+            _subscribedViewModel.PropertyChanged -= ViewModelOnPropertyChanged;
+        }
+
+        _subscribedViewModel = detach ? null : ViewModel;
+        if (_subscribedViewModel is not null)
+        {
+            _subscribedViewModel.PropertyChanged += ViewModelOnPropertyChanged;
+            ApplyMagnifierTransform();
+        }
+    }
+
+    private void ViewModelOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        switch (e.PropertyName)
+        {
+            case CaptureViewModel.MagnifierTransformChanged:
+                ApplyMagnifierTransform();
+                break;
+            case nameof(CaptureViewModel.IsChatOpen):
+                ShowOrHideChat();
+                break;
+        }
+    }
+
+    /// <summary>Zoom about the pointer: scale, then the view model's offset keeps the pointed spot in place.</summary>
+    private void ApplyMagnifierTransform()
+    {
+        if (ViewModel is null)
+        {
+            return;
+        }
+
+        MagnifierScaleTransform.ScaleX = MagnifierScaleTransform.ScaleY = ViewModel.MagnifierScale;
+        MagnifierTranslateTransform.X = ViewModel.MagnifierOffsetX;
+        MagnifierTranslateTransform.Y = ViewModel.MagnifierOffsetY;
+    }
+
+    private void ShowOrHideChat()
+    {
+        if (ViewModel is null)
+        {
+            return;
+        }
+
+        if (!ViewModel.IsChatOpen)
+        {
+            _chatWindow?.Hide();
+            return;
+        }
+
+        // The chat window hides instead of closing, so one instance serves the whole session.
+        _chatWindow ??= new CaptureChatWindow { Owner = this, DataContext = ViewModel };
+        _chatWindow.Show();
+        _chatWindow.Activate();
+    }
+
     private void Stage_OnSizeChanged(object sender, SizeChangedEventArgs e) => ViewModel?.UpdateStageSize(e.NewSize);
 
-    private void Stage_OnMouseMove(object sender, MouseEventArgs e) => ViewModel?.HandleMouseMove(e.GetPosition(Stage));
+    private void Stage_OnMouseMove(object sender, MouseEventArgs e)
+    {
+        var point = e.GetPosition(Stage);
+        ViewModel?.SetMagnifierInitialStagePosition(point);
+        ViewModel?.HandleMouseMove(point);
+    }
 
     private void Stage_OnMouseDown(object sender, MouseButtonEventArgs e)
     {
@@ -63,13 +146,34 @@ public partial class CaptureWindow : Window
         e.Handled = true;
     }
 
-    private void Chat_OnClick(object sender, RoutedEventArgs e)
+    private void Hotkeys_OnClick(object sender, RoutedEventArgs e)
     {
-        _chatWindow ??= new CaptureChatWindow { Owner = this, DataContext = DataContext };
-        _chatWindow.Closed += (_, _) => _chatWindow = null;
-        _chatWindow.Show();
-        _chatWindow.Activate();
+        var menu = HotkeysButton.ContextMenu;
+        menu.PlacementTarget = HotkeysButton;
+        menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+        menu.IsOpen = true;
     }
+
+    private async void Hotkey_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel is not null
+            && sender is MenuItem { Tag: string name }
+            && Enum.TryParse<CaptureViewModel.CaptureHotkeyKind>(name, out var hotkey))
+        {
+            await ViewModel.SendHotkeyAsync(hotkey).ConfigureAwait(true);
+            Stage.Focus();
+        }
+    }
+
+    private async void SessionsListBox_OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (ViewModel is not null && SessionsListBox.SelectedItem is CaptureViewModel.CaptureSessionOption option)
+        {
+            await ViewModel.SelectSessionAsync(option).ConfigureAwait(true);
+        }
+    }
+
+    private void CancelSession_OnClick(object sender, RoutedEventArgs e) => ViewModel?.CancelSessionSelection();
 
     private void Files_OnClick(object sender, RoutedEventArgs e)
     {
@@ -78,9 +182,68 @@ public partial class CaptureWindow : Window
             return;
         }
 
-        _fileWindow ??= new FileManagerWindow { Owner = this, DataContext = ViewModel.FileManager };
-        _fileWindow.Closed += (_, _) => _fileWindow = null;
+        if (_fileWindow is null)
+        {
+            _fileWindow = new FileManagerWindow { Owner = this, DataContext = ViewModel.FileManager };
+            _fileWindow.Closed += (_, _) => _fileWindow = null;
+        }
+
         _fileWindow.Show();
         _fileWindow.Activate();
+    }
+
+    private void Tasks_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel is null)
+        {
+            return;
+        }
+
+        if (_taskWindow is null)
+        {
+            _taskWindow = new TaskManagerWindow { Owner = this, DataContext = ViewModel.TaskManager };
+            _taskWindow.Closed += (_, _) => _taskWindow = null;
+        }
+
+        _taskWindow.Show();
+        _taskWindow.Activate();
+    }
+
+    /// <summary>The session's shell in its own window; closing the window closes the shell.</summary>
+    private async void Terminal_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel is null)
+        {
+            return;
+        }
+
+        if (_terminalWindow is not null)
+        {
+            _terminalWindow.Activate();
+            return;
+        }
+
+        var client = ViewModel.TerminalClient;
+        string? error = null;
+        try
+        {
+            // The shell opens on the client's running session; no connection parameters are needed.
+            await client.OpenTerminalSessionAsync(null!, CancellationToken.None).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+        }
+
+        _terminalWindow = new TerminalWindow(
+            client,
+            this,
+            error is null ? () => _ = client.CloseTerminalAsync(CancellationToken.None) : null,
+            error)
+        {
+            Title = Title + " - Терминал"
+        };
+        _terminalWindow.Closed += (_, _) => _terminalWindow = null;
+        _terminalWindow.Show();
     }
 }

@@ -6,7 +6,8 @@ using ZenroTec.Protocol;
 namespace ZenroTec.Viewer.Services;
 
 /// <summary>
-/// The session chat of a screen view: a WebSocket to the portal's chat endpoint opened with the
+/// The session chat of a screen view: a WebSocket to the portal's <c>/capture</c> chat endpoint
+/// (005 SecureChannel: "session chat over viewer ↔ capture /capture WebSocket") opened with the
 /// ticket that came with the launch (<see cref="CaptureChatBootstrap"/>). Outgoing posts are
 /// <see cref="CaptureChatPostRequest"/>, incoming envelopes <see cref="CaptureChatEnvelope"/>
 /// (history, message, panel_open, error). Without a ticket or reachable endpoint, ConnectAsync
@@ -14,7 +15,7 @@ namespace ZenroTec.Viewer.Services;
 /// </summary>
 public sealed class CaptureChatClientService : IAsyncDisposable
 {
-    private const string ChatPath = "/api/capture-chat/ws";
+    private const string ChatPath = "/capture";
 
     private readonly ILogger<CaptureChatClientService> _logger;
     private readonly SemaphoreSlim _send = new(1, 1);
