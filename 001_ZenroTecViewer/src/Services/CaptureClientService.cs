@@ -61,6 +61,7 @@ public sealed class CaptureClientService : IDisposable
     private bool _decoderFailed;
     private bool _audioWanted = true;
     private bool _audioRemoteEnabled;
+    private (byte Codec, int SampleRate, byte Channels) _audioFormat;
     private int _videoWidth;
     private int _videoHeight;
     private long _framesRendered;
@@ -252,6 +253,11 @@ public sealed class CaptureClientService : IDisposable
         if (!enabled)
         {
             _audio.Stop();
+        }
+        else if (_audioRemoteEnabled)
+        {
+            // The helper announces its format only when it changes: playback restarts with the last one.
+            _audio.ApplyConfig(true, _audioFormat.Codec, _audioFormat.SampleRate, _audioFormat.Channels);
         }
 
         return Task.CompletedTask;
@@ -622,6 +628,7 @@ public sealed class CaptureClientService : IDisposable
                 if (CaptureAudioFrames.TryParseConfig(body, out var audioEnabled, out var codec, out var sampleRate, out var channels))
                 {
                     _audioRemoteEnabled = audioEnabled;
+                    _audioFormat = (codec, sampleRate, channels);
                     if (audioEnabled && _audioWanted)
                     {
                         _audio.ApplyConfig(true, codec, sampleRate, channels);
