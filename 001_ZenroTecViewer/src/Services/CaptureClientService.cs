@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using ZenroTec.Agent.Capture.Audio;
 using ZenroTec.Agent.Control;
 using ZenroTec.Protocol;
 using ZenroTec.Protocol.Capture;
@@ -36,7 +35,7 @@ public sealed class CaptureClientService : IDisposable
 {
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
 
-    /// <summary>The frame types of the helper's sound (002 CaptureAudioFrames: config, Opus packet).</summary>
+    /// <summary>The frame types of the helper's sound (<see cref="CaptureAudioFrames"/>: config, Opus packet).</summary>
     private const byte AudioConfigFrameType = CaptureAudioFrames.AudioConfigType;
     private const byte AudioPacketFrameType = CaptureAudioFrames.AudioPacketType;
 
