@@ -71,12 +71,17 @@ internal sealed class LinuxCaptureChatService
         return Task.FromResult(new AgentControlResponse { Ok = true, Message = "ok", ChatState = GetState(desktopSessionId) });
     }
 
+    private readonly LinuxCaptureSessionManager _captureSessions;
+
+    public LinuxCaptureChatService(LinuxCaptureSessionManager captureSessions) => _captureSessions = captureSessions;
+
     /// <summary>
-    /// Chat session tokens are handed to the session host together with a capture session
-    /// (DirectCaptureSessionHandler, not in the build yet); until one is issued, no caller on the
-    /// public socket can prove a desktop session.
+    /// The session host's chat token is the relay session id the daemon started it for: a caller
+    /// on the public socket proves its desktop session with a capture tracked for that session.
     /// </summary>
-    public bool IsUserSessionAuthorized(string? desktopSessionId, string? chatSessionToken) => false;
+    public bool IsUserSessionAuthorized(string? desktopSessionId, string? chatSessionToken)
+        => !string.IsNullOrWhiteSpace(chatSessionToken)
+           && _captureSessions.BelongsToDesktop(chatSessionToken, desktopSessionId?.Trim() ?? "");
 
     private static AgentCaptureChatMessageDto Clone(AgentCaptureChatMessageDto m) => new()
     {

@@ -23,9 +23,11 @@ public sealed class AgentMachineCollection : ICollectionFixture<AgentMachine>
 /// names mapped to 127.0.0.1, a TCP echo service standing for the RDP server, and the daemon
 /// started from its own build. Existing agent folders are moved aside and put back afterwards.
 /// For the file manager: a local user logged in to a desktop session (the loginctl stand-in of
-/// stubs/loginctl reports it) and the FileHelper installed where the daemon starts it.
+/// stubs/loginctl reports it) and the FileHelper installed where the daemon starts it. For screen
+/// view: that session's display, bus, PipeWire and portal (AgentMachine.Desktop.cs) and the session
+/// host installed beside the FileHelper.
 /// </summary>
-public sealed class AgentMachine : IAsyncLifetime
+public sealed partial class AgentMachine : IAsyncLifetime
 {
     private const string HostsLine = "127.0.0.1 relay.example control.example";
     private const string InternalKey = "linux-agent-tests-key";
@@ -51,6 +53,7 @@ public sealed class AgentMachine : IAsyncLifetime
     private string? _machineIdBefore;
     private bool _userCreated;
     private readonly List<string> _installedFiles = [];
+    private readonly List<string> _installedFolders = [];
     private bool _installFolderCreated;
 
     /// <summary>The desktop user the file manager's helper runs as.</summary>
@@ -103,8 +106,11 @@ public sealed class AgentMachine : IAsyncLifetime
         }
 
         WriteCertificates();
+        await StartDisplayAsync();
         LogInDesktopUser();
         InstallFileHelper();
+        InstallScreenView();
+        await StartDesktopSessionAsync();
         _rdp.Start();
         _ = EchoAsync(_stop.Token);
 
@@ -127,6 +133,7 @@ public sealed class AgentMachine : IAsyncLifetime
                 ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
                 ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
                 ["ZENROTEC_Agent__LinuxFileManagerEnabled"] = "true",
+                ["ZENROTEC_Agent__LinuxScreenViewEnabled"] = "true",
                 ["ZENROTEC_LOGINCTL_SESSIONS"] = Path.Combine(_work, "logind"),
                 ["PATH"] = Path.Combine(RepositoryRoot, "stubs/loginctl") + ":" + Environment.GetEnvironmentVariable("PATH"),
             });
@@ -143,6 +150,7 @@ public sealed class AgentMachine : IAsyncLifetime
                 _daemon.Kill(entireProcessTree: true);
         }
 
+        StopDesktop();
         if (_standIn is { HasExited: false })
             _standIn.Kill(entireProcessTree: true);
         _stop.Cancel();
@@ -174,7 +182,12 @@ public sealed class AgentMachine : IAsyncLifetime
 
         foreach (var file in _installedFiles)
             File.Delete(file);
-        if (_installFolderCreated && !Directory.EnumerateFileSystemEntries(InstallFolder).Any())
+        foreach (var folder in _installedFolders.OrderByDescending(folder => folder.Length))
+        {
+            if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+                Directory.Delete(folder);
+        }
+        if (_installFolderCreated && Directory.Exists(InstallFolder) && !Directory.EnumerateFileSystemEntries(InstallFolder).Any())
             Directory.Delete(InstallFolder);
         if (_userCreated)
             RunTool("userdel", "-r", "-f", DesktopUser);
@@ -201,23 +214,40 @@ public sealed class AgentMachine : IAsyncLifetime
         File.WriteAllLines(Path.Combine(_work, "logind", DesktopSessionId),
         [
             "Id=" + DesktopSessionId, "Name=" + DesktopUser, "User=" + uid, "State=active", "Remote=no",
-            "Class=user", "Type=x11", "Display=:0", "Service=tests", "LockedHint=no"
+            "Class=user", "Type=x11", "Display=" + DisplayName, "Service=tests", "LockedHint=no"
         ]);
     }
 
     /// <summary>The README's install step for the FileHelper: its build output in /opt/zenrotec-agent.</summary>
     private void InstallFileHelper()
     {
-        var build = Path.Combine(RepositoryRoot, "017_ZenroTecAgentFileHelper/bin", Configuration, "net10.0");
-        Assert.True(File.Exists(Path.Combine(build, "ZenroTec.Agent.Linux.FileHelper")), "not built: " + build);
         _installFolderCreated = !Directory.Exists(InstallFolder);
-        Directory.CreateDirectory(InstallFolder);
-        foreach (var file in Directory.EnumerateFiles(build))
+        Install("017_ZenroTecAgentFileHelper", "ZenroTec.Agent.Linux.FileHelper", InstallFolder);
+    }
+
+    /// <summary>The README's install steps for the session host and the stand-in portal (with its PipeWire screen).</summary>
+    private void InstallScreenView()
+    {
+        Install("007_ZenroTecAgentLinuxSessionHost", "ZenroTec.Agent.Linux.SessionHost", InstallFolder);
+        Install("stubs/ZenroTec.StandIn.Portal", "ZenroTec.StandIn.Portal", PortalFolder);
+        File.Copy(Path.Combine(RepositoryRoot, "stubs/ZenroTec.StandIn.Portal/pipewire-standin.conf"), Path.Combine(PortalFolder, "pipewire-standin.conf"), overwrite: true);
+        _installedFiles.Add(Path.Combine(PortalFolder, "pipewire-standin.conf"));
+    }
+
+    /// <summary>A project's build output (with its runtimes/ folders) copied into a folder; what was not there is removed afterwards.</summary>
+    private void Install(string project, string executable, string folder)
+    {
+        var build = Path.Combine(RepositoryRoot, project, "bin", Configuration, "net10.0");
+        Assert.True(File.Exists(Path.Combine(build, executable)), "not built: " + build);
+        foreach (var source in Directory.EnumerateFiles(build, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(InstallFolder, Path.GetFileName(file));
+            var target = Path.Combine(folder, Path.GetRelativePath(build, source));
+            for (var parent = Path.GetDirectoryName(target)!; !Directory.Exists(parent); parent = Path.GetDirectoryName(parent)!)
+                _installedFolders.Add(parent);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             if (!File.Exists(target))
                 _installedFiles.Add(target);
-            File.Copy(file, target, overwrite: true);
+            File.Copy(source, target, overwrite: true);
         }
     }
 

@@ -30,13 +30,8 @@ public sealed class RemoteSessionTests(AgentMachine machine)
         Assert.Equal(AgentMachine.DesktopUser, desktop.GetProperty("userName").GetString());
         Assert.True(desktop.GetProperty("supportsFileManager").GetBoolean(), desktop.ToString());
 
-        // Screen view: the capture endpoints are made and the agent service's capture manager is
-        // asked for the session host; on this machine it declines (screen view not rolled out),
-        // which the viewer gets as a capture failure.
-        await viewer.SendJsonAsync(MessageType.ViewerOpenSession, new OpenSessionPayload { Mode = ViewerLaunchModes.Capture, DesktopSessionId = AgentMachine.DesktopSessionId });
-        Assert.True(ZenroTec.Protocol.Capture.CaptureProtocol.TryReadFrameHeader(await viewer.ReceiveAsync(MessageType.CaptureFrame), out _, out var failureBody));
-        Assert.True(ZenroTec.Protocol.Capture.CaptureProtocol.TryParseCaptureFailureFrame(failureBody, out var failure));
-        Assert.Contains("Screen View", failure!.Message);
+        // Screen view itself: ScreenViewTests.
+        Assert.True(desktop.GetProperty("supportsScreenView").GetBoolean(), desktop.ToString());
 
         // Terminal: a shell on a pty runs what is typed.
         await viewer.SendJsonAsync(MessageType.TerminalStart, new TerminalStartPayload { Shell = TerminalShellIds.Bash });
