@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using ZenroTec.Agent.Capture;
 using ZenroTec.Protocol;
 using ZenroTec.Protocol.Capture;
 using ZenroTec.Protocol.Session;
@@ -83,6 +84,11 @@ public sealed class ScreenViewTests(AgentMachine machine)
             Assert.True(DateTime.UtcNow < deadline, "session host still running");
             await Task.Delay(100);
         }
+
+        // What the session left in /run: its permission folder and the capture sockets' lock files.
+        Directory.Delete(SessionPermissionsPaths.BuildSessionDirectory(relay), recursive: true);
+        foreach (var name in new[] { CapturePipeNames.Build(relay), CapturePipeNames.BuildInput(relay) })
+            File.Delete(CapturePipeNames.BuildUnixSocketPath(name) + ".lock");
     }
 
     /// <summary>The next capture frame; a capture failure fails with the logs of the parts involved.</summary>
