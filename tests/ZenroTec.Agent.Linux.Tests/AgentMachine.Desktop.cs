@@ -9,7 +9,7 @@ namespace ZenroTec.Agent.Linux.Tests;
 /// The daemon checks that a desktop portal and its GNOME backend are installed; where nothing is
 /// installed at the first paths it looks at, the stand-in portal is linked there for the run.
 /// </summary>
-public sealed partial class AgentMachine
+public partial class AgentMachine
 {
     private static readonly string[] PortalPaths = ["/usr/libexec/xdg-desktop-portal", "/usr/libexec/xdg-desktop-portal-gnome"];
     private static string PortalFolder => Path.Combine(InstallFolder, "portal-standin");
@@ -80,6 +80,21 @@ public sealed partial class AgentMachine
         copy.WaitForExit();
         Assert.True(copy.ExitCode == 0, "the desktop user could not write " + path);
     }
+
+    /// <summary>Whether a session host of the relay session still runs.</summary>
+    public static bool IsSessionHostRunning(string relay)
+        => Directory.EnumerateDirectories("/proc").Any(folder =>
+        {
+            try
+            {
+                var commandLine = File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' ');
+                return commandLine.Contains("ZenroTec.Agent.Linux.SessionHost", StringComparison.Ordinal) && commandLine.Contains(relay, StringComparison.Ordinal);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        });
 
     /// <summary>pw-cli's listing, as the user: the id line above the zt-screen node's name.</summary>
     private uint? FindScreenNode()

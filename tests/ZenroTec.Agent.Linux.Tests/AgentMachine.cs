@@ -25,12 +25,12 @@ public sealed class AgentMachineCollection : ICollectionFixture<AgentMachine>
 /// For the file manager: a local user logged in to a desktop session (the loginctl stand-in of
 /// stubs/loginctl reports it) and the FileHelper installed where the daemon starts it. For screen
 /// view: that session's display, bus, PipeWire and portal (AgentMachine.Desktop.cs) and the session
-/// host installed beside the FileHelper.
+/// host installed beside the FileHelper. The viewer's tests extend it (ViewerMachine, compiled there by link).
 /// </summary>
-public sealed partial class AgentMachine : IAsyncLifetime
+public partial class AgentMachine : IAsyncLifetime
 {
     private const string HostsLine = "127.0.0.1 relay.example control.example";
-    private const string InternalKey = "linux-agent-tests-key";
+    protected const string InternalKey = "linux-agent-tests-key";
     /// <summary>The daemon's configuration and state; /run/zenrotec-agent is shared with other parts' tests and left in place.</summary>
     private static readonly string[] AgentFolders = ["/etc/zenrotec-agent", "/var/lib/zenrotec-agent"];
 
@@ -65,7 +65,19 @@ public sealed partial class AgentMachine : IAsyncLifetime
     public string AgentId { get; private set; } = "";
     public string DaemonLog => Path.Combine(_work, "daemon.log");
 
-    public async Task InitializeAsync()
+    /// <summary>The stand-in server's log (its sign-in stand-in writes the e-mail codes there).</summary>
+    public string StandInLogPath => Path.Combine(_work, "standin.log");
+
+    /// <summary>The stand-in's update packages, <c>&lt;product&gt;/&lt;version&gt;.zip</c>; it checks the viewer's own update key.</summary>
+    public string UpdatesPath => Path.Combine(_work, "updates");
+
+    /// <summary>The throwaway CA the stand-in's certificate is issued by.</summary>
+    protected X509Certificate2 Ca => _ca!;
+
+    /// <summary>Screen view's rollout flag set for the daemon at its start (otherwise it follows /etc/zenrotec-agent/appsettings.json).</summary>
+    protected virtual bool ScreenViewEnabledAtStart => true;
+
+    public virtual async Task InitializeAsync()
     {
         var lockDeadline = DateTime.UtcNow.AddMinutes(15);
         while (_machineLock is null)
@@ -106,6 +118,7 @@ public sealed partial class AgentMachine : IAsyncLifetime
         }
 
         WriteCertificates();
+        Directory.CreateDirectory(UpdatesPath);
         await StartDisplayAsync();
         LogInDesktopUser();
         InstallFileHelper();
@@ -117,30 +130,29 @@ public sealed partial class AgentMachine : IAsyncLifetime
         _standIn = Start(
             Path.Combine(RepositoryRoot, "stubs/ZenroTec.StandIn.Server/bin", Configuration, "net10.0/ZenroTec.StandIn.Server.dll"),
             ["--enrollment-secret", "<AGENT_ENROLLMENT_KEY>", "--internal-api-key", InternalKey, "--direct-endpoint-host", "127.0.0.1",
+             "--update-api-key", "YOUR_UPDATE_API_KEY", "--updates", UpdatesPath,
              "--cert", Path.Combine(_work, "server.pem"), "--key", Path.Combine(_work, "server.key")],
-            Path.Combine(_work, "standin.log"),
+            StandInLogPath,
             []);
         await WaitUntilAsync(() => IsListening(17890) && IsListening(443) && IsListening(5080), "stand-in server listening");
 
-        _daemon = Start(
-            AgentDll,
-            [],
-            DaemonLog,
-            new Dictionary<string, string>
+        var environment = new Dictionary<string, string>
             {
                 ["SSL_CERT_FILE"] = Path.Combine(_work, "ca.pem"),
                 ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = "http://127.0.0.1:5080",
                 ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
                 ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
                 ["ZENROTEC_Agent__LinuxFileManagerEnabled"] = "true",
-                ["ZENROTEC_Agent__LinuxScreenViewEnabled"] = "true",
                 ["ZENROTEC_LOGINCTL_SESSIONS"] = Path.Combine(_work, "logind"),
                 ["PATH"] = Path.Combine(RepositoryRoot, "stubs/loginctl") + ":" + Environment.GetEnvironmentVariable("PATH"),
-            });
+            };
+        if (ScreenViewEnabledAtStart)
+            environment["ZENROTEC_Agent__LinuxScreenViewEnabled"] = "true";
+        _daemon = Start(AgentDll, [], DaemonLog, environment);
         await WaitUntilAsync(() => File.Exists("/var/lib/zenrotec-agent/viewer-token.txt") && IsListening(17892) && File.Exists("/run/zenrotec-agent/control.sock"), "daemon registered");
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         if (_daemon is { HasExited: false })
         {
@@ -251,12 +263,13 @@ public sealed partial class AgentMachine : IAsyncLifetime
         }
     }
 
-    /// <summary>Writes a file in the desktop user's home, owned by that user.</summary>
-    public string WriteUserFile(string name, byte[] content)
+    /// <summary>Writes a file in the desktop user's home, owned by that user unless <paramref name="owner"/> says otherwise.</summary>
+    public string WriteUserFile(string name, byte[] content, string owner = DesktopUser, string mode = "644")
     {
         var path = Path.Combine(DesktopUserHome, name);
         File.WriteAllBytes(path, content);
-        RunTool("chown", DesktopUser + ":", path);
+        RunTool("chown", owner + ":", path);
+        RunTool("chmod", mode, path);
         return path;
     }
 

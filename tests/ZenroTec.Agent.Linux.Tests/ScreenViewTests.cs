@@ -79,7 +79,7 @@ public sealed class ScreenViewTests(AgentMachine machine)
         }
 
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (IsSessionHostRunning(relay))
+        while (AgentMachine.IsSessionHostRunning(relay))
         {
             Assert.True(DateTime.UtcNow < deadline, "session host still running");
             await Task.Delay(100);
@@ -129,20 +129,6 @@ public sealed class ScreenViewTests(AgentMachine machine)
         using var reader = new StreamReader(stream);
         return JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.Clone();
     }
-
-    private static bool IsSessionHostRunning(string relay)
-        => Directory.EnumerateDirectories("/proc").Any(folder =>
-        {
-            try
-            {
-                var commandLine = File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' ');
-                return commandLine.Contains("ZenroTec.Agent.Linux.SessionHost", StringComparison.Ordinal) && commandLine.Contains(relay, StringComparison.Ordinal);
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-        });
 
     private string Logs()
         => string.Join("\n", new[] { machine.SessionHostLog, machine.PortalLog, machine.DaemonLog }

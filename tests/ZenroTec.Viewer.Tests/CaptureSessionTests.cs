@@ -3,8 +3,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
+using ZenroTec.Agent.Capture;
+using ZenroTec.Agent.Linux.Tests;
 using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Session;
 using ZenroTec.Viewer.Services;
 
 namespace ZenroTec.Viewer.Tests;
@@ -78,6 +81,52 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
         // The daemon runs with Linux screen view switched off; the refusal leaves the session open.
         Assert.Equal("Linux Screen View is disabled by the rollout flag.", await failure.Task.WaitAsync(Wait));
         Assert.True((await client.ListWindowsSessionsAsync(CancellationToken.None)).Ok);
+    }
+
+    [Fact]
+    public async Task Screen_view_of_the_desktop_session_brings_the_session_hosts_video_config_and_access_units()
+    {
+        // The rollout flag switched on where an administrator sets it; the daemon reads it at each check.
+        const string settings = "/etc/zenrotec-agent/appsettings.json";
+        Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
+        await File.WriteAllTextAsync(settings, """{"Agent":{"LinuxScreenViewEnabled":true}}""");
+        var relay = "";
+        try
+        {
+            using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+            relay = client.SessionId.ToString("N");
+            var targets = await client.ListWindowsSessionsAsync(CancellationToken.None);
+            Assert.True(targets.Ok, targets.Message);
+            var desktop = Assert.Single(targets.DesktopSessions);
+            Assert.Equal(AgentMachine.DesktopSessionId, desktop.SessionId);
+            var failure = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var streaming = new TaskCompletionSource<CaptureStreamHudSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.FatalErrorReceived += message => failure.TrySetResult(message);
+            // The HUD line, once a second: the size from the video config, the rate from the access units' bytes
+            // (this machine has no H.264 decoder, so no pictures follow).
+            client.StreamHudUpdated += hud => { if (hud.Width > 0 && hud.ReceiveKbps > 0) streaming.TrySetResult(hud); };
+
+            await client.OpenCaptureAsync(_connection!, 0, "default", "all", null, CancellationToken.None, desktop.SessionId);
+
+            var first = await Task.WhenAny(streaming.Task, failure.Task).WaitAsync(Wait);
+            if (first == failure.Task)
+                Assert.Fail($"capture failed: {await failure.Task}\n{File.ReadAllText(machine.SessionHostLog)}");
+            var hud = await streaming.Task;
+            Assert.Equal((320, 240), (hud.Width, hud.Height));
+            Assert.Equal("h264", hud.VideoCodec);
+        }
+        finally
+        {
+            File.Delete(settings);
+        }
+
+        // The viewer gone, the session host ends; what it left in /run goes too.
+        for (var i = 0; i < 100 && AgentMachine.IsSessionHostRunning(relay); i++)
+            await Task.Delay(100);
+        Assert.False(AgentMachine.IsSessionHostRunning(relay), "session host still running");
+        Directory.Delete(SessionPermissionsPaths.BuildSessionDirectory(relay), recursive: true);
+        foreach (var name in new[] { CapturePipeNames.Build(relay), CapturePipeNames.BuildInput(relay) })
+            File.Delete(CapturePipeNames.BuildUnixSocketPath(name) + ".lock");
     }
 
     [Fact]

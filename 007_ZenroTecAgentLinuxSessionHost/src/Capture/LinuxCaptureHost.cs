@@ -195,8 +195,10 @@ internal sealed class LinuxCaptureHost
         try { audio = new GStreamerOpusPipeline(); }
         catch (Exception exception)
         {
-            // The picture goes on without sound, as on Windows when loopback capture fails.
+            // The picture goes on without sound, as on Windows when loopback capture fails: this
+            // part waits for the capture's end rather than ending it.
             Console.Error.WriteLine("capture audio: not started: " + exception.Message);
+            cancellationToken.WaitHandle.WaitOne();
             return;
         }
         using (audio)
