@@ -1,5 +1,6 @@
 using ZenroTec.Agent.Capture;
 using ZenroTec.Agent.Capture.Screen;
+using ZenroTec.Agent.Control;
 using ZenroTec.Protocol;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -9,7 +10,8 @@ namespace ZenroTec.Agent.Service;
 /// <summary>
 /// Holds the agent inside the Windows service: its options, the service's notifier and portal
 /// jobs, and the agent host (relay connection, direct viewers) that 009's AgentHostRunner builds
-/// with the Windows platform services, the service's display list and RDP identity enforcer.
+/// with the Windows platform services, the service's display list, RDP identity enforcer and
+/// terminal launcher (shells in FileHelpers started in the user's session).
 /// </summary>
 internal sealed class AgentServiceRuntime
 {
@@ -62,7 +64,8 @@ internal sealed class AgentServiceRuntime
                 telemetry: Notifier,
                 platform: Platform,
                 captureDisplayProvider: new WindowsCaptureDisplayProvider(),
-                rdpIdentityEnforcer: enforcer);
+                rdpIdentityEnforcer: enforcer,
+                terminalSessionLauncher: new WindowsTerminalSessionLauncher(new AgentControlClient(), LoggerFactory.CreateLogger<WindowsTerminalSessionLauncher>()));
             await host.StartAsync(cancellationToken).ConfigureAwait(false);
             _host = host;
         }

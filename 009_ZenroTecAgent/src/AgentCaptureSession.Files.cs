@@ -100,7 +100,7 @@ internal sealed partial class AgentCaptureSession
     {
         var sessions = await ControlAsync(new AgentControlRequest { Command = "list_windows_sessions" }, ct).ConfigureAwait(false);
         var candidates = (sessions.WindowsSessions ?? []).Where(s => s.SessionId > 0).ToArray();
-        return (candidates.FirstOrDefault(s => string.Equals(s.State, "Active", StringComparison.OrdinalIgnoreCase)) ?? candidates.FirstOrDefault())?.SessionId ?? 0;
+        return (candidates.FirstOrDefault(s => string.Equals(s.State, "WtsActive", StringComparison.OrdinalIgnoreCase)) ?? candidates.FirstOrDefault())?.SessionId ?? 0;
     }
 
     private async Task StopFileHelperAsync()

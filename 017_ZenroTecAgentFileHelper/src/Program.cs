@@ -8,7 +8,8 @@ namespace ZenroTec.Agent.FileHelper;
 /// The file helper of one remote session, started by the agent service in the user's session and
 /// running as that user: <c>--pipe NAME --pipe-token TOKEN --relay-session ID</c>. It connects to
 /// the pipe (Windows) or socket (Linux) the agent made, proves the token, then serves the viewer's
-/// file-manager commands and transfers until the agent closes the connection.
+/// file-manager commands and transfers until the agent closes the connection; with <c>--terminal</c>
+/// it runs one shell instead (TerminalShellServer).
 /// </summary>
 internal static class Program
 {
@@ -22,13 +23,6 @@ internal static class Program
             return 2;
         }
 
-        if (args.Contains("--terminal", StringComparer.OrdinalIgnoreCase))
-        {
-            // The terminal runs through the agent's terminal launcher, not in this helper.
-            Console.Error.WriteLine("terminal mode is not served by this helper");
-            return 2;
-        }
-
         using var stop = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         await using var stream = await ConnectAsync(pipe.Trim(), stop.Token).ConfigureAwait(false);
@@ -38,6 +32,10 @@ internal static class Program
             Console.Error.WriteLine("the agent refused the helper");
             return 1;
         }
+
+        // --terminal: this helper runs one shell for the agent's WindowsTerminalSessionLauncher.
+        if (args.Contains("--terminal", StringComparer.OrdinalIgnoreCase))
+            return await new TerminalShellServer(stream).RunAsync(stop.Token).ConfigureAwait(false);
 
         await new FileHelperServer(stream).RunAsync(stop.Token).ConfigureAwait(false);
         return 0;

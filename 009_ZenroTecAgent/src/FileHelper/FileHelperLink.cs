@@ -13,7 +13,8 @@ namespace ZenroTec.Agent.FileHelper;
 /// /run/zenrotec-agent/file-helpers), has the agent service start the helper in the user's session
 /// (<c>start_file_helper</c>), admits the helper that proves the token (FileHelperPipeHandshake),
 /// then carries 005 frames both ways: the viewer's file commands, chunks and acks in, the helper's
-/// results, chunks and acks out.
+/// results, chunks and acks out. In terminal mode (WindowsTerminalSessionLauncher) the helper runs a
+/// shell instead: TerminalInput and TerminalResize in, TerminalOutput and a last TerminalClose out.
 /// </summary>
 internal sealed class FileHelperLink : IAsyncDisposable
 {
@@ -50,7 +51,8 @@ internal sealed class FileHelperLink : IAsyncDisposable
         Func<AgentControlRequest, CancellationToken, Task<AgentControlResponse>> control,
         Func<MessageType, byte[], Task> onFrame,
         ILogger logger,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool terminal = false)
     {
         var relaySessionId = sessionId.ToString("N");
         var pipeName = FileHelperPipeNames.Build(relaySessionId);
@@ -85,7 +87,8 @@ internal sealed class FileHelperLink : IAsyncDisposable
                     PipeToken = token,
                     RelaySessionId = relaySessionId,
                     WindowsSessionId = windowsSessionId,
-                    DesktopSessionId = desktopSessionId
+                    DesktopSessionId = desktopSessionId,
+                    Terminal = terminal
                 }
             }, ct).ConfigureAwait(false);
             if (!started.Ok)
