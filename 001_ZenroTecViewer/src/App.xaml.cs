@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using ZenroTec.Viewer.Services;
+using ZenroTec.Agent.Capture;
 using ZenroTec.Viewer.ViewModels;
 using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol.Security;

@@ -23,6 +23,7 @@ internal sealed class AgentControlPipeHostedService : BackgroundService
         AgentServiceRuntime runtime,
         CaptureSessionManager captureSessions,
         FileHelperSessionManager fileHelperSessions,
+        ILoggerFactory loggers,
         ILogger<AgentControlPipeHostedService> logger)
     {
         _handler = new AgentControlRequestHandler(
@@ -31,7 +32,12 @@ internal sealed class AgentControlPipeHostedService : BackgroundService
             runtime.Platform,
             captureSessions,
             fileHelperSessions,
-            runtime.Portal);
+            runtime.Portal,
+            new AgentCaptureChatService(
+                relaySessionId => captureSessions.TryGetTargetSessionId(relaySessionId, out _),
+                () => runtime.Options,
+                runtime.Platform.GetAgentId,
+                loggers));
         _logger = logger;
     }
 

@@ -49,6 +49,7 @@ internal sealed class AgentControlRequestHandler
     private readonly IServiceCaptureControl _captureSessions;
     private readonly IServiceFileHelperControl _fileHelperSessions;
     private readonly IAgentServicePortal _portal;
+    private readonly AgentCaptureChatService _captureChat;
 
     public AgentControlRequestHandler(
         AgentServiceNotifier notifier,
@@ -56,7 +57,8 @@ internal sealed class AgentControlRequestHandler
         IAgentPlatformServices platform,
         IServiceCaptureControl captureSessions,
         IServiceFileHelperControl fileHelperSessions,
-        IAgentServicePortal portal)
+        IAgentServicePortal portal,
+        AgentCaptureChatService captureChat)
     {
         _notifier = notifier;
         _getOptions = getOptions;
@@ -64,6 +66,7 @@ internal sealed class AgentControlRequestHandler
         _captureSessions = captureSessions;
         _fileHelperSessions = fileHelperSessions;
         _portal = portal;
+        _captureChat = captureChat;
     }
 
     public async Task<string> HandleLineAsync(string? line, CancellationToken cancellationToken)
@@ -134,6 +137,12 @@ internal sealed class AgentControlRequestHandler
             "unbind_account" => _portal.UnbindAsync(cancellationToken),
             "refresh_account_binding" => _portal.RefreshAccountBindingAsync(cancellationToken),
             "rotate_screen_access_code" => _portal.RotateScreenAccessCodeAsync(cancellationToken),
+            // The capture helper's chat panel (002 CaptureChatControlClient): one conversation per capture.
+            "get_capture_chat_state" or "mark_capture_chat_read" or "post_capture_chat_message"
+                when !AgentCaptureChatAccess.CanServeForWindowsSession(request.WindowsSessionId ?? 0) => Task.FromResult(Fail("capture_chat_unavailable")),
+            "get_capture_chat_state" => Task.FromResult(new AgentControlResponse { Ok = true, Message = "ok", ChatState = _captureChat.GetState(request.SessionId) }),
+            "mark_capture_chat_read" => Task.FromResult(MarkCaptureChatRead(request.SessionId)),
+            "post_capture_chat_message" => _captureChat.PostAsync(request.SessionId, request.ChatSenderName, request.ChatText, cancellationToken),
             "get_options" => Task.FromResult(new AgentControlResponse { Ok = true, Message = "ok", Options = _getOptions() }),
             "save_options" => Task.FromResult(SaveOptions(request.Options)),
             _ => Task.FromResult(Fail("Неизвестная команда: " + request.Command))
@@ -168,6 +177,12 @@ internal sealed class AgentControlRequestHandler
         }
 
         return Result(_fileHelperSessions.TryStart(fileHelper, out var error), "file_helper_started", error);
+    }
+
+    private AgentControlResponse MarkCaptureChatRead(string? relaySessionId)
+    {
+        _captureChat.MarkRead(relaySessionId);
+        return new AgentControlResponse { Ok = true, Message = "ok", ChatState = _captureChat.GetState(relaySessionId) };
     }
 
     private AgentControlResponse Kick(string? sessionId)

@@ -43,6 +43,7 @@ ViewerPortalRoutes.Map(app, state);
 ViewerLibraryRoutes.Map(app, state);
 ControlRoutes.Map(app, state);
 UpdateRoutes.Map(app, state);
+CaptureChatHub.Map(app, state);
 app.Logger.LogInformation("Stand-in server: HTTP {Bind}:{HttpPort}{Https}; relay {Bind}:{RelayPort}",
     options.Bind, options.HttpPort, certificate is null ? "" : $", HTTPS :{options.HttpsPort}", options.Bind, options.RelayPort);
 await app.RunAsync();

@@ -17,6 +17,8 @@ public sealed class StandInState(StandInOptions options)
 
     public StandInOptions Options { get; } = options;
 
+    public CaptureChatHub Chat { get; } = new();
+
     public ConcurrentDictionary<string, RedeemAttempt> Attempts { get; } = new(StringComparer.Ordinal);
 
     public ConcurrentDictionary<string, EnrollmentRequest> Enrollments { get; } = new(StringComparer.Ordinal);

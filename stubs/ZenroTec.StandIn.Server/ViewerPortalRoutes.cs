@@ -58,7 +58,7 @@ public static class ViewerPortalRoutes
         var factors = (ScreenViewSecurityFactors)(policy?.RequiredFlags ?? 0);
         var screenView = string.Equals(launchMode, ViewerLaunchModes.Capture, StringComparison.OrdinalIgnoreCase);
         if (!screenView || factors == ScreenViewSecurityFactors.None)
-            return Success(state, code, launchMode, profile, "", "");
+            return Success(state, target.AgentId, code, launchMode, profile, "", "");
 
         attempt ??= state.Attempts.GetOrAdd(Guid.NewGuid().ToString("N"), id => new RedeemAttempt
         {
@@ -77,7 +77,7 @@ public static class ViewerPortalRoutes
             switch (attempt.State)
             {
                 case ScreenViewAuthStates.Granted:
-                    return Success(state, code, launchMode, profile, attempt.GrantToken, attempt.AttemptId);
+                    return Success(state, target.AgentId, code, launchMode, profile, attempt.GrantToken, attempt.AttemptId);
                 case ScreenViewAuthStates.Rejected:
                     return Fail(ViewerErrorCodes.AgentCancelled, "Запрос на просмотр отклонён на удалённом ПК.", attempt.AttemptId);
                 case ScreenViewAuthStates.Expired:
@@ -136,7 +136,7 @@ public static class ViewerPortalRoutes
 
             attempt.State = ScreenViewAuthStates.Granted;
             IssueGrant(attempt);
-            return Success(state, code, launchMode, profile, attempt.GrantToken, attempt.AttemptId);
+            return Success(state, target.AgentId, code, launchMode, profile, attempt.GrantToken, attempt.AttemptId);
         }
     }
 
@@ -244,7 +244,7 @@ public static class ViewerPortalRoutes
 
     private static string Digits(string? code) => new((code ?? "").Where(char.IsDigit).ToArray());
 
-    private static IResult Success(StandInState state, string code, string launchMode, ConnectionProfile profile, string grantToken, string attemptId) =>
+    private static IResult Success(StandInState state, string agentId, string code, string launchMode, ConnectionProfile profile, string grantToken, string attemptId) =>
         Results.Json(new
         {
             ok = true,
@@ -257,6 +257,8 @@ public static class ViewerPortalRoutes
             launchMode,
             profileJson = JsonSerializer.Serialize(profile),
             screenViewGrantToken = grantToken,
+            // A screen view's session chat (CaptureChatHub).
+            chat = string.Equals(launchMode, ViewerLaunchModes.Capture, StringComparison.OrdinalIgnoreCase) ? state.Chat.IssueTicket(agentId) : null,
         });
 
     private static IResult Pending(RedeemAttempt attempt) =>

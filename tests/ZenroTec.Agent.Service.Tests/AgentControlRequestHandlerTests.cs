@@ -22,7 +22,8 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
         Directory.CreateDirectory(_folder);
         var registry = new AgentConnectionRegistry(Path.Combine(_folder, "agent-connections.dat"), enableLegacyJsonMigration: false);
         _notifier = new AgentServiceNotifier(registry, () => "agent-1", binding: null);
-        _handler = new AgentControlRequestHandler(_notifier, () => _options, new FakePlatform(), _capture, _fileHelpers, _portal);
+        _handler = new AgentControlRequestHandler(_notifier, () => _options, new FakePlatform(), _capture, _fileHelpers, _portal,
+            new AgentCaptureChatService(_ => false, () => _options, () => "agent-1", Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
     }
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
@@ -92,6 +93,19 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
         var stop = await SendAsync(new AgentControlRequest { Command = "stop_file_helper", SessionId = "r1", Terminal = true });
         Assert.False(stop.Ok);
         Assert.Equal(("r1", true), _fileHelpers.LastStop);
+    }
+
+    [Fact]
+    public async Task Capture_chat_is_refused_to_session_zero_and_takes_no_post_without_an_operator()
+    {
+        var fromServices = await SendAsync(new AgentControlRequest { Command = "get_capture_chat_state", SessionId = "r1", WindowsSessionId = 0 });
+        Assert.Equal((false, "capture_chat_unavailable"), (fromServices.Ok, fromServices.Message));
+
+        var state = await SendAsync(new AgentControlRequest { Command = "get_capture_chat_state", SessionId = "r1", WindowsSessionId = 1 });
+        Assert.True(state.Ok);
+        Assert.False(state.ChatState!.IsConnected);
+        var post = await SendAsync(new AgentControlRequest { Command = "post_capture_chat_message", SessionId = "r1", WindowsSessionId = 1, ChatText = "здравствуйте" });
+        Assert.Equal((false, "capture_chat_not_connected"), (post.Ok, post.Message));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZenroTec.Agent.Capture;
+using ZenroTec.Agent.Control;
 using ZenroTec.Agent.Linux.Tests;
 using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol;
@@ -114,6 +115,25 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
             var hud = await streaming.Task;
             Assert.Equal((320, 240), (hud.Width, hud.Height));
             Assert.Equal("h264", hud.VideoCodec);
+
+            // The session chat the launch handed out: the operator's line and activity reach the
+            // desktop user's side in the daemon, and the user's answer comes back to the operator.
+            await using var chat = new CaptureChatClientService(NullLogger<CaptureChatClientService>.Instance);
+            var answer = new TaskCompletionSource<CaptureChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            chat.MessageReceived += message => { if (message.SenderRole == CaptureChatSenderRoles.AgentUser) answer.TrySetResult(message); };
+            await chat.ConnectAsync(_chat!, ViewerMachine.PortalBaseUrl, CancellationToken.None);
+            await ChatStateAsync(relay, state => state.IsConnected);
+            await chat.SendMessageAsync("Добрый день", "Иван");
+            await chat.SendActivityAsync(CaptureChatActivityKinds.InputEnabled, "Иван");
+            var seen = await ChatStateAsync(relay, state => state.Messages.Count == 2);
+            Assert.Equal(("viewer", "Добрый день", 1), (seen.Messages[0].SenderRole, seen.Messages[0].Text, seen.UnreadCount));
+            Assert.True(CaptureChatSenderRoles.IsSystem(seen.Messages[1].SenderRole));
+            var posted = await new AgentControlClient().SendAsync(new AgentControlRequest
+            {
+                Command = "post_capture_chat_message", DesktopSessionId = desktop.SessionId, ChatSessionToken = relay, ChatText = "Спасибо"
+            }, CancellationToken.None);
+            Assert.True(posted!.Ok, posted.Message);
+            Assert.Equal("Спасибо", (await answer.Task.WaitAsync(Wait)).Text);
         }
         finally
         {
@@ -209,20 +229,40 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
     }
 
     private ViewerConnectionParams? _connection;
+    private CaptureChatBootstrap? _chat;
+
+    /// <summary>The desktop user's chat as the session host polls it on the daemon's public socket.</summary>
+    private static async Task<AgentCaptureChatStateDto> ChatStateAsync(string relay, Func<AgentCaptureChatStateDto, bool> until)
+    {
+        var deadline = DateTime.UtcNow + Wait;
+        while (true)
+        {
+            var response = await new AgentControlClient().SendAsync(new AgentControlRequest
+            {
+                Command = "get_capture_chat_state", DesktopSessionId = AgentMachine.DesktopSessionId, ChatSessionToken = relay
+            }, CancellationToken.None);
+            Assert.True(response!.Ok, response.Message);
+            if (until(response.ChatState!))
+                return response.ChatState!;
+            Assert.True(DateTime.UtcNow < deadline, JsonSerializer.Serialize(response.ChatState));
+            await Task.Delay(200);
+        }
+    }
 
     private async Task<CaptureClientService> ConnectAsync(string launchMode)
     {
         var client = NewClient();
-        _connection = await RedeemAsync("Capture PC");
+        _connection = await RedeemAsync("Capture PC", launchMode);
         await client.ConnectAsync(_connection, launchMode, CancellationToken.None);
         return client;
     }
 
-    private async Task<ViewerConnectionParams> RedeemAsync(string displayName)
+    private async Task<ViewerConnectionParams> RedeemAsync(string displayName, string? launchMode = null)
     {
-        var code = await machine.IssueAccessCodeAsync(displayName);
+        var code = await machine.IssueAccessCodeAsync(displayName, launchMode);
         var redeemed = await new ViewerConnectionCodeClient(ViewerMachine.PortalBaseUrl).RedeemAsync(code);
         Assert.True(redeemed.Ok, redeemed.ErrorCode + " " + redeemed.Message);
+        _chat = redeemed.Chat;
         return ViewerConnectionProfileMapping.BuildConnectionParams(JsonSerializer.Deserialize<ConnectionProfile>(redeemed.ProfileJson)!);
     }
 

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ZenroTec.Agent.Linux.Tests;
+using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol;
 
 namespace ZenroTec.Viewer.Tests;
@@ -49,7 +50,7 @@ public sealed class ViewerMachine : AgentMachine
     /// A connection the agent accepts (ctl register_connection), synced to the portal the way the
     /// agent's connection sync sends it; returns the access code the portal issued for it.
     /// </summary>
-    public async Task<string> IssueAccessCodeAsync(string displayName)
+    public async Task<string> IssueAccessCodeAsync(string displayName, string? viewerTunnelMode = null)
     {
         var connectionId = Guid.NewGuid().ToString("N");
         var created = DateTimeOffset.UtcNow.ToString("O");
@@ -66,7 +67,11 @@ public sealed class ViewerMachine : AgentMachine
             Content = JsonContent.Create(new AgentConnectionSyncRequest
             {
                 AgentId = AgentId,
-                Connections = [new AgentConnectionSyncItem { ConnectionId = connectionId, DisplayName = displayName, CreatedUtc = created }],
+                Connections = [new AgentConnectionSyncItem
+                {
+                    ConnectionId = connectionId, DisplayName = displayName, CreatedUtc = created,
+                    ProfileJson = viewerTunnelMode is null ? null : JsonSerializer.Serialize(new ConnectionProfile { ViewerTunnelMode = viewerTunnelMode }),
+                }],
             }, options: ProtocolJson.Options),
         };
         request.Headers.Add("X-ZenroTec-Internal-Key", InternalKey);

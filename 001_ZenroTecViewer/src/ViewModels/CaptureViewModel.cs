@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using ZenroTec.Protocol;
 using ZenroTec.Protocol.Capture;
 using ZenroTec.Viewer.Services;
+using ZenroTec.Agent.Capture;
 using ZenroTec.Agent.Control;
 using ZenroTec.Wpf.Commands;
 using Microsoft.Win32;

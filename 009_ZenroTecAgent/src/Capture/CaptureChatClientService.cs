@@ -3,14 +3,15 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ZenroTec.Protocol;
 
-namespace ZenroTec.Viewer.Services;
+namespace ZenroTec.Agent.Capture;
 
 /// <summary>
 /// The session chat of a screen view: a WebSocket to the portal's <c>/capture</c> chat endpoint
-/// (005 SecureChannel: "session chat over viewer ↔ capture /capture WebSocket") opened with the
-/// ticket that came with the launch (<see cref="CaptureChatBootstrap"/>). Outgoing posts are
+/// (005 SecureChannel: "session chat over viewer ↔ capture /capture WebSocket"). The viewer opens it
+/// with the ticket that came with the launch (<see cref="CaptureChatBootstrap"/>), the agent with its
+/// id and portal credentials (<see cref="ConnectAgentAsync"/>). Outgoing posts are
 /// <see cref="CaptureChatPostRequest"/>, incoming envelopes <see cref="CaptureChatEnvelope"/>
-/// (history, message, panel_open, error). Without a ticket or reachable endpoint, ConnectAsync
+/// (history, message, open_panel, error). Without a ticket or reachable endpoint, ConnectAsync
 /// throws and the screen view runs without chat. Written without WPF types.
 /// </summary>
 public sealed class CaptureChatClientService : IAsyncDisposable
@@ -41,15 +42,34 @@ public sealed class CaptureChatClientService : IAsyncDisposable
             throw new InvalidOperationException("Чат для этого подключения не выдан.");
         }
 
+        await ConnectCoreAsync(portalBaseUrl, "ticket=" + Uri.EscapeDataString(bootstrap.Ticket), null, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>The agent's side of its chats, with the credentials of its other portal calls.</summary>
+    public Task ConnectAgentAsync(AgentOptions options, string agentId, CancellationToken ct)
+    {
+        using var credentials = new HttpRequestMessage();
+        AgentPortalHttpClientFactory.AddAuthorization(credentials, options);
+        var headers = credentials.Headers.Select(header => (header.Key, Value: string.Join(",", header.Value))).ToList();
+        return ConnectCoreAsync(
+            AgentBillingSettings.ResolveEntitlementApiBaseUrl(options),
+            "agentId=" + Uri.EscapeDataString(agentId),
+            socket => headers.ForEach(header => socket.Options.SetRequestHeader(header.Key, header.Value)),
+            ct);
+    }
+
+    private async Task ConnectCoreAsync(string portalBaseUrl, string query, Action<ClientWebSocket>? configure, CancellationToken ct)
+    {
         await DisconnectAsync().ConfigureAwait(false);
         var baseUri = new Uri(portalBaseUrl.TrimEnd('/'));
         var builder = new UriBuilder(baseUri)
         {
             Scheme = baseUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
             Path = baseUri.AbsolutePath.TrimEnd('/') + ChatPath,
-            Query = "ticket=" + Uri.EscapeDataString(bootstrap.Ticket),
+            Query = query,
         };
         var socket = new ClientWebSocket();
+        configure?.Invoke(socket);
         try
         {
             await socket.ConnectAsync(builder.Uri, ct).ConfigureAwait(false);
