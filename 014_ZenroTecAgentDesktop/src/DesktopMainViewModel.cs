@@ -325,6 +325,10 @@ internal sealed class DesktopMainViewModel : INotifyPropertyChanged, IDisposable
         OnPropertyChanged(nameof(HasPendingApprovals));
     }
 
+    /// <summary>The capture of this desktop session, as the public status lists it, is the chat's token.</summary>
+    private string? CaptureChatToken => _status?.ActiveSessions
+        .FirstOrDefault(session => string.Equals(session.DesktopSessionId, _desktopSessionId, StringComparison.Ordinal))?.SessionId.ToString("N");
+
     private async Task RefreshChatAsync()
     {
         AgentControlResponse? response;
@@ -333,7 +337,8 @@ internal sealed class DesktopMainViewModel : INotifyPropertyChanged, IDisposable
             response = await _control.SendAsync(new AgentControlRequest
             {
                 Command = "get_capture_chat_state",
-                DesktopSessionId = _desktopSessionId
+                DesktopSessionId = _desktopSessionId,
+                ChatSessionToken = CaptureChatToken
             }, CancellationToken.None).ConfigureAwait(true);
         }
         catch
@@ -430,7 +435,8 @@ internal sealed class DesktopMainViewModel : INotifyPropertyChanged, IDisposable
             Command = "post_capture_chat_message",
             DesktopSessionId = _desktopSessionId,
             ChatText = text,
-            ChatSenderName = Environment.UserName
+            ChatSenderName = Environment.UserName,
+            ChatSessionToken = CaptureChatToken
         }).ConfigureAwait(true);
         if (response?.Ok == true)
         {

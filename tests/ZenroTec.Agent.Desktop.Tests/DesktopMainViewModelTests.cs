@@ -70,4 +70,34 @@ public class DesktopMainViewModelTests
         Assert.False(down.IsScreenAccessCodeAvailable || down.CreateConnectionFileEnabled || down.CanManageAccount);
         Assert.Equal("Код появится после запуска службы", down.ScreenAccessCodePlaceholder);
     }
+
+    [Fact]
+    public async Task Chat_goes_to_the_daemon_with_the_capture_of_this_desktop_session_as_its_token()
+    {
+        // The public status names the desktop session each capture shows.
+        var agent = new FakeAgent()
+            .Reply("get_status", ConnectedStatus.Replace("\"connectionId\":\"c1\"", "\"desktopSessionId\":\"c7\",\"connectionId\":\"c1\""))
+            .Reply("get_capture_chat_state", """{"ok":true,"chatState":{"isVisible":true,"isConnected":true,"messages":[{"sequence":1,"senderRole":"viewer","senderName":"Иван","text":"Добрый день"}]}}""")
+            .Reply("post_capture_chat_message", """{"ok":true}""");
+        Environment.SetEnvironmentVariable("ZENROTEC_SESSION_ID", "c7");
+        DesktopMainViewModel vm;
+        try
+        {
+            vm = new DesktopMainViewModel(agent, new RecordingDialogs(), isRoot: () => false, startPolling: false);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENROTEC_SESSION_ID", null);
+        }
+
+        await vm.RefreshAsync();
+        Assert.True(vm.IsCaptureChatVisible);
+        Assert.Equal("Добрый день", Assert.Single(vm.CaptureChatMessages).Text);
+        vm.CaptureChatInput = "Спасибо";
+        vm.SendCaptureChatCommand.Execute(null);
+
+        var post = agent.Requests.Single(r => r.Command == "post_capture_chat_message");
+        Assert.Equal(("c7", "6f1c8f0e8e444c539d592a4b9f3f0a11", "Спасибо"), (post.DesktopSessionId, post.ChatSessionToken, post.ChatText));
+        Assert.Equal(post.ChatSessionToken, agent.Requests.Single(r => r.Command == "get_capture_chat_state").ChatSessionToken);
+    }
 }
