@@ -88,7 +88,7 @@ public sealed class CaptureChatClientService : IAsyncDisposable
     public Task SendMessageAsync(string text, string senderName) =>
         PostAsync(new CaptureChatPostRequest { Text = text, SenderName = senderName, TargetRole = "all" }, CancellationToken.None);
 
-    /// <summary>Operator presence: active, stopped or left.</summary>
+    /// <summary>An operator activity (005 CaptureChatActivityKinds); the portal posts it as a system line.</summary>
     public Task SendActivityAsync(string activity, string senderName) =>
         PostAsync(new CaptureChatPostRequest { Type = "activity", Activity = activity, SenderName = senderName }, CancellationToken.None);
 
