@@ -29,6 +29,7 @@ internal sealed class AgentControlPipeHostedService : BackgroundService
         _handler = new AgentControlRequestHandler(
             runtime.Notifier,
             () => runtime.Options,
+            runtime.Layout,
             runtime.Platform,
             captureSessions,
             fileHelperSessions,
@@ -37,7 +38,8 @@ internal sealed class AgentControlPipeHostedService : BackgroundService
                 relaySessionId => captureSessions.TryGetTargetSessionId(relaySessionId, out _),
                 () => runtime.Options,
                 runtime.Platform.GetAgentId,
-                loggers));
+                loggers),
+            runtime.RestartHostAsync);
         _logger = logger;
     }
 

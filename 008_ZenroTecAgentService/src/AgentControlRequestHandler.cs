@@ -45,28 +45,34 @@ internal sealed class AgentControlRequestHandler
 
     private readonly AgentServiceNotifier _notifier;
     private readonly Func<AgentOptions> _getOptions;
+    private readonly IAgentPathLayout _layout;
     private readonly IAgentPlatformServices _platform;
     private readonly IServiceCaptureControl _captureSessions;
     private readonly IServiceFileHelperControl _fileHelperSessions;
     private readonly IAgentServicePortal _portal;
     private readonly AgentCaptureChatService _captureChat;
+    private readonly Func<Task> _restartAgentHost;
 
     public AgentControlRequestHandler(
         AgentServiceNotifier notifier,
         Func<AgentOptions> getOptions,
+        IAgentPathLayout layout,
         IAgentPlatformServices platform,
         IServiceCaptureControl captureSessions,
         IServiceFileHelperControl fileHelperSessions,
         IAgentServicePortal portal,
-        AgentCaptureChatService captureChat)
+        AgentCaptureChatService captureChat,
+        Func<Task> restartAgentHost)
     {
         _notifier = notifier;
         _getOptions = getOptions;
+        _layout = layout;
         _platform = platform;
         _captureSessions = captureSessions;
         _fileHelperSessions = fileHelperSessions;
         _portal = portal;
         _captureChat = captureChat;
+        _restartAgentHost = restartAgentHost;
     }
 
     public async Task<string> HandleLineAsync(string? line, CancellationToken cancellationToken)
@@ -117,6 +123,8 @@ internal sealed class AgentControlRequestHandler
                 _captureSessions.TryRecoverStartup(request.SessionId ?? "", request.ExpectedCaptureProcessId ?? 0, out var recoverError),
                 "capture_restart_requested",
                 recoverError)),
+            // The overlay's "Завершить" (002 CaptureChatControlClient names its Windows session) ends the session too.
+            "stop_capture" when request.WindowsSessionId is not null => Task.FromResult(StopLocalCapture(request.SessionId)),
             "stop_capture" => Task.FromResult(Result(_captureSessions.TryStop(request.SessionId ?? ""), "capture_stopped", "capture_not_found")),
             "get_capture_target" => Task.FromResult(GetCaptureTarget(request.SessionId)),
             "start_file_helper" => Task.FromResult(StartFileHelper(request.FileHelper)),
@@ -144,7 +152,7 @@ internal sealed class AgentControlRequestHandler
             "mark_capture_chat_read" => Task.FromResult(MarkCaptureChatRead(request.SessionId)),
             "post_capture_chat_message" => _captureChat.PostAsync(request.SessionId, request.ChatSenderName, request.ChatText, cancellationToken),
             "get_options" => Task.FromResult(new AgentControlResponse { Ok = true, Message = "ok", Options = _getOptions() }),
-            "save_options" => Task.FromResult(SaveOptions(request.Options)),
+            "save_options" => SaveOptionsAsync(request.Options),
             _ => Task.FromResult(Fail("Неизвестная команда: " + request.Command))
         };
     }
@@ -183,6 +191,12 @@ internal sealed class AgentControlRequestHandler
     {
         _captureChat.MarkRead(relaySessionId);
         return new AgentControlResponse { Ok = true, Message = "ok", ChatState = _captureChat.GetState(relaySessionId) };
+    }
+
+    private AgentControlResponse StopLocalCapture(string? relaySessionId)
+    {
+        _captureSessions.TryStop(relaySessionId ?? "");
+        return Result(_notifier.TryKick(relaySessionId), "capture_stopped", "invalid_session_id");
     }
 
     private AgentControlResponse Kick(string? sessionId)
@@ -230,14 +244,16 @@ internal sealed class AgentControlRequestHandler
         }
     }
 
-    private AgentControlResponse SaveOptions(AgentOptions? options)
+    /// <summary>The options getter reads the saved file, so the status and get_options give them next.</summary>
+    private async Task<AgentControlResponse> SaveOptionsAsync(AgentOptions? options)
     {
         if (options is null)
         {
             return Fail("Параметры не переданы.");
         }
 
-        AgentOptionsStore.SaveAdminOptions(options);
+        AgentOptionsStore.SaveAdminOptions(options, _layout);
+        await _restartAgentHost().ConfigureAwait(false);
         return StatusResponse("saved");
     }
 

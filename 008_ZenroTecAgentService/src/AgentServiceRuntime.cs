@@ -23,7 +23,6 @@ internal sealed class AgentServiceRuntime
         LoggerFactory = loggerFactory;
         Platform = WindowsPlatformServices.Instance;
         Layout = WindowsPlatformServices.Instance;
-        Options = AgentOptionsStore.LoadEffectiveOptions(Layout);
         var registry = new AgentConnectionRegistry(
             Layout.GetConnectionRegistryPath(),
             loggerFactory.CreateLogger<AgentConnectionRegistry>());
@@ -37,7 +36,8 @@ internal sealed class AgentServiceRuntime
 
     public IAgentPathLayout Layout { get; }
 
-    public AgentOptions Options { get; }
+    /// <summary>Read at each use, as the Linux daemon does, so options saved through the control pipe count at once.</summary>
+    public AgentOptions Options => AgentOptionsStore.LoadEffectiveOptions(Layout);
 
     public AgentServiceNotifier Notifier { get; }
 
@@ -53,13 +53,14 @@ internal sealed class AgentServiceRuntime
                 return;
             }
 
+            var options = Options;
             var enforcer = new AgentRdpIdentityEnforcer(
                 Notifier.Registry,
                 Notifier,
-                Microsoft.Extensions.Options.Options.Create(Options),
+                Microsoft.Extensions.Options.Options.Create(options),
                 LoggerFactory.CreateLogger<AgentRdpIdentityEnforcer>());
             var host = new AgentHostRunner().BuildHost(
-                Options,
+                options,
                 Notifier,
                 telemetry: Notifier,
                 platform: Platform,
@@ -99,6 +100,25 @@ internal sealed class AgentServiceRuntime
         finally
         {
             _hostLock.Release();
+        }
+    }
+
+    /// <summary>After save_options: a running agent host is started again, with the options just saved.</summary>
+    public async Task RestartHostAsync()
+    {
+        if (_host is null)
+        {
+            return;
+        }
+
+        await StopAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            await StartAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            Notifier.SetRuntimeError("Не удалось запустить агент: " + ex.Message);
         }
     }
 

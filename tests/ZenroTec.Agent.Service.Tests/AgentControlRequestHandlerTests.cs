@@ -14,6 +14,7 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
     private readonly FakeFileHelpers _fileHelpers = new();
     private readonly FakePortal _portal = new();
     private readonly AgentOptions _options = new();
+    private int _hostRestarts;
     private readonly AgentServiceNotifier _notifier;
     private readonly AgentControlRequestHandler _handler;
 
@@ -22,8 +23,10 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
         Directory.CreateDirectory(_folder);
         var registry = new AgentConnectionRegistry(Path.Combine(_folder, "agent-connections.dat"), enableLegacyJsonMigration: false);
         _notifier = new AgentServiceNotifier(registry, () => "agent-1", binding: null);
-        _handler = new AgentControlRequestHandler(_notifier, () => _options, new FakePlatform(), _capture, _fileHelpers, _portal,
-            new AgentCaptureChatService(_ => false, () => _options, () => "agent-1", Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
+        var layout = new FolderLayout(_folder);
+        _handler = new AgentControlRequestHandler(_notifier, () => AgentOptionsStore.LoadEffectiveOptions(layout, _options), layout, new FakePlatform(), _capture, _fileHelpers, _portal,
+            new AgentCaptureChatService(_ => false, () => _options, () => "agent-1", Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance),
+            () => Task.FromResult(++_hostRestarts));
     }
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
@@ -96,6 +99,38 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
     }
 
     [Fact]
+    public async Task Stop_capture_from_the_overlay_also_ends_the_session()
+    {
+        var sessionId = Guid.NewGuid();
+        using var cancellation = new CancellationTokenSource();
+        _notifier.RegisterSessionKickCancellation(sessionId, cancellation);
+
+        // The agent's own stop (009, no Windows session) leaves the session; the overlay's ends it.
+        await SendAsync(new AgentControlRequest { Command = "stop_capture", SessionId = sessionId.ToString("N") });
+        Assert.False(cancellation.IsCancellationRequested);
+        var stop = await SendAsync(new AgentControlRequest { Command = "stop_capture", SessionId = sessionId.ToString("N"), WindowsSessionId = 1 });
+
+        Assert.True(stop.Ok, stop.Message);
+        Assert.Equal(sessionId.ToString("N"), _capture.LastStop);
+        Assert.True(cancellation.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task Saved_options_are_the_ones_get_options_and_the_status_give_next()
+    {
+        var saved = new AgentOptions { ReconnectMinMs = 4321 };
+        saved.ScreenViewSecurityPolicy.Factors = ScreenViewSecurityFactors.PinCode;
+
+        Assert.True((await SendAsync(new AgentControlRequest { Command = "save_options", Options = saved })).Ok);
+        var options = (await SendAsync(new AgentControlRequest { Command = "get_options" })).Options!;
+        var status = (await SendAsync(new AgentControlRequest { Command = "get_status" })).Status!;
+
+        Assert.Equal((4321, ScreenViewSecurityFactors.PinCode), (options.ReconnectMinMs, options.ScreenViewSecurityPolicy.Factors));
+        Assert.Equal((4321, ScreenViewSecurityFactors.PinCode), (status.ReconnectMinMs, status.ScreenViewSecurityPolicy.Factors));
+        Assert.Equal(1, _hostRestarts);
+    }
+
+    [Fact]
     public async Task Capture_chat_is_refused_to_session_zero_and_takes_no_post_without_an_operator()
     {
         var fromServices = await SendAsync(new AgentControlRequest { Command = "get_capture_chat_state", SessionId = "r1", WindowsSessionId = 0 });
@@ -155,6 +190,14 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
         public long? GetTotalPhysicalMemoryBytes() => null;
     }
 
+    private sealed class FolderLayout(string root) : IAgentPathLayout
+    {
+        public string GetOptionsPath() => Path.Combine(root, "agent-options.json");
+        public string GetConnectionRegistryPath() => Path.Combine(root, "agent-connections.dat");
+        public string GetStateRoot() => root;
+        public string GetViewerTokenPath() => Path.Combine(root, "viewer-token.txt");
+    }
+
     private sealed class FakeCapture : IServiceCaptureControl
     {
         public string? StartError;
@@ -171,7 +214,13 @@ public sealed class AgentControlRequestHandlerTests : IDisposable
             return error is null;
         }
 
-        public bool TryStop(string relaySessionId) => false;
+        public string? LastStop;
+
+        public bool TryStop(string relaySessionId)
+        {
+            LastStop = relaySessionId;
+            return false;
+        }
 
         public bool TryRequestRestart(string relaySessionId, string? captureDesktopOverride, out string? error)
         {
