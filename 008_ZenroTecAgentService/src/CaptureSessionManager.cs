@@ -20,6 +20,8 @@ internal sealed class CaptureSessionManager : IServiceCaptureControl
     /// The helper executable is expected to sit next to this service's binaries.
     /// </summary>
     private const string CaptureExeName = "ZenroTec.Agent.Capture.exe";
+    /// <summary>002 CaptureHost.ExitDesktopRestart: the input desktop moved between the user's and the secure one.</summary>
+    private const int CaptureExitDesktopRestart = 3;
     private static readonly TimeSpan RequestedRestartDelay = TimeSpan.FromMilliseconds(800);
     private readonly ILogger<CaptureSessionManager> _logger;
     private readonly object _sync = new();
@@ -283,8 +285,40 @@ internal sealed class CaptureSessionManager : IServiceCaptureControl
                 request.CaptureFixedQuality,
                 request.CaptureEncoder,
                 request.CaptureAudioCodec));
+        WatchDesktopHandOver(relaySessionId, pid, desktop);
 
         return true;
+    }
+
+    /// <summary>
+    /// A helper that exits for a desktop hand-over (a UAC prompt on the secure desktop, or its end)
+    /// is started again on the other desktop, unless the session was stopped or restarted meanwhile.
+    /// </summary>
+    private void WatchDesktopHandOver(string relaySessionId, int processId, string desktop)
+    {
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                using var process = Process.GetProcessById(processId);
+                // Held from here, the handle keeps the exit code readable after the exit.
+                _ = process.Handle;
+                await process.WaitForExitAsync().ConfigureAwait(false);
+                lock (_sync)
+                {
+                    if (process.ExitCode == CaptureExitDesktopRestart
+                        && _instances.TryGetValue(relaySessionId, out var current)
+                        && current.ProcessId == processId)
+                    {
+                        TryRequestRestartCore(relaySessionId, desktop == "winlogon" ? "default" : "winlogon", out _);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogDebug(ex, "Capture helper {ProcessId} exit is not watched.", processId);
+            }
+        });
     }
 
     private bool TryLaunchCaptureProcess(
