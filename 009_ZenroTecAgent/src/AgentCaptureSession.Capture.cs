@@ -158,11 +158,7 @@ internal sealed partial class AgentCaptureSession
             _stream,
             _writeLock,
             _logger,
-            recoverStartup: async _ =>
-            {
-                var restarted = await ControlAsync(new AgentControlRequest { Command = "restart_capture", SessionId = _sessionKey }, CancellationToken.None).ConfigureAwait(false);
-                return restarted.Ok;
-            });
+            recoverStartup: RecoverCaptureStartupAsync);
         server.Start();
         _pipeServer = server;
 
@@ -175,6 +171,13 @@ internal sealed partial class AgentCaptureSession
             server.SetEncodedVideoSink(_webrtc);
         }
     }
+
+    /// <summary>
+    /// The start watchdog's request when the first frame is late: the service's one bounded recovery
+    /// (GDI, software encoding) for the helper it watched, refused once that helper is gone or recovered.
+    /// </summary>
+    internal async Task<bool> RecoverCaptureStartupAsync(int processId)
+        => (await ControlAsync(new AgentControlRequest { Command = "recover_capture_startup", SessionId = _sessionKey, ExpectedCaptureProcessId = processId }, CancellationToken.None).ConfigureAwait(false)).Ok;
 
     private Task OnWebrtcSignalingAsync(byte[] payload, CancellationToken ct)
     {

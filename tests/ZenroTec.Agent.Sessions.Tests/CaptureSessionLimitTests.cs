@@ -4,7 +4,7 @@ using ZenroTec.Protocol;
 
 namespace ZenroTec.Agent.Sessions.Tests;
 
-/// <summary>The capture-mode session's end by its plan's time limit.</summary>
+/// <summary>The capture-mode session's end by its plan's time limit; its request when the helper's first frame is late.</summary>
 public sealed class CaptureSessionLimitTests
 {
     [Fact]
@@ -41,9 +41,27 @@ public sealed class CaptureSessionLimitTests
         await run.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    [Fact]
+    public async Task Start_watchdog_asks_the_service_for_the_bounded_recovery_of_the_helper_it_watched()
+    {
+        var sessionId = Guid.NewGuid();
+        var service = new NoService();
+        var session = new AgentCaptureSession(sessionId, Stream.Null, new SemaphoreSlim(1, 1), _ => ValueTask.FromResult<(MessageType, byte[])?>(null),
+            ViewerLaunchModes.Capture, negotiated: null, new AgentOptions(), NullLogger.Instance, terminalLauncher: null, service);
+
+        Assert.False(await session.RecoverCaptureStartupAsync(4242));
+        var request = Assert.Single(service.Requests);
+        Assert.Equal(("recover_capture_startup", sessionId.ToString("N"), (int?)4242), (request.Command, request.SessionId, request.ExpectedCaptureProcessId));
+    }
+
     private sealed class NoService : IAgentControlClient
     {
+        public List<AgentControlRequest> Requests { get; } = [];
+
         public Task<AgentControlResponse?> SendAsync(AgentControlRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult<AgentControlResponse?>(new AgentControlResponse { Ok = false, Message = "no_service" });
+        {
+            Requests.Add(request);
+            return Task.FromResult<AgentControlResponse?>(new AgentControlResponse { Ok = false, Message = "no_service" });
+        }
     }
 }
