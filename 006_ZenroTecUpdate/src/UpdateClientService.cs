@@ -474,7 +474,7 @@ public sealed class UpdateClientService
         }
     }
 
-    private static string BuildUpdaterArguments(
+    internal static string BuildUpdaterArguments(
         UpdateClientOptions options,
         string packageKind,
         string packagePath,

@@ -80,7 +80,7 @@ internal sealed class AgentServiceUpdateHostedService : BackgroundService
         }
     }
 
-    private UpdateClientOptions BuildOptions()
+    internal UpdateClientOptions BuildOptions()
     {
         var options = new UpdateClientOptions();
         _configuration.GetSection("Update").Bind(options);
@@ -98,7 +98,8 @@ internal sealed class AgentServiceUpdateHostedService : BackgroundService
         if (string.IsNullOrWhiteSpace(options.OSVersion))
             options.OSVersion = Environment.OSVersion.VersionString;
         if (string.IsNullOrWhiteSpace(options.ApplicationDirectory))
-            options.ApplicationDirectory = AppContext.BaseDirectory;
+            // Without the trailing separator: 006 quotes the value, and "…\" would escape the closing quote.
+            options.ApplicationDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         if (string.IsNullOrWhiteSpace(options.ExecutablePath))
             options.ExecutablePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ZenroTec.Agent.Service.exe");
         if (string.IsNullOrWhiteSpace(options.WindowsServiceName))

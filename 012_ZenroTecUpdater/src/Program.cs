@@ -702,7 +702,7 @@ internal static class UpdaterApplication
     /// Only "--key value" pairs are read, and keys are case-insensitive. A flag with no value, or
     /// one followed by another flag, is skipped. A repeated key keeps its last value.
     /// </summary>
-    static Dictionary<string, string> ParseArgs(string[] args)
+    internal static Dictionary<string, string> ParseArgs(string[] args)
     {
         var parsed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

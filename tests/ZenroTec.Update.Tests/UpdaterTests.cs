@@ -1,4 +1,8 @@
 extern alias updater;
+using System.Diagnostics;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using ZenroTec.Agent.Service;
 using updater::ZenroTec.Updater;
 
 namespace ZenroTec.Update.Tests;
@@ -41,6 +45,22 @@ public sealed class UpdaterTests : IDisposable
         Assert.False(result!.Success);
         Assert.Equal("2.0.0", result.Version);
         Assert.Contains(message, result.Message);
+    }
+
+    [Fact]
+    public void Agent_service_folder_reaches_the_updater_as_that_folder()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Update:ClientId"] = "client-1" }).Build();
+        var options = new AgentServiceUpdateHostedService(new UpdateClientService(NullLogger<UpdateClientService>.Instance), configuration, NullLogger<AgentServiceUpdateHostedService>.Instance).BuildOptions();
+        var arguments = UpdateClientService.BuildUpdaterArguments(options, "zip", "update.zip", "update-result.json", "2.0.0");
+
+        // The updater gets its argv split from that line as a started program does (printf shows it).
+        using var printf = Process.Start(new ProcessStartInfo("printf", @"%s\n " + arguments) { RedirectStandardOutput = true })!;
+        var parsed = UpdaterApplication.ParseArgs(printf.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+
+        Assert.EndsWith(Path.DirectorySeparatorChar.ToString(), AppContext.BaseDirectory);
+        Assert.Equal(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), parsed["target-dir"]);
+        Assert.Equal(options.ExecutablePath, parsed["executable-path"]);
     }
 
     public void Dispose()
