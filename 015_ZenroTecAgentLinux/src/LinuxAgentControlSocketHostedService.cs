@@ -170,7 +170,7 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
             {
                 Ok = true,
                 Message = "ok",
-                Status = _notifier.GetStatus(options, _platform)
+                Status = WithDesktopSessionIds(_notifier.GetStatus(options, _platform))
             }),
             "list_windows_sessions" => Task.FromResult(new AgentControlResponse
             {
@@ -290,8 +290,11 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
     }
 
     private AgentServiceStatusDto GetPublicStatus(AgentOptions options)
+        => WithDesktopSessionIds(LinuxAgentNotifier.CreatePublicStatus(_notifier.GetStatus(options, _platform), options));
+
+    /// <summary>Each capture session names the desktop session it shows (whose chat the desktop app and panel show).</summary>
+    private AgentServiceStatusDto WithDesktopSessionIds(AgentServiceStatusDto status)
     {
-        var status = LinuxAgentNotifier.CreatePublicStatus(_notifier.GetStatus(options, _platform), options);
         foreach (var session in status.ActiveSessions)
         {
             session.DesktopSessionId = _captureSessions.GetDesktopSessionId(session.SessionId);
