@@ -4,6 +4,7 @@ using Avalonia.Themes.Fluent;
 using ZenroTec.Agent.Linux.SessionHost.Capture;
 using ZenroTec.Agent.Linux.SessionHost.Portal;
 using ZenroTec.Agent.Linux.SessionHost.Ui;
+using ZenroTec.Protocol.Session;
 
 namespace ZenroTec.Agent.Linux.SessionHost;
 
@@ -38,9 +39,9 @@ internal sealed class App : Application
             await using var portal = await PortalScreenViewSession.StartAsync(allowMultipleMonitors, Stop.Token);
             var activity = new RemoteInputActivity();
             var desktopSession = Environment.GetEnvironmentVariable("ZENROTEC_SESSION_ID") ?? "";
-            // The relay session id doubles as the chat token: the daemon started this capture for
-            // it and ties it to the desktop session.
-            window = new SessionControlWindow(options.RelaySessionId, desktopSession, options.RelaySessionId, activity);
+            // The chat token the daemon wrote into this capture's session folder for this user.
+            var chatToken = SessionPermissionsPaths.ReadChatToken(options.RelaySessionId) ?? "";
+            window = new SessionControlWindow(options.RelaySessionId, desktopSession, chatToken, activity);
             window.Show();
             await Task.Run(() => new LinuxCaptureHost(options, portal, activity).RunAsync(Stop.Token));
         }

@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using ZenroTec.Agent.Control;
 using ZenroTec.Agent.Ui;
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Session;
 
 namespace ZenroTec.Agent.Desktop;
 
@@ -325,9 +326,14 @@ internal sealed class DesktopMainViewModel : INotifyPropertyChanged, IDisposable
         OnPropertyChanged(nameof(HasPendingApprovals));
     }
 
-    /// <summary>The capture of this desktop session, as the public status lists it, is the chat's token.</summary>
+    /// <summary>
+    /// The chat token the daemon wrote, for this desktop session's user (and root) only, into the
+    /// session folder of the capture the status lists for this desktop session.
+    /// </summary>
     private string? CaptureChatToken => _status?.ActiveSessions
-        .FirstOrDefault(session => string.Equals(session.DesktopSessionId, _desktopSessionId, StringComparison.Ordinal))?.SessionId.ToString("N");
+        .FirstOrDefault(session => string.Equals(session.DesktopSessionId, _desktopSessionId, StringComparison.Ordinal)) is { } capture
+        ? SessionPermissionsPaths.ReadChatToken(capture.SessionId.ToString("N"))
+        : null;
 
     private async Task RefreshChatAsync()
     {

@@ -15,10 +15,11 @@ internal sealed class LinuxCaptureChatService(
     : AgentCaptureChatService(captureSessions.IsActiveForDesktop, () => options.Value, platform.GetAgentId, loggers)
 {
     /// <summary>
-    /// The session host's chat token is the relay session id the daemon started it for: a caller
-    /// on the public socket proves its desktop session with a capture tracked for that session.
+    /// A caller on the public socket proves its desktop session with the chat token the daemon
+    /// wrote for a capture of that session into its session folder, which only that session's
+    /// user (and root) can read.
     /// </summary>
     public bool IsUserSessionAuthorized(string? desktopSessionId, string? chatSessionToken)
         => !string.IsNullOrWhiteSpace(chatSessionToken)
-           && captureSessions.BelongsToDesktop(chatSessionToken, desktopSessionId?.Trim() ?? "");
+           && captureSessions.IsChatToken(desktopSessionId?.Trim() ?? "", chatSessionToken);
 }

@@ -1,3 +1,5 @@
+using ZenroTec.Protocol.Session;
+
 namespace ZenroTec.Agent.Desktop.Tests;
 
 public class DesktopMainViewModelTests
@@ -72,11 +74,16 @@ public class DesktopMainViewModelTests
     }
 
     [Fact]
-    public async Task Chat_goes_to_the_daemon_with_the_capture_of_this_desktop_session_as_its_token()
+    public async Task Chat_goes_to_the_daemon_with_the_token_in_the_session_folder_of_this_desktop_sessions_capture()
     {
-        // The public status names the desktop session each capture shows.
+        // The public status names the desktop session each capture shows; the daemon wrote the
+        // capture's chat token into its session folder.
+        var relay = Guid.NewGuid();
+        var tokenPath = SessionPermissionsPaths.BuildChatTokenFilePath(relay.ToString("N"));
+        Directory.CreateDirectory(Path.GetDirectoryName(tokenPath)!);
+        File.WriteAllText(tokenPath, "9c2e41d7\n");
         var agent = new FakeAgent()
-            .Reply("get_status", ConnectedStatus.Replace("\"connectionId\":\"c1\"", "\"desktopSessionId\":\"c7\",\"connectionId\":\"c1\""))
+            .Reply("get_status", ConnectedStatus.Replace("6f1c8f0e-8e44-4c53-9d59-2a4b9f3f0a11", relay.ToString()).Replace("\"connectionId\":\"c1\"", "\"desktopSessionId\":\"c7\",\"connectionId\":\"c1\""))
             .Reply("get_capture_chat_state", """{"ok":true,"chatState":{"isVisible":true,"isConnected":true,"messages":[{"sequence":1,"senderRole":"viewer","senderName":"Иван","text":"Добрый день"}]}}""")
             .Reply("post_capture_chat_message", """{"ok":true}""");
         Environment.SetEnvironmentVariable("ZENROTEC_SESSION_ID", "c7");
@@ -95,9 +102,10 @@ public class DesktopMainViewModelTests
         Assert.Equal("Добрый день", Assert.Single(vm.CaptureChatMessages).Text);
         vm.CaptureChatInput = "Спасибо";
         vm.SendCaptureChatCommand.Execute(null);
+        Directory.Delete(Path.GetDirectoryName(tokenPath)!, recursive: true);
 
         var post = agent.Requests.Single(r => r.Command == "post_capture_chat_message");
-        Assert.Equal(("c7", "6f1c8f0e8e444c539d592a4b9f3f0a11", "Спасибо"), (post.DesktopSessionId, post.ChatSessionToken, post.ChatText));
+        Assert.Equal(("c7", "9c2e41d7", "Спасибо"), (post.DesktopSessionId, post.ChatSessionToken, post.ChatText));
         Assert.Equal(post.ChatSessionToken, agent.Requests.Single(r => r.Command == "get_capture_chat_state").ChatSessionToken);
     }
 }

@@ -78,17 +78,20 @@ public sealed class SessionControlWindowTests(HeadlessSessionFixture ui) : IClas
         window.Send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await WaitUntil(() => string.IsNullOrEmpty(window.Compose.Text));
         var post = status.Requests.Single(r => r.Command == "post_capture_chat_message");
-        Assert.Equal(("Добрый день", "c2", relayGuid.ToString("N")), (post.ChatText, post.DesktopSessionId, post.ChatSessionToken));
+        Assert.Equal(("Добрый день", "c2", ChatToken), (post.ChatText, post.DesktopSessionId, post.ChatSessionToken));
         window.AllowClose = true;
         window.Close();
     }, CancellationToken.None);
 
+    /// <summary>The chat token the daemon would have written into the session folder.</summary>
+    private const string ChatToken = "9c2e41d7";
+
     private static SessionControlWindow Open(string relay, string desktop, RemoteInputActivity activity, FakeStatusSocket status)
     {
-        var window = new SessionControlWindow(relay, desktop, relay, activity);
+        var window = new SessionControlWindow(relay, desktop, ChatToken, activity);
         // The panel talks to the daemon's fixed status socket; here it talks to the test's.
         typeof(SessionControlWindow).GetField("_client", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .SetValue(window, new SessionHostChatClient(desktop, relay, status.Path));
+            .SetValue(window, new SessionHostChatClient(desktop, ChatToken, status.Path));
         window.Show();
         return window;
     }

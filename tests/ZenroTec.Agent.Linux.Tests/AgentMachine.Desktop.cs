@@ -81,6 +81,15 @@ public partial class AgentMachine
         Assert.True(copy.ExitCode == 0, "the desktop user could not write " + path);
     }
 
+    /// <summary>A file as the local user reads it, or null where that user may not.</summary>
+    public string? ReadFileAs(string user, string path)
+    {
+        using var cat = StartProgram("runuser", ["-u", user, "--", "cat", path], logName: null, asUser: false);
+        var content = cat.StandardOutput.ReadToEnd();
+        cat.WaitForExit();
+        return cat.ExitCode == 0 ? content : null;
+    }
+
     /// <summary>Whether a session host of the relay session still runs.</summary>
     public static bool IsSessionHostRunning(string relay)
         => Directory.EnumerateDirectories("/proc").Any(folder =>

@@ -43,11 +43,21 @@ public sealed class ScreenViewTests(AgentMachine machine)
             }
             Assert.True(keyframe, "no keyframe among the first 30 access units");
 
-            // The session host's own requests on the public socket carry the relay session id as
-            // chat token: good for its desktop session only.
-            Assert.True((await ChatStateAsync(AgentMachine.DesktopSessionId, relay)).GetProperty("ok").GetBoolean());
-            Assert.False((await ChatStateAsync(AgentMachine.DesktopSessionId, Guid.NewGuid().ToString("N"))).GetProperty("ok").GetBoolean());
-            Assert.False((await ChatStateAsync("c8", relay)).GetProperty("ok").GetBoolean());
+            // The admin window's private status names the capture's desktop session, as the public one does.
+            var status = await machine.CtlAsync("""{"command":"get_private_status"}""");
+            Assert.Equal(AgentMachine.DesktopSessionId, status.GetProperty("status").GetProperty("activeSessions")[0].GetProperty("desktopSessionId").GetString());
+
+            // The chat token is in the session folder for the desktop user only: good for its desktop
+            // session. Another local user knows the relay id and desktop session from the public
+            // status, and with those its chat post and stop_capture are refused.
+            var tokenPath = SessionPermissionsPaths.BuildChatTokenFilePath(relay);
+            var token = machine.ReadFileAs(AgentMachine.DesktopUser, tokenPath);
+            Assert.False(string.IsNullOrEmpty(token));
+            Assert.Null(machine.ReadFileAs("nobody", tokenPath));
+            Assert.True((await ChatStateAsync(AgentMachine.DesktopSessionId, token)).GetProperty("ok").GetBoolean());
+            Assert.False((await ChatStateAsync("c8", token)).GetProperty("ok").GetBoolean());
+            Assert.False((await StatusAsync(new { command = "post_capture_chat_message", desktopSessionId = AgentMachine.DesktopSessionId, chatSessionToken = relay, chatText = "x" })).GetProperty("ok").GetBoolean());
+            Assert.False((await StatusAsync(new { command = "stop_capture", sessionId = relay, desktopSessionId = AgentMachine.DesktopSessionId, chatSessionToken = relay })).GetProperty("ok").GetBoolean());
 
             // The operator's mouse and keys reach the portal's RemoteDesktop calls.
             await viewer.SendAsync(MessageType.CaptureInput, Move(100, 50));
@@ -68,7 +78,7 @@ public sealed class ScreenViewTests(AgentMachine machine)
 
             // End in the panel: stop_capture on the public socket as the session host sends it
             // ends the capture and the viewer's session.
-            var stop = await StatusAsync(new { command = "stop_capture", sessionId = relay, desktopSessionId = AgentMachine.DesktopSessionId, chatSessionToken = relay });
+            var stop = await StatusAsync(new { command = "stop_capture", sessionId = relay, desktopSessionId = AgentMachine.DesktopSessionId, chatSessionToken = token });
             Assert.True(stop.GetProperty("ok").GetBoolean(), stop.ToString());
             var ended = await Assert.ThrowsAsync<InvalidDataException>(() => viewer.ReceiveAsync(MessageType.Heartbeat));
             Assert.Contains("CloseSession", ended.Message);

@@ -122,15 +122,17 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
             var answer = new TaskCompletionSource<CaptureChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
             chat.MessageReceived += message => { if (message.SenderRole == CaptureChatSenderRoles.AgentUser) answer.TrySetResult(message); };
             await chat.ConnectAsync(_chat!, ViewerMachine.PortalBaseUrl, CancellationToken.None);
-            await ChatStateAsync(relay, state => state.IsConnected);
+            // The desktop user's chat token, from the session folder the daemon wrote it into.
+            var token = machine.ReadFileAs(ViewerMachine.DesktopUser, SessionPermissionsPaths.BuildChatTokenFilePath(relay))!;
+            await ChatStateAsync(token, state => state.IsConnected);
             await chat.SendMessageAsync("Добрый день", "Иван");
             await chat.SendActivityAsync(CaptureChatActivityKinds.InputEnabled, "Иван");
-            var seen = await ChatStateAsync(relay, state => state.Messages.Count == 2);
+            var seen = await ChatStateAsync(token, state => state.Messages.Count == 2);
             Assert.Equal(("viewer", "Добрый день", 1), (seen.Messages[0].SenderRole, seen.Messages[0].Text, seen.UnreadCount));
             Assert.True(CaptureChatSenderRoles.IsSystem(seen.Messages[1].SenderRole));
             var posted = await new AgentControlClient().SendAsync(new AgentControlRequest
             {
-                Command = "post_capture_chat_message", DesktopSessionId = desktop.SessionId, ChatSessionToken = relay, ChatText = "Спасибо"
+                Command = "post_capture_chat_message", DesktopSessionId = desktop.SessionId, ChatSessionToken = token, ChatText = "Спасибо"
             }, CancellationToken.None);
             Assert.True(posted!.Ok, posted.Message);
             Assert.Equal("Спасибо", (await answer.Task.WaitAsync(Wait)).Text);
@@ -232,14 +234,14 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
     private CaptureChatBootstrap? _chat;
 
     /// <summary>The desktop user's chat as the session host polls it on the daemon's public socket.</summary>
-    private static async Task<AgentCaptureChatStateDto> ChatStateAsync(string relay, Func<AgentCaptureChatStateDto, bool> until)
+    private static async Task<AgentCaptureChatStateDto> ChatStateAsync(string token, Func<AgentCaptureChatStateDto, bool> until)
     {
         var deadline = DateTime.UtcNow + Wait;
         while (true)
         {
             var response = await new AgentControlClient().SendAsync(new AgentControlRequest
             {
-                Command = "get_capture_chat_state", DesktopSessionId = AgentMachine.DesktopSessionId, ChatSessionToken = relay
+                Command = "get_capture_chat_state", DesktopSessionId = AgentMachine.DesktopSessionId, ChatSessionToken = token
             }, CancellationToken.None);
             Assert.True(response!.Ok, response.Message);
             if (until(response.ChatState!))

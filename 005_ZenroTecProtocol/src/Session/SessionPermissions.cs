@@ -53,6 +53,26 @@ public static class SessionPermissionsPaths
 
     public static string BuildPermissionsFilePath(string relaySessionId)
         => Path.Combine(BuildSessionDirectory(relaySessionId), "permissions.json");
+
+    /// <summary>
+    /// The capture's chat token, written by the Linux daemon for the desktop session's user only
+    /// (0600, that user's); it proves the desktop session on the daemon's public socket.
+    /// </summary>
+    public static string BuildChatTokenFilePath(string relaySessionId)
+        => Path.Combine(BuildSessionDirectory(relaySessionId), "chat-token");
+
+    /// <summary>The chat token, or null where there is none or the reader may not read it.</summary>
+    public static string? ReadChatToken(string relaySessionId)
+    {
+        try
+        {
+            return File.ReadAllText(BuildChatTokenFilePath(relaySessionId)).Trim();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
 }
 
 /// <summary>The permission file's content.</summary>
