@@ -1956,8 +1956,11 @@ public sealed class CreateConnectionFileViewModel : INotifyPropertyChanged
     {
         try
         {
+            // On Linux the settings the daemon reads (015 LinuxAgentOptionsLoader): appsettings.json,
+            // then /etc/zenrotec-agent/appsettings.json, the environment, agent-options.json.
             var options = OperatingSystem.IsLinux()
-                ? AgentOptionsStore.LoadEffectiveOptions(LinuxPlatformServices.Instance)
+                ? AgentOptionsStore.LoadEffectiveOptions(LinuxPlatformServices.Instance,
+                    AgentOptionsLoader.LoadFromBasePath(AppContext.BaseDirectory, ["/etc/zenrotec-agent/appsettings.json"]))
                 : AgentOptionsStore.LoadEffectiveOptions();
             if (!AgentBillingSettings.HasInternalApiKey(options))
                 return null;
