@@ -92,7 +92,7 @@ internal sealed class AgentTrayApplicationContext : ApplicationContext
         try
         {
             string? error = null;
-            var response = await Task.Run(() => _control.Send(new NotifierControlRequest { Command = "get_status" }, out error))
+            var response = await Task.Run(() => _control.GetStatus(out error))
                 .ConfigureAwait(true);
             var status = response is { Ok: true } ? response.Status : null;
             ApplyView(AgentTrayStatusPresenter.Build(status, DateTimeOffset.UtcNow), error ?? response?.Message);

@@ -25,7 +25,7 @@ internal sealed class NotifierControlResponse
 /// <summary>
 /// Talks to the agent service as the agent's control client does: one camelCase JSON line each
 /// way, over the named pipe ZenroTec.Agent.Service.Control.v1 on Windows, or the Linux agent's
-/// sockets elsewhere (status.sock for get_status, control.sock for the rest).
+/// root-only control.sock elsewhere (the notifier runs as root there, as the desktop admin window does).
 /// </summary>
 internal sealed class NotifierControlClient
 {
@@ -39,6 +39,21 @@ internal sealed class NotifierControlClient
         DateParseHandling = DateParseHandling.DateTimeOffset
     };
 
+    private readonly string _socketFolder;
+
+    /// <summary>The Linux agent's socket folder (a test points it elsewhere).</summary>
+    public NotifierControlClient(string socketFolder = "/run/zenrotec-agent") => _socketFolder = socketFolder;
+
+    /// <summary>
+    /// The status the tray polls. On Linux the private one, which carries the pending approvals
+    /// (the public get_status on status.sock leaves them out).
+    /// </summary>
+    public NotifierControlResponse? GetStatus(out string? error)
+        => Send(new NotifierControlRequest
+        {
+            Command = Environment.OSVersion.Platform == PlatformID.Unix ? "get_private_status" : "get_status"
+        }, out error);
+
     /// <summary>Null when the service is unreachable or answered nothing; the reason goes to error.</summary>
     public NotifierControlResponse? Send(NotifierControlRequest request, out string? error)
     {
@@ -46,7 +61,7 @@ internal sealed class NotifierControlClient
         try
         {
             using var stream = Environment.OSVersion.Platform == PlatformID.Unix
-                ? OpenUnixSocket(request.Command)
+                ? OpenUnixSocket()
                 : OpenPipe();
             var writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
             using var reader = new StreamReader(stream, Encoding.UTF8, true, 1024, leaveOpen: true);
@@ -82,11 +97,9 @@ internal sealed class NotifierControlClient
         }
     }
 
-    private static Stream OpenUnixSocket(string command)
+    private Stream OpenUnixSocket()
     {
-        var path = command is "get_status"
-            ? "/run/zenrotec-agent/status.sock"
-            : "/run/zenrotec-agent/control.sock";
+        var path = Path.Combine(_socketFolder, "control.sock");
         var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
         try
         {

@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using ZenroTec.Agent.Notifier;
 
 namespace ZenroTec.Agent.Notifier.Tests;
@@ -86,5 +89,42 @@ public class NotifierNotifyTextFormatterTests
         Assert.Equal(string.Join(Environment.NewLine, "ZenroTec Agent", "Статус: " + new string('s', 30)), text);
 
         Assert.Equal("ZenroTec Agent" + Environment.NewLine + "Статус: неизвестно", NotifierNotifyTextFormatter.BuildNotifyText("  ", ""));
+    }
+}
+
+public class NotifierControlClientTests
+{
+    [Fact]
+    public async Task On_linux_the_popups_request_comes_from_the_private_status_and_the_answer_goes_back_on_control_sock()
+    {
+        // The daemon's control.sock (root only): the private status carries the pending approval.
+        var folder = Directory.CreateTempSubdirectory("zt-notifier-").FullName;
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixDomainSocketEndPoint(Path.Combine(folder, "control.sock")));
+        listener.Listen(2);
+        var commands = new List<string>();
+        var daemon = Task.Run(async () =>
+        {
+            foreach (var reply in new[]
+            {
+                """{"ok":true,"status":{"pendingScreenViewApprovals":[{"attemptId":"a1","viewerMachineName":"VIEWER-PC2","viewerUserName":"bob","expiresUtc":"2099-01-01T00:00:00Z"}]}}""",
+                """{"ok":true,"message":"approved"}"""
+            })
+            {
+                using var client = await listener.AcceptAsync();
+                await using var stream = new NetworkStream(client);
+                using var reader = new StreamReader(stream);
+                commands.Add(JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.GetProperty("command").GetString()!);
+                await stream.WriteAsync(Encoding.UTF8.GetBytes(reply + "\n"));
+            }
+        });
+        var control = new NotifierControlClient(folder);
+
+        var status = control.GetStatus(out var error);
+        Assert.Equal("VIEWER-PC2", AgentTrayStatusPresenter.Build(status?.Status, DateTimeOffset.UtcNow).Approval?.ViewerMachineName);
+        Assert.True(control.Send(new NotifierControlRequest { Command = "approve_screen_view", AttemptId = "a1" }, out error)?.Ok, error);
+        await daemon;
+        Assert.Equal(["get_private_status", "approve_screen_view"], commands);
+        Directory.Delete(folder, recursive: true);
     }
 }
