@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-# Stand-in for the Linux agent daemon's capture sockets of one relay session (the relay capture session
-# that opens them in the daemon is not in the build): listens on
+# Stand-in for the Linux agent daemon's capture sockets of one relay session, for running the session
+# host by hand: listens on
 # /run/zenrotec-agent/capture/ZenroTec.Agent.Capture[.Input].<id>.sock (or --dir), answers the helper's
 # "hello" with "ready", prints each capture-protocol frame the helper sends (type, size), and sends the
 # input frames given on stdin as lines "move X Y", "click X Y", "key VK" (Windows virtual-key code).
