@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Security;
 
 namespace ZenroTec.StandIn.Server;
 
@@ -306,6 +307,10 @@ public sealed class DeviceCertificateAuthority : IDisposable
     {
         var request = CertificateRequest.LoadSigningRequestPem(signingRequestPem, HashAlgorithmName.SHA256,
             CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+        // Issued for the name the agent checks (009 AgentDeviceCertificateStore).
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(DeviceCertificatePolicy.GetTlsName(deviceId));
+        request.CertificateExtensions.Add(names.Build());
         var now = DateTimeOffset.UtcNow;
         var serial = RandomNumberGenerator.GetBytes(16);
         serial[0] &= 0x7F;

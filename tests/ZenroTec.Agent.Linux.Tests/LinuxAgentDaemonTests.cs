@@ -1,7 +1,10 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Security;
 
 namespace ZenroTec.Agent.Linux.Tests;
 
@@ -123,6 +126,35 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
         var again = await plain.ReceiveAsync();
         Assert.Equal(MessageType.SessionOpened, again.Type);
         Assert.Equal(new byte[] { 1, 2, 3 }, await plain.EchoAsync(again.SessionId, [1, 2, 3]));
+    }
+
+    [Fact]
+    public async Task Enrollment_with_the_approval_code_writes_the_device_certificate_for_this_agent()
+    {
+        try
+        {
+            var start = await machine.CtlAsync("""{"command":"enroll_device"}""");
+            Assert.True(start.GetProperty("ok").GetBoolean(), start.ToString());
+            var requestId = start.GetProperty("message").GetString()!;
+            // The stand-in prints the approval code in its log, where the account page would show it.
+            var code = "";
+            for (var attempt = 0; attempt < 50 && code.Length == 0; attempt++, await Task.Delay(100))
+            {
+                using var log = new StreamReader(new FileStream(machine.StandInLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                code = Regex.Match(await log.ReadToEndAsync(), "request " + requestId + @", approval code (\d+)").Groups[1].Value;
+            }
+
+            var done = await machine.CtlAsync(JsonSerializer.Serialize(new { command = "enroll_device", enrollmentRequestId = requestId, enrollmentApprovalCode = code }));
+            Assert.True(done.GetProperty("ok").GetBoolean(), done.ToString());
+            using var certificate = X509Certificate2.CreateFromPemFile(AgentDeviceCertificateStore.CertificatePath, AgentDeviceCertificateStore.PrivateKeyPath);
+            Assert.Equal(DeviceCertificatePolicy.GetTlsName(machine.AgentId), certificate.GetNameInfo(X509NameType.DnsName, false));
+        }
+        finally
+        {
+            // With a device certificate the daemon stops sending the internal key, which the other tests' portal calls need.
+            File.Delete(AgentDeviceCertificateStore.CertificatePath);
+            File.Delete(AgentDeviceCertificateStore.PrivateKeyPath);
+        }
     }
 
     [Fact]
