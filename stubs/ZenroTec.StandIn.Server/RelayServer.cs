@@ -173,6 +173,10 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
             }
         }
 
+        // A session the agent ends no longer counts, here or at the agent (told as when a leg drops), before the viewer hears of it.
+        if (frame.MessageType == MessageType.CloseSession && state.Sessions.TryRemove(session.Id, out _))
+            await FrameIo.TryWriteCloseSessionAsync(link.Stream, link.WriteLock, session.Id).ConfigureAwait(false);
+        await session.ViewerOpened.Task.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             await WriteAsync(session.ViewerStream, session.ViewerWriteLock, frame.MessageType, frame.SessionId, frame.Payload, ct).ConfigureAwait(false);
@@ -287,6 +291,7 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
                     .DistinctBy(endpoint => endpoint.Port)
                     .ToArray();
             await WriteAsync(stream, session.ViewerWriteLock, MessageType.SessionOpened, sessionId, HandshakeSerialization.ToUtf8Json(opened), ct).ConfigureAwait(false);
+            session.ViewerOpened.TrySetResult();
             logger.LogInformation("Relay: session {SessionId} open ({Mode}) {Viewer} -> {AgentId}", sessionId, launchMode, request.ViewerMachineName, agentId);
 
             await PumpViewerAsync(session, ct).ConfigureAwait(false);
@@ -299,6 +304,7 @@ public sealed class RelayServer(StandInState state, X509Certificate2? certificat
                 await FrameIo.TryWriteCloseSessionAsync(link.Stream, link.WriteLock, sessionId).ConfigureAwait(false);
                 logger.LogInformation("Relay: session {SessionId} ended by the viewer side", sessionId);
             }
+            session.ViewerOpened.TrySetResult();
             session.Ended.Cancel();
         }
     }

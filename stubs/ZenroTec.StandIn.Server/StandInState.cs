@@ -207,6 +207,9 @@ public sealed class RelaySession(Guid id, RelayAgentLink agent, Stream viewerStr
     public TaskCompletionSource<(SessionOpenedPayload? Opened, ErrorPayload? Error)> Opened { get; } =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
+    /// <summary>Completed once the viewer has its SessionOpened (or the open failed); the agent's frames wait for it.</summary>
+    public TaskCompletionSource ViewerOpened { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
     /// <summary>Cancelled when either side ends the session.</summary>
     public CancellationTokenSource Ended { get; } = new();
 }

@@ -210,6 +210,9 @@ public partial class AgentMachine : IAsyncLifetime
 
     public string DesktopUserHome => "/home/" + DesktopUser;
 
+    /// <summary>When set, the RDP service speaks first: it sends these bytes as soon as a connection comes and closes it.</summary>
+    public byte[]? RdpGreeting { get; set; }
+
     public int DaemonProcessId => _daemon?.Id ?? 0;
 
     /// <summary>The desktop user's session as logind would report it (the loginctl stand-in reads it).</summary>
@@ -429,6 +432,11 @@ public partial class AgentMachine : IAsyncLifetime
                     using (client)
                     {
                         var stream = client.GetStream();
+                        if (RdpGreeting is { } greeting)
+                        {
+                            await stream.WriteAsync(greeting, ct);
+                            return;
+                        }
                         var buffer = new byte[65536];
                         int read;
                         while ((read = await stream.ReadAsync(buffer, ct)) > 0)

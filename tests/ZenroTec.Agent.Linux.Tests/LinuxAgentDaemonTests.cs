@@ -129,6 +129,33 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
     }
 
     [Fact]
+    public async Task Rdp_service_that_speaks_first_reaches_the_viewer_after_its_SessionOpened_and_a_session_right_after_its_close_opens()
+    {
+        var connectionId = await RegisterConnectionAsync();
+        // As an RDP service that answers mstsc's first connection and drops it; mstsc reconnects at once.
+        machine.RdpGreeting = [3, 0, 0, 19];
+        try
+        {
+            for (var run = 0; run < 5; run++)
+            {
+                await using var relay = await machine.ConnectRelayAsync(Request(connectionId, machine.ViewerToken));
+                var opened = await relay.ReceiveAsync();
+                Assert.True(opened.Type == MessageType.SessionOpened, $"run {run}: {opened.Type} {System.Text.Encoding.UTF8.GetString(opened.Payload)}");
+                var greeting = await relay.ReceiveAsync();
+                Assert.Equal(MessageType.Data, greeting.Type);
+                Assert.Equal(machine.RdpGreeting, greeting.Payload);
+                Assert.Equal(MessageType.CloseSession, (await relay.ReceiveAsync()).Type);
+            }
+        }
+        finally
+        {
+            machine.RdpGreeting = null;
+        }
+
+        await WaitForActiveSessionsAsync(0);
+    }
+
+    [Fact]
     public async Task Enrollment_with_the_approval_code_writes_the_device_certificate_for_this_agent()
     {
         try
