@@ -38,6 +38,7 @@ public sealed class AgentHostedService : BackgroundService
     private readonly IAgentRdpIdentityEnforcer _rdpIdentityEnforcer;
     private readonly ILogger<AgentHostedService> _logger;
     private readonly AgentEntitlementClient _entitlementClient;
+    private readonly FreeSessionCooldownTracker _freeSessionCooldown;
     private readonly ITerminalSessionLauncher? _terminalSessionLauncher;
 
     /// <summary>Capture-mode sessions of the current relay connection, by session id.</summary>
@@ -61,6 +62,7 @@ public sealed class AgentHostedService : BackgroundService
         _rdpIdentityEnforcer = rdpIdentityEnforcer;
         _logger = logger;
         _entitlementClient = new AgentEntitlementClient(_options, loggerFactory.CreateLogger<AgentEntitlementClient>());
+        _freeSessionCooldown = new FreeSessionCooldownTracker(_options.BillingFreeSessionCooldownMinutes);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -238,8 +240,9 @@ public sealed class AgentHostedService : BackgroundService
     }
 
     /// <summary>
-    /// Admits the session like the direct port does (connection registry, plan concurrency), opens
-    /// the local RDP tunnel and acknowledges with SessionOpened; a refusal goes back as Error.
+    /// Admits the session like the direct port does (connection registry, free cooldown, plan
+    /// concurrency), opens the local RDP tunnel and acknowledges with SessionOpened; a refusal goes
+    /// back as Error. An RDP session then keeps the plan's time limit as on the direct port.
     /// </summary>
     private async Task OpenSessionAsync(Guid sessionId, OpenSessionPayload open, SessionMultiplexer multiplexer, Stream stream, SemaphoreSlim relayWrite, string agentId, CancellationToken ct)
     {
@@ -266,6 +269,13 @@ public sealed class AgentHostedService : BackgroundService
             }
 
             var entitlement = await _entitlementClient.GetForAgentAsync(agentId, ct).ConfigureAwait(false);
+            var cooldownError = _freeSessionCooldown.TryBuildAdmissionError(agentId, entitlement);
+            if (cooldownError is not null)
+            {
+                await SendErrorAsync(stream, relayWrite, sessionId, cooldownError.Code, cooldownError.Message, ct).ConfigureAwait(false);
+                return;
+            }
+
             if (ViewerLaunchModes.CountsTowardConcurrentSessionLimit(mode) &&
                 !entitlement.IsUnlimitedConcurrency && _notifier.GetActiveSessionCount() >= entitlement.MaxConcurrentSessions)
             {
@@ -291,7 +301,7 @@ public sealed class AgentHostedService : BackgroundService
                 SessionId = sessionId.ToString("N"),
                 RdpWebrtcNegotiated = ticket is not null
             });
-            await multiplexer.AcknowledgeAndStartAsync(
+            var live = await multiplexer.AcknowledgeAndStartAsync(
                 sessionId,
                 // Runs under the relay write lock the session already holds.
                 () => FrameIo.WriteFrameAsync(stream, MessageType.SessionOpened, sessionId, opened, ct),
@@ -303,6 +313,8 @@ public sealed class AgentHostedService : BackgroundService
                 stream,
                 relayWrite,
                 ct).ConfigureAwait(false);
+            if (live && !entitlement.IsUnlimitedDuration)
+                await EndAtTimeLimitAsync(sessionId, agentId, TimeSpan.FromMinutes(Math.Max(1, entitlement.MaxSessionDurationMinutes)), multiplexer, stream, relayWrite, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -311,6 +323,42 @@ public sealed class AgentHostedService : BackgroundService
         {
             _logger.LogWarning(ex, "Relay session {SessionId} could not be opened.", sessionId);
         }
+    }
+
+    /// <summary>
+    /// The plan's time rules on a relayed RDP session, as the direct port keeps them: SessionNotice
+    /// warnings before the end; at the limit Error <c>free_session_time_limit</c>, the close and the
+    /// cooldown record that refuses the next sessions for a while. Returns once the session is closed.
+    /// </summary>
+    private async Task EndAtTimeLimitAsync(Guid sessionId, string agentId, TimeSpan limit, SessionMultiplexer multiplexer, Stream stream, SemaphoreSlim relayWrite, CancellationToken ct)
+    {
+        var closed = multiplexer.WhenClosedAsync(sessionId);
+        using var running = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _ = SessionDurationWarningScheduler.RunAsync(
+            DateTimeOffset.UtcNow,
+            limit,
+            _options.BillingSessionWarningMinutesBeforeEnd,
+            async (remaining, token) =>
+            {
+                await relayWrite.WaitAsync(token).ConfigureAwait(false);
+                try
+                {
+                    await FrameIo.WriteFrameAsync(stream, MessageType.SessionNotice, sessionId, HandshakeSerialization.ToUtf8Json(SessionNoticeMessages.BuildTimeWarning(remaining)), token).ConfigureAwait(false);
+                }
+                finally
+                {
+                    relayWrite.Release();
+                }
+            },
+            running.Token);
+        var limitReached = await Task.WhenAny(closed, Task.Delay(limit, running.Token)).ConfigureAwait(false) != closed && !ct.IsCancellationRequested;
+        running.Cancel();
+        if (!limitReached)
+            return;
+
+        _freeSessionCooldown.RecordTimeLimitReached(agentId);
+        await SendErrorAsync(stream, relayWrite, sessionId, ViewerErrorCodes.FreeSessionTimeLimit, $"Free-сеанс завершен: превышен лимит {(int)limit.TotalMinutes} минут.", ct).ConfigureAwait(false);
+        await multiplexer.CloseSessionAsync(sessionId).ConfigureAwait(false);
     }
 
     /// <summary>

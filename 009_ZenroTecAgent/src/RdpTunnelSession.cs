@@ -75,6 +75,8 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
     private string _webRtcTicket = "";
 
+    private readonly TaskCompletionSource _closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
     public RdpTunnelSession(Guid sessionId, TcpClient rdp, Stream relayStream, SemaphoreSlim relayWrite, ILogger logger)
     {
         _sessionId = sessionId;
@@ -84,6 +86,9 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
         _relayWrite = relayWrite;
         _logger = logger;
     }
+
+    /// <summary>Completes when the session has been disposed.</summary>
+    public Task Closed => _closed.Task;
 
     public void EnableWebrtc(string ticket)
     {
@@ -527,5 +532,6 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
             reason,
             Interlocked.Read(ref _bytesToRelay),
             Interlocked.Read(ref _bytesToRdp));
+        _closed.TrySetResult();
     }
 }

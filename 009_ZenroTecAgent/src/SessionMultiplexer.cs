@@ -198,6 +198,12 @@ internal sealed class SessionMultiplexer
         return _sessions.ContainsKey(sessionId);
     }
 
+    /// <summary>Completes once the session is closed; at once for a session that is not open.</summary>
+    public Task WhenClosedAsync(Guid sessionId)
+    {
+        return _sessions.TryGetValue(sessionId, out var session) ? session.Closed : Task.CompletedTask;
+    }
+
     public Task HandleSignalingAsync(Guid sessionId, WebrtcSignalingPayload payload, CancellationToken ct)
     {
         if (!_sessions.TryGetValue(sessionId, out var session))

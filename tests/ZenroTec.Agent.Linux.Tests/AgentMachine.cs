@@ -370,6 +370,18 @@ public partial class AgentMachine : IAsyncLifetime
         return leg;
     }
 
+    /// <summary>A test's own plan for this agent at the stand-in: <c>PUT /stand-in/entitlements/{agentId}</c> with the internal key.</summary>
+    public async Task SetEntitlementAsync(AgentEntitlement entitlement)
+    {
+        using var http = new HttpClient();
+        using var message = new HttpRequestMessage(HttpMethod.Put, "http://127.0.0.1:5080/stand-in/entitlements/" + AgentId)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(entitlement, ProtocolJson.Options), Encoding.UTF8, "application/json")
+        };
+        message.Headers.Add("X-ZenroTec-Internal-Key", InternalKey);
+        (await http.SendAsync(message)).EnsureSuccessStatusCode();
+    }
+
     /// <summary>The viewer's KMS unwrap (control.example/api/viewer/kms/unwrap-dek), as 001 RelayKmsClient sends it.</summary>
     public async Task<HttpResponseMessage> UnwrapDekAsync(ConnectionFileUnwrapDekRequest request)
     {
@@ -507,9 +519,9 @@ public sealed class ViewerLeg(TcpClient tcp, Stream stream) : IAsyncDisposable
     public Task SendAsync(MessageType type, Guid sessionId, ReadOnlyMemory<byte> payload)
         => FrameIo.WriteFrameAsync(stream, type, sessionId, payload);
 
-    public async Task<(MessageType Type, Guid SessionId, byte[] Payload)> ReceiveAsync()
+    public async Task<(MessageType Type, Guid SessionId, byte[] Payload)> ReceiveAsync(int timeoutSeconds = 20)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
         var read = await FrameIo.ReadFrameOwnedAsync(stream, timeout.Token) ?? throw new EndOfStreamException("connection closed");
         using (read.Owner)
             return (read.Frame.MessageType, read.Frame.SessionId, read.Frame.Payload.ToArray());

@@ -243,3 +243,56 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
         KekVersion = envelope.KekVersion
     };
 }
+
+/// <summary>
+/// The plan's time rules on a relayed RDP session, on a daemon of its own: the plan is set before
+/// the daemon first asks for it (it keeps an answer for its TTL), and the cooldown the session
+/// leaves behind stays away from the other tests.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class FreePlanTimeLimitCollection : ICollectionFixture<AgentMachine>
+{
+    public const string Name = "agent machine, free plan time limit";
+}
+
+[Collection(FreePlanTimeLimitCollection.Name)]
+public sealed class FreePlanTimeLimitTests(AgentMachine machine)
+{
+    [Fact]
+    public async Task Relayed_rdp_session_on_the_free_plan_gets_its_warning_ends_at_the_limit_and_the_next_one_meets_the_cooldown()
+    {
+        // The shortest limit with a warning before it: the last one, a minute before the end.
+        await machine.SetEntitlementAsync(new AgentEntitlement { Plan = PlanCodes.Free, MaxSessionDurationMinutes = 2 });
+        var request = new ViewerRequestPayload
+        {
+            TargetAgentId = machine.AgentId,
+            Token = machine.ViewerToken,
+            ConnectionId = await machine.RegisterConnectionAsync(),
+            ViewerMachineName = "viewer-pc",
+            ViewerUserName = "operator",
+            LaunchMode = ViewerLaunchModes.Rdp
+        };
+
+        await using (var relay = await machine.ConnectRelayAsync(request))
+        {
+            var opened = await relay.ReceiveAsync();
+            Assert.Equal(MessageType.SessionOpened, opened.Type);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(new byte[] { 1, 2, 3 }, await relay.EchoAsync(opened.SessionId, [1, 2, 3]));
+
+            var notice = await relay.ReceiveAsync(90);
+            Assert.Equal(MessageType.SessionNotice, notice.Type);
+            Assert.Equal(SessionNoticeMessages.BuildTimeWarningMessage(1), HandshakeSerialization.FromUtf8Json<SessionNoticePayload>(notice.Payload)!.Message);
+            var end = await relay.ReceiveAsync(90);
+            Assert.Equal(MessageType.Error, end.Type);
+            Assert.Equal(ViewerErrorCodes.FreeSessionTimeLimit, HandshakeSerialization.FromUtf8Json<ErrorPayload>(end.Payload)!.Code);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 115, 140);
+            Assert.Equal(MessageType.CloseSession, (await relay.ReceiveAsync()).Type);
+        }
+
+        await using var next = await machine.ConnectRelayAsync(request);
+        var refused = await next.ReceiveAsync();
+        Assert.Equal(MessageType.Error, refused.Type);
+        Assert.Equal(ViewerErrorCodes.FreeSessionCooldown, HandshakeSerialization.FromUtf8Json<ErrorPayload>(refused.Payload)!.Code);
+    }
+}
