@@ -210,6 +210,9 @@ public partial class AgentMachine : IAsyncLifetime
 
     public string DesktopUserHome => "/home/" + DesktopUser;
 
+    /// <summary>When set, the RDP service speaks first: it sends these bytes as soon as a connection comes and closes it.</summary>
+    public byte[]? RdpGreeting { get; set; }
+
     public int DaemonProcessId => _daemon?.Id ?? 0;
 
     /// <summary>The desktop user's session as logind would report it (the loginctl stand-in reads it).</summary>
@@ -367,6 +370,18 @@ public partial class AgentMachine : IAsyncLifetime
         return leg;
     }
 
+    /// <summary>A test's own plan for this agent at the stand-in: <c>PUT /stand-in/entitlements/{agentId}</c> with the internal key.</summary>
+    public async Task SetEntitlementAsync(AgentEntitlement entitlement)
+    {
+        using var http = new HttpClient();
+        using var message = new HttpRequestMessage(HttpMethod.Put, "http://127.0.0.1:5080/stand-in/entitlements/" + AgentId)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(entitlement, ProtocolJson.Options), Encoding.UTF8, "application/json")
+        };
+        message.Headers.Add("X-ZenroTec-Internal-Key", InternalKey);
+        (await http.SendAsync(message)).EnsureSuccessStatusCode();
+    }
+
     /// <summary>The viewer's KMS unwrap (control.example/api/viewer/kms/unwrap-dek), as 001 RelayKmsClient sends it.</summary>
     public async Task<HttpResponseMessage> UnwrapDekAsync(ConnectionFileUnwrapDekRequest request)
     {
@@ -429,6 +444,11 @@ public partial class AgentMachine : IAsyncLifetime
                     using (client)
                     {
                         var stream = client.GetStream();
+                        if (RdpGreeting is { } greeting)
+                        {
+                            await stream.WriteAsync(greeting, ct);
+                            return;
+                        }
                         var buffer = new byte[65536];
                         int read;
                         while ((read = await stream.ReadAsync(buffer, ct)) > 0)
@@ -499,9 +519,9 @@ public sealed class ViewerLeg(TcpClient tcp, Stream stream) : IAsyncDisposable
     public Task SendAsync(MessageType type, Guid sessionId, ReadOnlyMemory<byte> payload)
         => FrameIo.WriteFrameAsync(stream, type, sessionId, payload);
 
-    public async Task<(MessageType Type, Guid SessionId, byte[] Payload)> ReceiveAsync()
+    public async Task<(MessageType Type, Guid SessionId, byte[] Payload)> ReceiveAsync(int timeoutSeconds = 20)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
         var read = await FrameIo.ReadFrameOwnedAsync(stream, timeout.Token) ?? throw new EndOfStreamException("connection closed");
         using (read.Owner)
             return (read.Frame.MessageType, read.Frame.SessionId, read.Frame.Payload.ToArray());

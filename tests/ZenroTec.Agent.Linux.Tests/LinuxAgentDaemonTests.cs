@@ -1,7 +1,10 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ZenroTec.ConnectionFile;
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Security;
 
 namespace ZenroTec.Agent.Linux.Tests;
 
@@ -126,6 +129,62 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
     }
 
     [Fact]
+    public async Task Rdp_service_that_speaks_first_reaches_the_viewer_after_its_SessionOpened_and_a_session_right_after_its_close_opens()
+    {
+        var connectionId = await RegisterConnectionAsync();
+        // As an RDP service that answers mstsc's first connection and drops it; mstsc reconnects at once.
+        machine.RdpGreeting = [3, 0, 0, 19];
+        try
+        {
+            for (var run = 0; run < 5; run++)
+            {
+                await using var relay = await machine.ConnectRelayAsync(Request(connectionId, machine.ViewerToken));
+                var opened = await relay.ReceiveAsync();
+                Assert.True(opened.Type == MessageType.SessionOpened, $"run {run}: {opened.Type} {System.Text.Encoding.UTF8.GetString(opened.Payload)}");
+                var greeting = await relay.ReceiveAsync();
+                Assert.Equal(MessageType.Data, greeting.Type);
+                Assert.Equal(machine.RdpGreeting, greeting.Payload);
+                Assert.Equal(MessageType.CloseSession, (await relay.ReceiveAsync()).Type);
+            }
+        }
+        finally
+        {
+            machine.RdpGreeting = null;
+        }
+
+        await WaitForActiveSessionsAsync(0);
+    }
+
+    [Fact]
+    public async Task Enrollment_with_the_approval_code_writes_the_device_certificate_for_this_agent()
+    {
+        try
+        {
+            var start = await machine.CtlAsync("""{"command":"enroll_device"}""");
+            Assert.True(start.GetProperty("ok").GetBoolean(), start.ToString());
+            var requestId = start.GetProperty("message").GetString()!;
+            // The stand-in prints the approval code in its log, where the account page would show it.
+            var code = "";
+            for (var attempt = 0; attempt < 50 && code.Length == 0; attempt++, await Task.Delay(100))
+            {
+                using var log = new StreamReader(new FileStream(machine.StandInLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                code = Regex.Match(await log.ReadToEndAsync(), "request " + requestId + @", approval code (\d+)").Groups[1].Value;
+            }
+
+            var done = await machine.CtlAsync(JsonSerializer.Serialize(new { command = "enroll_device", enrollmentRequestId = requestId, enrollmentApprovalCode = code }));
+            Assert.True(done.GetProperty("ok").GetBoolean(), done.ToString());
+            using var certificate = X509Certificate2.CreateFromPemFile(AgentDeviceCertificateStore.CertificatePath, AgentDeviceCertificateStore.PrivateKeyPath);
+            Assert.Equal(DeviceCertificatePolicy.GetTlsName(machine.AgentId), certificate.GetNameInfo(X509NameType.DnsName, false));
+        }
+        finally
+        {
+            // With a device certificate the daemon stops sending the internal key, which the other tests' portal calls need.
+            File.Delete(AgentDeviceCertificateStore.CertificatePath);
+            File.Delete(AgentDeviceCertificateStore.PrivateKeyPath);
+        }
+    }
+
+    [Fact]
     public async Task Gnome_rdp_refresh_prints_one_code_and_fails_without_an_active_gnome_service()
     {
         var (code, output, _) = await machine.RunAgentAsync(["gnome-rdp-refresh-credentials"]);
@@ -183,4 +242,57 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
         PasswordComponentBase64 = Convert.ToBase64String(ConnectionProfileSerializer.DerivePasswordComponent(password, envelope.WrapSalt, envelope.Iterations)),
         KekVersion = envelope.KekVersion
     };
+}
+
+/// <summary>
+/// The plan's time rules on a relayed RDP session, on a daemon of its own: the plan is set before
+/// the daemon first asks for it (it keeps an answer for its TTL), and the cooldown the session
+/// leaves behind stays away from the other tests.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class FreePlanTimeLimitCollection : ICollectionFixture<AgentMachine>
+{
+    public const string Name = "agent machine, free plan time limit";
+}
+
+[Collection(FreePlanTimeLimitCollection.Name)]
+public sealed class FreePlanTimeLimitTests(AgentMachine machine)
+{
+    [Fact]
+    public async Task Relayed_rdp_session_on_the_free_plan_gets_its_warning_ends_at_the_limit_and_the_next_one_meets_the_cooldown()
+    {
+        // The shortest limit with a warning before it: the last one, a minute before the end.
+        await machine.SetEntitlementAsync(new AgentEntitlement { Plan = PlanCodes.Free, MaxSessionDurationMinutes = 2 });
+        var request = new ViewerRequestPayload
+        {
+            TargetAgentId = machine.AgentId,
+            Token = machine.ViewerToken,
+            ConnectionId = await machine.RegisterConnectionAsync(),
+            ViewerMachineName = "viewer-pc",
+            ViewerUserName = "operator",
+            LaunchMode = ViewerLaunchModes.Rdp
+        };
+
+        await using (var relay = await machine.ConnectRelayAsync(request))
+        {
+            var opened = await relay.ReceiveAsync();
+            Assert.Equal(MessageType.SessionOpened, opened.Type);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(new byte[] { 1, 2, 3 }, await relay.EchoAsync(opened.SessionId, [1, 2, 3]));
+
+            var notice = await relay.ReceiveAsync(90);
+            Assert.Equal(MessageType.SessionNotice, notice.Type);
+            Assert.Equal(SessionNoticeMessages.BuildTimeWarningMessage(1), HandshakeSerialization.FromUtf8Json<SessionNoticePayload>(notice.Payload)!.Message);
+            var end = await relay.ReceiveAsync(90);
+            Assert.Equal(MessageType.Error, end.Type);
+            Assert.Equal(ViewerErrorCodes.FreeSessionTimeLimit, HandshakeSerialization.FromUtf8Json<ErrorPayload>(end.Payload)!.Code);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 115, 140);
+            Assert.Equal(MessageType.CloseSession, (await relay.ReceiveAsync()).Type);
+        }
+
+        await using var next = await machine.ConnectRelayAsync(request);
+        var refused = await next.ReceiveAsync();
+        Assert.Equal(MessageType.Error, refused.Type);
+        Assert.Equal(ViewerErrorCodes.FreeSessionCooldown, HandshakeSerialization.FromUtf8Json<ErrorPayload>(refused.Payload)!.Code);
+    }
 }
