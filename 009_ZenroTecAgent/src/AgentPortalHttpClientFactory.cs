@@ -45,27 +45,30 @@ public static class AgentPortalHttpClientFactory
     {
         ArgumentNullException.ThrowIfNull(options);
         var handler = new HttpClientHandler();
-        var thumbprint = NormalizeThumbprint(options.DeviceCertificateThumbprint);
-        if (!string.IsNullOrWhiteSpace(thumbprint) && OperatingSystem.IsWindows())
+        var certificate = LoadDeviceCertificate(options);
+        if (certificate is not null)
         {
-            var certificate = WindowsDeviceIdentity.LoadCertificate(
-                thumbprint,
-                machineScope: true);
             handler.ClientCertificates.Add(certificate);
-        }
-        else if (!OperatingSystem.IsWindows())
-        {
-            var certificate = AgentDeviceCertificateStore.TryLoadLinuxCertificate();
-            if (certificate is not null)
-            {
-                handler.ClientCertificates.Add(certificate);
-            }
         }
 
         return new HttpClient(handler)
         {
             Timeout = timeout
         };
+    }
+
+    /// <summary>The device certificate the portal calls present (the chat's WebSocket too), or null.</summary>
+    public static X509Certificate2? LoadDeviceCertificate(AgentOptions options)
+    {
+        var thumbprint = NormalizeThumbprint(options.DeviceCertificateThumbprint);
+        if (!string.IsNullOrWhiteSpace(thumbprint) && OperatingSystem.IsWindows())
+        {
+            return WindowsDeviceIdentity.LoadCertificate(
+                thumbprint,
+                machineScope: true);
+        }
+
+        return OperatingSystem.IsWindows() ? null : AgentDeviceCertificateStore.TryLoadLinuxCertificate();
     }
 
     /// <summary>

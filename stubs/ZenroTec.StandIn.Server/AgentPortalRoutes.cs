@@ -3,7 +3,7 @@
 // connection sync (issues the access codes), library-provision redeem, screen-view security (policy, pending
 // approvals, approve/reject, validate-grant), screen access codes, and account binding / device enrollment as
 // plain stand-ins of the sign-in service. Calls carry X-ZenroTec-Internal-Key, checked against the server's
-// own setting; the two enrollment routes are anonymous, as the agent sends them.
+// own setting, or once enrolled the device certificate (HTTPS); the two enrollment routes are anonymous, as the agent sends them.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -213,12 +213,17 @@ public static class AgentPortalRoutes
                 !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(enrollment.ApprovalCode), Encoding.UTF8.GetBytes((request.Code ?? "").Trim())))
                 return Results.Json(new { errorCode = "invalid_code", message = "Код не подходит или истёк." }, statusCode: 400);
             enrollment.Redeemed = true;
-            return Results.Json(new { certificatePem = deviceCa.Sign(enrollment.SigningRequestPem, enrollment.DeviceId) });
+            var certificatePem = deviceCa.Sign(enrollment.SigningRequestPem, enrollment.DeviceId);
+            using (var issued = X509Certificate2.CreateFromPem(certificatePem))
+                state.DeviceCertificates[issued.Thumbprint] = enrollment.DeviceId;
+            return Results.Json(new { certificatePem });
         });
     }
 
+    /// <summary>The internal key, or (HTTPS only) a device certificate that enrollment issued: an enrolled agent sends no key.</summary>
     internal static bool HasInternalKey(HttpContext http, StandInState state) =>
-        HeaderEquals(http, InternalKeyHeader, state.Options.InternalApiKey);
+        HeaderEquals(http, InternalKeyHeader, state.Options.InternalApiKey) ||
+        http.Connection.ClientCertificate is { } certificate && state.DeviceCertificates.ContainsKey(certificate.Thumbprint);
 
     internal static bool HeaderEquals(HttpContext http, string header, string expected)
     {

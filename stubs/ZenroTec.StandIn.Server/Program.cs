@@ -3,6 +3,7 @@
 // something real. See README (stand-in server) for the options and how runs point the code's hosts at it.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using ZenroTec.StandIn.Server;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -29,7 +30,13 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.Listen(bind, options.HttpPort);
     if (certificate is not null)
-        kestrel.Listen(bind, options.HttpsPort, listen => listen.UseHttps(certificate));
+        // An enrolled agent shows its device certificate instead of the internal key (checked per route).
+        kestrel.Listen(bind, options.HttpsPort, listen => listen.UseHttps(new HttpsConnectionAdapterOptions
+        {
+            ServerCertificate = certificate,
+            ClientCertificateMode = ClientCertificateMode.AllowCertificate,
+            ClientCertificateValidation = (_, _, _) => true,
+        }));
 });
 
 var state = new StandInState(options);

@@ -23,6 +23,9 @@ public sealed class StandInState(StandInOptions options)
 
     public ConcurrentDictionary<string, EnrollmentRequest> Enrollments { get; } = new(StringComparer.Ordinal);
 
+    /// <summary>Thumbprints of the device certificates enrollment issued, by device id (an enrolled agent's portal credential).</summary>
+    public ConcurrentDictionary<string, string> DeviceCertificates { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     public ConcurrentDictionary<Guid, RelaySession> Sessions { get; } = new();
 
     /// <summary>The viewer token the relay issues to an agent (<c>AgentRegistered.token</c>).</summary>

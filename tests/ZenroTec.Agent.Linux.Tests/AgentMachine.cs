@@ -139,7 +139,8 @@ public partial class AgentMachine : IAsyncLifetime
         var environment = new Dictionary<string, string>
             {
                 ["SSL_CERT_FILE"] = Path.Combine(_work, "ca.pem"),
-                ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = "http://127.0.0.1:5080",
+                // HTTPS: an enrolled agent shows its device certificate there instead of the key.
+                ["ZENROTEC_Agent__BillingEntitlementApiBaseUrl"] = "https://127.0.0.1",
                 ["ZENROTEC_Agent__BillingInternalApiKey"] = InternalKey,
                 ["ZENROTEC_Agent__RdpPort"] = ((IPEndPoint)_rdp.LocalEndpoint).Port.ToString(),
                 ["ZENROTEC_Agent__LinuxFileManagerEnabled"] = "true",

@@ -156,7 +156,7 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
     }
 
     [Fact]
-    public async Task Enrollment_with_the_approval_code_writes_the_device_certificate_for_this_agent()
+    public async Task Enrollment_with_the_approval_code_writes_the_device_certificate_the_portal_then_accepts()
     {
         try
         {
@@ -175,10 +175,16 @@ public sealed class LinuxAgentDaemonTests(AgentMachine machine)
             Assert.True(done.GetProperty("ok").GetBoolean(), done.ToString());
             using var certificate = X509Certificate2.CreateFromPemFile(AgentDeviceCertificateStore.CertificatePath, AgentDeviceCertificateStore.PrivateKeyPath);
             Assert.Equal(DeviceCertificatePolicy.GetTlsName(machine.AgentId), certificate.GetNameInfo(X509NameType.DnsName, false));
+            // From now on the daemon's portal calls carry the certificate, not the internal key.
+            foreach (var command in new[] { """{"command":"bind_account","bindCode":"1"}""", """{"command":"unbind_account"}""" })
+            {
+                var reply = await machine.CtlAsync(command);
+                Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+            }
         }
         finally
         {
-            // With a device certificate the daemon stops sending the internal key, which the other tests' portal calls need.
+            // The other tests run an agent that is not enrolled.
             File.Delete(AgentDeviceCertificateStore.CertificatePath);
             File.Delete(AgentDeviceCertificateStore.PrivateKeyPath);
         }

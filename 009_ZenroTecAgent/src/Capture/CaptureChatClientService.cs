@@ -51,10 +51,16 @@ public sealed class CaptureChatClientService : IAsyncDisposable
         using var credentials = new HttpRequestMessage();
         AgentPortalHttpClientFactory.AddAuthorization(credentials, options);
         var headers = credentials.Headers.Select(header => (header.Key, Value: string.Join(",", header.Value))).ToList();
+        var certificate = AgentPortalHttpClientFactory.LoadDeviceCertificate(options);
         return ConnectCoreAsync(
             AgentBillingSettings.ResolveEntitlementApiBaseUrl(options),
             "agentId=" + Uri.EscapeDataString(agentId),
-            socket => headers.ForEach(header => socket.Options.SetRequestHeader(header.Key, header.Value)),
+            socket =>
+            {
+                headers.ForEach(header => socket.Options.SetRequestHeader(header.Key, header.Value));
+                if (certificate is not null)
+                    socket.Options.ClientCertificates.Add(certificate);
+            },
             ct);
     }
 
