@@ -3665,8 +3665,9 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
         }
 
         // The selection is resolved by id after the refresh, and becomes null if the item is no
-        // longer returned.
+        // longer returned. The search is cleared so it does not hide the moved item.
         await RefreshOnlineItemsAsync(cancellationToken, force: true).ConfigureAwait(true);
+        OnlineSearchText = "";
         SelectedOnlineFolder = ResolveOnlineFolderSelection(targetFolderId);
         SelectedOnlineItem = OnlineItems.FirstOrDefault(item =>
             string.Equals(item.OnlineItemId, draggedItem.OnlineItemId, StringComparison.OrdinalIgnoreCase));
