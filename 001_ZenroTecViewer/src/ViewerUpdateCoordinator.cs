@@ -162,7 +162,8 @@ internal sealed partial class ViewerUpdateCoordinator : IDisposable
                     await CheckAndDownloadAsync(ct).ConfigureAwait(false);
                 }
 
-                await Task.Delay(ShutdownPollInterval, ct).ConfigureAwait(false);
+                var untilCheck = nextCheck - DateTimeOffset.UtcNow;
+                await Task.Delay(untilCheck > TimeSpan.Zero && untilCheck < ShutdownPollInterval ? untilCheck : ShutdownPollInterval, ct).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
