@@ -150,6 +150,23 @@ public sealed class CaptureSessionTests(ViewerMachine machine)
     }
 
     [Fact]
+    public async Task Session_the_agent_ends_is_reported_once()
+    {
+        using var client = await ConnectAsync(ViewerLaunchModes.Capture);
+        var ends = new List<string>();
+        client.FatalErrorReceived += message => { lock (ends) ends.Add(message); };
+
+        var kicked = await new AgentControlClient().SendAsync(new AgentControlRequest { Command = "kick_session", SessionId = client.SessionId.ToString("N") }, CancellationToken.None);
+
+        Assert.True(kicked!.Ok, kicked.Message);
+        for (var i = 0; i < 100 && ends.Count == 0; i++)
+            await Task.Delay(50);
+        await Task.Delay(500);
+        lock (ends)
+            Assert.Equal([ViewerErrorMessages.SessionEndedByHostText], ends);
+    }
+
+    [Fact]
     public async Task Task_manager_lists_the_machines_processes()
     {
         using var client = await ConnectAsync(ViewerLaunchModes.Capture);

@@ -438,6 +438,7 @@ public sealed class CaptureClientService : IDisposable
 
     private async Task ReadLoopAsync(ConnectResult connection, CancellationToken ct)
     {
+        var endedByAgent = false;
         try
         {
             while (!ct.IsCancellationRequested)
@@ -453,6 +454,7 @@ public sealed class CaptureClientService : IDisposable
                 {
                     if (!Dispatch(frame))
                     {
+                        endedByAgent = true;
                         break;
                     }
                 }
@@ -467,7 +469,8 @@ public sealed class CaptureClientService : IDisposable
         }
 
         FailPending(new IOException("Соединение с агентом прервано."));
-        if (!ct.IsCancellationRequested && ReferenceEquals(_connection, connection))
+        // An end the agent announced (Error / CloseSession) was already reported by Dispatch, with its reason.
+        if (!endedByAgent && !ct.IsCancellationRequested && ReferenceEquals(_connection, connection))
         {
             FatalErrorReceived?.Invoke(ViewerErrorMessages.SessionEndedByHostText);
         }
