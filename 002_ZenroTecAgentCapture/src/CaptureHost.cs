@@ -52,6 +52,7 @@ internal sealed class CaptureHost : IDisposable
     private int _keyframeRequested;
     private string _operatorName = "";
     private long _lastCursorSaveTick;
+    private (bool Visible, int X, int Y)? _sentCursor;
     private int _exitCode = ExitOk;
 
     public CaptureHost(CaptureLaunchOptions options, SessionPermissionManager permissions)
@@ -487,6 +488,13 @@ internal sealed class CaptureHost : IDisposable
                     attemptStarted = Environment.TickCount64;
                     _stop.Token.WaitHandle.WaitOne(200);
                     continue;
+                }
+
+                // The viewer's remote cursor overlay: the cursor state each time it changes.
+                if (pipeline.Capture.TryGetCursorState(out var cursor) && _sentCursor != (cursor.Visible, cursor.X, cursor.Y))
+                {
+                    _sentCursor = (cursor.Visible, cursor.X, cursor.Y);
+                    Send(CaptureProtocol.BuildCursorStateFrame(cursor.Visible, cursor.X, cursor.Y));
                 }
 
                 bool skip;

@@ -67,6 +67,11 @@ public sealed class CaptureProtocolTests
         Assert.True(CaptureProtocol.TryParseRemoteOperatorCursorInput(cursor, out var enabled, out var name));
         Assert.Equal((true, "Оператор"), (enabled, name));
 
+        // The helper's cursor state as the viewer's capture client reads it (a monitor left of the primary: negative X).
+        Assert.True(CaptureProtocol.TryReadFrameHeader(CaptureProtocol.BuildCursorStateFrame(true, -1920, 540), out type, out var cursorState));
+        Assert.True(CaptureProtocol.TryParseCursorStateFrame(cursorState, out var visible, out var x, out var y));
+        Assert.Equal(((byte)CaptureMessageType.CursorState, true, -1920, 540), (type, visible, x, y));
+
         Assert.True(CaptureProtocol.TryReadFrameHeader(CaptureProtocol.BuildCaptureFailureFrame("capture_failed", "x"), out _, out var failure));
         Assert.True(CaptureProtocol.TryParseCaptureFailureFrame(failure, out var payload));
         Assert.Equal("capture_failed", payload!.Code);

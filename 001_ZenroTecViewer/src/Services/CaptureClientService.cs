@@ -612,6 +612,13 @@ public sealed class CaptureClientService : IDisposable
 
                 DesktopResetReceived?.Invoke();
                 break;
+            case (byte)CaptureMessageType.CursorState:
+                if (CaptureProtocol.TryParseCursorStateFrame(body, out var cursorVisible, out var cursorX, out var cursorY))
+                {
+                    CursorStateReceived?.Invoke(cursorVisible, cursorX, cursorY);
+                }
+
+                break;
             case (byte)CaptureMessageType.Clipboard:
                 if (ClipboardPayload.TryParseBody(body, out var manifest))
                 {

@@ -33,6 +33,8 @@ public enum CaptureMessageType : byte
     Clipboard = 13,
     /// <summary>Clipboard sync on/off, same body as <see cref="RemoteOperatorCursor"/>.</summary>
     ClipboardSync = 14,
+    /// <summary>Helper → viewer: visible flag, then the cursor's desktop X, Y as Int32 LE.</summary>
+    CursorState = 15,
     /// <summary>UTF-8 JSON <see cref="CaptureFailurePayload"/>.</summary>
     CaptureFailure = 22,
     /// <summary>One state byte; 3 means paused.</summary>

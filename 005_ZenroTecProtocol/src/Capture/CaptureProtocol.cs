@@ -204,6 +204,31 @@ public static class CaptureProtocol
         return failure is not null;
     }
 
+    public static byte[] BuildCursorStateFrame(bool visible, int x, int y)
+    {
+        var body = new byte[9];
+        body[0] = visible ? (byte)1 : (byte)0;
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(1), x);
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(5), y);
+        return WrapFrame(CaptureMessageType.CursorState, body);
+    }
+
+    /// <summary>Body of a <see cref="CaptureMessageType.CursorState"/> frame: flag byte, X, Y.</summary>
+    public static bool TryParseCursorStateFrame(ReadOnlySpan<byte> body, out bool visible, out int x, out int y)
+    {
+        visible = false;
+        x = y = 0;
+        if (body.Length < 9)
+        {
+            return false;
+        }
+
+        visible = body[0] != 0;
+        x = BinaryPrimitives.ReadInt32LittleEndian(body[1..]);
+        y = BinaryPrimitives.ReadInt32LittleEndian(body[5..]);
+        return true;
+    }
+
     /// <summary>One state byte; the pipe server holds its first-frame watchdog while the state is 3 (paused).</summary>
     public static byte[] BuildStartupStateFrame(byte state) =>
         WrapFrame(CaptureMessageType.StartupState, [state]);
