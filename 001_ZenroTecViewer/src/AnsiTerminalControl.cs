@@ -171,7 +171,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
         if (_scrollOffset == 0 && _cursorVisible && IsKeyboardFocused)
         {
             var rect = new Rect(
-                Padding + (_cursorColumn * cellWidth),
+                Padding + (Math.Min(_cursorColumn, _columns - 1) * cellWidth),
                 Padding + (_cursorRow * cellHeight),
                 Math.Max(2, cellWidth),
                 cellHeight);
@@ -373,7 +373,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
             Key.Delete => "\x1b[3~",
             Key.PageUp => "\x1b[5~",
             Key.PageDown => "\x1b[6~",
-            _ when modifiers.HasFlag(ModifierKeys.Control) && key is >= Key.A and <= Key.Z =>
+            _ when modifiers.HasFlag(ModifierKeys.Control) && !modifiers.HasFlag(ModifierKeys.Alt) && key is >= Key.A and <= Key.Z =>
                 ((char)(key - Key.A + 1)).ToString(),
             _ => null
         };
@@ -654,6 +654,12 @@ internal sealed class AnsiTerminalControl : FrameworkElement
                     return;
                 }
 
+                // Intermediate bytes such as '(' keep the sequence open until its final byte.
+                if (character is >= ' ' and <= '/')
+                {
+                    return;
+                }
+
                 if (character == '7')
                 {
                     SaveCursor();
@@ -666,11 +672,15 @@ internal sealed class AnsiTerminalControl : FrameworkElement
                 _parseState = ParseState.Text;
                 return;
             case ParseState.Osc:
-                // Only BEL ends this state; every character up to it is dropped without being
-                // drawn.
+                // BEL or ESC followed by a backslash ends this state; every character up to it is
+                // dropped without being drawn.
                 if (character == '\a')
                 {
                     _parseState = ParseState.Text;
+                }
+                else if (character == '\x1b')
+                {
+                    _parseState = ParseState.Escape;
                 }
 
                 return;
@@ -699,7 +709,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
                         LineFeed();
                         return;
                     case '\b':
-                        _cursorColumn = Math.Max(0, _cursorColumn - 1);
+                        _cursorColumn = Math.Max(0, Math.Min(_cursorColumn, _columns - 1) - 1);
                         return;
                     case '\t':
                         // Tab stops are every 8 columns. Example: column 5 gets 3 spaces to reach
@@ -756,7 +766,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
                 _cursorColumn = Math.Min(_columns - 1, _cursorColumn + Math.Min(ReadValue(values, 0, 1), _columns));
                 break;
             case 'D':
-                _cursorColumn = Math.Max(0, _cursorColumn - ReadValue(values, 0, 1));
+                _cursorColumn = Math.Max(0, Math.Min(_cursorColumn, _columns - 1) - ReadValue(values, 0, 1));
                 break;
             case 'G':
                 // ReadValue turns 0 into 1, so the 1-based parameter minus 1 is never below 0; "G"
@@ -863,19 +873,20 @@ internal sealed class AnsiTerminalControl : FrameworkElement
 
     private void Put(char character)
     {
-        _cells[_cursorRow, _cursorColumn] = new TerminalCell(
-            character,
-            _style.Foreground,
-            _style.Background,
-            _style.Bold);
-        // Wrapping happens right after the last column is written, so the next character starts
-        // the following line.
-        _cursorColumn++;
+        // Wrapping is deferred: after the last column is written the cursor rests past it, and
+        // only the next character starts the following line.
         if (_cursorColumn >= _columns)
         {
             _cursorColumn = 0;
             LineFeed();
         }
+
+        _cells[_cursorRow, _cursorColumn] = new TerminalCell(
+            character,
+            _style.Foreground,
+            _style.Background,
+            _style.Bold);
+        _cursorColumn++;
     }
 
     private void LineFeed()
@@ -991,7 +1002,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
 
         for (var row = _cursorRow; row < _rows; row++)
         {
-            var start = row == _cursorRow ? _cursorColumn : 0;
+            var start = row == _cursorRow ? Math.Min(_cursorColumn, _columns - 1) : 0;
             for (var column = start; column < _columns; column++)
             {
                 _cells[row, column] = default;
@@ -1003,8 +1014,8 @@ internal sealed class AnsiTerminalControl : FrameworkElement
     {
         // Mode 1 erases from the start of the line through the cursor; other modes erase from the
         // cursor to the end of the line, both ends inclusive.
-        var start = mode == 1 ? 0 : _cursorColumn;
-        var end = mode == 1 ? _cursorColumn : _columns - 1;
+        var start = mode == 1 ? 0 : Math.Min(_cursorColumn, _columns - 1);
+        var end = mode == 1 ? Math.Min(_cursorColumn, _columns - 1) : _columns - 1;
         for (var column = start; column <= end; column++)
         {
             _cells[_cursorRow, column] = default;
