@@ -80,7 +80,7 @@ public partial class HostChatOverlayWindow : Window
 
     private void ViewModelOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(HostChatViewModel.IsExpanded) or nameof(HostChatViewModel.TitleText))
+        if (e.PropertyName is nameof(HostChatViewModel.IsExpanded))
         {
             // Invoke marshals to the UI thread, whichever thread raised the change.
             Dispatcher.Invoke(ApplyExpandedState);
