@@ -89,7 +89,12 @@ internal sealed class TerminalSessionController : IViewerSessionController, IDis
             // Если идёт подключение — не ждём его завершения. Отменяем попытку
             // и (или) уже открытый PTY; в закрытии ниже используется CancellationToken.None.
             if (!_readySource.Task.IsCompleted)
+            {
                 _lifetime.Cancel();
+                // Если подключение ещё не запускалось, запрещаем его запуск и сами завершаем Ready.
+                if (Interlocked.Exchange(ref _started, 1) == 0)
+                    _readySource.TrySetResult(false);
+            }
 
             // Waits for the attempt to unwind so _transportConnected no longer changes.
             await _readySource.Task.ConfigureAwait(false);
