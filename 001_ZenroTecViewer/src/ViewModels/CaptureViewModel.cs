@@ -983,6 +983,7 @@ internal sealed class CaptureViewModel : INotifyPropertyChanged, IViewerSessionC
                 _ = _captureClient.SendInputAsync(CaptureInputFactory.CreateKey(key, true));
             }
 
+            _pendingKeyDowns.Clear();
             _keyCoalescePending = false;
         }
     }
