@@ -92,7 +92,7 @@ public sealed class ConnectionPickerItem : INotifyPropertyChanged
 
             if (string.IsNullOrWhiteSpace(_name) || LooksGeneratedName(_name))
             {
-                _name = NormalizeName(_name, normalized);
+                _name = NormalizeName(null, normalized);
                 OnPropertyChanged(nameof(Name));
             }
 
