@@ -737,11 +737,12 @@ internal sealed class FileManagerViewModel : INotifyPropertyChanged
                     catch (Exception ex) when (attempt < 2 && tracker.BytesReceived > resumeOffset && tracker.BytesReceived < tracker.TotalBytes)
                     {
                         _logger.LogWarning(ex, "Download failed for {FileName} at offset {Offset}, retrying", startResult.FileName, tracker.BytesReceived);
-                        resumeOffset = tracker.BytesReceived;
+                        resumeOffset = File.Exists(tracker.LocalPath) ? tracker.BytesReceived : 0;
                     }
                     finally
                     {
                         _pendingDownloads.TryRemove(startResult.TransferId, out _);
+                        tracker.DisposeStream();
                     }
                 }
             }
