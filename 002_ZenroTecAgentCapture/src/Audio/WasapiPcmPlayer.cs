@@ -128,6 +128,7 @@ internal sealed class WasapiPcmPlayer : IDisposable
         // Silence is sized to the whole device buffer so any shortfall can be filled in one copy.
         var silence = new short[Math.Max(1, (int)bufferFrames * _channels)];
         var primed = false;
+        short[]? leftover = null;
 
         try
         {
@@ -153,7 +154,8 @@ internal sealed class WasapiPcmPlayer : IDisposable
                 var written = 0;
                 while (written < needed)
                 {
-                    short[]? f = null;
+                    short[]? f = leftover;
+                    leftover = null;
                     lock (_sync)
                     {
                         // Playback waits for three queued frames, about 60 ms, before draining, to
@@ -163,7 +165,7 @@ internal sealed class WasapiPcmPlayer : IDisposable
                             primed = true;
                         }
 
-                        if (primed && _queue.Count > 0)
+                        if (f is null && primed && _queue.Count > 0)
                         {
                             f = _queue.Dequeue();
                         }
@@ -177,11 +179,15 @@ internal sealed class WasapiPcmPlayer : IDisposable
                         break;
                     }
 
-                    // When a frame is longer than the remaining space, its tail is discarded
-                    // rather than kept for the next cycle.
+                    // When a frame is longer than the remaining space, its tail is kept
+                    // for the next cycle.
                     var n = Math.Min(f.Length, needed - written);
                     f.AsSpan(0, n).CopyTo(buffer.AsSpan(written));
                     written += n;
+                    if (n < f.Length)
+                    {
+                        leftover = f[n..];
+                    }
                 }
 
                 render.Write(buffer, available, fmt);
