@@ -346,7 +346,9 @@ internal sealed class CaptureAdaptiveStreamController
     /// <param name="setBitrateKbps">Applied when the target bitrate moves far enough or reaches a bound.</param>
     public bool ApplyAfterEncode(long encodeElapsedMs, Action<int> setBitrateKbps)
     {
-        // The return value only reports long-edge changes made during this call.
+        // The return value reports long-edge changes made during this call or by SetP2pLive since
+        // the previous call.
+        bool pendingResolutionChange = _resolutionChanged;
         _resolutionChanged = false;
         if (_fixedQuality)
         {
@@ -363,7 +365,7 @@ internal sealed class CaptureAdaptiveStreamController
                 _lastAppliedBitrateKbps = _bitrateKbps;
                 setBitrateKbps(_bitrateKbps);
             }
-            return false;
+            return pendingResolutionChange;
         }
 
         long now = _nowMs();
@@ -481,7 +483,7 @@ internal sealed class CaptureAdaptiveStreamController
             }
         }
 
-        return _resolutionChanged;
+        return _resolutionChanged || pendingResolutionChange;
     }
 
     /// <summary>
