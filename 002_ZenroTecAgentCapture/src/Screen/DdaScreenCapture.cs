@@ -605,6 +605,7 @@ internal sealed class DdaScreenCapture : IScreenCapture
     /// <summary>Gets dirty and move rects in one AcquireNextFrame (for timeout fallback: send scroll/drag without full frame).</summary>
     public Rectangle[]? TryCaptureDirtyAndMoveRects(out MoveRect[]? moveRects)
     {
+        _lastMoveRects = null;
         Rectangle[]? dirty = TryCaptureDirtyRectsOnly();
         moveRects = _lastMoveRects;
         return dirty;
