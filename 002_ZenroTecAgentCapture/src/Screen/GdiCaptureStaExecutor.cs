@@ -123,6 +123,8 @@ internal sealed class GdiCaptureStaExecutor : IDisposable
 
     private void StopThread()
     {
+        var queue = _queue;
+        var joined = true;
         if (_queue is not null)
         {
             try
@@ -134,7 +136,6 @@ internal sealed class GdiCaptureStaExecutor : IDisposable
             catch
             {
             }
-            _queue.Dispose();
             _queue = null;
         }
         if (_thread is not null)
@@ -143,12 +144,16 @@ internal sealed class GdiCaptureStaExecutor : IDisposable
             {
                 // Waits at most five seconds; a stuck action leaves the old background thread
                 // running while a new one starts.
-                _thread.Join(TimeSpan.FromSeconds(5));
+                joined = _thread.Join(TimeSpan.FromSeconds(5));
             }
             catch
             {
             }
             _thread = null;
+        }
+        if (joined)
+        {
+            queue?.Dispose();
         }
     }
 }
