@@ -86,6 +86,11 @@ internal sealed class SessionPermissionManager
         Action? changed;
         lock (_sync)
         {
+            if (_hasUnpublishedLocalChanges)
+            {
+                return false;
+            }
+
             // UpdatedUtc is not compared, so a rewrite with the same content raises no Changed.
             if (SnapshotsEqual(_snapshot, latestSnapshot))
             {
