@@ -44,6 +44,7 @@ internal sealed class SessionChatPanel : Panel
     private string _lastStatusText = "";
     private string _statusText = "Чат недоступен.";
     private bool _isConnected;
+    private bool _isSending;
 
     public SessionChatPanel(Func<string, Task<bool>> sendMessageAsync)
     {
@@ -230,7 +231,9 @@ internal sealed class SessionChatPanel : Panel
             y += row.Height;
         }
 
-        _messagesList.Location = new Point(_messagesHost.Padding.Left, _messagesHost.Padding.Top);
+        _messagesList.Location = new Point(
+            _messagesHost.Padding.Left + _messagesHost.AutoScrollPosition.X,
+            _messagesHost.Padding.Top + _messagesHost.AutoScrollPosition.Y);
         _messagesList.Size = new Size(width, Math.Max(0, y));
         // Only a minimum height is set, with width 0, so the host scrolls vertically and never
         // horizontally.
@@ -579,7 +582,7 @@ internal sealed class SessionChatPanel : Panel
 
         // This is checked again here because it is also reached from Enter, and the state may have
         // changed since the controls were enabled.
-        if (!_isConnected)
+        if (!_isConnected || _isSending)
         {
             return;
         }
@@ -590,10 +593,11 @@ internal sealed class SessionChatPanel : Panel
             return;
         }
 
-        // Disabling the button during the await blocks double-clicks, but Enter still reaches this
-        // method. The text is cleared only when the delegate reports acceptance, so rejected text
+        // Disabling the button during the await blocks double-clicks, and the sending flag blocks
+        // Enter from this method. The text is cleared only when the delegate reports acceptance, so rejected text
         // stays for a retry.
         _sendButton.Enabled = false;
+        _isSending = true;
         try
         {
             var accepted = await _sendMessageAsync(text).ConfigureAwait(true);
@@ -606,6 +610,7 @@ internal sealed class SessionChatPanel : Panel
         {
             // Re-enabling happens without checking _isConnected, so the button can end up enabled
             // after a disconnect that happened during the send.
+            _isSending = false;
             _sendButton.Enabled = true;
         }
     }
