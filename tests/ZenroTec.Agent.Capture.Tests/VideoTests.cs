@@ -53,6 +53,9 @@ public class VideoTests
 
         var avcC = H264BitstreamUtils.TryBuildAvcC(avcc)!;
         Assert.Equal(new byte[] { 1, 0x42, 0xC0, 0x1F, 0xFF, 0xE1 }, avcC[..6]);
+        // Header (6) + SPS length (2) + SPS + PPS count (1) + PPS length (2) + PPS, nothing after.
+        Assert.Equal(8 + sps.Length + 1 + 2 + pps.Length, avcC.Length);
+        Assert.Equal(pps, avcC[^pps.Length..]);
         Assert.True(H264NalUtils.ContainsKeyframe(annexB));
         Assert.Null(H264BitstreamUtils.TryBuildAvcC([0, 0, 1, .. idr]));
     }

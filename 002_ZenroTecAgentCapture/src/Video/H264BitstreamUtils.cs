@@ -252,7 +252,7 @@ internal static class H264BitstreamUtils
 
         // AVCDecoderConfigurationRecord: version, profile/compat/level,
         // lengthSizeMinusOne=3 (4-byte AVCC lengths), one SPS, one PPS.
-        var avcC = new byte[9 + sps.Length + 1 + 2 + pps.Length];
+        var avcC = new byte[8 + sps.Length + 1 + 2 + pps.Length];
         var offset = 0;
         avcC[offset++] = 0x01;
         avcC[offset++] = sps[1];
