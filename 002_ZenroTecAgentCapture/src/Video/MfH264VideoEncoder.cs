@@ -1464,14 +1464,23 @@ internal sealed class MfH264VideoEncoder : IVideoEncoder, IDisposable
     {
         StampInput(sample);
 
-        // A synchronous transform takes input directly. When it is not accepting input, the frame
-        // is dropped and only output already queued is returned.
+        // A synchronous transform takes input directly. When it is not accepting input, its pending
+        // output is pulled and the input is offered once more; a second refusal drops the frame and
+        // only output already queued is returned.
         if (!_isAsync)
         {
             var hr = _transform!.ProcessInput(0, sample, 0);
             if (hr == MfInterop.MF_E_NOTACCEPTING)
             {
-                return DequeueLocked();
+                while (TryPullOutputLocked(_transform))
+                {
+                }
+
+                hr = _transform.ProcessInput(0, sample, 0);
+                if (hr == MfInterop.MF_E_NOTACCEPTING)
+                {
+                    return DequeueLocked();
+                }
             }
 
             if (hr < 0)
@@ -2202,6 +2211,10 @@ internal sealed class MfH264VideoEncoder : IVideoEncoder, IDisposable
         {
             MfInterop.ReleaseActivate(activate);
         }
+
+        // Output drained from the old transform belongs to the old stream.
+        _ready.Clear();
+        _submitted.Clear();
 
         // The device manager reference taken over in ConfigureD3DManagerLocked is released here,
         // after the transform that used it.
