@@ -79,7 +79,8 @@ public class VideoTests
         red.Erase(SKColors.Red);
         var nv12 = Nv12FrameConverter.FromBgraBitmap(red);
         Assert.Equal(Nv12FrameConverter.GetBufferSize(4, 2), nv12.Length);
-        Assert.All(nv12[..8], value => Assert.Equal(66, value));
+        // BT.601 limited range, as the viewer decodes it: red is Y 82 (16 + 66), U 90, V 240.
+        Assert.All(nv12[..8], value => Assert.Equal(82, value));
         Assert.Equal(new byte[] { 90, 240, 90, 240 }, nv12[8..]);
     }
 

@@ -43,7 +43,7 @@ internal static class Nv12FrameConverter
 
     /// <summary>
     /// Converts BGRA content to NV12.
-    /// - Y = ( 66*R + 129*G +  25*B + 128) &gt;&gt; 8
+    /// - Y = (( 66*R + 129*G +  25*B + 128) &gt;&gt; 8) + 16
     /// - Cb (U) = ((-38*R -  74*G + 112*B + 128) &gt;&gt; 8) + 128
     /// - Cr (V) = ((112*R -  94*G -  18*B + 128) &gt;&gt; 8) + 128
     /// </summary>
@@ -309,8 +309,8 @@ internal static class Nv12FrameConverter
     {
         var weighted = Sse2.Add(Sse2.Add(Sse41.MultiplyLow(r, coeffR), Sse41.MultiplyLow(g, coeffG)), Sse2.Add(Sse41.MultiplyLow(b, coeffB), bias));
         // A logical shift is enough because every weight and channel is non-negative. The largest
-        // sum is 220 * 255 + 128 = 56228, which shifts to 219.
-        return Sse2.ShiftRightLogical(weighted, 8);
+        // sum is 220 * 255 + 128 = 56228, which shifts to 219, and the +16 offset gives 235.
+        return Sse2.Add(Sse2.ShiftRightLogical(weighted, 8), Vector128.Create(16));
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -333,9 +333,9 @@ internal static class Nv12FrameConverter
         var blue = (byte)(pixel & 0xFF);
         var green = (byte)((pixel >> 8) & 0xFF);
         var red = (byte)((pixel >> 16) & 0xFF);
-        // The weights add up to 220, so the result is at most 219 and the byte cast never
-        // truncates.
-        return (byte)(((66 * red) + (129 * green) + (25 * blue) + 128) >> 8);
+        // The weights add up to 220, so the result is at most 219 + 16 = 235 and the byte cast
+        // never truncates.
+        return (byte)((((66 * red) + (129 * green) + (25 * blue) + 128) >> 8) + 16);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
