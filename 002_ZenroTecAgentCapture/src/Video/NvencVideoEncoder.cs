@@ -142,12 +142,12 @@ internal sealed class NvencVideoEncoder : IVideoEncoder
                 guidMajorType = new Guid("73646976-0000-0010-8000-00aa00389b71"),
                 guidSubtype = new Guid("34363248-0000-0010-8000-00aa00389b71") // MFVideoFormat_H264
             };
-            var category = new Guid("79a8a085-0492-483c-8ab5-25d9e4ff6a03");
-            // Hardware plus synchronous MFTs that take NV12 input and produce H.264 output; a
+            var category = new Guid("f79eac7d-e545-4387-bdee-d647d7bde42a"); // MFT_CATEGORY_VIDEO_ENCODER
+            // Hardware MFTs that take NV12 input and produce H.264 output; a
             // count above zero is the only result used.
             _ = MFTEnumEx(
                 ref category,
-                0x00000004 | 0x00000001, // MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SYNCMFT
+                0x00000004, // MFT_ENUM_FLAG_HARDWARE
                 inputType,
                 outputType,
                 out var activates,
