@@ -384,7 +384,7 @@ internal static class OpenH264NativeLibrary
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         yield return Path.Combine(local, "ZenroTec", "Viewer");
 
-        // Also look in every user profile, since an elevated agent may run under a different LocalAppData.
+        // Also look in the current user's profile under the users directory, since an elevated agent may run under a different LocalAppData.
         var drive = Environment.GetEnvironmentVariable("SystemDrive");
         if (string.IsNullOrWhiteSpace(drive))
         {
@@ -398,8 +398,16 @@ internal static class OpenH264NativeLibrary
             yield break;
         }
 
+        var ownProfileName = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
+            .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         foreach (var userDir in Directory.EnumerateDirectories(usersDir))
         {
+            if (string.IsNullOrEmpty(ownProfileName)
+                || !string.Equals(Path.GetFileName(userDir), ownProfileName, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
             yield return Path.Combine(userDir, "AppData", "Local", "ZenroTec", "Viewer");
         }
     }
