@@ -14,7 +14,7 @@ public static class PasswordBoxBinding
             "BoundPassword",
             typeof(string),
             typeof(PasswordBoxBinding),
-            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
 
     /// <summary>
     /// A null stored value reads as an empty string.
