@@ -82,9 +82,9 @@ public partial class ZenroTecMessageDialog : Window
     {
         switch (DialogButtons)
         {
-            // In the OK layout the No button is relabelled and shown, and No_OnClick then reports
+            // In the OKCancel layout the No button is relabelled and shown, and No_OnClick then reports
             // Cancel instead of No.
-            case MessageBoxButton.OK:
+            case MessageBoxButton.OKCancel:
                 OkButton.Content = "OK";
                 NoButton.Content = "Отмена";
                 NoButton.Visibility = Visibility.Visible;
@@ -117,8 +117,8 @@ public partial class ZenroTecMessageDialog : Window
 
     private void No_OnClick(object sender, RoutedEventArgs e)
     {
-        // The same button serves as Cancel in the OK layout and as No in the YesNo layout.
-        Result = DialogButtons == MessageBoxButton.OK ? MessageBoxResult.Cancel : MessageBoxResult.No;
+        // The same button serves as Cancel in the OKCancel layout and as No in the YesNo layout.
+        Result = DialogButtons == MessageBoxButton.OKCancel ? MessageBoxResult.Cancel : MessageBoxResult.No;
         DialogResult = false;
     }
 
