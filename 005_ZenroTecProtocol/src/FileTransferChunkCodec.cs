@@ -100,7 +100,7 @@ public static class FileTransferChunkCodec
         var metaLen = BinaryPrimitives.ReadInt32LittleEndian(payload.Span[offset..]);
         offset += 4;
         // A negative or overlong length would slice out of range, so it fails here.
-        if (metaLen < 0 || payload.Length < offset + metaLen)
+        if (metaLen < 0 || payload.Length - offset < metaLen)
         {
             return false;
         }
