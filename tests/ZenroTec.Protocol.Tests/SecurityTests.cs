@@ -31,6 +31,14 @@ public class SecurityTests
     }
 
     [Fact]
+    public void Pin_code_without_a_secret_accepts_no_code()
+    {
+        var t = new DateTimeOffset(2026, 12, 15, 10, 0, 0, TimeSpan.Zero);
+        Assert.False(ScreenViewPinCode.Verify("000000", null, t));
+        Assert.False(ScreenViewPinCode.Verify("000000", "  ", t));
+    }
+
+    [Fact]
     public void Password_hash_verifies_the_password_and_nothing_else()
     {
         var (hash, salt, iterations) = ScreenViewPasswordHasher.HashPassword("correct horse", 1000);

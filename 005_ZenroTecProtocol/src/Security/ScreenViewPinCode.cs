@@ -81,6 +81,11 @@ public static class ScreenViewPinCode
             return false;
         }
 
+        if (string.IsNullOrWhiteSpace(secret))
+        {
+            return false;
+        }
+
         var current = Compute(secret, timestampUtc, normalizedDigits, periodSeconds);
         if (CryptographicOperations.FixedTimeEquals(
                 Encoding.ASCII.GetBytes(normalizedCode),
