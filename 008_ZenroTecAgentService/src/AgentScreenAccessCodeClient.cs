@@ -91,7 +91,7 @@ sealed class AgentScreenAccessCodeClient
             // code.
             return payload ?? BuildHttpError((int)response.StatusCode);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to fetch screen access code for agent {AgentId}", normalizedAgentId);
             return new AgentScreenAccessCodeResponse
