@@ -113,8 +113,9 @@ public sealed class AgentConnectionRegistry
 
         lock (_lock)
         {
-            // Unlike the other members, this does not reload first, so a change made on disk since
-            // the last read is overwritten by this save.
+            // Like the other members, this reloads first, so a change made on disk since the last
+            // read is kept by this save.
+            ReloadFromDiskUnsafe();
             var idx = _state.Items.FindIndex(i =>
                 string.Equals(i.ConnectionId, item.ConnectionId, StringComparison.OrdinalIgnoreCase));
             // Matching ignores case, so ids differing only in case replace each other; the item's
@@ -138,6 +139,7 @@ public sealed class AgentConnectionRegistry
 
         lock (_lock)
         {
+            ReloadFromDiskUnsafe();
             var item = _state.Items.FirstOrDefault(i =>
                 string.Equals(i.ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase));
             if (item is null)
@@ -158,6 +160,7 @@ public sealed class AgentConnectionRegistry
 
         lock (_lock)
         {
+            ReloadFromDiskUnsafe();
             var item = _state.Items.FirstOrDefault(i =>
                 string.Equals(i.ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase));
             if (item is null)
@@ -177,6 +180,7 @@ public sealed class AgentConnectionRegistry
 
         lock (_lock)
         {
+            ReloadFromDiskUnsafe();
             // Saves even when nothing matched, which still bumps the file's write time.
             _state.Items.RemoveAll(i =>
                 string.Equals(i.ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase));

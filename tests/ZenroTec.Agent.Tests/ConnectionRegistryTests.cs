@@ -44,6 +44,25 @@ public sealed class ConnectionRegistryTests
     }
 
     [Fact]
+    public void Changes_through_a_second_instance_keep_what_the_first_one_saved_since()
+    {
+        using var folder = new TestFolder();
+        var path = folder.GetConnectionRegistryPath();
+        var agent = new AgentConnectionRegistry(path, enableLegacyJsonMigration: false);
+        var service = new AgentConnectionRegistry(path, enableLegacyJsonMigration: false);
+
+        // Each process saves after the other has read the file.
+        agent.AddOrReplace(Item("conn-a"));
+        service.AddOrReplace(Item("conn-b"));
+        service.Revoke("conn-a");
+        agent.Delete("conn-x");
+
+        var reopened = new AgentConnectionRegistry(path, enableLegacyJsonMigration: false);
+        Assert.Equal(AgentConnectionAccessState.Revoked, reopened.GetAccessState("conn-a"));
+        Assert.True(reopened.IsAllowed("conn-b"));
+    }
+
+    [Fact]
     public void Legacy_json_beside_the_registry_is_migrated_into_the_encrypted_file()
     {
         using var folder = new TestFolder();
