@@ -38,7 +38,19 @@ public static class AgentOptionsLoader
 
         var options = new AgentOptions();
         // Only the "Agent" section binds; keys it does not name leave the defaults.
-        config.GetSection("Agent").Bind(options);
+        var section = config.GetSection("Agent");
+        ClearConfiguredArrays(options, section);
+        section.Bind(options);
         return options;
+    }
+
+    // Arrays named in configuration replace their defaults instead of extending them.
+    private static void ClearConfiguredArrays(object target, IConfiguration section)
+    {
+        foreach (var prop in target.GetType().GetProperties())
+        {
+            if (prop.PropertyType.IsArray && prop.CanWrite && section.GetSection(prop.Name).GetChildren().Any())
+                prop.SetValue(target, null);
+        }
     }
 }
