@@ -254,7 +254,7 @@ public sealed class PortalConnectionSyncClient
                 parsed.SyncedCount);
             return parsed;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Portal connection sync failed for agent {AgentId}", normalizedAgentId);
             return null;
