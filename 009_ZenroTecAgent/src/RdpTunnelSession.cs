@@ -73,6 +73,8 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
     private bool _disposed;
 
+    private bool _laneRegistered;
+
     private string _webRtcTicket = "";
 
     private readonly TaskCompletionSource _closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -113,6 +115,8 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
             {
                 throw new InvalidOperationException($"RDP session {_sessionId} already has a transport registry entry.");
             }
+
+            _laneRegistered = true;
 
             // Argument order: relay sender, peer sender, local RDP writer, decision logger. The
             // RDP writer counts bytes only after the write succeeds.
@@ -443,7 +447,11 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
         // Unregistered and the path stream disposed before cancelling, so no new relay frames are
         // routed into a session being torn down.
-        SessionLaneRegistry.Remove(_sessionId);
+        if (_laneRegistered)
+        {
+            SessionLaneRegistry.Remove(_sessionId);
+        }
+
         _paths?.Dispose();
 
         try
