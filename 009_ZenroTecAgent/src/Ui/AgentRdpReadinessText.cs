@@ -87,8 +87,17 @@ internal static class AgentRdpReadinessText
             };
         }
 
-        // First throws if the remaining issues hold no Warning, e.g. only informational levels.
-        var warning = report.Issues.First(x => x.Level == AgentRdpReadinessLevel.Warning);
+        // If the remaining issues hold no Warning, e.g. only informational levels, the first one is shown with neutral tone.
+        var warning = report.Issues.FirstOrDefault(x => x.Level == AgentRdpReadinessLevel.Warning);
+        if (warning is null)
+        {
+            return new AgentRdpReadinessSummary
+            {
+                Tone = AgentRdpStatusTone.Neutral,
+                Title = "RDP",
+                Detail = report.Issues[0].Message
+            };
+        }
         return new AgentRdpReadinessSummary
         {
             Tone = AgentRdpStatusTone.Warning,
