@@ -86,8 +86,9 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
             try
             {
                 client = await listener.AcceptAsync(stoppingToken).ConfigureAwait(false);
-                await using var stream = new NetworkStream(client, ownsSocket: true);
-                await HandleClientAsync(stream, readOnly, stoppingToken).ConfigureAwait(false);
+                var accepted = client;
+                client = null;
+                _ = ServeClientAsync(accepted, readOnly, stoppingToken);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
@@ -100,6 +101,26 @@ internal sealed class LinuxAgentControlSocketHostedService : BackgroundService
                 _logger.LogWarning(ex, "Linux agent {Endpoint} socket request failed.", readOnly ? "status" : "control");
                 await Task.Delay(200, stoppingToken).ConfigureAwait(false);
             }
+        }
+    }
+
+    private async Task ServeClientAsync(Socket client, bool readOnly, CancellationToken stoppingToken)
+    {
+        try
+        {
+            await using var stream = new NetworkStream(client, ownsSocket: true);
+            await HandleClientAsync(stream, readOnly, stoppingToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Linux agent {Endpoint} socket request failed.", readOnly ? "status" : "control");
+        }
+        finally
+        {
+            client.Dispose();
         }
     }
 
