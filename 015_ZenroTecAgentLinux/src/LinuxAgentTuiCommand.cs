@@ -579,7 +579,11 @@ internal static class LinuxAgentTuiCommand
         Draw(new List<string> { "", label + initial });
         Console.Write(initial);
         Console.CursorVisible = true;
-        try { return Console.ReadLine() ?? initial; }
+        try
+        {
+            var line = Console.ReadLine();
+            return string.IsNullOrEmpty(line) ? initial : line;
+        }
         finally { Console.CursorVisible = false; }
     }
 
