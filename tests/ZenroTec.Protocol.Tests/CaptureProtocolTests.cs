@@ -85,6 +85,9 @@ public sealed class CaptureProtocolTests
         Assert.Equal([0, 0, 0, 1, 0x67, 0x01, 0, 0, 0, 1, 0x41], H264AnnexB.ToAnnexB(avcc));
         Assert.True(H264AnnexB.ContainsSps(H264AnnexB.ToAnnexB(avcc)));
         Assert.False(H264AnnexB.ContainsSps([0, 0, 1, 0x41, 0x67]));
+        // A 300-byte P slice: its AVCC length 00 00 01 2C looks like a 3-byte start code.
+        byte[] slice = [0x41, .. Enumerable.Repeat((byte)0x9A, 299)];
+        Assert.Equal([0, 0, 0, 1, .. slice], H264AnnexB.ToAnnexB([0, 0, 1, 0x2C, .. slice]));
         Assert.Null(H264AnnexB.TryBuildAnnexBConfigNals(AvcC[..10]));
 
         var otherPps = AvcC.ToArray();

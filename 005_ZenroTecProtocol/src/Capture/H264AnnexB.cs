@@ -32,7 +32,9 @@ public static class H264AnnexB
     /// </summary>
     public static byte[] ToAnnexB(ReadOnlySpan<byte> accessUnit)
     {
-        if (StartCodeLength(accessUnit, 0) > 0)
+        // 00 00 01 is also how an AVCC length of 256 to 511 begins; such a unit is read as AVCC.
+        var startCode = StartCodeLength(accessUnit, 0);
+        if (startCode == 4 || (startCode == 3 && !IsWholeAvcc(accessUnit)))
         {
             return accessUnit.ToArray();
         }
@@ -84,6 +86,24 @@ public static class H264AnnexB
         first.CopyTo(result);
         second.CopyTo(result.AsSpan(first.Length));
         return result;
+    }
+
+    private static bool IsWholeAvcc(ReadOnlySpan<byte> data)
+    {
+        var offset = 0;
+        while (offset + 4 <= data.Length)
+        {
+            var length = BinaryPrimitives.ReadInt32BigEndian(data[offset..]);
+            offset += 4;
+            if (length <= 0 || length > data.Length - offset)
+            {
+                return false;
+            }
+
+            offset += length;
+        }
+
+        return offset == data.Length;
     }
 
     private static int StartCodeLength(ReadOnlySpan<byte> data, int offset)
