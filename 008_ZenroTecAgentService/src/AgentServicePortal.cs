@@ -150,7 +150,7 @@ internal sealed class AgentServicePortal : IAgentServicePortal
             await RefreshApprovalsAsync(true, cancellationToken).ConfigureAwait(false);
             return StatusResponse(true, "Устройство успешно привязано к аккаунту.");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Account binding failed.");
             return Fail("Ошибка привязки: " + ex.Message);
@@ -184,7 +184,7 @@ internal sealed class AgentServicePortal : IAgentServicePortal
             await RefreshApprovalsAsync(true, cancellationToken).ConfigureAwait(false);
             return StatusResponse(true, response?.Ok == true ? "Устройство отвязано от аккаунта." : "Устройство уже отвязано на портале.");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Account unbinding failed.");
             return Fail("Ошибка отвязки: " + ex.Message);

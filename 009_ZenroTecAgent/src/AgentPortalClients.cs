@@ -113,7 +113,7 @@ public sealed class PortalLibraryProvisionClient
 
             return parsed;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Library provision redeem failed for agent {AgentId}", normalizedAgentId);
             return null;

@@ -65,7 +65,7 @@ public sealed class AgentScreenViewSecurityClient
                     cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to sync screen view policy for agent {AgentId}", normalizedAgentId);
             // "portal_unreachable" covers every exception except cancellation, including parse
@@ -105,7 +105,7 @@ public sealed class AgentScreenViewSecurityClient
                     cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to fetch screen view approvals for agent {AgentId}", normalizedAgentId);
             return new AgentScreenViewPendingApprovalsResponse
@@ -168,7 +168,7 @@ public sealed class AgentScreenViewSecurityClient
                     cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to validate screen view grant for agent {AgentId}", normalizedAgentId);
             return new AgentScreenViewGrantValidationResponse
@@ -230,7 +230,7 @@ public sealed class AgentScreenViewSecurityClient
                     cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(
                 ex,

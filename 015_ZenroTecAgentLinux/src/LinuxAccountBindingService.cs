@@ -88,7 +88,7 @@ internal sealed class LinuxAccountBindingService
 
             return StatusResponse(true, "Устройство успешно привязано к аккаунту.");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Linux account binding failed.");
             return new AgentControlResponse { Ok = false, Message = "Ошибка привязки: " + ex.Message };
@@ -128,7 +128,7 @@ internal sealed class LinuxAccountBindingService
                 ? "Устройство отвязано от аккаунта."
                 : "Устройство уже отвязано на портале.");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Linux account unbinding failed.");
             return new AgentControlResponse { Ok = false, Message = "Ошибка отвязки: " + ex.Message };
@@ -244,7 +244,7 @@ internal sealed class LinuxAccountBindingService
                 Message = "Сертификат устройства установлен. Перезапустите агент."
             };
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Linux device enrollment failed.");
             return new AgentControlResponse
@@ -348,7 +348,7 @@ internal sealed class LinuxAccountBindingService
             }
             return result;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to refresh Linux screen access code.");
             // Network and parse failures become Ok = false. Cancellation still propagates.
