@@ -53,6 +53,9 @@ public class VideoTests
 
         var avcC = H264BitstreamUtils.TryBuildAvcC(avcc)!;
         Assert.Equal(new byte[] { 1, 0x42, 0xC0, 0x1F, 0xFF, 0xE1 }, avcC[..6]);
+        // Header (6) + SPS length (2) + SPS + PPS count (1) + PPS length (2) + PPS, nothing after.
+        Assert.Equal(8 + sps.Length + 1 + 2 + pps.Length, avcC.Length);
+        Assert.Equal(pps, avcC[^pps.Length..]);
         Assert.True(H264NalUtils.ContainsKeyframe(annexB));
         Assert.Null(H264BitstreamUtils.TryBuildAvcC([0, 0, 1, .. idr]));
     }
@@ -76,7 +79,8 @@ public class VideoTests
         red.Erase(SKColors.Red);
         var nv12 = Nv12FrameConverter.FromBgraBitmap(red);
         Assert.Equal(Nv12FrameConverter.GetBufferSize(4, 2), nv12.Length);
-        Assert.All(nv12[..8], value => Assert.Equal(66, value));
+        // BT.601 limited range, as the viewer decodes it: red is Y 82 (16 + 66), U 90, V 240.
+        Assert.All(nv12[..8], value => Assert.Equal(82, value));
         Assert.Equal(new byte[] { 90, 240, 90, 240 }, nv12[8..]);
     }
 
