@@ -106,7 +106,7 @@ namespace ZenroTec.Agent
                 // abc " and "abc" produce the same password.
                 if (!string.IsNullOrWhiteSpace(plainPassword))
                 {
-                    (passwordHash, passwordSalt, passwordIterations) = ScreenViewPasswordHasher.HashPassword(plainPassword.Trim(), 100000);
+                    (passwordHash, passwordSalt, passwordIterations) = ScreenViewPasswordHasher.HashPassword(plainPassword.Trim(), ScreenViewPasswordHasher.DefaultIterations);
                 }
                 // Fails when the password factor is on, the box is blank and no complete stored
                 // hash exists, e.g. the factor was just enabled.
