@@ -462,7 +462,7 @@ public sealed class AgentDirectViewerHostedService : BackgroundService
         var rdpToViewer = Task.Run(async () =>
         {
             // Reads of up to 64 KiB each become one SessionData frame.
-            var buffer = new byte[64 * 1024];
+            var buffer = new byte[ProtocolConstants.StreamCopyBufferSize];
             while (!ct.IsCancellationRequested)
             {
                 var read = await rdpStream.ReadAsync(buffer.AsMemory(0, buffer.Length), ct).ConfigureAwait(false);

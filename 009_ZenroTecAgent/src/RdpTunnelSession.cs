@@ -361,7 +361,7 @@ internal sealed class RdpTunnelSession : IAsyncDisposable
 
     private async Task PumpRdpToRelayAsync(CancellationToken ct)
     {
-        var buffer = new byte[65536];
+        var buffer = new byte[ProtocolConstants.StreamCopyBufferSize];
 
         try
         {
