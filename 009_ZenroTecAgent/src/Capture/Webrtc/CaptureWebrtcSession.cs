@@ -173,7 +173,7 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
         // Configuration frames are handled before the connection gate, so a change of decoder
         // configuration is noticed even when RTP cannot be sent yet.
         if (CaptureProtocol.TryReadFrameHeader(payload, out var type, out var frameData) &&
-            type == 10)
+            type == (byte)CaptureMessageType.VideoConfig)
         {
             // The configuration frame is still passed to the access-unit source, with its outputs
             // discarded, so the source sees every configuration.
@@ -370,8 +370,8 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
         var track = new MediaStreamTrack(
             new VideoFormat(
                 VideoCodecsEnum.H264,
-                96,
-                90000,
+                WebrtcH264RtpFormat.PayloadType,
+                WebrtcH264RtpFormat.ClockRate,
                 "level-asymmetry-allowed=1;packetization-mode=1;profile-level-id=42e01f"),
             MediaStreamStatusEnum.SendOnly);
 
@@ -748,7 +748,7 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
 
             // A message starting with 253 that does not parse as a probe falls through and goes to
             // the helper as input.
-            if (data[0] == 253 &&
+            if (data[0] == WebrtcControlChannelProbe.Marker &&
                 WebrtcControlChannelProbe.TryParseRequest(data, out var probeId, out var requestedChunks))
             {
                 RespondToCapacityProbe(dc, probeId, requestedChunks);
@@ -793,7 +793,7 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
         // to BuildResponse.
         if (!_capacityProbeBudget.TryAccept(
                 requestedChunks,
-                16384,
+                PathProbeLimits.ChunkSizeBytes,
                 Environment.TickCount64,
                 out var chunkCount,
                 out var rejection))
@@ -821,7 +821,7 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
                     var response = WebrtcControlChannelProbe.BuildResponse(
                         probeId,
                         (ushort)index,
-                        16384);
+                        PathProbeLimits.ChunkSizeBytes);
                     dc.send(response, 0, response.Length);
                 }
             }
