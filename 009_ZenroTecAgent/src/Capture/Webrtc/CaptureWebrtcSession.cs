@@ -461,10 +461,10 @@ internal sealed class CaptureWebrtcSession : ICaptureWebrtcSession, ICaptureEnco
             {
                 // Сбой/закрытие peer: видео снова только по TCP.
                 RestoreTcpVideoOfSameSession(requestKeyframe: true);
-                var quiet = state == RTCPeerConnectionState.failed
+                var stateName = state == RTCPeerConnectionState.failed
                     ? "failed"
                     : "closed";
-                _ = SetStateAndNotifyAsync(quiet, CancellationToken.None);
+                _ = SetStateAndNotifyAsync(stateName, CancellationToken.None);
             }
         };
 
