@@ -280,7 +280,7 @@ internal sealed class RdpWebrtcPeer : IAsyncDisposable
     {
         // Frames over 16 KiB of payload plus 9 bytes of framing, or frames that do not parse, fail
         // the peer because the stream can no longer be trusted.
-        if (data.Length > 16 * 1024 + 9 || !RdpWebrtcFrame.TryParse(data, out var sequence, out var payload))
+        if (data.Length > 16 * 1024 + RdpWebrtcFrame.HeaderSize || !RdpWebrtcFrame.TryParse(data, out var sequence, out var payload))
         {
             Fail(new InvalidDataException("Invalid or overflowing RDP DataChannel stream."));
             return;
