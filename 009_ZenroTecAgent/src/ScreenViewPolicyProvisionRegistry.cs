@@ -167,7 +167,7 @@ public static class MsiScreenViewPolicyApplier
             if (!string.IsNullOrWhiteSpace(password))
             {
                 (passwordHash, passwordSalt, passwordIterations) =
-                    ScreenViewPasswordHasher.HashPassword(password.Trim(), 100000);
+                    ScreenViewPasswordHasher.HashPassword(password.Trim(), ScreenViewPasswordHasher.DefaultIterations);
             }
 
             if (string.IsNullOrWhiteSpace(passwordHash)
