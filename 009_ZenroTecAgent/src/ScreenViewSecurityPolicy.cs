@@ -1,6 +1,7 @@
 namespace ZenroTec.Agent;
 
 using ZenroTec.Protocol;
+using ZenroTec.Protocol.Security;
 
 /// <summary>
 /// Configurable multi-factor gate for ScreenView sessions.
@@ -22,8 +23,8 @@ public sealed class ScreenViewSecurityPolicy
     public string PasswordSalt { get; set; } = "";
     public string AllowedPortalUsersRaw { get; set; } = "";
     public string PinSecret { get; set; } = "";
-    public int PinDigits { get; set; } = 6;
-    public int PinPeriodSeconds { get; set; } = 3600;
+    public int PinDigits { get; set; } = ScreenViewPinCode.DefaultDigits;
+    public int PinPeriodSeconds { get; set; } = ScreenViewPinCode.DefaultPeriodSeconds;
 
     /// <summary>
     /// Any nonzero flag makes the session protected; RequiredFlags and Factors share one stored
