@@ -105,9 +105,7 @@ internal static class CaptureHelperProcessDiagnostics
         }
         catch
         {
-            // The literals are the same bits as ProcessSynchronize and
-            // ProcessQueryLimitedInformation.
-            var handle = OpenProcess(0x00100000 | 0x1000, false, (uint)processId);
+            var handle = OpenProcess(ProcessSynchronize | ProcessQueryLimitedInformation, false, (uint)processId);
             if (handle == nint.Zero)
             {
                 return false;
@@ -145,8 +143,7 @@ internal static class CaptureHelperProcessDiagnostics
         nint processToken = nint.Zero;
         try
         {
-            // The literal is the same value as TokenQuery.
-            if (!OpenProcessToken(handle, 0x0008, out processToken))
+            if (!OpenProcessToken(handle, TokenQuery, out processToken))
             {
                 return false;
             }
