@@ -536,8 +536,8 @@ internal static class CaptureHelperProcessDiagnostics
 
             // Offset of ProcessParameters in the target's PEB: 32 bytes on 64-bit, 16 on 32-bit.
             // This assumes the target has the same bitness as this process.
-            var pbiOffset = nint.Size == 8 ? 32 : 16;
-            if (!ReadIntPtr(handle, pbi.PebBaseAddress + pbiOffset, out var processParameters))
+            var processParametersOffset = nint.Size == 8 ? 32 : 16;
+            if (!ReadIntPtr(handle, pbi.PebBaseAddress + processParametersOffset, out var processParameters))
             {
                 return null;
             }
