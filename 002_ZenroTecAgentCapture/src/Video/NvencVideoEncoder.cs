@@ -134,20 +134,20 @@ internal sealed class NvencVideoEncoder : IVideoEncoder
             _ = MFStartup(0x00020070, 0); // MF_VERSION
             var inputType = new MFT_REGISTER_TYPE_INFO
             {
-                guidMajorType = new Guid("73646976-0000-0010-8000-00aa00389b71"), // MFMediaType_Video
-                guidSubtype = new Guid("3231564e-0000-0010-8000-00aa00389b71")  // MFVideoFormat_NV12
+                guidMajorType = MfInterop.MFMediaType_Video,
+                guidSubtype = MfInterop.MFVideoFormat_NV12
             };
             var outputType = new MFT_REGISTER_TYPE_INFO
             {
-                guidMajorType = new Guid("73646976-0000-0010-8000-00aa00389b71"),
-                guidSubtype = new Guid("34363248-0000-0010-8000-00aa00389b71") // MFVideoFormat_H264
+                guidMajorType = MfInterop.MFMediaType_Video,
+                guidSubtype = MfInterop.MFVideoFormat_H264
             };
-            var category = new Guid("f79eac7d-e545-4387-bdee-d647d7bde42a"); // MFT_CATEGORY_VIDEO_ENCODER
+            var category = MfInterop.MFT_CATEGORY_VIDEO_ENCODER;
             // Hardware MFTs that take NV12 input and produce H.264 output; a
             // count above zero is the only result used.
             _ = MFTEnumEx(
                 ref category,
-                0x00000004, // MFT_ENUM_FLAG_HARDWARE
+                MfInterop.MFT_ENUM_FLAG_HARDWARE,
                 inputType,
                 outputType,
                 out var activates,
