@@ -1967,7 +1967,7 @@ internal sealed class MfH264VideoEncoder : IVideoEncoder, IDisposable
         {
             // The pool holds four stream-sized surfaces. Its creation failing disables GPU scaling
             // for the stream.
-            _scaledSurfaces = EncoderSurfacePool.TryCreate(_device!, _width, _height, 4, out var reason, ReferenceCountOverride);
+            _scaledSurfaces = EncoderSurfacePool.TryCreate(_device!, _width, _height, EncoderSurfacePool.DefaultSurfaceCount, out var reason, ReferenceCountOverride);
 
             if (_scaledSurfaces is null)
             {
