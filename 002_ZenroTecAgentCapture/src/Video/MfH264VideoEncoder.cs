@@ -351,12 +351,12 @@ internal sealed class MfH264VideoEncoder : IVideoEncoder, IDisposable
             _pendingTexture = texture;
             try
             {
-                var scaled = targetWidth > 0 ? (uint)targetWidth : texture.Description.Width;
+                var scaledWidth = targetWidth > 0 ? (uint)targetWidth : texture.Description.Width;
                 var scaledHeight = targetHeight > 0 ? (uint)targetHeight : texture.Description.Height;
 
                 // A different target size reconfigures the stream before the frame is encoded.
                 // Configure reenters the lock.
-                if ((int)scaled != _width || (int)scaledHeight != _height)
+                if ((int)scaledWidth != _width || (int)scaledHeight != _height)
                 {
                     if (_negotiated is null)
                     {
@@ -365,7 +365,7 @@ internal sealed class MfH264VideoEncoder : IVideoEncoder, IDisposable
 
                     // A reconfigured stream is unhealthy when the new transform could not be
                     // created, and the frame is then dropped.
-                    Configure((int)scaled, (int)scaledHeight, _negotiated);
+                    Configure((int)scaledWidth, (int)scaledHeight, _negotiated);
                     if (!IsRealHardwareEncoder)
                     {
                         return null;
