@@ -77,10 +77,10 @@ internal sealed class CaptureLaunchOptions
             FixedQuality = FixedQuality,
             Encoder = Encoder,
             AudioCodec = AudioCodec,
-            AudioSampleRate = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? 48000 : 0,
-            AudioChannels = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? 2 : 0,
-            AudioFrameSizeSamples = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? 960 : 0,
-            AudioBitrateBps = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? 96000 : 0,
+            AudioSampleRate = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? ZenroTec.Protocol.Capture.CaptureNegotiation.DefaultAudioSampleRate : 0,
+            AudioChannels = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? ZenroTec.Protocol.Capture.CaptureNegotiation.DefaultAudioChannels : 0,
+            AudioFrameSizeSamples = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? ZenroTec.Protocol.Capture.CaptureNegotiation.DefaultAudioFrameSizeSamples : 0,
+            AudioBitrateBps = ZenroTec.Protocol.Capture.CaptureNegotiation.IsOpusAudio(AudioCodec) ? ZenroTec.Protocol.Capture.CaptureNegotiation.DefaultAudioBitrateBps : 0,
         };
     }
 
