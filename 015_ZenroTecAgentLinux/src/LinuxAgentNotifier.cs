@@ -186,7 +186,7 @@ internal sealed class LinuxAgentNotifier : IAgentConnectionNotifier, IAgentTelem
         // Set once the temp file exists. The finally block then removes a leftover temp file if
         // the write or move fails. After a successful move, File.Delete finds nothing and does not
         // throw.
-        var committed = false;
+        var tempCreated = false;
         try
         {
             // CreateNew fails rather than reuse an existing name, and the file gets mode 0600 at
@@ -199,7 +199,7 @@ internal sealed class LinuxAgentNotifier : IAgentConnectionNotifier, IAgentTelem
                 UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
             }))
             {
-                committed = true;
+                tempCreated = true;
                 stream.Write(Encoding.UTF8.GetBytes(token));
                 // Data reaches the disk before the rename makes it visible under the token name.
                 stream.Flush(flushToDisk: true);
@@ -207,7 +207,7 @@ internal sealed class LinuxAgentNotifier : IAgentConnectionNotifier, IAgentTelem
 
             File.Move(tempPath, _layout.GetViewerTokenPath(), overwrite: true);
         }
-        finally { if (committed) File.Delete(tempPath); }
+        finally { if (tempCreated) File.Delete(tempPath); }
     }
     private static TokenStatus ReadTokenStatus(int fd, string path, int flags)
     {
