@@ -21,7 +21,7 @@ public static class CaptureCapabilityNames
     public const string WebrtcP2p = "webrtc-p2p";
     /// <summary>TCP capture: viewer may send isMediaLive; host gates only media-live ServerHello.</summary>
     public const string PathProbe = "path-probe";
-    /// <summary>TCP capture: G1.2 host signals PingAck on every 1s PING while receive loop is alive.</summary>
+    /// <summary>TCP capture: host signals PingAck on every 1s PING while receive loop is alive.</summary>
     public const string TcpPathProbeV2 = "tcp-path-probe-v2";
 }
 

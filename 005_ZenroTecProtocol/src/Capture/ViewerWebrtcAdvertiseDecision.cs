@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Viewer-side gate for <c>viewer-capabilities.webrtcP2p</c> (DE-245 §3.1).
+/// Viewer-side gate for <c>viewer-capabilities.webrtcP2p</c>.
 /// Agent offerer starts only after CAPTURE_NEGOTIATED and when advertised, use_webrtc_p2p, and ticket are all present.
 /// </summary>
 public static class ViewerWebrtcAdvertiseDecision

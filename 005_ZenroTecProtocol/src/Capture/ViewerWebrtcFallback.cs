@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Maps WebRTC teardown / stall reasons to viewer HUD copy and TCP video switch (DE-245 §9.3).
+/// Maps WebRTC teardown / stall reasons to viewer HUD copy and TCP video switch.
 /// </summary>
 public static class ViewerWebrtcFallback
 {
@@ -64,7 +64,7 @@ public static class ViewerWebrtcFallback
         };
     }
 
-    /// <summary>True when copy would imply the user must update the agent (DE-245 AC-6).</summary>
+    /// <summary>True when copy would imply the user must update the agent.</summary>
     public static bool MentionsUpdateAgent(string text)
     {
         // Checks copy in both Russian and English; comparison ignores case.

@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Viewer-side routing for WebRTC DataChannel input during P2P media (DE-245 §10.5).
+/// Viewer-side routing for WebRTC DataChannel input during P2P media.
 /// Non-motion commands prefer <c>dl-control</c>; motion prefers <c>dl-move</c>.
 /// Control TCP socket stays the fallback when WebRTC input is unavailable.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Decides whether the viewer should decode TCP video frames vs WebRTC H.264 RTP (DE-245).
+/// Decides whether the viewer should decode TCP video frames vs WebRTC H.264 RTP.
 /// When WebRTC is live, any TCP video frame is a fallback and must be ignored to avoid a double video path.
 /// </summary>
 public static class ViewerWebrtcVideoPath

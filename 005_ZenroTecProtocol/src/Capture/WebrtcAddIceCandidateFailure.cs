@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Diagnostic allowlist for viewer <c>addIceCandidate</c> failures (DE-245 / DE-247).
+/// Diagnostic allowlist for viewer <c>addIceCandidate</c> failures.
 /// Never transmits candidate strings, IP addresses, SDP, or reflection of arbitrary viewer fields.
 /// </summary>
 public static class WebrtcAddIceCandidateFailure

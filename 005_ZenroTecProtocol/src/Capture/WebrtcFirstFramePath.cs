@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Agent-side H.264→RTP send-path counters for first-frame ownership (DE-246 <c>webrtc-first-frame</c>).
+/// Agent-side H.264→RTP send-path counters for first-frame ownership (<c>webrtc-first-frame</c>).
 /// </summary>
 public sealed class WebrtcFirstFramePath
 {

@@ -1,7 +1,7 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Reassembles capture-protocol video into Annex B access units suitable for RTP/H.264 (DE-245).
+/// Reassembles capture-protocol video into Annex B access units suitable for RTP/H.264.
 /// Does not touch TCP video sockets.
 /// </summary>
 public sealed class WebrtcH264AccessUnitSource

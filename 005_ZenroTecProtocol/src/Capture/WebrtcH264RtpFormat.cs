@@ -1,6 +1,6 @@
 namespace ZenroTec.Protocol.Capture;
 
-/// <summary>DE-245 H.264 SDP format expected by viewer WebRTC (<c>browser.js</c>).</summary>
+/// <summary>H.264 SDP format expected by viewer WebRTC (<c>browser.js</c>).</summary>
 public static class WebrtcH264RtpFormat
 {
     /// <summary>

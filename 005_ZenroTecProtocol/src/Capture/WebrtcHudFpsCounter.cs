@@ -1,8 +1,8 @@
 namespace ZenroTec.Protocol.Capture;
 
 /// <summary>
-/// Browser HUD FPS for WebRTC H.264 (DE-263). Decoded frames are counted from
-/// <c>requestVideoFrameCallback</c>; optional <c>currentTime</c> advance is a hint only (AC-5).
+/// Browser HUD FPS for WebRTC H.264. Decoded frames are counted from
+/// <c>requestVideoFrameCallback</c>; optional <c>currentTime</c> advance is a hint only.
 /// </summary>
 public sealed class WebrtcHudFpsCounter
 {
