@@ -6,8 +6,8 @@ public readonly record struct H264AccessUnitPacket(
     ulong TimestampUs,
     byte[] AccessUnit)
 {
-    public bool IsKeyframe => (Flags & 1) != 0;
-    public bool ConfigChanged => (Flags & 2) != 0;
+    public bool IsKeyframe => (Flags & CaptureProtocol.VideoFlagKeyframe) != 0;
+    public bool ConfigChanged => (Flags & CaptureProtocol.VideoFlagConfigChanged) != 0;
 }
 
 /// <summary>Reassembles DataChannel fragments into whole H.264 access units.</summary>
