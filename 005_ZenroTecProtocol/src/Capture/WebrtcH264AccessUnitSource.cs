@@ -87,7 +87,7 @@ public sealed class WebrtcH264AccessUnitSource
         // never yields an access unit.
         if (type == 10)
         {
-            if (!CaptureProtocol.TryParseVideoConfigFrame(body, out var w, out var h, out var configNals))
+            if (!CaptureProtocol.TryParseVideoConfigFrame(body, out var w, out var h, out var avcC))
             {
                 return false;
             }
@@ -96,7 +96,7 @@ public sealed class WebrtcH264AccessUnitSource
             {
                 _width = w;
                 _height = h;
-                _configNals = H264AnnexB.TryBuildAnnexBConfigNals(configNals);
+                _configNals = H264AnnexB.TryBuildAnnexBConfigNals(avcC);
                 _reassembler.Reset();
                 _waitingForIdr = true;
             }
@@ -112,7 +112,7 @@ public sealed class WebrtcH264AccessUnitSource
 
         if (!CaptureProtocol.TryParseVideoAccessUnitFrame(
                 body,
-                out var codec,
+                out var flags,
                 out var sequence,
                 out var fragmentIndex,
                 out var fragmentCount,
@@ -127,7 +127,7 @@ public sealed class WebrtcH264AccessUnitSource
         H264AccessUnitPacket? complete;
         lock (_sync)
         {
-            if (!_reassembler.TryAddFragment(codec, sequence, fragmentIndex, fragmentCount, timestampUs, fragment, out complete)
+            if (!_reassembler.TryAddFragment(flags, sequence, fragmentIndex, fragmentCount, timestampUs, fragment, out complete)
                 || complete is null)
             {
                 return false;
