@@ -85,7 +85,7 @@ public sealed class WebrtcH264AccessUnitSource
 
         // Type 10 is a config frame: it stores size and parameter sets, restarts reassembly and
         // never yields an access unit.
-        if (type == 10)
+        if (type == (byte)CaptureMessageType.VideoConfig)
         {
             if (!CaptureProtocol.TryParseVideoConfigFrame(body, out var w, out var h, out var avcC))
             {
@@ -105,7 +105,7 @@ public sealed class WebrtcH264AccessUnitSource
         }
 
         // Only type 11 carries access-unit fragments; all other frame types are ignored.
-        if (type != 11)
+        if (type != (byte)CaptureMessageType.VideoAccessUnit)
         {
             return false;
         }
