@@ -42,14 +42,14 @@ public static class ViewerWebrtcInputPath
         {
             // Type 1 is the only one routed to the motion channel; types 2 to 6 go to the control
             // channel.
-            case 1:
+            case (byte)CaptureMessageType.MouseMove:
                 channelName = "dl-move";
                 return true;
-            case 2:
-            case 3:
-            case 4:
-            case 5:
-            case 6:
+            case (byte)CaptureMessageType.MouseButton:
+            case (byte)CaptureMessageType.MouseWheel:
+            case (byte)CaptureMessageType.Key:
+            case (byte)CaptureMessageType.CtrlAltDel:
+            case (byte)CaptureMessageType.RemoteOperatorCursor:
                 channelName = "dl-control";
                 return true;
             // Any other type returns false, so new input types use TCP until they are listed here.
