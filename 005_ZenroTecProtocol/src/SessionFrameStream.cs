@@ -97,7 +97,7 @@ public sealed class SessionFrameStream : Stream, ISessionFrameStream
         try
         {
             // The budget decides how many 16 KiB responses, up to 16, this request may get.
-            if (!_capacityBudget.TryAccept(16, 16384, Environment.TickCount64, out var count, out _)) return;
+            if (!_capacityBudget.TryAccept(16, Protocol.Transport.PathProbeLimits.ChunkSizeBytes, Environment.TickCount64, out var count, out _)) return;
             // The burst stops after 1.5 s even if fewer than count chunks went out. Each chunk
             // also has its own 10 s write deadline.
             long windowEndsAt = Environment.TickCount64 + 1500;
@@ -108,7 +108,7 @@ public sealed class SessionFrameStream : Stream, ISessionFrameStream
                 frameCts.CancelAfter(10000);
                 await WriteExplicitAsync(path, Protocol.Transport.TcpCapacityProbe.Encode(
                     Protocol.Transport.TcpCapacityKind.Response, path, id, i,
-                    16384), frameCts.Token, abortPathOnCancellation: false).ConfigureAwait(false);
+                    Protocol.Transport.PathProbeLimits.ChunkSizeBytes), frameCts.Token, abortPathOnCancellation: false).ConfigureAwait(false);
             }
         }
         finally { _capacitySend.Release(); }

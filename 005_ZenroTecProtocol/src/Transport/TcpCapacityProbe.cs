@@ -22,7 +22,7 @@ public static class TcpCapacityProbe
         }
 
         // Payload bytes are left zeroed; only their length matters to the receiver.
-        if (payloadSize is < 0 or > 16 * 1024)
+        if (payloadSize is < 0 or > PathProbeLimits.ChunkSizeBytes)
         {
             throw new ArgumentOutOfRangeException(nameof(payloadSize));
         }
@@ -61,7 +61,7 @@ public static class TcpCapacityProbe
         // Id 0 is never valid. Chunk frames must carry exactly a 16 KiB payload and an index below
         // 64. Control kinds must be header-only with index 0, and unknown kinds fail.
         return id != 0 && (kind == Chunk
-            ? bytes.Length == HeaderSize + 16 * 1024 && index < 64
+            ? bytes.Length == HeaderSize + PathProbeLimits.ChunkSizeBytes && index < PathProbeLimits.MaxChunks
             : bytes.Length == HeaderSize && index == 0 && kind is Request or Select or Selected);
     }
 }
