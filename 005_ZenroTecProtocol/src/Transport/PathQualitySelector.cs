@@ -161,19 +161,19 @@ public sealed class PathQualitySelector
         _decisionVersion++;
         // The caller already runs the proposed path, so it is confirmed before expiry is checked
         // and cannot be penalised.
-        if (_pendingProposal is { } pending0 && current == pending0.Kind)
+        if (_pendingProposal is { } applied && current == applied.Kind)
         {
-            ConfirmApplied(pending0.Kind, now);
+            ConfirmApplied(applied.Kind, now);
         }
 
         // An unconfirmed proposal older than ProposalExpiryMs counts as an apply failure: the path
         // is put on cooldown and gets a bad stability mark.
-        if (_pendingProposal is { } p2 &&
-            now - p2.ProposedAtMs > _profile.ProposalExpiryMs)
+        if (_pendingProposal is { } unconfirmed &&
+            now - unconfirmed.ProposedAtMs > _profile.ProposalExpiryMs)
         {
             _pendingProposal = null;
-            _applyBlockedUntil[p2.Kind] = now + _profile.ApplyFailureCooldownMs;
-            NoteWindowQuality(p2.Kind, bad: true);
+            _applyBlockedUntil[unconfirmed.Kind] = now + _profile.ApplyFailureCooldownMs;
+            NoteWindowQuality(unconfirmed.Kind, bad: true);
         }
 
         List<PathQualityScore> scores = new(_windows.Count);
