@@ -329,17 +329,17 @@ public sealed class SessionFrameStream : Stream, ISessionFrameStream
             _relayProbe = now;
         }
         long t = Environment.TickCount64;
-        bool d = _useLane;
+        bool desired = _useLane;
         // Same decision as in MonitorAsync, with plain subtraction instead of unchecked.
         bool laneFresh = Volatile.Read(ref _lane) is not null && t - _laneProbe < LaneProbeTimeoutMs;
-        if (_useLane && !laneFresh) { d = false; _laneCooldownUntil = t + LaneCooldownMs; }
+        if (_useLane && !laneFresh) { desired = false; _laneCooldownUntil = t + LaneCooldownMs; }
         else if (!_explicitSelection && !_useLane && laneFresh && t - _lastChoice > PathSwitchHoldDownMs
             && t > _laneCooldownUntil)
-            if (t - _relayProbe > RelayProbeTimeoutMs || _laneMs + LaneUpgradeMarginMs < _relayMs) { if (++_laneStreak >= LaneUpgradeStreak) { d = true; _laneStreak = 0; } }
+            if (t - _relayProbe > RelayProbeTimeoutMs || _laneMs + LaneUpgradeMarginMs < _relayMs) { if (++_laneStreak >= LaneUpgradeStreak) { desired = true; _laneStreak = 0; } }
             else _laneStreak = 0;
-        if (t - _lastChoice > PathSwitchHoldDownMs && d != _useLane)
+        if (t - _lastChoice > PathSwitchHoldDownMs && desired != _useLane)
         {
-            _useLane = d;
+            _useLane = desired;
             _lastChoice = t;
             PathChanged?.Invoke();
         }
