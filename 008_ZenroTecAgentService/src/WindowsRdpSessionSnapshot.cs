@@ -36,8 +36,8 @@ internal static class WindowsRdpSessionSnapshot
             var structSize = Marshal.SizeOf<WtsSessionInfo>();
             for (var i = 0; i < count; i++)
             {
-                var item64 = IntPtr.Add(basePtr, i * structSize);
-                var info = Marshal.PtrToStructure<WtsSessionInfo>(item64);
+                var itemPtr = IntPtr.Add(basePtr, i * structSize);
+                var info = Marshal.PtrToStructure<WtsSessionInfo>(itemPtr);
                 // Session 0 — служебная сессия, пропускаем её.
                 var id = (int)info.SessionId;
                 // Session ids are unsigned natively; a value above int.MaxValue casts to a
