@@ -92,8 +92,7 @@ internal static class WindowsRdpSessionSnapshot
         try
         {
             // The protocol type is a 16-bit value, read as signed and reinterpreted as unsigned.
-            var v = Marshal.ReadInt16(bufPtr);
-            return (ushort)v;
+            return (ushort)Marshal.ReadInt16(bufPtr);
         }
         finally
         {
