@@ -55,18 +55,18 @@ internal static class WindowsSessionDisplayNameFormatter
     }
 
     /// <summary>
-    /// Counts characters in hidden categories against everything else; with visible 2 and 2 others
+    /// Counts characters in hidden categories against everything else; with hidden 2 and 2 others
     /// the text counts as unreadable, with 1 against 2 it is kept.
     /// </summary>
     private static bool LooksUnreadable(string value)
     {
-        var visible = 0;
-        var allowedPunctuation = 0;
+        var hidden = 0;
+        var others = 0;
         foreach (var ch in value)
         {
             if (char.IsWhiteSpace(ch) || ch is '-' or '.' or '_' or '@' or '\\' or '(' or ')')
             {
-                allowedPunctuation++;
+                others++;
                 continue;
             }
 
@@ -77,14 +77,14 @@ internal static class WindowsSessionDisplayNameFormatter
                 or System.Globalization.UnicodeCategory.PrivateUse
                 or System.Globalization.UnicodeCategory.OtherNotAssigned)
             {
-                visible++;
+                hidden++;
                 continue;
             }
 
-            allowedPunctuation++;
+            others++;
         }
 
         // Text with no hidden-category characters is never treated as unreadable.
-        return visible > 0 && visible >= allowedPunctuation;
+        return hidden > 0 && hidden >= others;
     }
 }
