@@ -123,7 +123,7 @@ internal sealed class PortalClipboardRelay : IDisposable
         }
         else text = payload;
         // This limit applies to the final text in both body forms.
-        if (ClipboardPortal.Utf8.GetByteCount(text) > 1048512) throw new InvalidDataException("Clipboard text exceeds the limit.");
+        if (ClipboardPortal.Utf8.GetByteCount(text) > ClipboardPayload.MaxClipboardTextUtf8Bytes) throw new InvalidDataException("Clipboard text exceeds the limit.");
         return text;
     }
 
