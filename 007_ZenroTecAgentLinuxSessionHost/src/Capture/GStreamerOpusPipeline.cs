@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
+using ZenroTec.Protocol.Capture;
 
 namespace ZenroTec.Agent.Linux.SessionHost.Capture;
 
@@ -73,8 +74,8 @@ internal sealed class GStreamerOpusPipeline : IDisposable
   internal static string BuildPipelineDescription(string source) => string.Concat(
     source,
     " ! audioconvert ! audioresample ",
-    $"! audio/x-raw,format=S16LE,rate={48_000},channels={2} ",
-    $"! opusenc bitrate={96_000} frame-size=20 audio-type=generic ",
+    $"! audio/x-raw,format=S16LE,rate={CaptureNegotiation.DefaultAudioSampleRate},channels={CaptureNegotiation.DefaultAudioChannels} ",
+    $"! opusenc bitrate={CaptureNegotiation.DefaultAudioBitrateBps} frame-size=20 audio-type=generic ",
     "! appsink name=zenrotec_audio_sink sync=false max-buffers=8 drop=true");
 
   public byte[]? TryReadPacket()

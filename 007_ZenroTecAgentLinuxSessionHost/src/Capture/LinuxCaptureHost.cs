@@ -210,7 +210,7 @@ internal sealed class LinuxCaptureHost
                 if (enabled != sentEnabled)
                 {
                     sentEnabled = enabled;
-                    Send(CaptureAudioFrames.BuildConfigFrame(enabled, CaptureAudioFrames.OpusCodec, 48_000, 2), cancellationToken);
+                    Send(CaptureAudioFrames.BuildConfigFrame(enabled, CaptureAudioFrames.OpusCodec, CaptureNegotiation.DefaultAudioSampleRate, CaptureNegotiation.DefaultAudioChannels), cancellationToken);
                 }
                 var packet = audio.TryReadPacket();
                 if (packet is null)
