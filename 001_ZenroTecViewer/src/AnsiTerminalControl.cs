@@ -615,7 +615,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
         InvalidateVisual();
     }
 
-    private (double Width, double Height) GetCellSize(double dpi)
+    private (double Width, double Height) GetCellSize(double pixelsPerDip)
     {
         var formatted = new FormattedText(
             "W",
@@ -628,7 +628,7 @@ internal sealed class AnsiTerminalControl : FrameworkElement
                 FontStretches.Normal),
             FontSize,
             DefaultForeground,
-            dpi);
+            pixelsPerDip);
         // Ceiling keeps cell sizes whole so columns line up; the width of "W" stands for every
         // cell, which suits the monospace font.
         return (
