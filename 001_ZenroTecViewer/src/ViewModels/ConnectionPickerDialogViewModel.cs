@@ -4365,7 +4365,7 @@ public sealed partial class ConnectionPickerDialogViewModel : INotifyPropertyCha
     {
         // Missing preference folders act as an empty list.
         var storedFolders = _preferences.ConnectionFolders ?? [];
-        return GetFolderBranchIds(rootFolderId, (IReadOnlyList<ViewerConnectionFolder>)storedFolders);
+        return GetFolderBranchIds(rootFolderId, storedFolders);
     }
 
     private static HashSet<string> GetFolderBranchIds(string rootFolderId, IReadOnlyList<ViewerConnectionFolder> storedFolders)
