@@ -75,14 +75,13 @@ internal sealed class LatestFrameMailbox<T> : IDisposable where T : class, IDisp
             return;
         }
 
-        T owned = frame;
         try
         {
             render(frame);
         }
         finally
         {
-            owned.Dispose();
+            frame.Dispose();
         }
     }
 
