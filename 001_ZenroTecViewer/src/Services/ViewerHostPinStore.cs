@@ -125,7 +125,7 @@ internal static class ViewerHostPinStore
         return Normalize(new Settings
         {
             PinSecret = ScreenViewPinCode.GenerateSecret(),
-            PinDigits = 6,
+            PinDigits = ScreenViewPinCode.DefaultDigits,
             PinPeriodSeconds = DefaultPinPeriodSeconds
         });
     }
@@ -214,7 +214,7 @@ internal static class ViewerHostPinStore
     internal sealed class Settings
     {
         public string PinSecret { get; init; } = "";
-        public int PinDigits { get; init; } = 6;
+        public int PinDigits { get; init; } = ScreenViewPinCode.DefaultDigits;
         public int PinPeriodSeconds { get; init; } = DefaultPinPeriodSeconds;
     }
 }
