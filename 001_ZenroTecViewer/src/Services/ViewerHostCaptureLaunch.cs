@@ -164,17 +164,17 @@ internal static class ViewerHostCaptureLaunch
         }
         // Non-positive values are omitted, and so are 30 fps, 6000 kbps and 30 GOP frames. For
         // those, the helper runs without the flag.
-        if (negotiated.TargetFps > 0 && negotiated.TargetFps != 30)
+        if (negotiated.TargetFps > 0 && negotiated.TargetFps != CaptureNegotiation.DefaultTargetFps)
         {
             args.Add("--target-fps");
             args.Add(negotiated.TargetFps.ToString());
         }
-        if (negotiated.MaxBitrateKbps > 0 && negotiated.MaxBitrateKbps != 6000)
+        if (negotiated.MaxBitrateKbps > 0 && negotiated.MaxBitrateKbps != CaptureNegotiation.DefaultMaxBitrateKbps)
         {
             args.Add("--max-bitrate-kbps");
             args.Add(negotiated.MaxBitrateKbps.ToString());
         }
-        if (negotiated.GopFrames > 0 && negotiated.GopFrames != 30)
+        if (negotiated.GopFrames > 0 && negotiated.GopFrames != CaptureNegotiation.DefaultGopFrames)
         {
             args.Add("--gop-frames");
             args.Add(negotiated.GopFrames.ToString());
