@@ -233,8 +233,8 @@ internal sealed class ViewerWebrtcSession : IAsyncDisposable
 
         var h264Format = new VideoFormat(
             VideoCodecsEnum.H264,
-            96,
-            90000,
+            WebrtcH264RtpFormat.PayloadType,
+            WebrtcH264RtpFormat.ClockRate,
             "level-asymmetry-allowed=1;packetization-mode=1;profile-level-id=42e01f");
         pc.addTrack(new MediaStreamTrack(h264Format, MediaStreamStatusEnum.RecvOnly));
         pc.OnVideoFrameReceived += OnVideoFrameReceived;
@@ -314,7 +314,7 @@ internal sealed class ViewerWebrtcSession : IAsyncDisposable
                     return;
                 }
 
-                if (data is [253, ..]
+                if (data is [WebrtcControlChannelProbe.Marker, ..]
                     && WebrtcControlChannelProbe.TryParseResponse(
                         data,
                         out var probeId,
@@ -1164,7 +1164,7 @@ internal sealed class ViewerWebrtcSession : IAsyncDisposable
         try
         {
             var request = WebrtcControlChannelProbe.BuildRequest(_capacityProbeId, 16);
-            channel.send(request, 0, 6);
+            channel.send(request, 0, WebrtcControlChannelProbe.RequestLength);
         }
         catch (Exception ex)
         {
