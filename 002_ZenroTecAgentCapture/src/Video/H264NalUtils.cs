@@ -13,7 +13,7 @@ internal static class H264NalUtils
         // Annex-B and AVCC access units are walked NAL by NAL; exact NAL types (IDR, SPS, PPS)
         // avoid matching pixel data.
         if (TryGetStartCodeLength(accessUnit, 0, out var startCodeLength)
-            && (startCodeLength == 4 || !IsWellFormedAvcc(accessUnit)))
+            && (startCodeLength == 4 || !ZenroTec.Protocol.Capture.H264AnnexB.IsWholeAvcc(accessUnit)))
         {
             var annexBOffset = 0;
             while (annexBOffset < accessUnit.Length)
@@ -69,24 +69,6 @@ internal static class H264NalUtils
         }
 
         return false;
-    }
-
-    private static bool IsWellFormedAvcc(ReadOnlySpan<byte> data)
-    {
-        var offset = 0;
-        while (offset + 4 <= data.Length)
-        {
-            var length = BinaryPrimitives.ReadInt32BigEndian(data.Slice(offset));
-            offset += 4;
-            if (length <= 0 || length > data.Length - offset)
-            {
-                return false;
-            }
-
-            offset += length;
-        }
-
-        return offset == data.Length;
     }
 
     private static bool TryGetNalType(ReadOnlySpan<byte> data, int offset, int length, out int nalType)

@@ -88,7 +88,8 @@ public static class H264AnnexB
         return result;
     }
 
-    private static bool IsWholeAvcc(ReadOnlySpan<byte> data)
+    /// <summary>True when the unit splits exactly into 4-byte big-endian length-prefixed NAL units.</summary>
+    public static bool IsWholeAvcc(ReadOnlySpan<byte> data)
     {
         var offset = 0;
         while (offset + 4 <= data.Length)
