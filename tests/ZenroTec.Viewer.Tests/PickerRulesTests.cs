@@ -36,13 +36,18 @@ public sealed class PickerRulesTests
         var rows = Enumerable.Range(0, 20).Select(i => Row((100 + i).ToString(), ""))
             .Append(Row("998", "poll-token")).Append(Row("999", "poll-token")).ToArray();
         var asked = new System.Collections.Concurrent.ConcurrentBag<string>();
+        var firstBatchStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
         var results = await ConnectionPickerStatusCoordinator.ResolveAsync(rows, async (code, token, ct) =>
         {
             asked.Add(code);
+            if (asked.Count == ConnectionPickerStatusCoordinator.MaxConcurrency)
+                firstBatchStarted.TrySetResult();
             if (code == "998")
                 throw new OperationCanceledException();
-            await Task.Delay(code == "100" ? 30 : 150, ct);
+            // The rate limit comes back once the first batch is running, however slowly it starts.
+            await firstBatchStarted.Task;
+            await Task.Delay(code == "100" ? 0 : 150, ct);
             return code == "100"
                 ? ConnectionPickerStatusResult.RateLimited()
                 : ConnectionPickerStatusResult.Success(new ConnectionPickerResolvedConnection(code, "PC", "rdp", true, null));
