@@ -150,6 +150,30 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal("Скопировано", vm.ScreenAccessCodeStatus);
     }
 
+    [Fact]
+    public async Task Codes_stay_when_the_portal_sync_after_a_revoke_has_no_answer()
+    {
+        Directory.CreateDirectory(_dir);
+        // Without an agent id the portal sync returns no response, as when the portal is unreachable.
+        var vm = new CreateConnectionFileViewModel(
+            new AgentConnectionRegistry(Path.Combine(_dir, "agent-connections.dat"), enableLegacyJsonMigration: false),
+            () => "", () => "", _dialogs, new NoFileSave(), _control);
+        var status = ConnectedStatus();
+        status.ConnectionFiles =
+        [
+            new AgentConnectionRegistryItem { ConnectionId = "a", DisplayName = "A", AccessCode = "111222333" },
+            new AgentConnectionRegistryItem { ConnectionId = "b", DisplayName = "B", AccessCode = "444555666" }
+        ];
+        _control.Reply = _ => new AgentControlResponse { Ok = true, Status = status };
+        await vm.RefreshConnectionsFromServiceAsync();
+        vm.SelectedConnection = vm.Connections.Single(x => x.ConnectionId == "a");
+
+        vm.RevokeConnectionCommand.Execute(null);
+
+        Assert.Equal("revoke_connection", _control.Requests[^1].Command);
+        Assert.Equal("444555666", vm.Connections.Single(x => x.ConnectionId == "b").AccessCode);
+    }
+
     private sealed class FakeControlClient : IAgentControlClient
     {
         public Func<AgentControlRequest, AgentControlResponse?> Reply { get; set; } = _ => null;

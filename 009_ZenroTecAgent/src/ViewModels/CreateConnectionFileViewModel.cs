@@ -1971,9 +1971,10 @@ public sealed class CreateConnectionFileViewModel : INotifyPropertyChanged
             var sync = new PortalConnectionSyncClient(options, Microsoft.Extensions.Logging.Abstractions.NullLogger<PortalConnectionSyncClient>.Instance);
             var response = await sync.TrySyncAsync(agentId, items, cancellationToken).ConfigureAwait(true);
             cancellationToken.ThrowIfCancellationRequested();
-            // Codes are applied only after a completed sync. A null response clears the codes of
-            // all items in the snapshot.
-            ApplyAccessCodes(items, response?.ConnectionCodes);
+            // Codes are applied only after a completed sync; a null response (the portal could not
+            // be reached) leaves the codes as they are.
+            if (response is not null)
+                ApplyAccessCodes(items, response.ConnectionCodes);
             return response;
         }
         catch
