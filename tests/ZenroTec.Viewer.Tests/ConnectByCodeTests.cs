@@ -47,6 +47,8 @@ public sealed class ConnectByCodeTests(ViewerMachine machine)
 
         Assert.Equal(bytes, echoed);
         Assert.Equal(1, tunnel.ActiveSessions);
+        // The agent's LAN endpoint from the relay's resolve is tried before the relay.
+        Assert.True(tunnel.GetHudSnapshot(TimeSpan.FromSeconds(1), 0, 0, out _, out _).IsDirect);
     }
 
     [Fact]

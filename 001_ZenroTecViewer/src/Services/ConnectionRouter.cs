@@ -279,8 +279,8 @@ public sealed class ConnectionRouter
         var direct = await ResolveDirectEndpointsAsync(relayHost, relayPort, targetAgentId, token, connectionId, ct)
             .ConfigureAwait(false);
 
-        plan.Add(new ConnectionEndpoint(relayHost, relayPort, IsDirect: false));
         plan.AddRange(direct);
+        plan.Add(new ConnectionEndpoint(relayHost, relayPort, IsDirect: false));
 
         var deduped = plan.DistinctBy(x => $"{x.Host}:{x.Port}").ToArray();
         if (direct.Count == 0)
