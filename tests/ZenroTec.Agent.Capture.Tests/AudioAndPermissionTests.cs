@@ -39,6 +39,22 @@ public class AudioAndPermissionTests
     }
 
     [Fact]
+    public void Resample_44100DevicePackets_KeepTheStreamsLengthAcrossPackets()
+    {
+        // 448-frame packets, as a 44.1 kHz device delivers them, 100 of them in 16-bit stereo.
+        var mix = new WasapiMixFormatInfo(44100, 2, 16, 4, false);
+        var state = new AudioPcmConvert.ResampleState();
+        var output = 0;
+        for (var packet = 0; packet < 100; packet++)
+        {
+            output += AudioPcmConvert.ToStereo48kS16(new byte[448 * 4], mix, 48000, ref state).Length / 2;
+        }
+
+        // 44 800 frames at 44.1 kHz are 48 761.9 frames at 48 kHz.
+        Assert.InRange(output, 48761, 48762);
+    }
+
+    [Fact]
     public void PermissionToggle_IsSharedThroughTheSessionFile_AndDisposeEndsTheSession()
     {
         var relaySession = Guid.NewGuid().ToString("N");

@@ -6,14 +6,25 @@ namespace ZenroTec.Agent.Capture.Audio;
 internal static class AudioPcmConvert
 {
     /// <summary>
+    /// Carried from one chunk of a stream to the next: the source position of the next output
+    /// frame, counted from the next chunk's first frame (-1 is the last frame of the chunk before),
+    /// and that last frame.
+    /// </summary>
+    internal struct ResampleState
+    {
+        public double Position;
+        public short Left, Right;
+    }
+
+    /// <summary>
     /// 将设备侧混音格式的原始字节转换为 48 kHz stereo int16 交织 PCM。
     /// </summary>
-    public static short[] ToStereo48kS16(ReadOnlySpan<byte> raw, in WasapiMixFormatInfo mix, int targetRate)
+    public static short[] ToStereo48kS16(ReadOnlySpan<byte> raw, in WasapiMixFormatInfo mix, int targetRate, ref ResampleState state)
     {
         // Channel layout is reduced to stereo first, then resampled only when the device rate
         // differs from the target.
         var s = ToInterleavedS16Stereo(raw, mix);
-        return mix.SampleRate == targetRate ? s : ResampleStereoS16(s, mix.SampleRate, targetRate);
+        return mix.SampleRate == targetRate ? s : ResampleStereoS16(s, mix.SampleRate, targetRate, ref state);
     }
 
     /// <summary>
@@ -100,7 +111,7 @@ internal static class AudioPcmConvert
     /// <summary>
     /// 线性重采样（立体声交织 int16）。采样率相同时直接复制。
     /// </summary>
-    public static short[] ResampleStereoS16(ReadOnlySpan<short> interleaved, int sourceRate, int targetRate)
+    public static short[] ResampleStereoS16(ReadOnlySpan<short> interleaved, int sourceRate, int targetRate, ref ResampleState state)
     {
         if (sourceRate <= 0 || targetRate <= 0 || interleaved.Length < 2)
         {
@@ -113,23 +124,27 @@ internal static class AudioPcmConvert
         }
 
         var srcFrames = interleaved.Length / 2;
-        // Output length scales with the rate ratio, e.g. 441 frames at 44100 to 48000 gives 480
-        // frames; at least one frame is always produced.
-        var dstFrames = Math.Max(1, (int)((long)srcFrames * targetRate / sourceRate));
+        // Output frames lie one source step apart from the carried position up to the last source
+        // frame; the fraction left over moves on to the next chunk, so 441 frames at 44100 give
+        // 480 frames at 48000 on average and no time is lost between chunks.
+        var step = (double)sourceRate / targetRate;
+        var dstFrames = Math.Max(0, (int)Math.Floor((srcFrames - 1 - state.Position) / step) + 1);
         var outS = new short[dstFrames * 2];
         for (var i = 0; i < dstFrames; i++)
         {
-            // Endpoints map exactly onto the first and last source frames, so each chunk is
-            // stretched independently with no state carried across chunk boundaries.
-            var po = i * (double)(srcFrames - 1) / Math.Max(1, dstFrames - 1);
-            var i0 = (int)po;
+            var po = state.Position + i * step;
+            var i0 = (int)Math.Floor(po);
             var frac = po - i0;
             // Clamping i1 keeps the last output frame from reading past the source.
             var i1 = Math.Min(i0 + 1, srcFrames - 1);
-            outS[i * 2] = Lerp(interleaved[i0 * 2], interleaved[i1 * 2], frac);
-            outS[i * 2 + 1] = Lerp(interleaved[i0 * 2 + 1], interleaved[i1 * 2 + 1], frac);
+            // Before the first frame, the previous chunk's last frame is the left neighbour.
+            outS[i * 2] = Lerp(i0 < 0 ? state.Left : interleaved[i0 * 2], interleaved[i1 * 2], frac);
+            outS[i * 2 + 1] = Lerp(i0 < 0 ? state.Right : interleaved[i0 * 2 + 1], interleaved[i1 * 2 + 1], frac);
         }
 
+        state.Position += dstFrames * step - srcFrames;
+        state.Left = interleaved[(srcFrames - 1) * 2];
+        state.Right = interleaved[(srcFrames - 1) * 2 + 1];
         return outS;
     }
 

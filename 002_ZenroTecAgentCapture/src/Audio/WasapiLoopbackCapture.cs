@@ -111,6 +111,7 @@ internal sealed class WasapiLoopbackCapture : IDisposable
         var frameSamples = _frameSizeSamples * _targetChannels;
         // Holds samples across reads because device packets rarely align with 20 ms frames.
         var pending = new List<short>(frameSamples * 2);
+        var resample = new AudioPcmConvert.ResampleState();
 
         client.Start();
         started.Set();
@@ -131,7 +132,7 @@ internal sealed class WasapiLoopbackCapture : IDisposable
                 // fill.
                 while (capture.TryReadRaw(mix.Info, out var bytes))
                 {
-                    var stereo = AudioPcmConvert.ToStereo48kS16(bytes.AsSpan(), mix.Info, _targetSampleRate);
+                    var stereo = AudioPcmConvert.ToStereo48kS16(bytes.AsSpan(), mix.Info, _targetSampleRate, ref resample);
                     pending.AddRange(stereo);
                     while (pending.Count >= frameSamples)
                     {
