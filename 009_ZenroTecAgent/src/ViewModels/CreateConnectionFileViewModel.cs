@@ -1971,8 +1971,8 @@ public sealed class CreateConnectionFileViewModel : INotifyPropertyChanged
             var sync = new PortalConnectionSyncClient(options, Microsoft.Extensions.Logging.Abstractions.NullLogger<PortalConnectionSyncClient>.Instance);
             var response = await sync.TrySyncAsync(agentId, items, cancellationToken).ConfigureAwait(true);
             cancellationToken.ThrowIfCancellationRequested();
-            // Codes are applied only after a completed sync; a null response (the portal could not
-            // be reached) leaves the codes as they are.
+            // Codes are applied only after a completed sync; a null response (no answer, an error
+            // status or no agent id) leaves the codes as they are.
             if (response is not null)
                 ApplyAccessCodes(items, response.ConnectionCodes);
             return response;
